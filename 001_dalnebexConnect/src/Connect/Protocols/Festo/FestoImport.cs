@@ -1,0 +1,6 @@
+namespace dalnebex.Connect.Protocols.Festo
+{
+    internal static class FestoImport
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace dalnebex.Connect.Core;
+
+public sealed record DevProxyReservations(bool DocsMounted);

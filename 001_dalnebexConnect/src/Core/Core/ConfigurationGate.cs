@@ -1,0 +1,5 @@
+namespace dalnebex.Connect.Core;
+
+public enum ConfigApplyOutcome { Committed, Unchanged, Rejected, RevisionMismatch }
+
+public enum ConfigReplaceOutcome { Committed, RevisionMismatch, FailedAfterPersist, StoreRevisionMismatch }

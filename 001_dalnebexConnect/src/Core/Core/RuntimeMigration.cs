@@ -1,0 +1,3 @@
+namespace dalnebex.Connect.Core;
+
+public enum RuntimeMigrationOutcome { NotApplicable, Migrated, AlreadyDone, ClaimedByAnotherWorkspace, LockedByAnotherProcess }

@@ -1,0 +1,14 @@
+using System.Text.Json;
+using FluentModbus;
+using dalnebex.Connect.Worker;
+
+namespace dalnebex.Connect.Protocols.Modbus;
+
+/// <summary>Register kind of a Modbus source.</summary>
+public enum ModbusRegisterKind
+{
+    Coil,
+    DiscreteInput,
+    Input,
+    Holding,
+}

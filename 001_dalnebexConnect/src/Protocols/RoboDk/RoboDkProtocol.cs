@@ -1,0 +1,13 @@
+using dalnebex.Connect.Worker;
+
+namespace dalnebex.Connect.Protocols.RoboDk;
+
+internal enum RoboDkAddressKind
+{
+    Axis,
+    Param,
+    ProgRun,
+    ProgStop,
+    ProgLoop,
+    SimSpeed,
+}

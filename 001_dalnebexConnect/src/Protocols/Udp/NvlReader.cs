@@ -1,0 +1,3 @@
+namespace dalnebex.Connect.Protocols.Udp.Nvl;
+
+internal delegate bool NvlSend(ReadOnlySpan<byte> telegram);

@@ -1,0 +1,3 @@
+namespace dalnebex.Connect.Api;
+
+public sealed record NewsEgressOptions(bool NewsEgressAllowed);

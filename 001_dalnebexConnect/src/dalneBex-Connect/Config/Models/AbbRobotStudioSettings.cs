@@ -1,0 +1,6 @@
+namespace dalnebex.Connect.Config;
+
+public sealed class AbbRobotStudioSettings
+{
+    public string SharedMemoryName { get; set; } = "Local\\dalnebexABBRobotStudio";
+}

@@ -1,0 +1,11 @@
+using dalnebex.Connect.Sinks;
+
+namespace dalnebex.Connect.Historian;
+
+public sealed class HistorianValidationException : ArgumentException
+{
+    public HistorianValidationException(string message)
+        : base(message)
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace dalnebex.Connect.Core;
+
+/// <summary>
+/// Diagnostic reported for a signal whose checks fail.
+/// </summary>
+public sealed record SignalIssue(string Signal, string Kind, string Message, string? Topic = null);

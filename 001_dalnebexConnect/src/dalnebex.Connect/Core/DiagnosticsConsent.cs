@@ -1,0 +1,5 @@
+namespace dalnebex.Connect.Core;
+
+public sealed record DiagnosticsConsent(
+    string Nonce,
+    DateTimeOffset ExpiresAt);

@@ -1,0 +1,15 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace dalnebex.Connect.Licensing;
+
+public static class HardwareInfoProviderFactory
+{
+  public static IHardwareInfoProvider CreateForOs(ILoggerFactory? loggerFactory = null)
+  {
+    loggerFactory ??= NullLoggerFactory.Instance;
+    if (OperatingSystem.IsWindows())
+      return new WmiHardwareInfoProvider(loggerFactory.CreateLogger<WmiHardwareInfoProvider>());
+    throw new PlatformNotSupportedException("Hardware license provider requires Windows.");
+  }
+}

@@ -1,0 +1,10 @@
+namespace dalnebex.Connect.Workers;
+
+/// <summary>
+/// Thrown when an interface task does not drain within its teardown timeout.
+/// </summary>
+public sealed class InterfaceTeardownTimeoutException : TimeoutException
+{
+    /// <summary>The interface whose task did not drain.</summary>
+    public string InterfaceId { get; }
+}

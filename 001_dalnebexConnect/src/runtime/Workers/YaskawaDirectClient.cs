@@ -1,0 +1,2 @@
+using System.Net.Sockets;
+using LicenceStatus = dalnebex.Connect.Licensing.LicenceStatus;

@@ -1,0 +1,3 @@
+namespace dalnebex.Connect.Cli;
+
+internal sealed record ServiceCommandResult(int ExitCode, string Output = "");
