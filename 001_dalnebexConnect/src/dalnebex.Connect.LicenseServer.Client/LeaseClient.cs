@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using dalnebex.Connect.Licensing;
 using dalnebex.Connect.Licensing.WriteSeats;
-using dalnebex.Connect.LicenseServer.Models;
 using dalnebex.Connect.Workers;
 
 namespace dalnebex.Connect.LicenseServer.Client;

@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using LibUA.Core;
 using LibUA.Security.Cryptography;
 using dalnebex.Connect.Config;
-using dalnebex.Connect.ExternalIo;
 
 namespace dalnebex.Connect.Workers;
 

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Threading.Channels;
-using dalnebex.Connect.ExternalIo;
-using dalnebex.Connect.Protocols.WandelbotsNova;
 
 namespace dalnebex.Connect.Workers;
 

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using dalnebex.Connect.Config;
 using dalnebex.Connect.Core;
-using dalnebex.Connect.Protocols.Kuka;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Workers;
 

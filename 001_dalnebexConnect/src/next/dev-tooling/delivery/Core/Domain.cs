@@ -2,15 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BR.AN.PviServices;
-using UnderAutomation.Staubli;
 using System.Net.WebSockets;
-using TwinCAT.Ads.TcpRouter;
 using System.Xml.Serialization;
 using System.Collections.Immutable;
-using UnderAutomation.Yaskawa;
-using TwinCAT.Ads;
-using TwinCAT.Ads.ConfigurationProviders;
 using System.Threading.Channels;
 
 namespace dalnebex.Connect.Core

@@ -6,14 +6,6 @@ using Microsoft.Extensions.Hosting;
 
 namespace dalnebex.Connect.Licensing
 {
-    public enum LicenseStoreInitializationKind
-    {
-        Ok,
-        Tampered,
-        UnsupportedFutureShape,
-        Exception,
-    }
-
     public sealed record LicenseStoreInitializationResult(
         LicenseStoreInitializationKind Kind,
         string? Error = null);

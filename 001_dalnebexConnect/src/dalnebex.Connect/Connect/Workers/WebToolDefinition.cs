@@ -1,0 +1,12 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace dalnebex.Connect.Workers;
+
+/// <summary>One web tool a viewer tab advertises in its catalog: name, description, input schema and hints.</summary>
+public sealed record WebToolDefinition(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("description")] string Description,
+    [property: JsonPropertyName("inputSchema")] JsonElement InputSchema,
+    [property: JsonPropertyName("readOnlyHint")] bool? ReadOnlyHint = null,
+    [property: JsonPropertyName("timeoutMs")] int? TimeoutMs = null);

@@ -1,0 +1,36 @@
+// Stand-in for the LibUA OPC UA client library (not served by NuGet): the status codes the project names,
+// with their OPC UA Part 6 numeric values.
+namespace LibUA.Core;
+
+public enum StatusCode : uint
+{
+    Good = 0x00000000,
+    BadUnexpectedError = 0x80010000,
+    BadCommunicationError = 0x80050000,
+    BadEncodingError = 0x80060000,
+    BadEncodingLimitsExceeded = 0x80080000,
+    BadTimeout = 0x800A0000,
+    BadShutdown = 0x800C0000,
+    BadServerNotConnected = 0x800D0000,
+    BadServerHalted = 0x800E0000,
+    BadUserAccessDenied = 0x801F0000,
+    BadSecureChannelIdInvalid = 0x80220000,
+    BadSessionIdInvalid = 0x80250000,
+    BadSessionClosed = 0x80260000,
+    BadSessionNotActivated = 0x80270000,
+    BadSubscriptionIdInvalid = 0x80280000,
+    BadNodeIdInvalid = 0x80330000,
+    BadNodeIdUnknown = 0x80340000,
+    BadAttributeIdInvalid = 0x80350000,
+    BadNotWritable = 0x803B0000,
+    BadOutOfRange = 0x803C0000,
+    BadTcpSecureChannelUnknown = 0x807F0000,
+    BadSecureChannelClosed = 0x80860000,
+    BadSecureChannelTokenUnknown = 0x80870000,
+    BadRequestInterrupted = 0x80840000,
+    BadRequestTimeout = 0x80850000,
+    BadConnectionRejected = 0x80AC0000,
+    BadConnectionClosed = 0x80AE0000,
+    BadWriteNotSupported = 0x80730000,
+    BadTypeMismatch = 0x80740000,
+}
