@@ -8,7 +8,7 @@ public interface IChatCompletionClient
     Task<ChatCompletionResponse> CompleteAsync(ChatCompletionRequest request, CancellationToken ct);
 }
 
-public sealed record ChatCompletionClientOptions(
+public sealed partial record ChatCompletionClientOptions(
     string Endpoint,
     string ApiKey,
     int TimeoutSeconds);

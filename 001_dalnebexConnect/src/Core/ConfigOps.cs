@@ -170,9 +170,9 @@ public static class ConfigOps
         var current = container[at];
         var (changed, droppedAddress) = Patch(current, op, mode, write: false);
         if (!changed)
-            return new ConfigOpResult(index, op.Op, ConfigOpStatus.Unchanged, DroppedMergeAddress: droppedAddress);
+            return new ConfigOpResult(index, op.Op, ConfigOpStatus.Unchanged, AddressKept: droppedAddress);
         Patch(WritableContainer(draft, op)[at], op, mode, write: true);
-        return new ConfigOpResult(index, op.Op, ConfigOpStatus.Updated, DroppedMergeAddress: droppedAddress);
+        return new ConfigOpResult(index, op.Op, ConfigOpStatus.Updated, AddressKept: droppedAddress);
     }
 
     /// <summary>

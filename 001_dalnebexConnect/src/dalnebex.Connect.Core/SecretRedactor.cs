@@ -22,7 +22,7 @@ namespace dalnebex.Connect.Core;
 /// </description></item>
 /// </list>
 /// </summary>
-public static class SecretRedactor
+public static partial class SecretRedactor
 {
     public const string Mask = "[REDACTED]";
 

@@ -5,7 +5,7 @@ namespace dalnebex.Connect.Core;
 /// <summary>
 /// Shared classification of the PLC <c>signals[].dataType</c> field into a family wire-kind.
 /// </summary>
-public static class SignalDataType
+public static partial class SignalDataType
 {
     /// <summary>
     /// Token → wire-kind, matched case-insensitively.

@@ -4,7 +4,7 @@ namespace dalnebex.Connect.Core;
 /// Shared decision whether a signal row's <c>signals[].type</c> carries a direction marker, and
 /// derivation of that marker when it does not.
 /// </summary>
-public static class SignalDirection
+public static partial class SignalDirection
 {
     /// <summary>True when the <c>signals[].type</c> string contains an In or Out direction marker.</summary>
     public static bool HasDirection(string type)

@@ -3,4 +3,4 @@ namespace dalnebex.Connect.Core;
 /// <summary>
 /// Diagnostic reported for a signal whose checks fail.
 /// </summary>
-public sealed record SignalIssue(string Signal, string Kind, string Message, string? Topic = null);
+public sealed partial record SignalIssue(string Signal, string Kind, string Message, string? Topic = null);

@@ -39,7 +39,7 @@ public sealed class UpdateRecovery
             return new UpdateRecoveryOutcome(false, null, null, true);
         }
 
-        if (job.State == UpdateJob.Succeeded)
+        if (job.State == UpdateStates.Succeeded)
         {
             jobStore.Delete();
             PruneStaleHmiVersions();
@@ -82,7 +82,7 @@ public sealed class UpdateRecovery
             // The live executable is untouched: interruption before promotion.
             // Discard only the staged artifact.
             TryDelete(job.StagedPath);
-            concluded = job.With(UpdateJob.Rejected, UpdateFailureReasons.InstallInterrupted) with { CleanupPending = true };
+            concluded = job.With(UpdateStates.Rejected, UpdateFailureReasons.InstallInterrupted) with { CleanupPending = true };
             logger.LogWarning("update install interrupted before promotion; the running build is unchanged");
         }
         else if (hasBackup && running)
@@ -90,11 +90,11 @@ public sealed class UpdateRecovery
             if (job.PinAfter is not null && !UpdatePin.TryWrite(job.PinPath, job.PinAfter))
             {
                 logger.LogError("updated version installed, but its update ring could not be recorded");
-                concluded = job.With(UpdateJob.Succeeded, UpdateFailureReasons.UpdateRecordFailed) with { CleanupPending = true };
+                concluded = job.With(UpdateStates.Succeeded, UpdateFailureReasons.UpdateRecordFailed) with { CleanupPending = true };
             }
             else
             {
-                concluded = job.With(UpdateJob.Succeeded, null) with { CleanupPending = true };
+                concluded = job.With(UpdateStates.Succeeded, null) with { CleanupPending = true };
             }
 
             // The new build is running, so the backup of the old build is no longer needed.
@@ -111,7 +111,7 @@ public sealed class UpdateRecovery
             }
 
             TryDelete(job.StagedPath);
-            concluded = job.With(UpdateJob.RolledBack, job.Reason ?? UpdateFailureReasons.VerificationFailed) with
+            concluded = job.With(UpdateStates.RolledBack, job.Reason ?? UpdateFailureReasons.VerificationFailed) with
             {
                 CleanupPending = true
             };
@@ -121,11 +121,11 @@ public sealed class UpdateRecovery
         {
             // Even the backup is gone, but the job names the version that is
             // executing. The HMI should report the truth, not a lost event.
-            concluded = job.With(UpdateJob.Succeeded, null) with { CleanupPending = true };
+            concluded = job.With(UpdateStates.Succeeded, null) with { CleanupPending = true };
         }
         else
         {
-            concluded = job.With(UpdateJob.Rejected, job.Reason ?? UpdateFailureReasons.InstallInterrupted) with
+            concluded = job.With(UpdateStates.Rejected, job.Reason ?? UpdateFailureReasons.InstallInterrupted) with
             {
                 CleanupPending = true
             };
@@ -154,7 +154,7 @@ public sealed class UpdateRecovery
         {
             if (Directory.Exists(environment.UpdatesDirectory))
             {
-                foreach (var partial in Directory.EnumerateFiles(environment.UpdatesDirectory, "*.part"))
+                foreach (var partial in Directory.EnumerateFiles(environment.UpdatesDirectory, "*.download"))
                 {
                     TryDelete(partial);
                 }

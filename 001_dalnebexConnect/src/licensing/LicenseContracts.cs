@@ -22,11 +22,9 @@ public enum LicenseDirectoryLockMode { Exclusive, Shared }
 
 public enum LicenseRegistrationPortalFailure { None, Unreachable, InvalidResponse }
 
-public enum LicenseState { Unlicensed, PendingRegistration, LicensedCommunity, LicensedAnnual, LicensedLifetime, Degraded }
+public enum LicenseState { Unlicensed, PendingRegistration, LicensedCommunity, LicensedAnnual, LicensedLifetime, Degraded, Expired }
 
 public enum LicenseStoreInitializationKind { Imported, Unchanged, Busy, Failed }
-
-internal enum LicenseTrayLevel { Red, Amber, Green }
 
 public interface IHardwareInfoProvider
 {

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace dalnebex.Connect.Diagnosis;
 
-internal static class ClaudeCliProcessRunner
+internal static partial class ClaudeCliProcessRunner
 {
     private static readonly string[] BaseEnvironmentNames =
     {
@@ -16,7 +16,7 @@ internal static class ClaudeCliProcessRunner
         string executable,
         IReadOnlyList<string> arguments,
         string workingDirectory,
-        string? apiKey,
+        string? apiKey = null,
         string? claudeConfigDirectory = null)
     {
         var baseEnvironment = BaseEnvironmentNames.ToDictionary(name => name, Environment.GetEnvironmentVariable, StringComparer.OrdinalIgnoreCase);

@@ -21,7 +21,7 @@ namespace dalnebex.Connect.Diagnosis;
 ///         forbids plant writes.
 ///     </para>
 /// </remarks>
-public sealed class DiagnosisToolProvider : IDiagnosisToolProvider, IAgentToolInvoker
+public sealed partial class DiagnosisToolProvider : IDiagnosisToolProvider, IAgentToolInvoker
 {
     /// <summary>
     ///     Diagnosis-visible read/navigation viewer tools. Render/camera/screenshot and local export handler are not listed,

@@ -6,7 +6,7 @@ namespace dalnebex.Connect.Licensing
     /// <param name="IsValid"><c>true</c> if the license is valid.</param>
     /// <param name="Claims">Decoded claims. <c>null</c> when created via <see cref="Invalid"/>.</param>
     /// <param name="Error">Short error code; <c>null</c> when created via <see cref="Valid"/>.</param>
-    public sealed record LicenseValidationResult(
+    public sealed partial record LicenseValidationResult(
         bool IsValid,
         LicenseClaims? Claims,
         string? Error)

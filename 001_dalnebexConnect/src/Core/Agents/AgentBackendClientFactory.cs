@@ -19,7 +19,7 @@ public static class AgentBackendVerificationStates
     public const string Failed = "failed";
 }
 
-public enum AgentRunStartStatus { Started, Existing, NotFound, Disabled, NotReady, ConsentDenied, Overlap, RateLimited, QueueFull }
+public enum AgentRunStartStatus { Started, Existing, NotFound, Disabled, NotReady, ConsentDenied, Overlap, RateLimited, QueueFull, ConsentRequired }
 
 public interface IAgentBackendClientFactory
 {
@@ -29,9 +29,4 @@ public interface IAgentBackendClientFactory
 public interface IAgentToolInvoker
 {
     Task<string> InvokeAsync(string name, JsonElement arguments, CancellationToken ct);
-}
-
-public interface IChatCompletionClient
-{
-    Task<ChatCompletionResponse> CompleteAsync(ChatCompletionRequest request, CancellationToken ct);
 }

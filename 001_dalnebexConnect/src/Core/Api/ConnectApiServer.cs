@@ -19,23 +19,14 @@ public interface IExplorerRevealLauncher
     bool Reveal(string fullPath, bool isDirectory);
 }
 
-internal enum AiPromptAcceptOutcome { Accepted, Known, RunEnding }
-
 internal enum AiPromptAttachmentKind { Image, Text, File }
 
 internal enum AiPromptDeleteOutcome { Deleted, Pending, NotOwned }
 
 internal enum AiPromptMessageStatus { Accepted, Delivered, NotDelivered }
 
-internal enum AiPromptRunState { Open, Ending, Closed }
-
 internal static class AiPromptGuidance
 {
     internal const string ForegroundWork = "You are running inside the dalnebex AI window. Work in the foreground: when a command returns a job id, poll its status until the job has finished. Never use background tasks, timers, wakeups or sleep-and-return. End your answer only when the requested work is done or has clearly failed.";
 }
 
-internal interface IAiPromptRunInput
-{
-    ValueTask WriteLineAsync(ReadOnlyMemory<byte> line, CancellationToken ct);
-    void Close();
-}

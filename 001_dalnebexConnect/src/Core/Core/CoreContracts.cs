@@ -98,6 +98,4 @@ public enum ProjectReferenceRejection { None, Empty, NotRelative, Escapes, Malfo
 
 public enum TrayHealth { Ok, Attention, Broken }
 
-public enum WebDevRootKind { Workspace, RepositoryWebRoot }
-
 public enum WebHostMode { Dev, Embedded, Remote, ApiOnly, LocalBuild }

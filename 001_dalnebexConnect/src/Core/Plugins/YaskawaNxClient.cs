@@ -47,10 +47,10 @@ namespace dalnebex.Connect.Protocols.Yaskawa
 
             if (text.StartsWith("robotstatus.", StringComparison.OrdinalIgnoreCase))
             {
-                string raw = text[7..].ToLowerInvariant();
+                string raw = text[12..].ToLowerInvariant();
                 if (raw is "busy" or "b1" or "error" or "b2" or "operating" or "b3")
                 {
-                    parsed = new YaskawaAddress(YaskawaAddressKind.RobotStatus, text.ToLowerInvariant(), 0, 0, '\0', raw);
+                    parsed = new YaskawaAddress(YaskawaAddressKind.Status, text.ToLowerInvariant(), 0, 0, '\0', raw);
                     return true;
                 }
             }

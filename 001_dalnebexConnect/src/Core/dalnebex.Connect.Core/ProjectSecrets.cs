@@ -10,7 +10,7 @@ namespace dalnebex.Connect.Core;
 /// the secrets sidecar and puts the sentinel into the document. <see cref="Resolve" /> turns
 /// sidecar and environment sentinels back into the secrets at load time.
 /// </summary>
-public static class ProjectSecrets
+public static partial class ProjectSecrets
 {
     public const string SecretRefProperty = "$secretRef";
 
@@ -20,20 +20,20 @@ public static class ProjectSecrets
 
     private static readonly HashSet<string> CredentialNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        nameof(KebaP40Settings.Password),
-        nameof(YaskawaSettings.WebPassword),
-        nameof(StaubliSettings.LicenseNumber),
-        nameof(RoboDkSettings.Password),
-        nameof(RoboDkRemoteSettings.Password),
-        nameof(OpcUaSettings.Password),
-        nameof(ModbusClientSettings.Password),
+        "Password",
+        "WebPassword",
+        "LicenseNumber",
+        "Password",
+        "Password",
+        "Password",
+        "Password",
     };
 
     /// <summary>
     /// Login names that travel with their password. They are treated as credentials on
     /// <see cref="StaubliSettings" /> and wherever the caller asks for them.
     /// </summary>
-    private static readonly HashSet<string> LoginNames = new(StringComparer.OrdinalIgnoreCase) { nameof(KebaP40Settings.Username), nameof(YaskawaSettings.WebUsername) };
+    private static readonly HashSet<string> LoginNames = new(StringComparer.OrdinalIgnoreCase) { "Username", "WebUsername" };
 
     private const int MaxWalkDepth = 8;
 

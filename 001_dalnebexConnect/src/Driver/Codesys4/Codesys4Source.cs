@@ -7,7 +7,7 @@ using dalnebex.Connect.Core;
 
 namespace dalnebex.Connect.Protocols.Modbus.Codesys4;
 
-public sealed record Codesys4SourceStatus(string Status, IReadOnlyList<Codesys4Conflict> Conflicts, string? Error = null, string? SourceHash = null);
+public sealed partial record Codesys4SourceStatus(string Status, IReadOnlyList<Codesys4Conflict> Conflicts, string? Error = null, string? SourceHash = null);
 public sealed record Codesys4ApplyResult(bool Applied, IReadOnlyList<string> Errors);
 
 public static class Codesys4Source
@@ -52,7 +52,7 @@ public static class Codesys4Source
     public static Codesys4ApplyResult Apply(InterfaceConfig iface, Codesys4Project project)
     {
         var errors = new List<string>();
-        if (!string.Equals(iface.Type, ConnectionFactory.TypeModbus, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(iface.Type, InterfaceType.Modbus, StringComparison.OrdinalIgnoreCase))
             errors.Add("Only Modbus source updates are supported");
         if (iface.Signals.Select(s => s.Name).Distinct(StringComparer.Ordinal).Count() != iface.Signals.Count)
             errors.Add("Configured interface has duplicate signal names");

@@ -84,7 +84,7 @@ namespace dalnebex.Connect.Api.Mcp
                 if (!_byCall.TryGetValue(callId, out var node) || node.Value.State != McpPendingState.Running)
                     return false;
 
-                node.Value.State = failed ? McpPendingState.Failed : McpPendingState.Completed;
+                node.Value.State = failed ? McpPendingState.DoneError : McpPendingState.Done;
                 node.Value.Text = text;
                 node.Value.Bytes = Encoding.UTF8.GetByteCount(text);
                 _totalBytes += node.Value.Bytes;

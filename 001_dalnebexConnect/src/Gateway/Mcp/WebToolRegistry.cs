@@ -10,7 +10,7 @@ namespace dalnebex.Connect.Api.Mcp
     /// Thread-safe copy of the published MCP tool catalog.
     /// It stores definitions only.
     /// </summary>
-    public sealed class WebToolRegistry
+    public sealed partial class WebToolRegistry
     {
         private readonly object _gate = new object();
         private WebToolDefinition[] _definitions = Array.Empty<WebToolDefinition>();

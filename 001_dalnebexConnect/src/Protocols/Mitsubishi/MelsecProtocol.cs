@@ -1,6 +1,4 @@
 using System.Text.Json;
-using dalnebex.Connect.Protocols.S7.S7CommPlus;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.Mitsubishi;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using FluentModbus;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.Modbus;
 

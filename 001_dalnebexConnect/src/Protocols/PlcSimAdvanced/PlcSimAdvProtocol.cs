@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.PlcSimAdvanced;
 

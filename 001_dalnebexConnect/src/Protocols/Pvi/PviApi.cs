@@ -1,5 +1,4 @@
 using System.Text.Json;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.Pvi;
 
@@ -17,7 +16,6 @@ public enum PviDataType
 
 public enum PviLicenceState { Undefined, Trial, Runtime, Locked }
 public enum PviLineKind { Ansl, Ina2000 }
-public enum PviLocationSource { Override, Registry, ProgramFiles }
 public enum PviObjectKind { Service, Cpu, Task, Variable }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.RoboDk;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using dalnebex.Connect.ExternalIo;
 
 namespace dalnebex.Connect.Protocols.Ros;
 

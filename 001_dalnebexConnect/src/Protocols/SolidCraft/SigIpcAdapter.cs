@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using dalnebex.Connect.ExternalIo;
 
 namespace dalnebex.Connect.Protocols.SolidCraft;
 

@@ -1,4 +1,3 @@
-using dalnebex.Connect.ExternalIo;
 
 namespace dalnebex.Connect.Protocols.Staubli;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using dalnebex.Connect.Worker;
 
 namespace dalnebex.Connect.Protocols.UniversalRobots;
 

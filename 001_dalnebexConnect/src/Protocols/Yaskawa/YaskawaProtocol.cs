@@ -13,6 +13,7 @@ internal sealed record YaskawaStatus(bool Servo, bool Running, bool Alarm, bool 
     {
         "servo" => Servo, "running" => Running, "alarm" => Alarm,
         "hold" => Hold, "teach" => Teach, "play" => Play,
+        "busy" or "b1" => Running, "error" or "b2" => Alarm, "operating" or "b3" => Servo,
         _ => throw new ArgumentOutOfRangeException(DiagnosticKeys.YaskawaStatusMember)
     };
 }

@@ -4,13 +4,13 @@ using System.Globalization;
 namespace dalnebex.Connect.Core;
 
 // Pure, header-free conversions: PLC value polymorphism and wire-type defaults.
-public static class SignalValues
+public static partial class SignalValues
 {
     // Per-PLC-type "no data" value used when the producer has not filled the slot yet.
     public static object Default(string wireType)
     {
         if (wireType.Contains("bool", StringComparison.OrdinalIgnoreCase)) return false;
-        if (wireType.Contains("real", StringComparison.OrdinalIgnoreCase)) return 0f;
+        if (wireType.Contains("real", StringComparison.OrdinalIgnoreCase) || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)) return 0f;
         if (wireType.Contains("string", StringComparison.OrdinalIgnoreCase)) return "";
         return 0;
     }
@@ -22,7 +22,7 @@ public static class SignalValues
         if (raw is null) return Default(wireType);
         if (wireType.Contains("bool", StringComparison.OrdinalIgnoreCase))
             return raw is bool b ? b : Convert.ToBoolean(raw, CultureInfo.InvariantCulture);
-        if (wireType.Contains("real", StringComparison.OrdinalIgnoreCase))
+        if (wireType.Contains("real", StringComparison.OrdinalIgnoreCase) || wireType.Contains("float", StringComparison.OrdinalIgnoreCase))
             return raw switch
             {
                 float f => f,

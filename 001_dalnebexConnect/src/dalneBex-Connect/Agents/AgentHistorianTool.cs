@@ -6,7 +6,7 @@ using dalnebex.Connect.Licensing;
 
 namespace dalnebex.Connect.Agents;
 
-public sealed class AgentHistorianTool
+public sealed partial class AgentHistorianTool
 {
 	private const int MaxSignals = 10;
 	private const int MaxResultChars = 24000;

@@ -49,7 +49,7 @@ public sealed class ClaudeCliBackendAvailability
                     apiKey,
                     string.Empty,
                     model: definition.Model,
-                    askMode: true,
+                    windowsOnly: true,
                     ct: ct).ConfigureAwait(false);
                 ExecutablePath = probe.ExecutablePath;
                 _probed = true;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using dalnebex.Connect.Core;
 using dalnebex.Connect.Licensing;
-using dalnebex.Connect.Logging;
 
 namespace dalnebex.Connect.Api;
 

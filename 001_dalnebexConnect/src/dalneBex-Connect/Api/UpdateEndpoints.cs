@@ -102,7 +102,7 @@ public static class UpdateEndpoints
         {
             OriginReason reason = policy.Classify(origin, request.Host, request.Scheme, true, true, true);
             string? normalized = Program.NormalizeOrigin(origin);
-            bool allowed = reason != OriginReason.None
+            bool allowed = reason != OriginReason.Rejected
                 || normalized is not null && builtInOrigins is { Count: > 0 }
                    && builtInOrigins.Contains(normalized, StringComparer.OrdinalIgnoreCase);
             return allowed && policy.IsHostAllowed(request.Host);

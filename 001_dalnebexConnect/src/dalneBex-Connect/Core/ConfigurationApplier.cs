@@ -8,7 +8,7 @@ namespace dalnebex.Connect.Core;
 /// The outcome of applying a <c>settings_update</c>, with the resulting revision, the
 /// instance and any errors.
 /// </summary>
-public sealed record ConfigApplyResult(
+public sealed partial record ConfigApplyResult(
     ConfigApplyOutcome Outcome,
     long Revision,
     string Instance,

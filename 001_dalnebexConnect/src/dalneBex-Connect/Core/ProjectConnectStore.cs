@@ -17,7 +17,7 @@ namespace dalnebex.Connect.Core;
 ///
 /// Not thread-safe by itself.
 /// </summary>
-public sealed class ProjectConnectStore
+public sealed partial class ProjectConnectStore
 {
     /// <summary>The convention subdirectory next to the project.</summary>
     public const string ConnectFolder = "connect";

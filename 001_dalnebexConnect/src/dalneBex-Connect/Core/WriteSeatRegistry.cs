@@ -247,9 +247,9 @@ namespace dalnebex.Connect.Core
                     var elapsed = _time.GetElapsedTime(start);
                     if (elapsed < TakeoverHold)
                         return Task.FromResult(new WriteSeatDecision(false, Display(oldest.Lease.HolderKey),
-                            oldest.HoldSince, _generation, CancellationNotice: Strings.TakeoverHeld,
-                            RetryInMs: Math.Max(0, (long)Math.Ceiling((TakeoverHold - elapsed).TotalMilliseconds)),
-                            WaitMs: Math.Max(0, (long)elapsed.TotalMilliseconds)));
+                            oldest.HoldSince, _generation, Reason: Strings.TakeoverHeld,
+                            RetryAfterMs: Math.Max(0, (long)Math.Ceiling((TakeoverHold - elapsed).TotalMilliseconds)),
+                            TakenOverAgoMs: Math.Max(0, (long)elapsed.TotalMilliseconds)));
                 }
                 var result = Transfer(oldest, newHolderId);
                 if (result.Ok && _holders.TryGetValue(newHolderId, out var transferred))
@@ -280,7 +280,7 @@ namespace dalnebex.Connect.Core
             lock (_gate)
             {
                 if (!Enforced)
-                    return new WriteSeatInfo(0, 0, _generation, Array.Empty<WriteSeatHolder>());
+                    return new WriteSeatInfo(0, 0, _generation, Array.Empty<WriteSeatHolder>(), null);
                 Prune(_time.GetUtcNow());
                 EnsureHost();
                 var pool = _source.Info();

@@ -6,7 +6,7 @@ namespace dalnebex.Connect.Diagnosis;
 /// <summary>
 /// Resolved diagnose-* configuration (CHAT_* keys).
 /// </summary>
-public sealed class DiagnosisOptions
+public sealed partial class DiagnosisOptions
 {
     private const int PipelineMarginSeconds = 15;
     private const int MaxAdvertisedTimeoutSeconds = 600;

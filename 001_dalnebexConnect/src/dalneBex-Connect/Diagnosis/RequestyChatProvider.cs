@@ -129,7 +129,7 @@ public sealed class RequestyChatProvider : IDiagnosisChatProvider
 
         try
         {
-            var result = await _toolLoop.RunAsync(new AgentToolLoopRequest(_options.Model, systemPrompt, userPrompt, tools, _options.ToolMaxIterations, _options.ToolResultMaxChars, _options.ToolChoiceFirstCall, caa.fqz.CRW(), JsonObjectMode: true), _toolProvider, ct).ConfigureAwait(false);
+            var result = await _toolLoop.RunAsync(new AgentToolLoopRequest(_options.Model, systemPrompt, userPrompt, tools, _options.ToolMaxIterations, _options.ToolResultMaxChars, _options.ToolChoiceFirstCall, caa.fqz.CRW(), JsonResponse: true), _toolProvider, ct).ConfigureAwait(false);
             return (result.Content, result.Model, result.ToolTrace);
         }
         catch (ChatCompletionException)

@@ -216,7 +216,7 @@ internal static class McpConnectOwnTools
                 $"'{tab}'. Poll it with tab '{pinned.TabId}'.");
         }
 
-        if (targetState == BridgeTargetState.Offline)
+        if (targetState == BridgeTargetState.Gone)
         {
             // The pending's tab is gone, so the query reports expired.
             snapshot = snapshot with

@@ -9,5 +9,5 @@ public sealed record McpPendingSnapshot(
     long CallId,
     string? Tool,
     McpPendingState State,
-    string? Text,
+    string? Text = null,
     McpPendingTarget? Target = null);

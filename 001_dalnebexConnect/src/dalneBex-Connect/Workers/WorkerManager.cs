@@ -29,7 +29,7 @@ namespace dalnebex.Connect.Workers;
 /// Hosted service that manages protocol workers based on the config.
 /// One worker per interface. Each worker runs its own protocol logic.
 /// </summary>
-public sealed class WorkerManager : IHostedService
+public sealed partial class WorkerManager : IHostedService
 {
     private readonly ConfigStore _configStore;
     private readonly SignalStore _store;

@@ -20,12 +20,13 @@ public static class ConnectAccess
         => IsDevProof(GetProof(context));
 
     internal static bool IsDevProof(ConnectAccessProof proof)
-        => proof is ConnectAccessProof.ConnectDev
-            or ConnectAccessProof.ConnectDevLegacyCompatible
-            or ConnectAccessProof.ConnectDevAsApiKey;
+        => proof is ConnectAccessProof.DevHeader
+            or ConnectAccessProof.DevCookie
+            or ConnectAccessProof.DevQuery;
 
     internal static bool IsKeyProof(ConnectAccessProof proof)
-        => proof is ConnectAccessProof.ConnectMqttControl
-            or ConnectAccessProof.ConnectAgent
+        => proof is ConnectAccessProof.Header
+            or ConnectAccessProof.Cookie
+            or ConnectAccessProof.Query
             || IsDevProof(proof);
 }

@@ -1,4 +1,3 @@
-using dalnebex.Connect.Sinks;
 
 namespace dalnebex.Connect.Historian;
 

@@ -44,7 +44,7 @@ public sealed record DiagnoseResult(
 /// Thrown by an IDiagnosisClient when the upstream diagnosis tool fails or
 /// is unreachable.
 /// </summary>
-public class DiagnosisUpstreamException : Exception
+public partial class DiagnosisUpstreamException : Exception
 {
     public DiagnosisUpstreamException(string message, Exception? inner = null)
         : base(message, inner) { }

@@ -17,7 +17,7 @@ public sealed class AgentBackendVerificationService
     private readonly string _statePath;
     private readonly SemaphoreSlim _verifySemaphore = new(1, 1);
     private readonly SemaphoreSlim _stateLock = new(1, 1);
-    private readonly AgentRunRateLimiter _rateLimiter = new(perMinute: 3);
+    private readonly AgentRunRateLimiter _rateLimiter = new(maxCalls: 3);
     private readonly ConcurrentDictionary<string, string> _inMemoryKeyMarkers = new(StringComparer.Ordinal);
 
     public AgentBackendVerificationService(AgentBackendRegistry backends, AgentProjectContext context)
@@ -83,7 +83,7 @@ public sealed class AgentBackendVerificationService
         {
             return new AgentBackendVerifyResult(
                 new AgentBackendVerificationStatus(AgentBackendVerificationStatuses.Unverified),
-                Running: true);
+                Busy: true);
         }
 
         try
@@ -135,8 +135,8 @@ public sealed class AgentBackendVerificationService
                     messages,
                     [new ToolSpec("do_nothing", "Return the requested backend readiness value.", parameters)],
                     "auto",
-                    Stream: false,
-                    MaxOutputTokens: 64,
+                    JsonResponse: false,
+                    MaxTokens: 64,
                     backend.Definition.RequiredParams);
                 var first = await client.CompleteAsync(request, ct).ConfigureAwait(false);
                 var (toolCallId, toolCall) = ValidateDummyToolCall(first);

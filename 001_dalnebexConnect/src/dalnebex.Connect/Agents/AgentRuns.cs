@@ -212,9 +212,9 @@ public sealed class AgentStore
 
     private static void ValidateName(string name)
     {
-        var probe = new AgentDefinition(1, name, "local", null, "local", new[] { "probe" }, null,
+        var probe = new AgentDefinition("1", name, "local", null, "local", new[] { "probe" }, null,
             new AgentTrigger("manual"), null, 1, new AgentBudget(1024), true, null);
-        if (AgentDefinitionValidator.Validate(probe).Any(error => error.Contains("Name", StringComparison.Ordinal)))
+        if (AgentDefinitionValidator.Validate(probe).Any(error => error.StartsWith("name ", StringComparison.Ordinal)))
             throw new ArgumentException("Invalid agent name.", nameof(name));
     }
 

@@ -31,7 +31,7 @@ public static class CustomerEndpoints
             }
             catch (ArgumentException)
             {
-                return Results.BadRequest(new { error = "Keys start with rv_cust_. License start links with rv_lic_." });
+                return Results.BadRequest(new { error = "Keys start with ak_. License start links with rv_lic_." });
             }
 
             var status = keys.Status;

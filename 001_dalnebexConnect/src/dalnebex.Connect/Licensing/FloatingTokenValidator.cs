@@ -33,7 +33,7 @@ public sealed class FloatingTokenValidator
     var root=verified.Payload; var entitlement=LicenseStore.Validate(root,verified.KeyId,true);
     if(!entitlement.IsValid) return new(null,entitlement.Error);
     var claims=entitlement.Claims;
-    if(claims.Version!=2||!Es256TokenVerifier.String(root,"licenseMode",out var mode)||mode!="floating"||claims.LicenseType==LicenseType.None)
+    if(claims.Version!=2||!Es256TokenVerifier.String(root,"licenseMode",out var mode)||mode!="floating"||!Enum.IsDefined(claims.LicenseType))
       return new(null,"This token is not a valid floating license.");
     if(!root.TryGetProperty("seats",out var seatsElement)||!seatsElement.TryGetInt32(out int seats)||seats<0||!Es256TokenVerifier.String(root,"customerId",out var customerId)||!root.TryGetProperty("floatingServerKey",out var jwk)||!TryPublicKey(jwk,out var serverPem)||((IReadOnlyCollection<string>)claims.FingerprintComponents).Count<2)
       return new(null,"Invalid license token.");

@@ -19,7 +19,7 @@ public sealed record HardwareFingerprintResult(bool IsValid,
       new(false, Array.Empty<string>(), error, unavailableComponents);
 }
 
-public sealed class HardwareFingerprint
+public sealed partial class HardwareFingerprint
 {
   private static readonly HashSet<string> PlaceholderValues = new(StringComparer.Ordinal)
   {

@@ -10,6 +10,8 @@ public static class HardwareInfoProviderFactory
     loggerFactory ??= NullLoggerFactory.Instance;
     if (OperatingSystem.IsWindows())
       return new WmiHardwareInfoProvider(loggerFactory.CreateLogger<WmiHardwareInfoProvider>());
+    if (OperatingSystem.IsLinux())
+      return new LinuxHardwareInfoProvider();
     throw new PlatformNotSupportedException("Hardware license provider requires Windows.");
   }
 }

@@ -4,7 +4,7 @@ using dalnebex.Connect.Core;
 
 namespace dalnebex.Connect.Licensing;
 
-public sealed record LicenseStatus(
+public sealed partial record LicenseStatus(
     string State,
     bool GatewayAllowed,
     int MaxSignals,

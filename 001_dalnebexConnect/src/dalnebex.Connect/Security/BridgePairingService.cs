@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using dalnebex.Connect.Core;
-using dalnebex.Connect.HTTP;
 
 namespace dalnebex.Connect.Security;
 

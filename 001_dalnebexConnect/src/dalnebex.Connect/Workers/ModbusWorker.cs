@@ -183,7 +183,7 @@ public sealed class ModbusWorker : WorkerBase
         foreach (var sig in _config.Signals)
         {
             var direction = SignalDirection.Resolve(sig.Type, sig.ProtocolAddress, sig.DataType);
-            _store.Register(sig.Name, direction, SignalValues.Default(direction), readOnly: false);
+            _store.Register(sig.Name, direction, SignalValues.Default(direction), initialized: false);
 
             if (!ModbusAddress.TryParse(sig.ProtocolAddress, out var addr, out var parseError))
             {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using dalnebex.Connect.ExternalIo;
 
 namespace dalnebex.Connect.Security;
 

@@ -40,4 +40,8 @@ public enum WorkerStatus
     Error,
     /// <summary>The license allows fewer signal rows than are in use.</summary>
     SignalLimitExceeded,
+    /// <summary>First connection attempt of a freshly started worker.</summary>
+    Starting,
+    /// <summary>Session open, but its values are untrustworthy (PLC sentinel, Bad/Uncertain status).</summary>
+    Stale,
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
 using dalnebex.Connect.Security;
-using dalnebex.Connect.Signals;
 
 namespace dalnebex.Connect.Workers;

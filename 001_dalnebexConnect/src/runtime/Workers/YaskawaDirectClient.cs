@@ -1,2 +1,2 @@
 using System.Net.Sockets;
-using LicenceStatus = dalnebex.Connect.Licensing.LicenceStatus;
+using LicenceStatus = dalnebex.Connect.Licensing.LicenseStatus;

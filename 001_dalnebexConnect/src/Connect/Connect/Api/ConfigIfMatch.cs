@@ -202,12 +202,12 @@ namespace dalnebex.Connect.Api
             var applied = await store.ApplyAsync(
                 expectedRevision: expectedRevision,
                 plan: ConfigOps.Plan(ops, results, getMeta),
-                profile: ConfigValidationProfile.Ops,
+                validation: ConfigValidationProfile.Ops,
                 expectedInstance: expectedInstance,
                 ct: ct);
 
             IReadOnlyList<string> warnings = [];
-            if (applied.Outcome == ConfigApplyOutcome.Accepted
+            if (applied.Outcome == ConfigApplyOutcome.Committed
                 && ops.Any(o => o?.Op != null && (o.Op.StartsWith("signal.create", StringComparison.Ordinal) || o.Op.StartsWith("config.create", StringComparison.Ordinal))))
             {
                 // only the two creating kinds can tip a config INTO a mirror ambiguity its own per-op checks pass; patches and
@@ -247,7 +247,7 @@ namespace dalnebex.Connect.Api
                 // established `stale.revision` wire code
                 ConfigApplyOutcome.RevisionMismatch when precondition != null => ConfigIfMatch.Mismatch(http, applied.Revision, applied.Instance),
                 ConfigApplyOutcome.RevisionMismatch => Results.Json(new { error = "stale.revision", message = ConfigApplyResult.RevisionMismatchDetail, revision = applied.Revision, instance = applied.Instance }, statusCode: StatusCodes.Status409Conflict),
-                _ => Results.Ok(new { status = applied.Outcome == ConfigApplyOutcome.Accepted ? "applied" : "noop", revision = applied.Revision, instance = applied.Instance, results = response.Results, warnings = response.Warnings })
+                _ => Results.Ok(new { status = applied.Outcome == ConfigApplyOutcome.Committed ? "applied" : "noop", revision = applied.Revision, instance = applied.Instance, results = response.Results, warnings = response.Warnings })
             };
             return Header(http, applied.Revision, applied.Instance, result);
         }

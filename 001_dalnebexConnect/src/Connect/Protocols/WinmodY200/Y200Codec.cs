@@ -5,7 +5,7 @@ namespace dalnebex.Connect.Protocols.WinmodY200;
 /// <summary>
 ///     WINMOD.dll shared-memory cell codec. Little-endian (no byte swapping).
 /// </summary>
-public static class Y200Codec
+public static partial class Y200Codec
 {
     /// <summary>
     ///     Reads a cell. Returns Bool, int (Byte/Int/DInt) or float (Real) — always normalized

@@ -7,7 +7,7 @@ namespace dalnebex.Connect.Protocols.WinmodY200;
 ///     Field offsets of the WINMOD.dll shared-memory layout (values as written by the driver,
 ///     no byte swapping). The header is 84 bytes.
 /// </summary>
-public static class Y200Layout
+public static partial class Y200Layout
 {
     public const int HeaderSize = 84;
     public const int SizeOffset = 0;

@@ -20,7 +20,7 @@ public static class WriteSeatEndpoints
 		{
 			using var document = await config.DocumentLease.EnterAsync(context.RequestAborted);
 			var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-			var decision = seats.TryEnsure("browser-seat:" + token, exitOnConflict: false);
+			var decision = seats.TryEnsure("browser-seat:" + token, recover: false);
 			return decision.Ok
 				? Results.Ok(new { seatId = token, leaseSeconds = 60, generation = decision.Generation })
 				: Refused("seat_held", decision);
@@ -35,7 +35,7 @@ public static class WriteSeatEndpoints
 				return Refused("seat_lost", Blocking(seats));
 			}
 
-			var decision = seats.TryEnsure("browser-seat:" + token, exitOnConflict: false);
+			var decision = seats.TryEnsure("browser-seat:" + token, recover: false);
 			return decision.Ok
 				? Results.Ok(new { leaseSeconds = 60, generation = decision.Generation })
 				: Refused("seat_held", decision);

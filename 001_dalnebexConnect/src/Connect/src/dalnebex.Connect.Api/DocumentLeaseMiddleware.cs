@@ -32,7 +32,7 @@ public sealed class DocumentLeaseMiddleware(RequestDelegate next)
             var current = lease.Current;
             var holder = current != null && HasCurrentLease(request, current)
                 ? current.SeatHolderId
-                : registry.FindRestHolder(request.Headers[WriteSeatRegistry.HeaderName].ToString());
+                : registry.FindRestHolder(request.Headers[WriteSeatEndpoints.Header].ToString());
             if (registry.OtherClientHolds(holder, out var intent))
             {
                 await WriteSeatEndpoints.Refused("configuration write", intent).ExecuteAsync(context);

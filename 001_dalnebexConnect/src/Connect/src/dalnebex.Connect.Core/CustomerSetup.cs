@@ -14,7 +14,7 @@ public static class CustomerSetupPlan
         {
             case FirstRunChoice.Developer:
                 return new(false, WebHostMode.Remote, CustomerSetupStrings._00D8);
-            case FirstRunChoice.Viewer:
+            case FirstRunChoice.Community:
                 return new(false, WebHostMode.Remote, CustomerSetupStrings._0030);
         }
 
@@ -45,7 +45,7 @@ public static class CustomerSetupPlan
 
     public static string? Save(string? settingsPath, FirstRunChoice choice, string? target = null)
     {
-        if (choice == FirstRunChoice.Viewer)
+        if (choice == FirstRunChoice.Community)
             return Remove(settingsPath);
         if (choice != FirstRunChoice.Customer)
             throw new ArgumentException(CustomerSetupStrings._00FE, nameof(choice));

@@ -44,7 +44,7 @@ public sealed class UpdateExecutor : IUpdateExecutor
         using HttpClient httpClient = httpClientFactory();
         var downloader = new UpdateDownloader(httpClient, logger);
 
-        await jobStore.WriteAsync(job.With(UpdateJobStatus.Downloading), cancellationToken);
+        await jobStore.WriteAsync(job.With(UpdateStates.Downloading), cancellationToken);
 
         UpdateDownloadResult download = await downloader.DownloadAsync(
             job.Candidate, environment.UpdatesDirectory, progress, cancellationToken);
@@ -54,7 +54,7 @@ public sealed class UpdateExecutor : IUpdateExecutor
             return Failed(download.Reason ?? UpdateMessages.DownloadFailed);
         }
 
-        await jobStore.WriteAsync(job.With(UpdateJobStatus.Verifying), cancellationToken);
+        await jobStore.WriteAsync(job.With(UpdateStates.Verifying), cancellationToken);
 
         if (await VerifyAsync(download.Path!, job.Candidate, cancellationToken) is { } integrityFailure)
         {
@@ -145,16 +145,16 @@ public sealed class UpdateExecutor : IUpdateExecutor
             return Failed(UpdateMessages.FoldersNotWritable);
         }
 
-        await jobStore.WriteAsync(job.With(UpdateJobStatus.Downloaded) with { ArtifactPath = finalPath }, cancellationToken);
+        await jobStore.WriteAsync(job.With(UpdateStates.Downloaded) with { ArtifactPath = finalPath }, cancellationToken);
         logger.LogInformation(
             "Version {Version} build {Build} was placed at {Path}; the change begins when the program is started again",
             job.Candidate.Semver, job.Candidate.Build, finalPath);
 
-        return new UpdateApplyResult(true, null, UpdateJobStatus.Downloaded);
+        return new UpdateApplyResult(true, null, UpdateStates.Downloaded);
     }
 
     private static UpdateApplyResult Failed(string reason)
-        => new(false, reason, UpdateJobStatus.Failed);
+        => new(false, reason, UpdateStates.Failed);
 
     private void TryDelete(string? path)
     {

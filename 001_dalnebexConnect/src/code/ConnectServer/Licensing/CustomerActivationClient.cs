@@ -57,12 +57,13 @@ public sealed class CustomerKeyClient
             ReconcileOwnership(state);
             return (state.Key, state.Revision, state.Owner, _license.CurrentTokenId);
         });
+        if (request.Key is null) return new CustomerBootstrapResult("missing_key");
         if (_fingerprint.Current() is not { } bundle)
             return new CustomerBootstrapResult("missing_environment_fingerprint");
 
         using var message = new HttpRequestMessage(HttpMethod.Post, "api/bootstrap")
         {
-            Content = JsonContent.Create(new { key = request.Key.Value, hardware_bundle = bundle }, options: Json),
+            Content = JsonContent.Create(new { key = request.Key.Credential, hardware_bundle = bundle }, options: Json),
         };
         using var response = await _http.SendAsync(message, cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.TooManyRequests)

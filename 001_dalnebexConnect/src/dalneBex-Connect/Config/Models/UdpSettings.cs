@@ -67,7 +67,7 @@ public sealed class NvlListConfig
 /// (barn->TC) NVL with a unique byte cap (Network_requests_config v2.1.0.3:
 /// ReadRequestSize / WriteRequestSize ↑ to 20000 bytes).
 /// </summary>
-public sealed class UdpSettings
+public sealed partial class UdpSettings
 {
     /// <summary>Wire format. Beckhoff NVL on plain UDP has no TCP-style length prefix.</summary>
     public UdpFraming Framing { get; set; }

@@ -111,7 +111,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
             if (instance.OperatingState == EOperatingState.Off)
             {
                 var result = instance.PowerOn(ms);
-                if (result != PlcSimErrorCode.NoError && !PlcSimErrorCodes.IsWarning(result))
+                if (result != PlcSimErrorCode.Ok && !PlcSimErrorCodes.IsWarning(result))
                     throw new PlcSimApiException($"PowerOn: {PlcSimErrorCodes.Describe(result)}", result);
             }
             if (instance.OperatingState == EOperatingState.Stop)
@@ -124,7 +124,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
         var instance = Required();
         return Guard(() =>
         {
-            if (PlcSimTagMap.SelectTagListScope(dataBlockFilter) == PlcSimTagMap.TagListScope.Input)
+            if (PlcSimTagMap.SelectTagListScope(dataBlockFilter) == PlcSimTagListScope.ProcessImageAndMarkers)
                 instance.UpdateTagList(ETagListDetails.IOM, hmiOnly);
             else
                 instance.UpdateTagList(ETagListDetails.IOMDB, hmiOnly, dataBlockFilter);
@@ -148,7 +148,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
         {
             batch.ErrorCodes[i] = (PlcSimErrorCode)_readArray[i].ErrorCode;
             batch.Changed[i] = _readArray[i].ValueHasChanged;
-            if ((PlcSimErrorCode)_readArray[i].ErrorCode == PlcSimErrorCode.NoError)
+            if ((PlcSimErrorCode)_readArray[i].ErrorCode == PlcSimErrorCode.Ok)
                 batch.Values[i] = FromDataValue(_readArray[i].DataValue, batch.Values[i].Type);
         }
     }

@@ -14,7 +14,7 @@ public static class PlcSimAdvApiFactory
     public static bool TryPreflight(PlcSimAdvancedSettings settings, out string reason, out string dllPath, out string apiVersion, ILogger logger = null)
     {
         dllPath = apiVersion = string.Empty;
-        if (!SiemensApiLocator.TryLocate(settings.ApiPathOverride, SiemensApiLocator.SimulationApiAssemblyName, out dllPath, out apiVersion, out reason, logger: logger))
+        if (!SiemensApiLocator.TryLocate(settings.ApiPathOverride, SiemensApiLocator.PinnedVersion, out dllPath, out apiVersion, out reason, logger: logger))
             return false;
         reason = null;
         return true;

@@ -2,20 +2,6 @@ using System;
 
 namespace dalnebex.Connect.Protocols.PlcSimAdvanced;
 
-/// <summary>Status code reported for a simulator operation.</summary>
-public enum PlcSimErrorCode
-{
-    Ok = 0,
-    NotLicensed = 1,
-    NotConnected = 2,
-    NotUpToDate = 3,
-    TagNotFound = 4,
-    TagGeneralFailureError = 5,
-    InsufficientBuffer = 6,
-    UnsupportedType = 7,
-    WrongType = 8,
-}
-
 public static class PlcSimErrorCodes
 {
     public static bool IsWarning(this PlcSimErrorCode code) => code > 0;
@@ -24,31 +10,6 @@ public static class PlcSimErrorCodes
     public static string Describe(this PlcSimErrorCode code) => Enum.IsDefined(code)
         ? code.ToString()
         : $"{(int)code}";
-}
-
-/// <summary>The PLCSIM Advanced data area a tag belongs to.</summary>
-public enum PlcSimArea
-{
-    Inputs,
-    Outputs,
-    Merker,
-}
-
-/// <summary>The primitive type of a simulator tag.</summary>
-public enum PlcSimPrimitiveType
-{
-    Bool,
-    Int8,
-    Int16,
-    Int32,
-    Int64,
-    UInt8,
-    UInt16,
-    UInt32,
-    UInt64,
-    Float32 = 11,
-    Float64,
-    TimeSpan,
 }
 
 /// <summary>
@@ -77,7 +38,7 @@ public struct PlcSimValue
         return Type switch
         {
             PlcSimPrimitiveType.Bool => Bool == other.Bool,
-            PlcSimPrimitiveType.Float32 or PlcSimPrimitiveType.Float64 => Real.Equals(other.Real),
+            PlcSimPrimitiveType.Float or PlcSimPrimitiveType.Double => Real.Equals(other.Real),
             _ => Integer == other.Integer,
         };
     }

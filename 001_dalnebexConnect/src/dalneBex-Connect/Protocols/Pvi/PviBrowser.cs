@@ -220,13 +220,13 @@ internal sealed partial class PviBrowser
             var dims = type.ArrayDimensions.Count > 0
                 ? type.ArrayDimensions
                 : new[] { (0, type.ArrayLength - 1) };
-            if (dims.Any(d => d.Hi < d.Lo))
+            if (dims.Any(d => d.Upper < d.Lower))
             {
                 _unsupported++;
                 return true;
             }
             var element = type with { ArrayLength = 0, ArrayDimensions = Array.Empty<(int Lo, int Hi)>() };
-            var index = dims.Select(d => d.Lo).ToArray();
+            var index = dims.Select(d => d.Lower).ToArray();
             for (var expanded = 0; ; expanded++)
             {
                 if (expanded >= MaxArrayElements)
@@ -240,9 +240,9 @@ internal sealed partial class PviBrowser
 
                 // Odometer advance, last axis fastest.
                 var axis = index.Length - 1;
-                while (axis >= 0 && index[axis] == dims[axis].Hi)
+                while (axis >= 0 && index[axis] == dims[axis].Upper)
                 {
-                    index[axis] = dims[axis].Lo;
+                    index[axis] = dims[axis].Lower;
                     axis--;
                 }
                 if (axis < 0) break;
@@ -353,7 +353,7 @@ internal sealed partial class PviBrowser
             return true;
         }
         module = s[..slash];
-        name = s[(slash + 2)..];
+        name = s[(slash + 1)..];
         if (module!.Length == 0) module = null;
         return name.Length > 0 && !name.Contains("\\", StringComparison.Ordinal);
     }
@@ -383,8 +383,7 @@ internal sealed partial class PviBrowser
     {
         switch (PviErrors.Classify(code))
         {
-            case PviErrorCategory.SessionLost:
-            case PviErrorCategory.TransportFailed:
+            case PviErrorCategory.ConnectionLost:
                 throw new PviDiscoveryException(Describe($"The PLC CPU '{_connection.Host}' dropped the session during discovery", code, text), code);
         }
     }

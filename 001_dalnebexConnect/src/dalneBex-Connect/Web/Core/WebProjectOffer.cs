@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using dalnebex.Connect.App;
 
 namespace dalnebex.Connect.Core;
 
@@ -56,7 +55,7 @@ public static class WebProjectOfferPlanner
     {
         if (!AppliesTo(mode)) return null;
         if (identity == null
-            || !string.Equals(identity.Server, WebIdentity.Server, StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(identity.Server, DevServerSupervisor.ViteIdentity, StringComparison.OrdinalIgnoreCase)
             || string.IsNullOrWhiteSpace(identity.Root))
             return null;
 

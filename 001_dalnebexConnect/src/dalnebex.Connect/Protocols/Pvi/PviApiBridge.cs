@@ -63,7 +63,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
         s.Error += (_, e) => Safe(() =>
         {
             string name = e.Name ?? string.Empty;
-            Emit(new PviErrorEvent(name, e.Address, KindOfName(name), HandleIdOfName(name), e.ErrorCode, Text(e), ForService: true));
+            Emit(new PviErrorEvent(name, e.Address, KindOfName(name), HandleIdOfName(name), e.ErrorCode, Text(e), FromService: true));
         });
         s.LicencInfoUpdated += (_, e) => Safe(() =>
         {
@@ -149,10 +149,10 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
             cpuName, PviObjectKind.Cpu, id, e.ErrorCode, Text(e),
             TypeInfo: null, CpuState: e.ErrorCode == 0 ? CpuStateOf(cpu) : null)));
         cpu.Disconnected += (_, e) => Safe(() => Emit(new PviDisconnectedEvent(cpuName, PviObjectKind.Cpu, id, e.ErrorCode)));
-        cpu.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(cpuName, e.Address, PviObjectKind.Cpu, id, e.ErrorCode, Text(e), ForService: false)));
+        cpu.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(cpuName, e.Address, PviObjectKind.Cpu, id, e.ErrorCode, Text(e), FromService: false)));
         cpu.CpuInfoUpdated += (_, e) => Safe(() => Emit(new PviCpuInfoEvent(
             cpuName, id, e.ErrorCode,
-            CpuState: CpuStateOf(cpu),
+            State: CpuStateOf(cpu),
             BootMode: MapEnum(SafeGet(() => cpu.BootMode.ToString()), PviBootMode.Unknown),
             RuntimeVersion: SafeGet(() => cpu.RuntimeVersion),
             CpuType: SafeGet(() => cpu.Type))));
@@ -345,7 +345,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
         bool existed = entry.Tasks.ContainsKey(scope.TaskAddress);
         (long taskId, string taskName, Task task) = TaskEntryFor(entry, scope);
         if (existed && SafeGet(() => task.IsConnected))
-            Emit(new PviConnectedEvent(taskName, PviObjectKind.Task, taskId, 0));
+            Emit(new PviConnectedEvent(taskName, PviObjectKind.Task, taskId, 0, null));
 
         return new PviTaskHandle(taskId, taskName, entry.Name, scope.TaskAddress);
     }
@@ -396,7 +396,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
 
     private static void ApplyConnection(Cpu cpu, PviCpuConnection c)
     {
-        if (c.Line == PviLine.Ansl)
+        if (c.Line == PviLineKind.Ansl)
         {
             // ANSL/TCP goes straight to the cpu's own IP port.
             cpu.Connection.DeviceType = DeviceType.ANSLTcp;
@@ -446,7 +446,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
             objName, PviObjectKind.Variable, id, e.ErrorCode, Text(e),
             e.ErrorCode == 0 ? TypeInfoOf(variable, 0) : null)));
         variable.Disconnected += (_, e) => Safe(() => Emit(new PviDisconnectedEvent(objName, PviObjectKind.Variable, id, e.ErrorCode)));
-        variable.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(objName, address, PviObjectKind.Variable, id, e.ErrorCode, Text(e), ForService: false)));
+        variable.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(objName, address, PviObjectKind.Variable, id, e.ErrorCode, Text(e), FromService: false)));
 
         if (isWrite)
         {
@@ -476,7 +476,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
         var task = new Task(cpu.Cpu, objName) { Address = address };
 
         task.Connected += (_, e) => Safe(() => Emit(new PviConnectedEvent(objName, PviObjectKind.Task, id, e.ErrorCode, Text(e))));
-        task.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(objName, address, PviObjectKind.Task, id, e.ErrorCode, Text(e), ForService: false)));
+        task.Error += (_, e) => Safe(() => Emit(new PviErrorEvent(objName, address, PviObjectKind.Task, id, e.ErrorCode, Text(e), FromService: false)));
 
         var registered = (id, objName, task);
         cpu.Tasks[address] = registered;
@@ -793,7 +793,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
                 Value? value = v.Value;
                 return value is null ? PviDataType.Unknown : MapEnum(value.DataType.ToString(), PviDataType.Unknown);
             });
-            items.Add(new PviUploadedItem(name, Type: null, type));
+            items.Add(new PviUploadedItem(name, ModuleType: null, type));
         }
         return items;
     }

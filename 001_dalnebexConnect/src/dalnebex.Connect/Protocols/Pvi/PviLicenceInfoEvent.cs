@@ -8,4 +8,4 @@ public sealed record PviLicenceInfoEvent(
     PviLicenceState State,
     string LicenceName,
     string Info
-) : PviEvent(null);
+) : PviEvent((string)null);

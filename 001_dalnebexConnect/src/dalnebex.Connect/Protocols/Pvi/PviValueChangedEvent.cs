@@ -13,5 +13,5 @@ public sealed record PviValueChangedEvent(
     IReadOnlyDictionary<string, PviValue> Values
 ) : PviEvent(ObjectName)
 {
-    public bool TryGetValue(string path, out PviValue? value) => Values.TryGetValue(path, out value);
+    public bool TryGetValue(string path, out PviValue value) => Values.TryGetValue(path, out value);
 }

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace dalnebex.Connect.Protocols.Staubli;
 
-public sealed class StaubliWorker : WorkerBase
+public sealed partial class StaubliWorker : WorkerBase
 {
     private readonly InterfaceConfig _config;
     private readonly SignalStore _store;
@@ -159,13 +159,13 @@ public sealed class StaubliWorker : WorkerBase
                 issues.Add(new SignalIssue(signal.Name, CoverageCodes.WriteNotConfigured, address.Normalized + " has an unmappable StreamingIO type " + physicalType + "."));
                 continue;
             }
-            if (address.Kind == StaubliAddressKind.Joint && (Settings.AxisCountError != null || address.Number > Settings.AxisCount))
+            if (address.Kind == StaubliAddressKind.Axis && (Settings.AxisCountError != null || address.Number > Settings.AxisCount))
             {
                 issues.Add(new SignalIssue(signal.Name, CoverageCodes.AxisOutOfRange, Settings.AxisCountError ?? "Robot has fewer joints than this address."));
                 continue;
             }
             _store.Register(signal.Name, internalType, SignalValues.Default(internalType));
-            if (address.Kind == StaubliAddressKind.Joint) _axes[address.Number - 1] = signal.Name;
+            if (address.Kind == StaubliAddressKind.Axis) _axes[address.Number - 1] = signal.Name;
             else _reads.Add((signal.Name, address, internalType));
         }
         if (Settings.AxisCountError == null) AxisSignals.RegisterDefaults(_store, _config.Id, Settings.AxisCount, _axes);
@@ -185,7 +185,7 @@ public sealed class StaubliWorker : WorkerBase
         var updates = new Dictionary<string, object?>(StringComparer.Ordinal);
         if (_axes.Count > 0)
         {
-            var radians = await CallAsync(client.ReadJointRadians, generation, ct);
+            var radians = await CallAsync(() => client.ReadJointRadians(Settings.RobotIndex), generation, ct);
             AxisSignals.Publish(updates, _axes, radians.Length, index => (float)(radians[index] * 180 / Math.PI));
         }
         if (_reads.Any(read => read.Address.Kind == StaubliAddressKind.Status))

@@ -137,9 +137,9 @@ public sealed class UdpWorker : WorkerBase, IDiscoveryCapable
         // The framing-specific compiled image (Konzept-UDP-Zyklisch.md §8); the
         // delegates keep the worker's lifecycle helpers shared by both framings.
         _raw = new UdpRawFraming(config, store, logger, _pendingWrites,
-            onUnsubscribe: StoreUnsubscribes.Add,
-            onIssueSet: SetRuntimeIssue,
-            onIssueCleared: ClearRuntimeIssue);
+            subscribe: StoreUnsubscribes.Add,
+            setIssue: SetRuntimeIssue,
+            clearIssue: ClearRuntimeIssue);
         // NVL uses the shared framing-agnostic send cadence (CyclicSend.cs);
         // SendNvlTelegram is the delegate CyclicSend forwards to.
         _sendNvl = new NvlSend(SendNvlTelegram);
@@ -392,12 +392,12 @@ public sealed class UdpWorker : WorkerBase, IDiscoveryCapable
         {
             _nvlSendError = null;
             _nvl = new NvlFraming(_config, _store, TimeProvider,
-                onIssueSet: SetRuntimeIssue,
-                onIssueCleared: ClearRuntimeIssue,
-                onStale: SetDataStale,
-                onForeignList: WarnForeignNvlList,
-                onUnsubscribe: StoreUnsubscribes.Add,
-                pendingWrites: _pendingWrites,
+                issue: SetRuntimeIssue,
+                clearIssue: ClearRuntimeIssue,
+                stale: SetDataStale,
+                warnForeignList: WarnForeignNvlList,
+                subscribe: StoreUnsubscribes.Add,
+                pending: _pendingWrites,
                 previous: _nvl); // reconnect: existing received-Err drop warn latches survive
             _compileIssues = _nvl.CompileIssues;
         }

@@ -136,7 +136,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
         _client.ConnectionStateChanged += OnConnectionStateChanged;
         CompileSignals();
         ResolveTextSymbols();
-        if (_mode == TwinCatUpdateMode.Polling)
+        if (_mode == TwinCatUpdateMode.SumCommand)
         {
             CreateHandles();
         }
@@ -472,7 +472,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
             RunInitialSync();
         }
 
-        if (_mode == TwinCatUpdateMode.Polling)
+        if (_mode == TwinCatUpdateMode.SumCommand)
         {
             FlushWrites();
             ReadOutputsSumCommand();
@@ -543,7 +543,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
             }
             return;
         }
-        if (_mode == TwinCatUpdateMode.Polling)
+        if (_mode == TwinCatUpdateMode.SumCommand)
         {
             FlushWritesSumCommand();
             return;

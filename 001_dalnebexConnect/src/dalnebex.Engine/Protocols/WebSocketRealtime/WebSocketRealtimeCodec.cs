@@ -23,7 +23,7 @@ internal sealed class WsRtMessage
     public string LegacyContent { get; init; }
 }
 
-internal static class WebSocketRealtimeCodec
+internal static partial class WebSocketRealtimeCodec
 {
     public const int ProtocolVersion = 2;
 

@@ -209,7 +209,7 @@ public static class LicenseServerHost
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException
             or InvalidOperationException or CryptographicException or FormatException)
         {
-            var result = new CliResult(CliExitCode.Error, "license server startup failed", "check --license-dir and port availability");
+            var result = new CliResult(CliExitCode.Error, "license_server_startup_failed", "license server startup failed", "check --license-dir and port availability");
             Console.Error.WriteLine(result.Format(args.Contains("--diagnostics", StringComparer.Ordinal)));
             return 1;
         }

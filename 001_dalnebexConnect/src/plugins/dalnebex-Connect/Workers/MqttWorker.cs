@@ -54,7 +54,7 @@ public sealed class MqttWorker : WorkerBase, IDiscoveryCapable
 
     protected override int ReconnectDelaySec => _config.ReconnectDelaySec;
 
-    public override string WorkerName => $"{InterfaceKind.Mqtt}:{_config.Id}";
+    public override string WorkerName => $"{InterfaceType.Mqtt}:{_config.Id}";
     public string InterfaceId => _config.Id;
 
     /// <summary>True only when both the Web-to-PLC switch and the write seat allow writing.</summary>

@@ -140,9 +140,9 @@ public sealed partial class AgentRunService : BackgroundService
         var record = new AgentRunRecord(
             RunId: runId,
             Agent: definition.Name,
-            ClientIdempotencyKey: caa.fqz.Cku() + key,
+            IdempotencyKey: caa.fqz.Cku() + key,
             Status: caa.fqz.BMF(),
-            RequestedAt: DateTimeOffset.UtcNow,
+            CreatedAt: DateTimeOffset.UtcNow,
             Trace: Array.Empty<AgentRunTrace>(),
             Backend: backend.Snapshot);
         var created = await _store.TryCreateRunAsync(record, ct).ConfigureAwait(false);

@@ -24,7 +24,7 @@ namespace dalnebex.Connect.Licensing
         public bool IsValid => Claims != null;
     }
 
-    public sealed class LeaseChainValidator
+    public sealed partial class LeaseChainValidator
     {
         private readonly FloatingTokenValidator floatingValidator;
 

@@ -32,7 +32,7 @@ public sealed class CustomerCli
 
         try
         {
-            using HttpRequestMessage request = new(HttpMethod.Post, "api/repo/sync")
+            using HttpRequestMessage request = new(HttpMethod.Post, "api/customer/sync/stream")
             {
                 Content = JsonContent.Create(new { Target = target, Project = project, Confirmation = confirmation })
             };

@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace dalnebex.Connect.Licensing;
 
 /// <summary>Transport boundary around <see cref="LicenseActivationClient"/>.</summary>
-public sealed class LicenseActivationClient
+public sealed partial class LicenseActivationClient
 {
     private sealed record PortalActivationRequest(
         string LicenseKey,

@@ -75,10 +75,10 @@ public static class Y200SignalTable
                 continue;
             }
 
-            char area = char.ToUpperInvariant(m.Groups[1].Value[0]);
+            char area = char.ToUpperInvariant(m.Groups["area"].Value[0]);
             bool isInput = area is 'E' or 'I';
-            string sub = m.Groups[2].Success ? m.Groups[2].Value.ToUpperInvariant() : "";
-            bool hasBit = m.Groups[4].Success || sub == "X";
+            string sub = m.Groups["sub"].Success ? m.Groups["sub"].Value.ToUpperInvariant() : "";
+            bool hasBit = m.Groups["bit"].Success || sub == "X";
             string kind;
             if (hasBit)
             {

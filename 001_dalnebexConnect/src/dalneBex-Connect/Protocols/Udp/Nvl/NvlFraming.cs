@@ -320,8 +320,7 @@ internal sealed class NvlFraming
 
                 _clearIssue(field.Name, "InvalidValue");
                 var encoded = buffer.Slice(0, field.Address.Size);
-                var writeAt = field.Address;
-                writeAt.Offset = 0;
+                var writeAt = field.Address with { Offset = 0 };
                 NvlTypes.Write(encoded, writeAt, coerced, _settings.NvlStringEncoding);
                 var destination = state.Image.AsSpan(field.Address.Offset, field.Address.Size);
                 if (destination.SequenceEqual(encoded)) continue;

@@ -6,11 +6,11 @@ using System.Security.Cryptography;
 using System.Text;
 using dalnebex.Connect.Core;
 
-public sealed class ApiKeyMiddleware
+public sealed partial class ApiKeyMiddleware
 {
     const string ApiKeyHeader = "X-API-Key";
     const string AuthorizationHeader = "Authorization";
-    const string BearerPrefix = "Bearer ";
+    internal const string BearerPrefix = "Bearer ";
     const string ApiKeyQueryParameter = "apikey";
     const string DevKeyHeader = "X-Dev-Key";
     const string DevKeyQueryParameter = "devkey";
@@ -132,7 +132,7 @@ public sealed class ApiKeyMiddleware
             return;
         }
 
-        context.Items[LocalConfigAccess.ProofItemKey] = proof;
+        context.Items[ConnectAccess.ProofItemKey] = proof;
         await _next(context);
     }
 

@@ -3,7 +3,7 @@ using dalnebex.Connect.Core;
 
 namespace dalnebex.Connect.Protocols.Modbus;
 
-public static class ModbusValueCodec
+public static partial class ModbusValueCodec
 {
     public static int RegisterSpan(string dataType)
     {
@@ -108,7 +108,7 @@ public static class ModbusValueCodec
         catch (Exception ex) { error = ex.Message; return false; }
     }
 
-    private static string Normalize(string dataType) => (dataType ?? string.Empty).Trim().ToUpperInvariant();
+    private static string Normalize(string dataType) => Canonical((dataType ?? string.Empty).Trim().ToUpperInvariant());
 
     private static bool ToBool(object? v) => v switch
     {

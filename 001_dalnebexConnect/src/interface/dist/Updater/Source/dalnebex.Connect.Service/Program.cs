@@ -23,7 +23,7 @@ using dalnebex.Connect.Update;
 
 namespace dalnebex.Connect
 {
-    public class Program
+    public partial class Program
     {
         private static readonly AsyncLocal<Action<IConfigurationBuilder>?> earlyConfigurationDecorator = new();
         private static readonly AsyncLocal<Func<IFileProvider?, IFileProvider?>?> embeddedHmiDecorator = new();

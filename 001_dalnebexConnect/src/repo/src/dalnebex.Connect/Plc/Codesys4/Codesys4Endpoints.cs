@@ -158,7 +158,7 @@ public static class Codesys4Endpoints
             ConfigIfMatch.Stamp(http, applied.Revision, applied.Instance);
         }
 
-        if (applied.Outcome is ConfigApplyOutcome.Ok or ConfigApplyOutcome.StoredInactive
+        if (applied.Outcome is ConfigApplyOutcome.Committed
             && appliedInterface is not null
             && response?.SourceHash is { } sourceHash)
         {

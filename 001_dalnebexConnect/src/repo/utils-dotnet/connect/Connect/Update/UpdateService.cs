@@ -9,7 +9,7 @@ namespace dalnebex.Connect.Update;
 /// Case-exact state vocabulary shared by the API <c>state</c> field, health <c>operation.state</c> and
 /// the update log.
 /// </summary>
-public static class UpdateStates
+public static partial class UpdateStates
 {
     public const string Idle = "idle";
     public const string Checking = "checking";
@@ -344,16 +344,16 @@ public sealed class UpdateService
             State: caa.fqz.Ue(),
             Reason: null,
             Candidate: candidate,
-            ExecutablePath: environment.ExePath!,
+            ExePath: environment.ExePath!,
             // Args[0] is the executable path; the arguments alone are recorded.
             Arguments: System.Environment.GetCommandLineArgs().Skip(1).ToArray(),
             WorkingDirectory: Directory.GetCurrentDirectory(),
-            ProcessId: System.Environment.ProcessId,
+            ParentProcessId: System.Environment.ProcessId,
             PinPath: environment.PinPath,
-            PreviousPinRaw: previousPin,
-            PreviousPinProjected: previousPin is null ? null : UpdatePin.Project(previousPin, candidate),
+            PinBefore: previousPin,
+            PinAfter: previousPin is null ? null : UpdatePin.Project(previousPin, candidate),
             HealthUrl: HealthUrl(),
-            AcceptedAtUtc: DateTimeOffset.UtcNow,
+            CreatedAtUtc: DateTimeOffset.UtcNow,
             UpdatedAtUtc: DateTimeOffset.UtcNow)
         {
             ParentStartedAtUtc = ProcessStartTime(),

@@ -144,8 +144,12 @@ namespace dalnebex.Connect.Core
         /// is exported immediately. False = a PLC input whose value is a MISSING placeholder
         /// until the first PLC refresh: the initial value is only used to seed the slot.
         /// </param>
-        public SignalAdmissionResult Register(string name, string plcType, object initialValue, bool initialized = false)
+        public SignalAdmissionResult Register(string name, string plcType, object initialValue, bool initialized = false,
+            bool logChange = false, bool isStatus = false, bool declared = false, bool readOnly = false, bool ofWorker = false, bool preserveExisting = false)
         {
+            // isStatus/declared: the value is real; readOnly/ofWorker name a worker-fed signal (writes are gated by the worker).
+            initialized |= isStatus || declared;
+            if (preserveExisting && _types.TryGetValue(name, out var existingType)) plcType = existingType;
             if (IsTombstoned(name))
             {
                 return SignalAdmissionResult.Tombstoned(name);
@@ -178,6 +182,7 @@ namespace dalnebex.Connect.Core
             }
             if (added || typeChanged)
             {
+                if (logChange) _logger.LogDebug("Signal {Name} registered as {Type}", name, plcType);
                 Registered?.Invoke(name);
                 SignalChanged();
             }
