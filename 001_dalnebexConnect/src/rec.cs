@@ -97,7 +97,7 @@ public sealed class NatNetWorker : WorkerBase
 		IPAddress? server = string.IsNullOrWhiteSpace(s.ServerAddress) ? null : IPAddress.Parse(s.ServerAddress);
 		_serverAddressBytes = server?.GetAddressBytes();
 
-		bool discover = string.Equals(s.BitstreamVersion, NatNetSettings.BitstreamAuto, StringComparison.OrdinalIgnoreCase);
+		bool discover = string.Equals(s.BitstreamVersion, NatNetProtocol.AutoBitstreamVersion, StringComparison.OrdinalIgnoreCase);
 		bool unicast = string.IsNullOrWhiteSpace(s.MulticastGroup);
 		_version = default;
 		if (server is not null && (discover || unicast))

@@ -72,7 +72,7 @@ namespace caa
         public static string BGb() => "--urls";
         public static string BKO() => "--data-dir";
         public static string pr() => "--port";
-        public static string BKN() => "--config";
+        public static string BKN() => "--project-root";
         public static string pS() => "--";
         public static string BTd() => "low";
         public static string BTE() => "medium";
@@ -110,7 +110,7 @@ namespace caa
         public static string BTL() => "project_required";
         public static string BTK() => "invalid_performance";
         public static string BNh() => "invalid_argument";
-        public static string Bmw() => "not_supported";
+        public static string Bmw() => "unsupported_browser_wrapper";
         public static string UD() => "unsupported";
         public static string apf() => "launch_failed";
         public static string BTi() => "browser_exited";

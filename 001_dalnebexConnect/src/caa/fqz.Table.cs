@@ -20,6 +20,15 @@ namespace caa
 
         private static readonly Dictionary<int, string> Texts = new()
         {
+            [5704] = "signal", // BcS
+            [5583] = "vector-index.json", // Bbj
+            [5632] = "meta", // BCI
+            [5633] = "embeddingModel", // BCi
+            [5636] = "dimension", // BCK
+            [5639] = "chunks", // BCl
+            [5641] = "vector", // BCm
+            [5643] = "fileHash", // BCn
+            [12336] = "gsig_", // CoG
         };
     }
 }

@@ -77,11 +77,11 @@ public sealed class DevServerSupervisor : IHostedService, IDisposable
             _ownership,
             _options.Port,
             _message,
-            ControlsEnabled: !externalOwner && starting,
-            RestartEnabled: !externalOwner,
-            StartEnabled: !externalOwner && !starting,
+            CanStop: !externalOwner && starting,
+            CanRestart: !externalOwner,
+            CanStart: !externalOwner && !starting,
             Dependencies: dependencies,
-            DependencyNeedsAcknowledgement: dependencies.NeedsAcknowledgement
+            DependenciesAcknowledged: dependencies.NeedsAcknowledgement
                 && _acknowledgements is not null
                 && _acknowledgements.IsAcknowledged (dependencies.Fingerprint));
       }

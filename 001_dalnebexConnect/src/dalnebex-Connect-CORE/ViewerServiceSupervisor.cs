@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace dalnebex.Connect.Core;
 
-public sealed class ViewerServiceSupervisor : IAsyncDisposable
+public sealed partial class ViewerServiceSupervisor : IAsyncDisposable
 {
     private static readonly int[] BackoffSeconds = [2, 5, 15, 60];
     private readonly ViewerServiceOptions _options;

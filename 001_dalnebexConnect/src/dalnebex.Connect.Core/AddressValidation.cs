@@ -139,7 +139,7 @@ public static class AddressValidation
 
         var effectiveType = ModbusEffectiveType(parsed, dataType, signalType);
 
-        if (parsed.Kind is ModbusRegisterKind.Discrete or ModbusRegisterKind.Input)
+        if (parsed.Kind is ModbusRegisterKind.DiscreteInput or ModbusRegisterKind.Input)
         {
             bool wantsWrite = effectiveType.Contains("write", StringComparison.OrdinalIgnoreCase);
 
@@ -177,7 +177,7 @@ public static class AddressValidation
         if (SignalDirection.HasDirection(signalType)) return signalType;
         // Bit-valued registers (coil/discrete) and bit-addressed registers map to
         // bool; otherwise the DataType kind decides (string, else number).
-        bool isBit = parsed.Kind is ModbusRegisterKind.Coil or ModbusRegisterKind.Discrete || parsed.Bit != null;
+        bool isBit = parsed.Kind is ModbusRegisterKind.Coil or ModbusRegisterKind.DiscreteInput || parsed.Bit != null;
         var kind = SignalDataType.KindOf(dataType);
         var side = isBit || kind == "bool" ? "bool" : (kind == "string" ? "string" : "number");
         return "mapping." + side;

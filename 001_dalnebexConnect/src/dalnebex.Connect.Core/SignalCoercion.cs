@@ -50,7 +50,7 @@ public static class SignalCoercion
     /// <summary>
     /// Whether a <c>signal.setValue</c> may turn a <paramref name="src"/> value into a
     /// <paramref name="dst"/> register under the given <paramref name="mode"/>. With
-    /// <see cref="MappingCoercion.None"/> only an exact kind match is allowed. Otherwise the
+    /// <see cref="MappingCoercion.Strict"/> only an exact kind match is allowed. Otherwise the
     /// exact-kind pairs stay allowed and <c>bool</c>↔<c>int</c> and <c>int</c>→<c>float</c> are
     /// accepted; every other cross-kind pair is refused with a reason that names both kinds.
     /// </summary>
@@ -62,10 +62,10 @@ public static class SignalCoercion
             return true;
         }
 
-        if (mode == MappingCoercion.None)
+        if (mode == MappingCoercion.Strict)
         {
             reason = $"value kind {src} does not match the register's {dst} " +
-                     $"(add a {nameof(MappingCoercion)}: {nameof(MappingCoercion.Lossless)} mapping to permit a named, lossless conversion)";
+                     $"(add a {nameof(MappingCoercion)}: {nameof(MappingCoercion.Coerce)} mapping to permit a named, lossless conversion)";
             return false;
         }
 
@@ -80,7 +80,7 @@ public static class SignalCoercion
         if (!allowed)
         {
             reason = $"value kind {src} is not allowed to coerce into a {dst} register " +
-                     $"(under {nameof(MappingCoercion)}.{nameof(MappingCoercion.Lossless)} only named, lossless conversions are permitted)";
+                     $"(under {nameof(MappingCoercion)}.{nameof(MappingCoercion.Coerce)} only named, lossless conversions are permitted)";
         }
 
         return allowed;

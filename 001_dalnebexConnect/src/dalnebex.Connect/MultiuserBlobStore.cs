@@ -203,7 +203,7 @@ public sealed class MultiuserBlobStore : IDisposable
 }
 
 /// <summary>Maps oversized or disk-exhausting uploads onto HTTP status codes.</summary>
-public sealed class MultiuserBlobLimitException : IOException
+public sealed partial class MultiuserBlobLimitException : IOException
 {
     public int StatusCode { get; }
 }

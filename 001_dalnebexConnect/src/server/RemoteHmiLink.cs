@@ -12,7 +12,7 @@ namespace dalnebex.Connect.Core;
 /// Remote-HMI invitation support: provisioning the bearer API key into appsettings, selecting the
 /// HTTP port the listener bound, resolving a reachable LAN address and building the invitation URL.
 /// </summary>
-public static class RemoteHmiLink
+public static partial class RemoteHmiLink
 {
     /// <summary>HttpOnly cookie that marks a browser session as MCP-issued.</summary>
     public const string OriginMarkerCookieName = "rv_connect_origin";

@@ -105,8 +105,8 @@ internal static class Codesys4BuildSources
             }
         }
         body.AppendLine("    (* Singleton build record: its four registers are the top of the map. *)");
-        body.AppendLine($"{inputPath}[{inputBase + blockSize - 2}] := GVL_RvBuild.wBuildId;");
-        body.AppendLine($"{inputPath}[{inputBase + blockSize - 1}] := GVL_RvBuild.wCount;");
+        body.AppendLine($"{inputPath}[{inputBase + buildRegister}] := GVL_RvBuild.wBuildId;");
+        body.AppendLine($"{inputPath}[{inputBase + buildRegister + 1}] := GVL_RvBuild.wCount;");
         body.AppendLine("END_PROGRAM");
         Write(Path.Combine(path, AppFolder, MapFile), body.ToString());
 

@@ -6,7 +6,6 @@ using dalnebex.Connect.Agents;
 using dalnebex.Connect.Api.Mcp;
 using dalnebex.Connect.Core;
 using dalnebex.Connect.Licensing;
-using dalnebex.Connect.Recording;
 
 namespace dalnebex.Connect.Diagnosis;
 

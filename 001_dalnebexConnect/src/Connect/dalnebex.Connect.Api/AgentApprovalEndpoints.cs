@@ -16,7 +16,7 @@ public static class AgentApprovalEndpoints
     public static void MapAgentApprovalEndpoints(this WebApplication app, int connectPort)
     {
         var hostSelection = app.Services.GetRequiredService<WebHostSelection>();
-        int[] devProxyPorts = hostSelection.Mode == WebHostMode.Development
+        int[] devProxyPorts = hostSelection.Mode == WebHostMode.Dev
             ? [hostSelection.DevPort]
             : Array.Empty<int>();
 

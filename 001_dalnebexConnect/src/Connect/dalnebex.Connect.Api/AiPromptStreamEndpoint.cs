@@ -14,7 +14,7 @@ namespace dalnebex.Connect.Api;
 /// a file name and content type; Connect derives the kind from the extension and rejects
 /// content types that contradict it.
 /// </summary>
-internal static class AiPromptAttachmentPolicy
+internal static partial class AiPromptAttachmentPolicy
 {
     private const int MaxSafeNameLength = 80;
 

@@ -33,7 +33,7 @@ internal interface IDiagnosticsLogState
     string DiagnosticsStack { get; }
 }
 
-public interface IEmbeddedProjectResources
+public partial interface IEmbeddedProjectResources
 {
     Stream ProjectConfig();
     Stream RagZip();

@@ -44,7 +44,7 @@ public interface IRerankProvider : IDisposable
     Task<IReadOnlyList<(DocChunk, double)>> RerankAsync(string queryText, IReadOnlyList<(DocChunk, double)> candidates, int topK, CancellationToken ct = default);
 }
 
-public interface ISignalDocumentationService
+public partial interface ISignalDocumentationService
 {
     Task<string> SearchAsync(string requested, CancellationToken ct);
 }

@@ -81,7 +81,7 @@ public static class ViewerServiceEndpoints
                     || args.EnumerateObject().Select(p => p.Name).Distinct().Count()
                         != args.EnumerateObject().Count())
                 {
-                    return Results.BadRequest(new { error = "Service tool arguments must not exceed 1 MB." });
+                    return Results.BadRequest(new { error = "Service tool argument gen must be one integer." });
                 }
                 if (requested != supervisor.Generation)
                 {
@@ -96,7 +96,7 @@ public static class ViewerServiceEndpoints
 
             if (!WebViewerBridge.IsServiceCallAllowed(WebViewerBridge.ServiceToolUri, args))
             {
-                return Results.BadRequest(new { error = "Service tool arguments must not exceed 1 MB." });
+                return Results.BadRequest(new { error = "Service tool calls need a tool name and object arguments." });
             }
 
             if (args.GetProperty("name").GetString() == "start")
@@ -154,7 +154,7 @@ public static class ViewerServiceEndpoints
                 return Results.Json(new
                 {
                     error = callerValidation
-                        ? "Service tool arguments must not exceed 1 MB."
+                        ? "Service tool arguments failed caller validation."
                         : "service_tool_refused",
                     detail = SecretRedactor.Redact(reason),
                 }, statusCode: callerValidation ? StatusCodes.Status400BadRequest : StatusCodes.Status409Conflict);

@@ -5,6 +5,14 @@ namespace dalnebex.Connect.Workers;
 /// </summary>
 public sealed class WebViewerCallTimeoutException : TimeoutException
 {
+    public WebViewerCallTimeoutException(string? tool, long callId, TimeSpan timeout)
+        : base($"The viewer did not answer '{tool}' (call {callId}) within {timeout.TotalSeconds:0} s; the call is parked and its late answer is kept.")
+    {
+        Tool = tool;
+        CallId = callId;
+        Timeout = timeout;
+    }
+
     /// <summary>The timed-out tool name.</summary>
     public string? Tool { get; }
 

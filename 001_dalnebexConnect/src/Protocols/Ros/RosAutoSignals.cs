@@ -9,7 +9,7 @@ namespace dalnebex.Connect.Protocols.Ros;
 /// (the flange pose components), and the service legs.
 /// Shapes expand only for topics the configuration declares.
 /// </summary>
-internal static class RosAutoSignals
+internal static partial class RosAutoSignals
 {
     internal static bool Mode(RosTopicConfig topic, string mode) => string.Equals(topic.Mode, mode, StringComparison.OrdinalIgnoreCase);
 

@@ -5,7 +5,7 @@ namespace dalnebex.Connect.Protocols.Ros;
 /// radians; Connect side is mm and degrees unless the unit mode is Ros. Joint positions
 /// carry either angle (revolute joints are radians in ROS) or length conversion (prismatic axes).
 /// </summary>
-internal static class RosConventions
+internal static partial class RosConventions
 {
     public const double MetresToMillimetres = 1000.0;
     public const double RadiansToDegrees = 180.0 / Math.PI;

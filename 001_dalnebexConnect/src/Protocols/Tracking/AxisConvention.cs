@@ -12,7 +12,7 @@ namespace dalnebex.Connect.Protocols.Tracking
     {
         public static void ToYUpMm(ref TrackedPose pose, TrackingUpAxis sourceUpAxis)
         {
-            if (sourceUpAxis == TrackingUpAxis.YDownMm)
+            if (sourceUpAxis == TrackingUpAxis.Z)
             {
                 var oy = pose.Y;
                 pose.Y = pose.Z;

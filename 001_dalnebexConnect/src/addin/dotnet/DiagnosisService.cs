@@ -308,7 +308,7 @@ public sealed class DiagnosisService
             Request: request,
             QueryText: queryText,
             Chunks: search.Chunks,
-            WorkDir: null), ct).ConfigureAwait(false);
+            MirrorRoot: null), ct).ConfigureAwait(false);
     }
 
     private async Task<DiagnoseResult> DiagnoseCliAsync(DiagnoseRequest request, bool includeMetrics, CancellationToken ct)

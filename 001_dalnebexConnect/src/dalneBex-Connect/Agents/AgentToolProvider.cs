@@ -137,7 +137,7 @@ public sealed class AgentToolSession : IAgentToolInvoker
                 assetHint = assetHintProperty.GetString();
 
             var result = await _ragSearch
-                .SearchAsync(questionProperty.GetString()!, assetHint: assetHint, ct: ct)
+                .SearchAsync(questionProperty.GetString()!, docHints: assetHint is null ? null : [assetHint], ct: ct)
                 .ConfigureAwait(false);
             return JsonSerializer.Serialize(new
             {

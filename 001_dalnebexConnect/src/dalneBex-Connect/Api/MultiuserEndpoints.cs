@@ -11,7 +11,7 @@ using dalnebex.Connect.Workers;
 
 namespace dalnebex.Connect.Api;
 
-public static class MultiuserEndpoints
+public static partial class MultiuserEndpoints
 {
     public static IServiceCollection AddMultiuserRelay(
         this IServiceCollection services,

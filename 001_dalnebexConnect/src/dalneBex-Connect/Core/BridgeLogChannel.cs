@@ -12,7 +12,7 @@ namespace dalnebex.Connect.Core;
 /// <para>A slow Streaming reader can never stall the logging thread: when the buffer is full
 /// the oldest line is dropped and counted in <see cref="Dropped"/>.</para>
 /// </summary>
-public sealed class BridgeLogChannel
+public sealed partial class BridgeLogChannel
 {
     /// <summary>How many lines the buffer holds before it starts dropping the oldest.</summary>
     internal const int Capacity = 512;

@@ -48,7 +48,7 @@ public static class DevProxy
     /// </summary>
     public static void AddDevProxy(this IServiceCollection services, WebHostSelection selection)
     {
-        if (selection.Mode != ConnectWebMode.DevReverseProxy)
+        if (selection.Mode != WebHostMode.Dev)
             return;
         services.AddHttpForwarder();
         services.AddDevProxyCompression();
@@ -94,7 +94,7 @@ public static class DevProxy
     /// </summary>
     public static bool UseDevProxy(this WebApplication app, WebHostSelection selection)
     {
-        if (selection.Mode != ConnectWebMode.DevReverseProxy)
+        if (selection.Mode != WebHostMode.Dev)
             return false;
 
         var target = $"http://127.0.0.1:{selection.DevPort}";
@@ -182,7 +182,7 @@ public static class DevProxy
     /// reserved path.
     /// </summary>
     public static bool WouldForward(HttpContext context, WebHostSelection selection, DevProxyReservations reservations)
-        => selection.Mode == ConnectWebMode.DevReverseProxy
+        => selection.Mode == WebHostMode.Dev
            && context.GetEndpoint() is null
            && !IsReservedPath(context.Request.Path, reservations);
 

@@ -307,7 +307,7 @@ public sealed class PdfIngestionService
         try
         {
             return Directory.Exists(_options.ClaudeCliMirrorDir)
-                ? Directory.EnumerateFiles(_options.ClaudeCliMirrorDir, "*.txt", SearchOption.AllDirectories).Count()
+                ? Directory.EnumerateFiles(_options.ClaudeCliMirrorDir, "*" + LanguageTexts.Localized(LanguageText.Diagnose_MirrorPageExtension), SearchOption.AllDirectories).Count()
                 : 0;
         }
         catch { return 0; }

@@ -757,8 +757,8 @@ public sealed class LoopProbe : IDisposable
     internal static readonly TimeSpan SessionWatchPeriod = TimeSpan.FromMilliseconds(50);
 
     private static LoopProbeStatus Idle() =>
-        new(Ref.LoopProbe_Hn, Reason: null, Out: null, In: null,
-            SamplesRequested: 0, Completed: 0, Samples: 0, Timeouts: 0,
+        new(Ref.LoopProbe_Hn, Reason: null, OutSignal: null, InSignal: null,
+            Requested: 0, Completed: 0, Samples: 0, Timeouts: 0,
             MeanMs: null, MinMs: null, MaxMs: null, P95Ms: null,
             StartedUtc: null, FinishedUtc: null, ProbeId: null);
 

@@ -896,7 +896,7 @@ public sealed partial class WorkerManager : IHostedService
         if (worker.PreflightConfigurationError() is { } configurationError)
         {
             _logger.LogError(
-                "Interface '{InterfaceId}' remains stopped because its secret reference is unavailable: {Reason}",
+                "Interface '{InterfaceId}' remains stopped because its configuration is invalid: {Reason}",
                 iface.Id, configurationError);
             worker.MarkConfigurationError(configurationError);
             _active.TryAdd(iface.Id, worker);

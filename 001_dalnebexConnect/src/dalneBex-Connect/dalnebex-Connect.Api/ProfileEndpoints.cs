@@ -107,7 +107,7 @@ public static class ProfileEndpoints
 
         // Remove a profile, through the config store guard.
         app.MapDelete("/api/profiles/{name}", async (string name, ConfigStore store, CancellationToken ct) =>
-            await ConfigStoreGuard.GuardAsync<IResult>(async () =>
+            await ConfigStoreGuard.GuardAsync(async () =>
             {
                 await store.DeleteProfileAsync(name, ct);
                 return Results.Ok(new { applied = true });

@@ -16,10 +16,11 @@ internal static class HistorianLineProtocol
             }
 
             var nanoseconds = (sample.Timestamp.UtcDateTime.Ticks - DateTime.UnixEpoch.Ticks) * 100L;
-            line.Append("signals,project=").Append(EscapeTag(project))
-                .Append(",signal=").Append(EscapeTag(sample.Signal))
+            // Measurement = project, one field per signal: the layout HistorianQueryService reads
+            // (_measurement == project, _field == signal, schema.fieldKeys lists the signals).
+            line.Append(EscapeTag(project))
                 .Append(",signal_type=").Append(EscapeTag(sample.SignalType))
-                .Append(" value=")
+                .Append(' ').Append(EscapeTag(sample.Signal)).Append('=')
                 .Append(sample.Value.ToString("R", CultureInfo.InvariantCulture))
                 .Append(' ')
                 .Append(nanoseconds.ToString(CultureInfo.InvariantCulture));

@@ -24,8 +24,8 @@ public sealed record DiagnoseRequest(
 public sealed record DiagnoseSource(
     string? Title,
     string? Url,
-    int? Page,
-    string? Snippet
+    int? Page = null,
+    string? Snippet = null
 );
 
 public sealed record DiagnoseResult(

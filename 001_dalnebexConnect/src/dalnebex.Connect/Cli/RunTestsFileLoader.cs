@@ -76,7 +76,7 @@ namespace dalnebex.Connect.Cli
             {
                 throw new RunTestsInputException(
                     $"--tests pattern is relative and no project was given to " +
-                    $"resolve it against. Add --{CliArgs.Subject}, --{CliArgs.Path} or " +
+                    $"resolve it against. Add --{CliArgs.Subject}, {CliArgs.Path} or " +
                     $"--{CliArgs.Port} so it resolves to the right project (a relative " +
                     $"pattern is relative to that project's directory, not to the CLI's " +
                     $"current directory — rvconnect testrun would otherwise run in whatever " +
@@ -230,7 +230,7 @@ namespace dalnebex.Connect.Cli
     }
 
     /// <summary>One case row of a TestRunReport.</summary>
-    public sealed record TestCaseReportModel
+    public sealed partial record TestCaseReportModel
     {
         public string Name { get; init; } = string.Empty;
         public string Source { get; init; } = string.Empty;
@@ -243,7 +243,7 @@ namespace dalnebex.Connect.Cli
         public List<string> Leftovers { get; init; } = new();
     }
 
-    public sealed record TestStepReportModel
+    public sealed partial record TestStepReportModel
     {
         public int Index { get; init; }
         public string Kind { get; init; } = string.Empty;

@@ -27,7 +27,7 @@ public static class RuntimeLayoutResolver
     {
         getEnvironmentVariable ??= Environment.GetEnvironmentVariable;
 
-        var workspaceRoot = selection.Mode == WebHostMode.Development && !string.IsNullOrWhiteSpace(selection.DevRoot)
+        var workspaceRoot = selection.Mode == WebHostMode.Dev && !string.IsNullOrWhiteSpace(selection.DevRoot)
             ? Path.GetFullPath(selection.DevRoot!)
             : null;
 

@@ -726,7 +726,7 @@ public sealed class RosWorker : WorkerBase, dalnebex.Connect.Api.IDiscoveryCapab
 				AxisSignals.RegisterDefaults(_store, _config.Id, Math.Max(0, _config.Ros!.AxisCount), slots);
 			else
 			{
-				var pose = new PoseSignals(_config.Id + ".");
+				var pose = new PoseSignals(_config.Id);
 				if (slots.Count == 0)
 					pose.Register(_store, topic.PoseWrite ? RosAutoSignals.PoseWriteType : RosAutoSignals.PoseReadType);
 				for (int i = 0; i < pose.SignalNames.Count; i++)

@@ -11,7 +11,7 @@ namespace dalnebex.Connect.Protocols.WandelbotsNova;
 /// Wandelbots Nova JSON in and out: the controller description documents, the state messages and
 /// the execute / set-value requests.
 /// </summary>
-internal static class NovaJson
+internal static partial class NovaJson
 {
     /// <summary>Requires the root key; entries without an id are skipped.</summary>
     public static List<NovaMotionGroup> ParseMotionGroups(string body)

@@ -100,7 +100,7 @@ public sealed record ViewerServiceCliOptions(
 /// <summary>
 /// Client that manages the shared service over HTTP.
 /// </summary>
-public sealed class ViewerServiceCli(
+public sealed partial class ViewerServiceCli(
     HttpClient client,
     IDetachedGatewayLauncher launcher,
     TimeProvider? clock = null,

@@ -26,7 +26,7 @@ internal readonly record struct NvlAddress(
         NvlTypes.Type.Array => NvlTypes.BufferKind.Array,
         NvlTypes.Type.WString or NvlTypes.Type.String => NvlTypes.BufferKind.Text,
         NvlTypes.Type.Bytes or NvlTypes.Type.BytesStuffing => NvlTypes.BufferKind.Blob,
-        _ => NvlTypes.BufferKind.Scalar,
+        _ => NvlTypes.ScalarKind(Type),
     };
 
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class Codesys4Jobs
             if (finished != job.Task)
             {
                 requestAborted.ThrowIfCancellationRequested();
-                return Results.Accepted("/codesys4/v1/jobs/" + id, new { id });
+                return Results.Accepted("/api/v1/plc/c4/jobs/" + id, new { id });
             }
             await linked.CancelAsync();
             try { return Results.Ok(await job.Task); }

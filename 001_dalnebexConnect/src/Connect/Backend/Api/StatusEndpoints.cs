@@ -105,7 +105,7 @@ public static class StatusEndpoints
     /// Copies the list into an array without null entries, so serializing the status does not
     /// enumerate a list that another thread may be changing.
     /// </summary>
-    private static T[] Snapshot<T>(IReadOnlyList<T> items)
+    internal static T[] Snapshot<T>(IReadOnlyList<T> items)
         where T : class
     {
         return items.Where(x => x is not null).ToArray()!;

@@ -6,7 +6,7 @@ namespace dalnebex.Connect.Protocols.Festo
     /// <summary>
     /// An error reported by the RSC remote side, carrying the protocol's own error details.
     /// </summary>
-    internal sealed class FestoRscException : Exception
+    internal sealed partial class FestoRscException : Exception
     {
         /// <summary>The remote error type.</summary>
         internal string? RemoteType { get; }

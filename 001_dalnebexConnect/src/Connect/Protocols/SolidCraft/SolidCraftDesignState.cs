@@ -193,11 +193,11 @@ internal sealed class SolidCraftDesignState : CadLive.CadDesignState
                 .ToList(),
             Joints = joints,
             JointDiagnostics = jointDiagnostics,
-            Warnings = warnings
+            Warnings = warnings,
+            FrozenUuids = identity?.FrozenUuids ?? new HashSet<string>(StringComparer.Ordinal),
+            IdentityQuestions = identity?.Questions ?? Array.Empty<ScIdentityQuestion>(),
+            IdentityProblems = identity?.Problems ?? Array.Empty<ScIdentityProblem>()
         };
-        design.FrozenUuids = identity?.FrozenUuids ?? new HashSet<string>(StringComparer.Ordinal);
-        design.IdentityQuestions = identity?.Questions ?? Array.Empty<ScIdentityQuestion>();
-        design.IdentityProblems = identity?.Problems ?? Array.Empty<ScIdentityProblem>();
         return design;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using dalnebex.Connect.Config;
+using dalnebex.Connect.Core;
 using dalnebex.Connect.Protocols.Denso;
 using dalnebex.Connect.Protocols.IgusRebel;
 using dalnebex.Connect.Protocols.RoboDk;
@@ -73,7 +74,7 @@ namespace dalnebex.Connect.Workers
             foreach (var sig in iface.Signals)
             {
                 if (YaskawaSignalName.TryParse(sig.ProtocolAddress, out var address, out _)
-                    && address.Kind == YaskawaSignalKind.Axis
+                    && address.Kind == YaskawaAddressKind.Axis
                     && address.TryResolveType(sig.Type, out _))
                     bound.Add(address.Number);
             }
@@ -99,7 +100,7 @@ namespace dalnebex.Connect.Workers
             foreach (var sig in iface.Signals)
             {
                 if (StaubliSignalName.TryParse(sig.ProtocolAddress, out var address, out _) &&
-                    address.Kind == StaubliSignalKind.Axis &&
+                    address.Kind == StaubliAddressKind.Axis &&
                     address.TryResolveType(sig.Type, null, out _))
                     bound.Add(address.Number);
             }

@@ -41,10 +41,10 @@ public static class ThirdPartyNoticesEndpoint
 	{
 		if (notices is null)
 		{
-			return Results.Text("Third-party notices were not generated for this build.", "application/json", Encoding.UTF8, 404);
+			return Results.Text("Third-party notices were not generated for this build.", "text/plain", Encoding.UTF8, 404);
 		}
 
-		return Results.Text(notices, "application/json", Encoding.UTF8);
+		return Results.Text(notices, "text/plain", Encoding.UTF8);
 	}
 
 	public static void MapThirdPartyNoticesEndpoint(this WebApplication app, Func<string?>? source = null)
@@ -56,7 +56,7 @@ public static class ThirdPartyNoticesEndpoint
 		}
 
 		Func<string?> read = obj;
-		app.MapGet("/third-party-notices", delegate
+		app.MapGet("/third-party-notices", delegate ()
 		{
 			return Result(read());
 		});

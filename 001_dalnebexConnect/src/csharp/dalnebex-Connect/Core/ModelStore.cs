@@ -222,7 +222,7 @@ public sealed record ModelStoreLayout(
 /// <summary>
 /// Resolves the <see cref="ModelStoreLayout"/> for the host the Connector actually serves.
 /// </summary>
-public static class ModelStoreLayoutResolver
+public static partial class ModelStoreLayoutResolver
 {
     public const string ModelRootKey = "Web:ModelRoot";
     public const string ProjectKey = "Web:Project";
@@ -241,7 +241,7 @@ public static class ModelStoreLayoutResolver
     {
         dataRoot = Path.GetFullPath(dataRoot);
 
-        if (selection.Mode != WebHostMode.DevOnLine || string.IsNullOrWhiteSpace(selection.DevRoot))
+        if (selection.Mode != WebHostMode.Dev || string.IsNullOrWhiteSpace(selection.DevRoot))
         {
             return new ModelStoreLayout(dataRoot,
                 Path.Combine(dataRoot, Configuration.ModelSettingsFile),

@@ -97,7 +97,7 @@ public static class WebProjectOfferPlanner
 /// Sets the project root in the settings file. Rewrites only that one key and keeps the rest
 /// of the file.
 /// </summary>
-public static class WebProjectRootSetting
+public static partial class WebProjectRootSetting
 {
     public const string Section = "Web";
     public const string Property = "ProjectRoot";

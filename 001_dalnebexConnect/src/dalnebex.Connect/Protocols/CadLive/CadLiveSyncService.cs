@@ -203,7 +203,7 @@ public sealed class CadLiveSyncService : BackgroundService
                 hinted, null, 67108864, 50331648);
             _session = new SolidCraftSyncSession(Guid.NewGuid().ToString("N"),
                 new SolidCraftConnectRequest(port, debounce, hinted, request.OwnerGeneration,
-                BridgeOwnerOrigin: BridgeOwnerOrigin.Unknown) { TabId = request.TabId, ConnectionId = request.ConnectionId,
+                OwnerOrigin: BridgeOwnerOrigin.Unknown) { TabId = request.TabId, ConnectionId = request.ConnectionId,
                     Incarnation = request.Incarnation },
                 _browser, _timings, logger: _logger, cadLive: source);
             _sessionCts = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);

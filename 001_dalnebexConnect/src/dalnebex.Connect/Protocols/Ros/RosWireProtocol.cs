@@ -9,7 +9,7 @@ namespace dalnebex.Connect.Protocols.Ros;
 /// Pure translator: RosBridge v2 wire JSON ⇄ normalized <see cref="RosFrame"/> and ROS type
 /// details. No sockets, timers or resources.
 /// </summary>
-internal static class RosWireProtocol
+internal static partial class RosWireProtocol
 {
     #region Client v2 frame builders
 
@@ -186,7 +186,7 @@ internal static class RosWireProtocol
     }
 
     public static RosApiResult<IReadOnlyList<(string Topic, string Type)>> ParseTopics(JsonNode? values)
-        => ReadValues(() =>
+        => ReadValues<IReadOnlyList<(string Topic, string Type)>>(() =>
         {
             var o = Object(values);
             var topics = Strings(o[fld.topics]);
@@ -201,7 +201,7 @@ internal static class RosWireProtocol
     private static RosApiResult<string> ParseType(JsonNode? values) => ReadValues(()
         => ReadString(Object(values)[fld.type]) ?? throw new FormatException(err.missingTypeField));
 
-    public static RosApiResult<IReadOnlyList<RosTypeDef>> ParseMessageDetails(JsonNode? values) => ReadValues(() =>
+    public static RosApiResult<IReadOnlyList<RosTypeDef>> ParseMessageDetails(JsonNode? values) => ReadValues<IReadOnlyList<RosTypeDef>>(() =>
     {
         if (Object(values)[fld.typedefs] is not JsonArray arr) throw new FormatException(err.typedefsMissing);
         var defs = new List<RosTypeDef>();

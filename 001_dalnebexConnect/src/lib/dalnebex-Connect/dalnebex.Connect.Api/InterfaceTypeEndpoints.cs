@@ -11,7 +11,7 @@ namespace dalnebex.Connect.Api
     // and signal editor consume this instead of per-type hardcodes.
     //
     // Only types the worker manager admits are served.
-    public static class InterfaceTypeEndpoints
+    public static partial class InterfaceTypeEndpoints
     {
         public const string AddressRuleRequired = "required";
         public const string AddressRuleNameFallback = "name-fallback";

@@ -162,7 +162,7 @@ public sealed class CtrlXWorker : WorkerBase, IDiscoveryCapable
         CompileSignals();
 
         // Receive loop runs independently; faults surface in ProcessAsync.
-        _pump.StartReceiveLoop(DispatchIncoming, Fault, _logger, WorkerName);
+        _pump.StartReceiveLoop(DispatchIncoming, Fault, _logger, WorkerName, "ctrlX bridge closed the connection");
 
         // The ctrlX bridge rejects any request on a fresh connection until an
         // init_message has been exchanged, so send it before the rest. Without

@@ -61,9 +61,9 @@ namespace dalnebex.Connect.Protocols.Fmi
 
         /// <summary>
         /// Translates a model-description declared type name to <see cref="FmuVariableType"/>, or
-        /// null when unrecognised. The name is compared trimmed and lower-cased.
+        /// null when unrecognised. The name is compared trimmed and upper-cased.
         /// </summary>
-        public static string CanonicalDataType(string raw) => raw?.Trim().ToLowerInvariant() switch
+        public static string CanonicalDataType(string raw) => raw?.Trim().ToUpperInvariant() switch
         {
             FmuVariableType.Real or FmuVariableType.Real32 or FmuVariableType.Real64 => FmuVariableType.Real,
             FmuVariableType.Integer or FmuVariableType.Int32 or FmuVariableType.Int64 => FmuVariableType.Integer,

@@ -60,6 +60,7 @@ public static class S7SymbolTable
     static bool TryDirection(string address, out bool isInput)
     {
         isInput = false;
+        if (address.StartsWith('%')) address = address[1..]; // TIA style: %I0.0, %M4.0, %DB1.DBX0.0
         if (address.Length == 0) return false;
         if (address.StartsWith("DB", StringComparison.OrdinalIgnoreCase)) return true;
         switch (char.ToUpperInvariant(address[0]))

@@ -127,7 +127,7 @@ public sealed partial class WandelbotsNovaWorker : WorkerBase, IDiscoveryCapable
         {
             var s = _config.WandelbotsNova;
             if (s == null) return null;
-            var (_, auth, _) = NovaClient.BuildAuth(s);
+            var (_, auth) = NovaClient.BuildAuth(s);
             return new
             {
                 server = s.Server,

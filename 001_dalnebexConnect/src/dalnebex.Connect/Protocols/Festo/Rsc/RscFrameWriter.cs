@@ -117,8 +117,8 @@ internal static class RscFrameWriter
         writer.WriteVariant(code);
         if ((code & 0x80000000u) == 0)
         {
-            writer.WriteString(message, RscType.String);
-            writer.Write(new RscVariant(RscType.List, null, arguments ?? [], new RscDescriptor(RscType.Integer)));
+            writer.WriteString(message, RscType.AnsiString);
+            writer.Write(new RscVariant(RscType.Array, null, arguments ?? [], new RscDescriptor(RscType.Object)));
             writer.WriteConfirmation();
         }
 

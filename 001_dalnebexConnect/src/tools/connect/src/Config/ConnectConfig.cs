@@ -5,7 +5,7 @@ using STJ = System.Text.Json.Serialization;
 
 namespace dalnebex.Connect.Config;
 
-public sealed class ConnectConfig
+public sealed partial class ConnectConfig
 {
     public int ConfigRevision { get; set; }
 

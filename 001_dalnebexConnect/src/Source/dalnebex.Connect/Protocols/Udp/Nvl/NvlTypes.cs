@@ -9,7 +9,7 @@ namespace dalnebex.Connect.Protocols.Udp.Nvl;
 
 // Plan 94 / NVL-01 — the NVL codec: the per-type width table and the TryRead / TryCoerce /
 // Write primitives on the packed byte image. Data in / data out, no socket.
-internal static class NvlTypes
+internal static partial class NvlTypes
 {
     public static int Size(string type, int capacity) => type switch
     {

@@ -14,7 +14,7 @@ namespace dalnebex.Connect.Core;
 /// Manages loading, saving, and change notification for the application configuration.
 /// Uses a semaphore to guarantee thread-safety for all async operations.
 /// </summary>
-public sealed class ConfigStore
+public sealed partial class ConfigStore
 {
     /// <summary>File name for the configuration JSON file (legacy pre-project engine).</summary>
     public const string ConfigFileName = "connect-config.json";
@@ -1908,7 +1908,7 @@ public sealed class ConfigStore
     {
         foreach (var iface in interfaces)
         {
-            if (string.Equals(iface.Type, "modbustcp-server", StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(iface.Type, "modbus-server", StringComparison.OrdinalIgnoreCase)
                 && iface.UpdateCycleMs == MinUpdateCycleMs)
             {
                 iface.UpdateCycleMs = 2;
@@ -1934,7 +1934,7 @@ public sealed class ConfigStore
                 iface.WriteRefreshSec = 0;
             }
 
-            var min = string.Equals(iface.Type, "modbustcp-server", StringComparison.OrdinalIgnoreCase) ? 1 : MinUpdateCycleMs;
+            var min = string.Equals(iface.Type, "modbus-server", StringComparison.OrdinalIgnoreCase) ? 1 : MinUpdateCycleMs;
             if (iface.UpdateCycleMs < min)
             {
                 _logger.LogWarning(
