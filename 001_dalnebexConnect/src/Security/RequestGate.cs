@@ -82,11 +82,11 @@ public sealed class RequestGate
             else
             {
                 admission = _policy.Classify(origin, request.Host, request.Scheme,
-                    httpSurface: true, allowAbsentOpaque: !studioRoute, allowForeignOpaque: !studioRoute);
+                    allowSameOrigin: true, includePaired: true);
                 // Official web origins may still reach the FMU trust route.
-                if (!studioRoute && admission == OriginReason.Deny && IsOfficialTrustRoute(request, normalizedOrigin))
+                if (!studioRoute && admission == OriginReason.Rejected && IsOfficialTrustRoute(request, normalizedOrigin))
                     admission = OriginReason.Configured;
-                if (admission == OriginReason.Deny)
+                if (admission == OriginReason.Rejected)
                 {
                     Reject(context, "browser origin denied", origin);
                     return;
@@ -110,19 +110,19 @@ public sealed class RequestGate
             if (origin != null)
             {
                 admission = _policy.Classify(origin, request.Host, request.Scheme,
-                    httpSurface: true, allowAbsentOpaque: !studioRoute, allowForeignOpaque: !studioRoute);
+                    allowSameOrigin: true, includePaired: true);
                 normalizedOrigin = Program.NormalizeOrigin(origin);
                 // Official web origins may still reach the FMU trust route.
-                if (!studioRoute && admission == OriginReason.Deny && IsOfficialTrustRoute(request, normalizedOrigin))
+                if (!studioRoute && admission == OriginReason.Rejected && IsOfficialTrustRoute(request, normalizedOrigin))
                     admission = OriginReason.Configured;
             }
             else if (fetchSite.Length > 0)
             {
                 var sameSite = fetchSite == ApiKeyMiddleware.SameOriginFetchSite ||
                     fetchSite == ApiKeyMiddleware.NoneFetchSite;
-                admission = sameSite ? OriginReason.SameOrigin : OriginReason.Deny;
+                admission = sameSite ? OriginReason.SameOrigin : OriginReason.Rejected;
             }
-            if (admission == OriginReason.Deny)
+            if (admission == OriginReason.Rejected)
             {
                 Reject(context, "cross-site browser request", origin);
                 return;
@@ -142,7 +142,7 @@ public sealed class RequestGate
             }
         }
 
-        context.Items[OriginAdmission.ItemsKey] = new OriginAdmission(normalizedOrigin, admission);
+        context.Items[OriginAdmission.ItemKey] = new OriginAdmission(normalizedOrigin, admission);
         await next(context);
     }
 
@@ -153,15 +153,15 @@ public sealed class RequestGate
     {
         var request = context.Request;
         var classified = _policy.Classify(originHeader, request.Host, request.Scheme, isWebViewer,
-            allowAbsentOpaque: false, allowForeignOpaque: false);
+            includePaired: isWebViewer);
         var normalizedOrigin = Program.NormalizeOrigin(originHeader);
-        if (classified == OriginReason.Deny)
+        if (classified == OriginReason.Rejected)
         {
             var webViewerPairingOrigin = isWebViewer && _pairingEnabled ? normalizedOrigin : null;
             if (BridgePairingService.IsPairableOrigin(webViewerPairingOrigin) &&
                 BridgePairingEndpoint.IsWebSocketUpgrade(request))
             {
-                context.Items[BridgeSessionService.PairingOriginItemsKey] = webViewerPairingOrigin!;
+                context.Items[BridgePairingEndpoint.PairingCandidateKey] = webViewerPairingOrigin!;
             }
             else
             {
@@ -175,7 +175,7 @@ public sealed class RequestGate
             Reject(context, "gateway key required", originHeader);
             return false;
         }
-        context.Items[OriginAdmission.ItemsKey] = new OriginAdmission(normalizedOrigin, classified);
+        context.Items[OriginAdmission.ItemKey] = new OriginAdmission(normalizedOrigin, classified);
         return true;
     }
 

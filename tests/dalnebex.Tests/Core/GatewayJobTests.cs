@@ -37,7 +37,7 @@ public class GatewayJobTests
     public async Task ConfigOps_AppliesWithIfMatch_RefusesStaleAndMalformed_AndPersistsAcrossRestart()
     {
         var root = Directory.CreateTempSubdirectory("dalnebex-").FullName;
-        await using (var host = await GatewayHost.StartAsync(root))
+        var host = await GatewayHost.StartAsync(root);
         {
             var store = host.Service<ConfigStore>();
             var ifMatch = store.Instance + ":" + store.Revision;

@@ -10,7 +10,7 @@ namespace dalnebex.Connect.Api.Mcp;
 //
 // web_call_pending retrieves the answer of a call whose foreground request timed out
 // while the browser kept executing it, or stops following such a call.
-internal static class McpConnectOwnTools
+internal static partial class McpConnectOwnTools
 {
     internal const string StatusToolName = "web_status";
     internal const string CallPendingToolName = "web_call_pending";

@@ -34,7 +34,7 @@ public sealed class WebProjectOfferState
 /// <summary>
 /// Turns a dev-server identity into an offer about the project, if there is one.
 /// </summary>
-public static class WebProjectOfferPlanner
+public static partial class WebProjectOfferPlanner
 {
     /// <summary>
     /// Whether a host in this mode can take a project offer at all.
