@@ -68,6 +68,7 @@ public class CoreRuleTests
         var root = Directory.CreateTempSubdirectory("dalnebex-").FullName;
         var license = UnlicensedService(root);
         Assert.False(license.GatewayAllowed);
+        Assert.Equal("missing", license.GetStatus(0).State);
 
         var store = new SignalStore(NullLogger<SignalStore>.Instance, license);
         var result = store.Register("press.start", "bool", false, initialized: true);
