@@ -156,7 +156,7 @@ public static class LicenseServerEndpoints {
                 Results.Ok(FloatingOfflineRequest.Create(request.LicenseKey, hardware, key)))
             .RequireLocalAdmin();
 
-        app.MapDelete("/v1/admin/floating/{poolId}", async (string poolId, RemovePoolRequest request, LeaseService leases) =>
-            Results.Ok(await leases.RemovePoolAsync(poolId, request.Force))).RequireLocalAdmin();
+        app.MapDelete("/v1/admin/floating/{poolId}", async (string poolId, [Microsoft.AspNetCore.Mvc.FromBody] RemovePoolRequest? request, LeaseService leases) =>
+            Results.Ok(await leases.RemovePoolAsync(poolId, request?.Force ?? false))).RequireLocalAdmin();
     }
 }

@@ -29,6 +29,9 @@ namespace caa
             [5641] = "vector", // BCm
             [5643] = "fileHash", // BCn
             [12336] = "gsig_", // CoG
+            [5696] = "delivery", // BcO: RepoSync cache folder in the data root
+            [5697] = "builds", // Bco: accepted local builds in that cache
+            [5703] = "repo", // Bcr: checkout folder prefix of one delivery repository
         };
 
 

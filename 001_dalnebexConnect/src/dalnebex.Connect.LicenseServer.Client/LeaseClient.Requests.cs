@@ -24,10 +24,9 @@ public sealed partial class LeaseClient
         {
             using var response = await Post("entitlement", new
             {
-                instance_key = config.InstanceKey,
-                client_key_id = config.ClientKeyId,
-                entitlement_id = entitlementId,
-                known_jti = entitlementJti
+                instanceKey = config.InstanceKey,
+                entitlementId,
+                knownFloatingJti = entitlementJti
             }, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
@@ -39,12 +38,17 @@ public sealed partial class LeaseClient
                     catch (Exception exception) when (exception is JsonException or NotSupportedException or InvalidOperationException) { error = Branding.LicenseServerUnreachable; }
                     Entitlement.Lose(error);
                 }
-                else Entitlement.Error = Branding.LicenseServerUnreachable;
+                else
+                {
+                    // 503 (no floating entitlement, journal down) and other failures keep a held entitlement until its deadline.
+                    try { Entitlement.Error = status == 503 ? await Error(response, cancellationToken).ConfigureAwait(false) : Branding.LicenseServerUnreachable; }
+                    catch (Exception exception) when (exception is JsonException or NotSupportedException or InvalidOperationException) { Entitlement.Error = Branding.LicenseServerUnreachable; }
+                }
                 return;
             }
             var json = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken).ConfigureAwait(false);
             var root = Root(json, entitlementRoot);
-            var result = chain.Validate(root, json.GetProperty("claims_token").GetString()!, config.InstanceKey, config.ClientKeyId, null, 1);
+            var result = chain.Validate(root, json.GetProperty("proof").GetString()!, config.InstanceKey, config.ClientKeyId, null, 1);
             if (!result.IsValid)
             {
                 Entitlement.Lose(result.Error ?? Branding.LicenseServerUnreachable);
@@ -60,7 +64,7 @@ public sealed partial class LeaseClient
             entitlementRoot = root;
             entitlementJti = claims.FloatingJti;
             entitlementId = claims.Id;
-            entitlementInterval = TimeSpan.FromSeconds(json.TryGetProperty("max_retry_seconds", out var retry) && retry.TryGetInt32(out var seconds)
+            entitlementInterval = TimeSpan.FromSeconds(json.TryGetProperty("heartbeatSeconds", out var retry) && retry.TryGetInt32(out var seconds)
                 ? Math.Clamp(seconds, 15, 300) : 60);
             Entitlement.Adopt(claims, deadline, ++entitlementRevision);
         }
@@ -92,11 +96,11 @@ public sealed partial class LeaseClient
         var utc = time.GetUtcNow();
         try
         {
-            using var response = await Post("seats/acquire", new
+            using var response = await Post("lease", new
             {
-                holder_key = FullHolder(holder),
-                replaces_id = replaces?.Id,
-                replaces_holder_key = replaces is null ? null : FullHolder(replaces.Lease.HolderKey),
+                instanceKey = config.InstanceKey,
+                holderId = WireHolder(holder),
+                replacesHolderId = replaces is null ? null : WireHolder(replaces.Lease.HolderKey),
                 hostname = Environment.MachineName
             }, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)

@@ -51,7 +51,7 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
         time = timeProvider ?? TimeProvider.System;
         chain = validator ?? new LeaseChainValidator();
         http = httpClient ?? LeaseClientConfiguration.CreateHttpClient(config.Url, config.CertificateSha256);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("PLCnextLicensing", config.ClientKey);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.ClientKey);
         Entitlement.Server = config.Url;
     }
 
@@ -135,7 +135,7 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
             entry.Interval = TimeSpan.FromSeconds(15);
             try
             {
-                using var response = await Post("seats/heartbeat", new { id = entry.Id, holder_key = FullHolder(lease.HolderKey), jti = entry.Jti }, cancellationToken).ConfigureAwait(false);
+                using var response = await Post("lease/heartbeat", new { leaseId = entry.Id, holderKey = FullHolder(lease.HolderKey), knownFloatingJti = entry.Jti }, cancellationToken).ConfigureAwait(false);
                 if ((int)response.StatusCode == 404) { await AcquireCore(lease.HolderKey, null, cancellationToken).ConfigureAwait(false); return false; }
                 if ((int)response.StatusCode == 410) { lock (gate) { entry.Fenced = true; entry.Revoked = true; cooldowns[lease.HolderKey] = t0; } revoke = true; return false; }
                 if (!response.IsSuccessStatusCode) return !entry.Fenced && entry.Deadline.Valid;
@@ -164,8 +164,8 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
         Entry? previous;
         lock (gate) entries.TryGetValue(holder, out previous);
         string root = Root(json, previous?.Root);
-        long serverGeneration = replaces is not null ? replaces.ServerGeneration + 1 : previous?.ServerGeneration ?? 1;
-        var result = chain.Validate(root, json.GetProperty("claims_token").GetString()!, config.InstanceKey, config.ClientKeyId,
+        long serverGeneration = previous?.ServerGeneration ?? 1;
+        var result = chain.Validate(root, json.GetProperty("proof").GetString()!, config.InstanceKey, config.ClientKeyId,
             FullHolder(holder), serverGeneration);
         if (!result.IsValid) return new SeatAcquireResult(false, null, Info().Holders);
         var claims = result.Claims!; var deadline = Deadline(json, claims, t0, utc);
@@ -181,8 +181,8 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
             var acquired = previous?.Id == claims.Id ? previous.Lease.AcquiredAt : utc;
             var seat = new SeatLease(holder, lease, acquired, deadline.Utc, Product(claims));
             if (replaces is not null) entries.Remove(replaces.Lease.HolderKey);
-            entries[holder] = new Entry(seat, claims.Id!, claims.Generation!.Value, root, claims.FloatingJti!, deadline, t0, TimeSpan.FromSeconds(json.TryGetProperty("max_retry_seconds", out var r) ? Math.Clamp(r.GetInt32(), 15, 300) : 60));
-            if (json.TryGetProperty("seat_holders", out var seatHolders)) { capacity = seatHolders.GetProperty("allowed_seats").GetInt32(); used = seatHolders.GetProperty("consumed_seats").GetInt32(); }
+            entries[holder] = new Entry(seat, claims.Id!, claims.Generation!.Value, root, claims.FloatingJti!, deadline, t0, TimeSpan.FromSeconds(json.TryGetProperty("heartbeatSeconds", out var r) ? Math.Clamp(r.GetInt32(), 15, 300) : 60));
+            if (json.TryGetProperty("seats", out var seatHolders)) { capacity = seatHolders.GetProperty("total").GetInt32(); used = seatHolders.GetProperty("used").GetInt32(); }
             product = seat.Product;
             // A seat was actually obtained, so a cap-exhausted backoff must not
             // throttle the very next pool vacancy past a held seat.
@@ -226,7 +226,7 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
                 if (!entries.TryGetValue(lease.HolderKey, out var current) || !ReferenceEquals(current, entry))
                     return;
             }
-            using var post = await Post("seats/release", new { id = entry.Id, holder_key = FullHolder(lease.HolderKey), revoked = entry.Revoked }, cancellationToken).ConfigureAwait(false);
+            using var post = await Post("lease/release", new { leaseId = entry.Id, holderKey = FullHolder(lease.HolderKey), revocationAck = entry.Revoked }, cancellationToken).ConfigureAwait(false);
             if (post.IsSuccessStatusCode || (int)post.StatusCode == 404)
             {
                 lock (gate) { entries.Remove(lease.HolderKey); used = Math.Max(0, used - 1); }
@@ -276,22 +276,22 @@ public sealed partial class LeaseClient : ISeatLeaseSource, IHostedService, IDis
     private SeatHolderInfo[] Holders() => entries.Values.Where(Active).OrderBy(e => e.Lease.AcquiredAt).Select(e => new SeatHolderInfo(e.Lease.HolderKey, e.Lease.HolderKey.Split(':', 2)[0], e.Lease.AcquiredAt)).ToArray();
     private string WireHolder(string local)
     {
-        if (local.StartsWith("server:", StringComparison.Ordinal)) return local == Branding.ServerAccessKey ? "server:" + config.InstanceKey : local;
+        if (local == Branding.ServerAccessKey) return "server";
         int pipe = local.IndexOf(':') + 1;
-        string wire = local[..pipe] + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(local[pipe..]))).Substring(0, 32).ToLowerInvariant();
+        string wire = new string(local[..pipe].Where(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_').Take(32).ToArray()) + "-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(local[pipe..]))).Substring(0, 32).ToLowerInvariant();
         lock (gate) { wireToLocal[wire] = local; }
         return wire;
     }
-    private string FullHolder(string local) => config.InstanceKey + "/" + WireHolder(local);
-    private string LocalHolder(string full) { string wire = full.StartsWith(config.InstanceKey + "/", StringComparison.Ordinal) ? full[(config.InstanceKey.Length + 1)..] : full; lock (gate) return wire == "server:" + config.InstanceKey ? Branding.ServerAccessKey : wireToLocal.GetValueOrDefault(wire, wire); }
+    private string FullHolder(string local) => config.InstanceKey + "::" + WireHolder(local);
+    private string LocalHolder(string full) { string wire = full.StartsWith(config.InstanceKey + "::", StringComparison.Ordinal) ? full[(config.InstanceKey.Length + 2)..] : full; lock (gate) return wire == "server" ? Branding.ServerAccessKey : wireToLocal.GetValueOrDefault(wire, wire); }
     private static string? Product(LeaseTokenClaims claims) => claims.ProductClass == "server" ? null : claims.ProductClass;
     private LeaseDeadline Deadline(JsonElement json, LeaseTokenClaims claims, long t0, DateTimeOffset utc)
-    { if (json.GetProperty("ttl_seconds").GetInt32() != claims.TtlSeconds) throw new JsonException(); return new LeaseDeadline(time, t0, utc, claims.TtlSeconds); }
-    private static string Root(JsonElement json, string? previous) => json.TryGetProperty("entitlement", out var e) ? e.GetString()! : previous ?? throw new JsonException();
+    { if (json.GetProperty("timeoutSeconds").GetInt32() != claims.TtlSeconds) throw new JsonException(); return new LeaseDeadline(time, t0, utc, claims.TtlSeconds); }
+    private static string Root(JsonElement json, string? previous) => json.TryGetProperty("token", out var e) ? e.GetString()! : previous ?? throw new JsonException();
     private Task<HttpResponseMessage> Post(string route, object body, CancellationToken ct) => http.PostAsJsonAsync(Licensing.Branding.EntitlementSeatsPath + route, body, ct);
     private static bool IsOutage(Exception ex, CancellationToken ct) => ex is HttpRequestException || ex is OperationCanceledException && !ct.IsCancellationRequested;
     private static async Task<string> Error(HttpResponseMessage response, CancellationToken ct)
-    { var json = await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false); return json.TryGetProperty("error", out var error) ? error.GetString()! : Branding.LicenseServerUnreachable; }
+    { var json = await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false); return json.TryGetProperty("code", out var error) ? error.GetString()! : Branding.LicenseServerUnreachable; }
     public void Dispose() { lifetime.Cancel(); http.Dispose(); lifetime.Dispose(); }
     private SeatHolderInfo ReadHolder(JsonElement holder)
     {

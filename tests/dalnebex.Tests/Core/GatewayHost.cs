@@ -33,13 +33,14 @@ internal sealed class GatewayHost : IAsyncDisposable
 
     public T Service<T>() where T : notnull => App.Services.GetRequiredService<T>();
 
-    public static async Task<GatewayHost> StartAsync(string? root = null)
+    /// <param name="extraArgs">More command-line arguments, e.g. <c>--key=value</c> settings naming stand-ins.</param>
+    public static async Task<GatewayHost> StartAsync(string? root = null, string[]? extraArgs = null)
     {
         root ??= Directory.CreateTempSubdirectory("dalnebex-").FullName;
         Environment.SetEnvironmentVariable("RV_CONNECT_CONFIG_DIR", Path.Combine(root, "config"));
         Environment.SetEnvironmentVariable("RV_CONNECT_DATA_DIR", Path.Combine(root, "data"));
         Environment.SetEnvironmentVariable("RV_CONNECT_LICENSE_DIR", Path.Combine(root, "license"));
-        var app = await dalnebex.Connect.Program.BuildAsync(["--urls", "http://127.0.0.1:0"]);
+        var app = await dalnebex.Connect.Program.BuildAsync(["--urls", "http://127.0.0.1:0", .. extraArgs ?? []]);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new GatewayHost(root, app, new HttpClient { BaseAddress = new Uri(address) });

@@ -71,7 +71,7 @@ public sealed partial record LeaseClientConfiguration(
     {
         Validate(url, pin);
         string instance = LicenseRuntimeIdentity.GetInstallationKey(directory, port);
-        using var response = await client.PostAsJsonAsync("/license-server/lease/pair", new { pairingCode = code, instanceKey = instance }, cancellationToken);
+        using var response = await client.PostAsJsonAsync("/v1/pair", new { code, instanceKey = instance }, cancellationToken);
         if (!response.IsSuccessStatusCode) throw new ArgumentException("The one-time pairing code was rejected.");
         var result = await response.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>(cancellationToken);
         var value = new LeaseClientConfiguration(url, pin.ToUpperInvariant(), instance,

@@ -65,7 +65,10 @@ public sealed class CustomerKeyClient
         {
             Content = JsonContent.Create(new { key = request.Key.Credential, hardware_bundle = bundle }, options: Json),
         };
-        using var response = await _http.SendAsync(message, cancellationToken).ConfigureAwait(false);
+        HttpResponseMessage sent;
+        try { sent = await _http.SendAsync(message, cancellationToken).ConfigureAwait(false); }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested) { return new CustomerBootstrapResult("update_unavailable"); }
+        using var response = sent;
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
             return new CustomerBootstrapResult("cooldown", RetryAfter: response.Headers.RetryAfter?.Delta ?? TimeSpan.FromMinutes(1));
         Bootstrap payload;

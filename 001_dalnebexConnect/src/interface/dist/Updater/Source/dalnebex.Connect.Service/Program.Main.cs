@@ -22,6 +22,9 @@ namespace dalnebex.Connect
 
         public static async Task<int> Main(string[] args)
         {
+            if (await RunLicenseServerCliAsync(args) is { } licenseServerExit)
+                return licenseServerExit;
+
             var app = await BuildAsync(args);
             await app.RunAsync();
             return 0;
@@ -69,6 +72,7 @@ namespace dalnebex.Connect
                 FmuOptions.From(sp.GetRequiredService<IConfiguration>()),
                 sp.GetRequiredService<ILogger<FmuStore>>()));
 
+            AddLicensing(builder);
             var app = builder.Build();
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
             app.Services.GetRequiredService<LicenseService>().Initialize(null);
@@ -81,6 +85,7 @@ namespace dalnebex.Connect
             app.MapProfileEndpoints();
             app.MapLogEndpoints();
             app.MapThirdPartyNoticesEndpoint();
+            MapLicensing(app);
             return app;
         }
     }
