@@ -22,6 +22,8 @@ namespace dalnebex.Connect
 
         public static async Task<int> Main(string[] args)
         {
+            if (await RunLicenseCliAsync(args) is { } licenseExit)
+                return licenseExit;
             if (await RunLicenseServerCliAsync(args) is { } licenseServerExit)
                 return licenseServerExit;
 
