@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using dalnebex.Tests.Core;
 using Xunit;
 
 namespace dalnebex.Tests.Licensing;
@@ -95,6 +96,25 @@ public class LicenseServerTests
             await stranger.StopAsync(CancellationToken.None);
         }
         finally { Directory.Delete(gatewayDirectory, true); }
+    }
+
+    [Fact]
+    public async Task Gateway_PairedWithTheServer_TakesItsLicenceFromTheLeases_AndIsRefusedWithoutAFloatingToken()
+    {
+        await using var server = await Server.StartAsync();
+        using var admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{server.Listeners.AdminPort}") };
+        var code = (await Read(await admin.SendAsync(server.Admin(HttpMethod.Post, "/v1/admin/pair-codes", body: new { })))).GetProperty("code").GetProperty("code").GetString()!;
+        var root = Directory.CreateTempSubdirectory("dalnebex-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "license"));
+        // The composed host listens on port 0: the pairing is recorded for that listener.
+        await LeaseClientConfiguration.PairAsync(Path.Combine(root, "license"), 0, server.LanUrl, code, server.Pin, CancellationToken.None);
+
+        await using var gateway = await GatewayHost.StartAsync(root);
+        var status = await Read(await gateway.Client.GetAsync("/api/license/status"));
+        Assert.Equal("server", status.GetProperty("licenseSource").GetString());
+        Assert.Equal("missing", status.GetProperty("state").GetString());
+        Assert.False(status.GetProperty("gatewayAllowed").GetBoolean());
+        Assert.Equal(HttpStatusCode.Conflict, (await gateway.Client.PostAsync("/api/seat/acquire", null)).StatusCode);
     }
 
     [Fact]

@@ -13,6 +13,7 @@ using dalnebex.Connect.Api;
 using dalnebex.Connect.Core;
 using dalnebex.Connect.Delivery;
 using dalnebex.Connect.Licensing;
+using dalnebex.Connect.LicenseServer.Client;
 using dalnebex.Connect.Licensing.WriteSeats;
 
 namespace dalnebex.Connect
@@ -20,25 +21,31 @@ namespace dalnebex.Connect
     public partial class Program
     {
         /// <summary>
-        /// Licensing of the gateway: the activation and registration portal clients, the customer key and the
-        /// repository sync, the runtime identity, the write seats and the licence clock. Runs after the core
-        /// registrations: it reuses their <see cref="LicenseStore"/> and <see cref="LicenseService"/>.
+        /// Licensing of the gateway: the licence store and service (on the local token, or on a paired licence
+        /// server's leases), the activation and registration portal clients, the customer key and the repository
+        /// sync, the runtime identity, the write seats and the licence clock.
         /// </summary>
         internal static void AddLicensing(WebApplicationBuilder builder)
         {
             var services = builder.Services;
-            var registered = services.LastOrDefault(d => d.ServiceType == typeof(LicenseService))
-                ?? throw new InvalidOperationException("AddLicensing needs the core LicenseService registration.");
-            services.Add(ServiceDescriptor.Singleton(sp =>
+            services.AddSingleton(sp => new LicenseStore(
+                sp.GetRequiredService<ILogger<LicenseStore>>(), directory: PlatformPaths.ResolveLicenseDirectory()));
+            services.AddSingleton(sp => new LicenseService(
+                sp.GetRequiredService<LicenseStore>(), sp.GetRequiredService<ILogger<LicenseService>>(),
+                sp.GetService<LeaseClient>()?.Entitlement, sp.GetRequiredService<LicenseRegistrationClient>(),
+                sp.GetRequiredService<HardwareFingerprint>(), sp.GetRequiredService<LicenseRegistrationOptions>()));
+
+            // A gateway paired with a LAN licence server (`license client set`) takes its entitlement and its write
+            // seats from the server's leases; otherwise the local licence and the local seat pool.
+            var paired = LeaseClientConfiguration.Load(PlatformPaths.ResolveLicenseDirectory(), ConfiguredPort(builder.Configuration));
+            if (paired is not null)
             {
-                var license = (LicenseService)(registered.ImplementationInstance
-                    ?? registered.ImplementationFactory?.Invoke(sp)
-                    ?? ActivatorUtilities.CreateInstance(sp, registered.ImplementationType!));
-                license.AttachRegistration(sp.GetRequiredService<LicenseRegistrationClient>(),
-                    sp.GetRequiredService<HardwareFingerprint>(), sp.GetRequiredService<LicenseRegistrationOptions>());
-                return license;
-            }));
-            services.Remove(registered);
+                // One instance under three service types; the container disposes it once, as the hosted service.
+                var lease = new LeaseClient(paired);
+                services.AddSingleton(lease);
+                services.AddSingleton<ISeatLeaseSource>(lease);
+                services.AddHostedService(_ => lease);
+            }
 
             services.AddSingleton(sp => new HardwareFingerprint(
                 HardwareInfoProviderFactory.CreateForOs(sp.GetRequiredService<ILoggerFactory>())));
@@ -75,7 +82,6 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => LicenseRuntimeIdentity.Create(LicenseDirectory(sp), ListenerPort(sp),
                 warning: message => sp.GetRequiredService<ILogger<LicenseRuntimeIdentity>>().LogWarning("{Message}", message)));
 
-            // A paired licence server's lease client registers itself as the seat source; otherwise the local pool.
             services.AddSingleton(sp => new LocalSeatLeaseSource(
                 sp.GetRequiredService<LicenseStore>(), sp.GetRequiredService<LicenseService>()));
             services.AddSingleton(sp => new WriteSeatRegistry(
@@ -101,6 +107,14 @@ namespace dalnebex.Connect
                     app.Logger.LogWarning(exception, "The licence runtime identity could not be published; runtime proofs are unavailable.");
                 }
             });
+        }
+
+        /// <summary>The port of the first configured listener URL (the default URL's without <c>--urls</c>).</summary>
+        private static int ConfiguredPort(IConfiguration configuration)
+        {
+            var first = (configuration["urls"] ?? DefaultUrl).Split(';', StringSplitOptions.RemoveEmptyEntries)[0];
+            return Uri.TryCreate(first.Replace("://+", "://localhost").Replace("://*", "://localhost"), UriKind.Absolute, out var uri)
+                ? uri.Port : 5100;
         }
 
         private static string LicenseDirectory(IServiceProvider services) =>

@@ -51,10 +51,7 @@ namespace dalnebex.Connect
             var services = builder.Services;
             services.AddSingleton(logBuffer);
             services.AddSingleton(logChannel);
-            services.AddSingleton(sp => new LicenseStore(
-                sp.GetRequiredService<ILogger<LicenseStore>>(), directory: PlatformPaths.ResolveLicenseDirectory()));
-            services.AddSingleton(sp => new LicenseService(
-                sp.GetRequiredService<LicenseStore>(), sp.GetRequiredService<ILogger<LicenseService>>()));
+            AddLicensing(builder);
             services.AddSingleton(sp => InterfaceAllowList.FromConfiguration(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(_ => new ActiveDocumentLease());
             if (projectRoot is not null)
@@ -74,7 +71,6 @@ namespace dalnebex.Connect
                 FmuOptions.From(sp.GetRequiredService<IConfiguration>()),
                 sp.GetRequiredService<ILogger<FmuStore>>()));
 
-            AddLicensing(builder);
             var app = builder.Build();
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
             app.Services.GetRequiredService<LicenseService>().Initialize(null);
