@@ -199,6 +199,7 @@ public class ModbusTcpServer : IDisposable
         changedRegisters = null;
         changedCoils = null;
         var function = pdu[0];
+        if (function is not (>= 0x01 and <= 0x06 or 0x0F or 0x10)) return Error(function, ModbusExceptionCode.IllegalFunction);
         if (pdu.Length < 5) return Error(function, ModbusExceptionCode.IllegalDataValue);
         var address = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(1));
         var second = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(3));

@@ -26,6 +26,21 @@ namespace LibUA
 
         internal readonly Dictionary<NodeId, Node> Nodes = new();
         internal event Action<NodeId, object?>? ValueChanged;
+        internal event Action? Stopped;
+        private volatile bool _running = true;
+        private int _connectAttempts;
+
+        /// <summary>Session and subscription generations: raising one invalidates what clients hold.</summary>
+        internal int SessionEpoch;
+        internal int SubscriptionEpoch;
+
+        /// <summary>Subscriptions a session may create; further CreateSubscription calls are refused.</summary>
+        public int MaxSubscriptions { get; set; } = int.MaxValue;
+
+        /// <summary>Connect calls received, served or refused.</summary>
+        public int ConnectAttempts => Volatile.Read(ref _connectAttempts);
+
+        public bool IsRunning => _running;
 
         public object SyncRoot { get; } = new();
 
@@ -36,6 +51,31 @@ namespace LibUA
                 Id = new NodeId(0, 85u), NodeClass = NodeClass.Object,
                 BrowseName = new QualifiedName(0, "Objects"), DisplayName = new LocalizedText("Objects"),
             };
+            // Server object with ServerStatus.State (0 = Running), the node clients read as a keep-alive.
+            AddObject(new NodeId(0, 85u), new NodeId(0, 2253u), "Server");
+            AddVariable(new NodeId(0, 2253u), new NodeId(0, 2256u), "ServerStatus", null, new NodeId(0, 862u), 1);
+            AddVariable(new NodeId(0, 2256u), new NodeId(0, 2259u), "State", 0, new NodeId(0, 852u), 1);
+        }
+
+        /// <summary>The device goes away: every open connection closes and new ones are refused until <see cref="Start"/>.</summary>
+        public void Stop()
+        {
+            _running = false;
+            Stopped?.Invoke();
+        }
+
+        public void Start() => _running = true;
+
+        /// <summary>The server forgets its sessions (as after a session timeout); connections stay open.</summary>
+        public void ExpireSessions() => Interlocked.Increment(ref SessionEpoch);
+
+        /// <summary>The server forgets its subscriptions (as after a lifetime expiry); sessions stay valid.</summary>
+        public void DropSubscriptions() => Interlocked.Increment(ref SubscriptionEpoch);
+
+        internal bool Accept()
+        {
+            Interlocked.Increment(ref _connectAttempts);
+            return _running;
         }
 
         public static void Register(string host, int port, MemoryServer server) => Registry[$"{host}:{port}"] = server;
@@ -127,9 +167,11 @@ namespace LibUA
         private uint _nextSubscription = 1;
         private uint _nextMonitoredItem = 1;
         private readonly Dictionary<uint, Subscription> _subscriptions = new();
+        private int _sessionEpoch;
 
         private sealed class Subscription
         {
+            public int Epoch;
             public bool PublishingEnabled;
             public readonly Dictionary<NodeId, List<uint>> HandlesByNode = new();
         }
@@ -156,9 +198,10 @@ namespace LibUA
         public StatusCode Connect()
         {
             var server = MemoryServer.Find(_target, _port);
-            if (server == null) return StatusCode.BadConnectionRejected;
+            if (server == null || !server.Accept()) return StatusCode.BadConnectionRejected;
             _server = server;
             server.ValueChanged += OnValueChanged;
+            server.Stopped += Disconnect;
             return StatusCode.Good;
         }
 
@@ -184,6 +227,7 @@ namespace LibUA
             if (!_sessionCreated) return StatusCode.BadSessionIdInvalid;
             if (identityToken is not UserIdentityAnonymousToken) return StatusCode.BadUserAccessDenied;
             _sessionActive = true;
+            _sessionEpoch = Volatile.Read(ref _server!.SessionEpoch);
             return StatusCode.Good;
         }
 
@@ -241,8 +285,11 @@ namespace LibUA
             if (check != StatusCode.Good) return check;
             lock (_subscriptions)
             {
+                var server = _server!;
+                if (_subscriptions.Values.Count(s => s.Epoch == server.SubscriptionEpoch) >= server.MaxSubscriptions)
+                    return StatusCode.BadTooManySubscriptions;
                 result = _nextSubscription++;
-                _subscriptions[result] = new Subscription { PublishingEnabled = publishingEnabled };
+                _subscriptions[result] = new Subscription { PublishingEnabled = publishingEnabled, Epoch = server.SubscriptionEpoch };
             }
             return StatusCode.Good;
         }
@@ -256,7 +303,7 @@ namespace LibUA
             var initial = new List<(uint Handle, DataValue Value)>();
             lock (_subscriptions)
             {
-                if (!_subscriptions.TryGetValue(subscriptionId, out var sub)) return StatusCode.BadSubscriptionIdInvalid;
+                if (!TryGetLive(subscriptionId, out var sub)) return StatusCode.BadSubscriptionIdInvalid;
                 foreach (var req in requests)
                 {
                     var value = server.Read(req.ItemToMonitor.NodeId, req.ItemToMonitor.AttributeId);
@@ -291,7 +338,7 @@ namespace LibUA
             lock (_subscriptions)
                 results = subscriptionIds.Select(id =>
                 {
-                    if (!_subscriptions.TryGetValue(id, out var sub)) return (uint)StatusCode.BadSubscriptionIdInvalid;
+                    if (!TryGetLive(id, out var sub)) return (uint)StatusCode.BadSubscriptionIdInvalid;
                     sub.PublishingEnabled = publishingEnabled;
                     return (uint)StatusCode.Good;
                 }).ToArray();
@@ -313,15 +360,20 @@ namespace LibUA
             server = _server!;
             if (_server == null) return StatusCode.BadServerNotConnected;
             if (!_sessionActive) return StatusCode.BadSessionNotActivated;
+            if (_sessionEpoch != Volatile.Read(ref server.SessionEpoch)) return StatusCode.BadSessionIdInvalid;
             return StatusCode.Good;
         }
+
+        /// <summary>A subscription this session created that the server still holds.</summary>
+        private bool TryGetLive(uint id, out Subscription sub) =>
+            _subscriptions.TryGetValue(id, out sub!) && _server is { } server && sub.Epoch == server.SubscriptionEpoch;
 
         private void OnValueChanged(NodeId id, object? value)
         {
             List<(uint Sub, uint[] Handles)> due = new();
             lock (_subscriptions)
                 foreach (var (subId, sub) in _subscriptions)
-                    if (sub.PublishingEnabled && sub.HandlesByNode.TryGetValue(id, out var handles))
+                    if (sub.PublishingEnabled && TryGetLive(subId, out _) && sub.HandlesByNode.TryGetValue(id, out var handles))
                         due.Add((subId, handles.ToArray()));
             foreach (var (subId, handles) in due)
             {
@@ -335,6 +387,7 @@ namespace LibUA
             var server = _server;
             if (server == null) return;
             server.ValueChanged -= OnValueChanged;
+            server.Stopped -= Disconnect;
             _server = null;
             _channelOpen = _sessionCreated = _sessionActive = false;
             lock (_subscriptions) _subscriptions.Clear();

@@ -33,4 +33,5 @@ public enum StatusCode : uint
     BadConnectionClosed = 0x80AE0000,
     BadWriteNotSupported = 0x80730000,
     BadTypeMismatch = 0x80740000,
+    BadTooManySubscriptions = 0x80770000,
 }

@@ -1,7 +1,8 @@
 // Stand-in for Beckhoff.TwinCAT.Ads (the ADS client, not served by NuGet for this build): the members the
 // project calls, working over an in-memory ADS target (AdsMemoryTarget: a symbol table with value bytes)
 // registered under the AMS NetId and port the client connects to. Handles (0xF003/0xF005), sum read/write
-// (0xF080/0xF081), device notifications and the flat symbol upload are served from that image.
+// (0xF080/0xF081), device notifications and the flat symbol upload are served from that image. A target taken
+// offline (Online = false) answers no request: its clients see the connection lost and requests time out.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Text;
@@ -134,6 +135,27 @@ namespace TwinCAT.Ads
 
         public object SyncRoot { get; } = new();
         public AdsState State { get; set; } = AdsState.Run;
+        private volatile bool _online = true;
+        private readonly List<DateTime> _stateRequests = new();
+
+        /// <summary>False: the device is unreachable — connected clients see the connection lost, requests time out.</summary>
+        public bool Online
+        {
+            get => _online;
+            set
+            {
+                var wasOnline = _online;
+                _online = value;
+                if (wasOnline && !value) WentOffline?.Invoke();
+            }
+        }
+
+        /// <summary>When each ReadState request reached (or, offline, failed to reach) the device, UTC.</summary>
+        public IReadOnlyList<DateTime> StateRequests { get { lock (_stateRequests) return _stateRequests.ToArray(); } }
+
+        internal void RecordStateRequest() { lock (_stateRequests) _stateRequests.Add(DateTime.UtcNow); }
+
+        internal event Action? WentOffline;
 
         /// <summary>Adds a symbol; its value lives at IndexGroup 0x4040 (PLC memory) at the next free offset.</summary>
         public void AddSymbol(string instancePath, string typeName, int byteSize,
@@ -205,7 +227,7 @@ namespace TwinCAT.Ads
     public class AdsClient : IDisposable
     {
         private AdsMemoryTarget? _target;
-        private readonly Dictionary<uint, (AdsMemorySymbol Symbol, object? UserData, Type? Type, int Size)> _notifications = new();
+        private readonly Dictionary<uint, Notification> _notifications = new();
         private uint _nextNotification = 1;
         private bool _disposed;
 
@@ -215,20 +237,49 @@ namespace TwinCAT.Ads
 
         public bool IsConnected => _target != null;
 
-        internal AdsMemoryTarget Target => _target ?? throw new AdsErrorException("ADS client is not connected", AdsErrorCode.PortNotConnected);
+        internal AdsMemoryTarget Target
+        {
+            get
+            {
+                var target = _target ?? throw new AdsErrorException("ADS client is not connected", AdsErrorCode.PortNotConnected);
+                return target.Online ? target : throw new AdsErrorException("ADS request timed out", AdsErrorCode.ClientSyncTimeOut);
+            }
+        }
 
+        /// <summary>The target, or the error code a request gets when it cannot reach one.</summary>
+        private AdsErrorCode Reach(out AdsMemoryTarget target)
+        {
+            target = _target!;
+            if (target == null) return AdsErrorCode.PortNotConnected;
+            return target.Online ? AdsErrorCode.NoError : AdsErrorCode.ClientSyncTimeOut;
+        }
+
+        /// <param name="netId">AMS NetId, six dot-separated bytes (e.g. 5.1.2.3.1.1).</param>
         public void Connect(string netId, int port)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(AdsClient));
-            var target = AdsMemoryTarget.Find(netId?.Trim() ?? "", port)
+            var parts = (netId ?? "").Trim().Split('.');
+            if (parts.Length != 6 || !parts.All(p => byte.TryParse(p, out _)))
+                throw new FormatException($"'{netId}' is not an AMS NetId (six dot-separated bytes).");
+            var target = AdsMemoryTarget.Find(string.Join('.', parts.Select(byte.Parse)), port)
                 ?? throw new AdsErrorException($"No ADS route to {netId}:{port}", AdsErrorCode.TargetMachineNotFound);
             var old = _target == null ? ConnectionState.Disconnected : ConnectionState.Connected;
             _target = target;
             target.Changed += OnTargetChanged;
+            target.WentOffline += OnTargetOffline;
             ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Connected, old));
         }
 
-        public StateInfo ReadState() => new(Target.State, 0);
+        public StateInfo ReadState()
+        {
+            var target = _target ?? throw new AdsErrorException("ADS client is not connected", AdsErrorCode.PortNotConnected);
+            target.RecordStateRequest();
+            return new(Target.State, 0);
+        }
+
+        private void OnTargetOffline() =>
+            ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Lost, ConnectionState.Connected,
+                new AdsErrorException("ADS connection lost", AdsErrorCode.ClientSyncTimeOut)));
 
         public uint CreateVariableHandle(string symbolPath)
         {
@@ -266,8 +317,8 @@ namespace TwinCAT.Ads
         public AdsErrorCode TryRead(uint indexGroup, uint indexOffset, Memory<byte> readBuffer, out int readBytes)
         {
             readBytes = 0;
-            var target = _target;
-            if (target == null) return AdsErrorCode.PortNotConnected;
+            var reach = Reach(out var target);
+            if (reach != AdsErrorCode.NoError) return reach;
             lock (target.SyncRoot)
             {
                 var sym = target.ByAddress(indexGroup, indexOffset);
@@ -287,8 +338,8 @@ namespace TwinCAT.Ads
 
         public AdsErrorCode TryWrite(uint indexGroup, uint indexOffset, ReadOnlyMemory<byte> writeBuffer)
         {
-            var target = _target;
-            if (target == null) return AdsErrorCode.PortNotConnected;
+            var reach = Reach(out var target);
+            if (reach != AdsErrorCode.NoError) return reach;
             AdsMemorySymbol? sym;
             lock (target.SyncRoot)
             {
@@ -308,8 +359,8 @@ namespace TwinCAT.Ads
         public AdsErrorCode TryReadWrite(uint indexGroup, uint indexOffset, Memory<byte> readBuffer, ReadOnlyMemory<byte> writeBuffer, out int readBytes)
         {
             readBytes = 0;
-            var target = _target;
-            if (target == null) return AdsErrorCode.PortNotConnected;
+            var reach = Reach(out var target);
+            if (reach != AdsErrorCode.NoError) return reach;
             switch (indexGroup)
             {
                 case 0xF003:
@@ -390,58 +441,93 @@ namespace TwinCAT.Ads
         public void WriteValue(string symbolPath, object value)
         {
             var sym = (AdsMemorySymbol)ReadSymbol(symbolPath);
-            var bytes = AdsValueCodec.Encode(value, sym.ByteSize, sym.TypeName);
+            var bytes = AdsValueCodec.Encode(AdsValueCodec.ToSymbolType(value, sym.TypeName), sym.ByteSize, sym.TypeName);
             var target = Target;
             lock (target.SyncRoot) bytes.AsSpan(0, Math.Min(bytes.Length, sym.Data.Length)).CopyTo(sym.Data);
             target.RaiseChanged(sym);
         }
 
-        /// <summary>Notification whose value arrives typed (<see cref="AdsNotificationEx"/>); one is sent at once.</summary>
+        private sealed class Notification(AdsMemorySymbol symbol, object? userData, Type? type, int size, NotificationSettings settings)
+        {
+            public AdsMemorySymbol Symbol { get; } = symbol;
+            public object? UserData { get; } = userData;
+            public Type? Type { get; } = type;
+            public int Size { get; } = size;
+            public NotificationSettings Settings { get; } = settings;
+            public byte[]? LastSent { get; set; }
+            public Timer? Cycle { get; set; }
+        }
+
+        /// <summary>Notification whose value arrives typed (<see cref="AdsNotificationEx"/>); the first is sent at once.</summary>
         public uint AddDeviceNotificationEx(string symbolPath, NotificationSettings settings, object? userData, Type type)
         {
             var sym = (AdsMemorySymbol)ReadSymbol(symbolPath);
-            uint handle;
-            lock (_notifications) { handle = _nextNotification++; _notifications[handle] = (sym, userData, type, sym.ByteSize); }
-            Notify(handle);
-            return handle;
+            AdsValueCodec.Decode(new byte[sym.ByteSize], type, sym.TypeName); // a type that cannot carry the symbol is refused here
+            return AddNotification(new Notification(sym, userData, type, sym.ByteSize, settings));
         }
 
-        /// <summary>Notification whose raw bytes arrive (<see cref="AdsNotification"/>); one is sent at once.</summary>
+        /// <summary>Notification whose raw bytes arrive (<see cref="AdsNotification"/>); the first is sent at once.</summary>
         public uint AddDeviceNotification(string symbolPath, int dataSize, NotificationSettings settings, object? userData)
         {
             var sym = (AdsMemorySymbol)ReadSymbol(symbolPath);
+            if (dataSize <= 0) throw new AdsErrorException($"Invalid notification size {dataSize}", AdsErrorCode.DeviceInvalidSize);
+            return AddNotification(new Notification(sym, userData, null, dataSize, settings));
+        }
+
+        /// <summary>OnChange sends when the bytes differ from the last sent; Cyclic sends every cycle time.</summary>
+        private uint AddNotification(Notification n)
+        {
             uint handle;
-            lock (_notifications) { handle = _nextNotification++; _notifications[handle] = (sym, userData, null, dataSize); }
-            Notify(handle);
+            lock (_notifications) { handle = _nextNotification++; _notifications[handle] = n; }
+            Notify(handle, force: true);
+            if (n.Settings.NotificationMode is AdsTransMode.Cyclic or AdsTransMode.ClientCycle)
+            {
+                var period = TimeSpan.FromMilliseconds(Math.Max(1, n.Settings.CycleTime));
+                n.Cycle = new Timer(_ => Notify(handle, force: true), null, period, period);
+            }
             return handle;
         }
 
         public void DeleteDeviceNotification(uint notificationHandle)
         {
+            _ = Target;
+            Notification? n;
             lock (_notifications)
-                if (!_notifications.Remove(notificationHandle))
+                if (!_notifications.Remove(notificationHandle, out n))
                     throw new AdsErrorException($"Invalid notification handle {notificationHandle}", AdsErrorCode.DeviceNotifyHandleInvalid);
+            n.Cycle?.Dispose();
         }
 
         private void OnTargetChanged(AdsMemorySymbol sym)
         {
             List<uint> handles;
             lock (_notifications) handles = _notifications.Where(n => ReferenceEquals(n.Value.Symbol, sym)).Select(n => n.Key).ToList();
-            foreach (var h in handles) Notify(h);
+            foreach (var h in handles) Notify(h, force: false);
         }
 
-        private void Notify(uint handle)
+        private void Notify(uint handle, bool force)
         {
-            (AdsMemorySymbol Symbol, object? UserData, Type? Type, int Size) n;
+            Notification? n;
             lock (_notifications) if (!_notifications.TryGetValue(handle, out n)) return;
-            var target = _target;
-            if (target == null) return;
+            if (Reach(out var target) != AdsErrorCode.NoError) return;
             byte[] data;
             lock (target.SyncRoot) data = n.Symbol.Data.AsSpan(0, Math.Min(n.Size, n.Symbol.Data.Length)).ToArray();
-            if (n.Type == null)
-                AdsNotification?.Invoke(this, new AdsNotificationEventArgs { Handle = handle, UserData = n.UserData, Data = data });
-            else
-                AdsNotificationEx?.Invoke(this, new AdsNotificationExEventArgs { Handle = handle, UserData = n.UserData, Value = AdsValueCodec.Decode(data, n.Type, n.Symbol.TypeName) });
+            lock (n)
+            {
+                if (!force && n.LastSent != null && n.LastSent.AsSpan().SequenceEqual(data)) return;
+                n.LastSent = data;
+            }
+            try
+            {
+                if (n.Type == null)
+                    AdsNotification?.Invoke(this, new AdsNotificationEventArgs { Handle = handle, UserData = n.UserData, Data = data });
+                else
+                    AdsNotificationEx?.Invoke(this, new AdsNotificationExEventArgs { Handle = handle, UserData = n.UserData, Value = AdsValueCodec.Decode(data, n.Type, n.Symbol.TypeName) });
+            }
+            catch (Exception) when (n.Cycle != null)
+            {
+                // a handler fault must not end the cycle timer's thread
+            }
         }
 
         public void Disconnect()
@@ -449,8 +535,13 @@ namespace TwinCAT.Ads
             var target = _target;
             if (target == null) return;
             target.Changed -= OnTargetChanged;
+            target.WentOffline -= OnTargetOffline;
             _target = null;
-            lock (_notifications) _notifications.Clear();
+            lock (_notifications)
+            {
+                foreach (var n in _notifications.Values) n.Cycle?.Dispose();
+                _notifications.Clear();
+            }
             ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Disconnected, ConnectionState.Connected));
         }
 
@@ -465,6 +556,46 @@ namespace TwinCAT.Ads
     /// <summary>Little-endian encoding of primitive PLC values for ReadValue/WriteValue and notifications.</summary>
     internal static class AdsValueCodec
     {
+        /// <summary>The CLR type a primitive PLC type marshals as; null for types it does not know.</summary>
+        public static Type? ClrType(string typeName)
+        {
+            var t = typeName.Trim().ToUpperInvariant();
+            if (t.StartsWith("STRING", StringComparison.Ordinal) || t.StartsWith("WSTRING", StringComparison.Ordinal)) return typeof(string);
+            return t switch
+            {
+                "BOOL" => typeof(bool),
+                "BYTE" or "USINT" => typeof(byte),
+                "SINT" => typeof(sbyte),
+                "INT" => typeof(short),
+                "UINT" or "WORD" => typeof(ushort),
+                "DINT" => typeof(int),
+                "UDINT" or "DWORD" => typeof(uint),
+                "LINT" => typeof(long),
+                "ULINT" or "LWORD" => typeof(ulong),
+                "REAL" => typeof(float),
+                "LREAL" => typeof(double),
+                _ => null,
+            };
+        }
+
+        /// <summary>Converts a value to the CLR type of the symbol it is written to (a float to a REAL, an int to an INT…).</summary>
+        public static object ToSymbolType(object value, string typeName)
+        {
+            var clr = ClrType(typeName);
+            if (clr == null || value.GetType() == clr || value is byte[]) return value;
+            try
+            {
+                if (clr == typeof(string)) return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+                if (clr != typeof(bool) && clr != typeof(float) && clr != typeof(double) && value is float or double or decimal)
+                    value = Math.Round(Convert.ToDecimal(value, System.Globalization.CultureInfo.InvariantCulture));
+                return Convert.ChangeType(value, clr, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException)
+            {
+                throw new AdsErrorException($"Value '{value}' cannot be written to a {typeName} symbol", AdsErrorCode.DeviceInvalidData);
+            }
+        }
+
         public static object Decode(byte[] data, Type type, string typeName)
         {
             var s = data.AsSpan();
@@ -575,7 +706,9 @@ namespace TwinCAT.Ads.TypeSystem
             cancel.ThrowIfCancellationRequested();
             if (!_client.IsConnected)
                 return Task.FromResult(new ResultSymbols(AdsErrorCode.PortNotConnected, []));
-            var target = _client.Target;
+            AdsMemoryTarget target;
+            try { target = _client.Target; }
+            catch (AdsErrorException ex) { return Task.FromResult(new ResultSymbols(ex.ErrorCode, [])); }
             List<ISymbol> symbols;
             lock (target.SyncRoot)
                 symbols = target.Symbols.Values.OrderBy(s => s.IndexGroup).ThenBy(s => s.IndexOffset).Cast<ISymbol>().ToList();

@@ -87,6 +87,7 @@ namespace libplctag
         public void Read()
         {
             Initialize();
+            Reach();
             lock (_plc!.SyncRoot)
             {
                 var data = _plc.Value(Name) ?? throw new LibPlcTagException(Status.ErrorNotFound, $"Tag '{Name}' not found on the controller.");
@@ -105,6 +106,7 @@ namespace libplctag
         public void Write()
         {
             Initialize();
+            Reach();
             lock (_plc!.SyncRoot)
             {
                 var data = _plc.Value(Name) ?? throw new LibPlcTagException(Status.ErrorNotFound, $"Tag '{Name}' not found on the controller.");
@@ -118,6 +120,11 @@ namespace libplctag
             Write();
             return Task.CompletedTask;
         }
+
+        // Every transfer goes to the controller: one that left the network (unregistered) times out.
+        private void Reach()
+            => _plc = PlcTagMemory.Find(Gateway, Path)
+                ?? throw new LibPlcTagException(Status.ErrorTimeout, $"Timeout talking to {Gateway} path {Path}.");
 
         public byte[] GetBuffer() => (byte[])_buffer.Clone();
 

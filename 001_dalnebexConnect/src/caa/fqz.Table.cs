@@ -20,6 +20,24 @@ namespace caa
 
         private static readonly Dictionary<int, string> Texts = new()
         {
+            [12497] = "ns=0;i=85", // CQi (OPC UA)
+            [12495] = "OPC UA CreateSession() failed.", // CQh (OPC UA)
+            [12493] = "dalnebex Connect UA Discovery", // CQg (OPC UA)
+            [12491] = "OPC UA Connect() failed.", // CQf (OPC UA)
+            [12489] = "OPC UA ActivateSession failed: ", // CQe (OPC UA)
+            [12487] = "OPC UA CreateSession failed: ", // CQd (OPC UA)
+            [12485] = "OPC UA OpenSecureChannel failed: ", // CQc (OPC UA)
+            [12483] = "subscription ", // CQb (OPC UA)
+            [12481] = "{Worker}: subscription callback for client handle {Handle} failed", // CQa (OPC UA)
+            [12498] = "client is disconnected", // CQJ (OPC UA)
+            [12496] = "OPC UA ActivateSession() failed.", // CQI (OPC UA)
+            [12494] = "urn:dalnebex:connect:ua:discovery", // CQH (OPC UA)
+            [12492] = "OPC UA OpenSecureChannel() failed.", // CQG (OPC UA)
+            [12490] = "{Worker}: connected to {Endpoint} ({Subscribed} subscribed, {Polled} polled, {Outputs} outputs)", // CQF (OPC UA)
+            [12488] = "Anonymous", // CQE (OPC UA)
+            [12486] = "urn:dalnebex:connect:ua", // CQD (OPC UA)
+            [12484] = "OPC UA Connect failed: ", // CQC (OPC UA)
+            [12482] = "connection closed", // CQB (OPC UA)
             [5704] = "signal", // BcS
             [5583] = "vector-index.json", // Bbj
             [5632] = "meta", // BCI

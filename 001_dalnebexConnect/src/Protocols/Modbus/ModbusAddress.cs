@@ -4,7 +4,7 @@ namespace dalnebex.Connect.Protocols.Modbus;
 
 public readonly struct ModbusAddress
 {
-    private static readonly Regex AddressPattern = new("^(?:(?<prefix>[HIRDC]):?)?(?<offset>\\d+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static readonly Regex AddressPattern = new("^(?:(?<prefix>HoldingRegisters|InputRegisters|DiscreteInputs|Coils|HR|IR|DI|[HIRDC]):?)?(?<offset>\\d+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private ModbusAddress(ModbusRegisterKind kind, int offset, int? bit)
     {
@@ -57,21 +57,29 @@ public readonly struct ModbusAddress
         var match = AddressPattern.Match(value);
         if (!match.Success)
         {
-            error = $"Modbus address '{address}' is invalid. Use prefix:offset or classic Modicon 5xxxx/4xxxx/3xxxx/1xxxx addresses.";
+            error = $"Modbus address '{address}' is invalid. Use HR/IR/DI/C (or H:/I:/D:/C:) and the number, or classic Modicon 4xxxx/3xxxx/1xxxx/0xxxx addresses.";
             return false;
         }
 
         var prefix = match.Groups["prefix"].Value.ToUpperInvariant();
+        var rawOffsetText = match.Groups["offset"].Value;
         var kind = prefix switch
         {
-            "H" => ModbusRegisterKind.Holding,
-            "I" => ModbusRegisterKind.Input,
-            "D" => ModbusRegisterKind.DiscreteInput,
-            "C" => ModbusRegisterKind.Coil,
+            "H" or "HR" or "HOLDINGREGISTERS" => ModbusRegisterKind.Holding,
+            "I" or "IR" or "INPUTREGISTERS" => ModbusRegisterKind.Input,
+            "D" or "DI" or "DISCRETEINPUTS" => ModbusRegisterKind.DiscreteInput,
+            "C" or "COILS" => ModbusRegisterKind.Coil,
+            // Unprefixed classic address: the leading digit names the table (0/1/3/4xxxx).
+            "" when rawOffsetText.Length == 5 => rawOffsetText[0] switch
+            {
+                '0' => ModbusRegisterKind.Coil,
+                '1' => ModbusRegisterKind.DiscreteInput,
+                '3' => ModbusRegisterKind.Input,
+                _ => ModbusRegisterKind.Holding,
+            },
             _ => ModbusRegisterKind.Holding,
         };
 
-        var rawOffsetText = match.Groups["offset"].Value;
         if (!int.TryParse(rawOffsetText, out var rawOffset))
         {
             error = $"Modbus address '{address}' has an invalid offset.";
@@ -79,7 +87,7 @@ public readonly struct ModbusAddress
         }
 
         int offset;
-        if (rawOffsetText.Length == 5)
+        if (rawOffsetText.Length == 5 && prefix.Length <= 1)   // HR/IR/DI and named tables take the plain number
         {
             var classicBase = ClassicBase(kind);
             offset = rawOffset - classicBase;

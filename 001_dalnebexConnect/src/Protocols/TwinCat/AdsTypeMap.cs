@@ -98,7 +98,14 @@ namespace dalnebex.Connect.Protocols.TwinCat
                 Type t when t == typeof(float) => BinaryPrimitives.ReadSingleLittleEndian(data),
                 _ => BinaryPrimitives.ReadDoubleLittleEndian(data),
             };
-            value = Core.SignalValues.Coerce(raw, s.Wire);
+            try
+            {
+                value = Core.SignalValues.Coerce(raw, s.Wire);
+            }
+            catch (OverflowException)
+            {
+                return false; // beyond the store's integer range
+            }
             return true;
         }
 

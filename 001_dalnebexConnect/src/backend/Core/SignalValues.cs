@@ -11,7 +11,7 @@ public static partial class SignalValues
     {
         if (wireType.Contains("bool", StringComparison.OrdinalIgnoreCase)) return false;
         if (wireType.Contains("real", StringComparison.OrdinalIgnoreCase) || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)) return 0f;
-        if (wireType.Contains("string", StringComparison.OrdinalIgnoreCase)) return "";
+        if (wireType.Contains("string", StringComparison.OrdinalIgnoreCase) || wireType.Contains("text", StringComparison.OrdinalIgnoreCase)) return "";
         return 0;
     }
 

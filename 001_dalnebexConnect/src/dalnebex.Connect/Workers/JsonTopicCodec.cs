@@ -127,7 +127,7 @@ namespace dalnebex.Connect.Workers
         {
             var addr = SignalDirection.ResolveOpaqueAddress(sig.Type, sig.DataType);
             if (addr.Contains("BOOL", StringComparison.OrdinalIgnoreCase)) return Kind.Bool;
-            if (addr.Contains("REAL", StringComparison.OrdinalIgnoreCase)) return Kind.Float;
+            if (addr.Contains("REAL", StringComparison.OrdinalIgnoreCase) || addr.Contains("FLOAT", StringComparison.OrdinalIgnoreCase)) return Kind.Float;
             if (addr.Contains("STRING", StringComparison.OrdinalIgnoreCase)) return Kind.Text;
             return Kind.Int;
         }

@@ -75,7 +75,7 @@ namespace dalnebex.Connect.Workers
 
       lock (_server.Lock)
         foreach (var ct_ in _writeItems)
-          if (HasWriteSeat && _store.TryGetInitialWrite(ct_.Name, out var iv) && iv != null)
+          if (ShouldWriteToPlc && _store.TryGetInitialWrite(ct_.Name, out var iv) && iv != null)
             WriteTagToServer(ct_, iv);
 
       _logger.LogInformation("{M}: Modbus-Server {E} bereit, {N} Write- / {R} Read-Tags.", WorkerName, ep, _writeItems.Count, _readItemsByAddress.Values.Sum(l => l.Count));
@@ -103,6 +103,7 @@ namespace dalnebex.Connect.Workers
       _writeItems.Clear();
       _readItemsByAddress.Clear();
       ClearStoreSubscriptions();
+      var issues = new List<SignalIssue>();
 
       foreach (var sig in _config.Signals)
       {
@@ -112,6 +113,7 @@ namespace dalnebex.Connect.Workers
         if (!ModbusAddress.TryParse(sig.ProtocolAddress, out var addr, out var err))
         {
           _logger.LogWarning("{M}: Signal {S} - ungueltige Modbus-Adresse '{A}' ({E}) - Signal wird ignoriert.", WorkerName, sig.Name, sig.ProtocolAddress, err);
+          issues.Add(new SignalIssue(sig.Name, SignalIssueKind.AddressInvalid, err));
           continue;
         }
 
@@ -133,8 +135,10 @@ namespace dalnebex.Connect.Workers
         {
           _logger.LogWarning("{M}: Signal {S} Adresse {A} ({K}) ist ReadOnly-Bereich - nur HoldingRegister/Coil1 sind vom Modbus-Server aus schreibbar. Signal wird ignoriert.",
                              WorkerName, sig.Name, sig.ProtocolAddress, addr.Kind);
+          issues.Add(new SignalIssue(sig.Name, SignalIssueKind.ConfigConflict, $"{addr.Kind} is read-only for Modbus clients; only holding registers and coils can be written."));
         }
       }
+      SetSignalIssues(issues);
     }
 
     private void OnPlcInputChanged(CompiledTag tag, object value)

@@ -36,6 +36,7 @@ public sealed class ModbusWorker : WorkerBase
     private readonly Dictionary<string, CompiledTag> _writeTags = new();
     private readonly ConcurrentDictionary<string, object?> _pendingWrites = new();
     private readonly ConcurrentDictionary<int, ushort> _registerCache = new();
+    private readonly List<SignalIssue> _addressIssues = new();
     private bool _writeGateWarned;
 
     /// <summary>
@@ -178,6 +179,7 @@ public sealed class ModbusWorker : WorkerBase
         _writeTags.Clear();
         _pendingWrites.Clear();
         _registerCache.Clear();
+        _addressIssues.Clear();
         ClearStoreSubscriptions();
 
         foreach (var sig in _config.Signals)
@@ -189,6 +191,7 @@ public sealed class ModbusWorker : WorkerBase
             {
                 _logger.LogWarning("Modbus {Worker}: signal {Signal} has an unparseable protocolAddress ({Address}): {Error}",
                     WorkerName, sig.Name, sig.ProtocolAddress, parseError);
+                _addressIssues.Add(new SignalIssue(sig.Name, SignalIssueKind.AddressInvalid, parseError ?? "unparseable protocolAddress"));
                 continue;
             }
 
@@ -197,7 +200,7 @@ public sealed class ModbusWorker : WorkerBase
                 : sig.DataType.Trim();
             var tag = new CompiledTag { Name = sig.Name, DataType = dataType, Address = addr };
 
-            if (direction.Contains("CONTROLLER", StringComparison.OrdinalIgnoreCase))
+            if (SignalDirection.IsInput(direction) || direction.Contains("CONTROLLER", StringComparison.OrdinalIgnoreCase))
             {
                 // Only coil / holding-register addresses have a Modbus writer. An input/discrete
                 // signal declared CONTROLLER would otherwise queue a write every FlushWrites pass;
@@ -224,6 +227,7 @@ public sealed class ModbusWorker : WorkerBase
                 _readTags.Add(tag);
             }
         }
+        SetSignalIssues(_addressIssues.ToArray());
     }
 
     protected override async Task ProcessAsync(CancellationToken ct)
@@ -363,7 +367,7 @@ public sealed class ModbusWorker : WorkerBase
         var successfulBlocks = 0;
         // Per-signal issues for this pass (re-emitted every pass). A failed block reports every
         // signal it carried.
-        var issues = new List<SignalIssue>();
+        var issues = new List<SignalIssue>(_addressIssues);
 
         foreach (var block in blocks)
         {

@@ -304,12 +304,14 @@ public sealed class OpcUaWorker : WorkerBase, IDiscoveryCapable
 
 			try
 			{
-				var miResult = _client!.CreateMonitoredItems(subId, TimestampsToReturn.Both, items, out _);
+				var miResult = _client!.CreateMonitoredItems(subId, TimestampsToReturn.Both, items, out var created);
 				if (miResult != StatusCode.Good)
 				{
 					_logger.LogWarning(bWB(), WorkerName, miResult, group.Count);
 					FallBackToPolling(group);
 				}
+				else // an item the server refused (unknown node...) is polled, which reports its issue
+					FallBackToPolling(group.Where((t, i) => created is null || i >= created.Length || !IsGood(created[i].StatusCode)).ToList());
 			}
 			catch (Exception ex)
 			{

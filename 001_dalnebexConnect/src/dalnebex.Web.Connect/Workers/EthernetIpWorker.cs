@@ -63,10 +63,10 @@ public sealed class EthernetIpWorker : WorkerBase, IDiscoveryCapable
         // The first read opens the PLC session; a failure aborts the connect.
         if (_tags.Count > 0)
         {
-            var anyTag = _tags.Values.First();
+            var anyTag = _tags.Values.ToList(); // the first tag that answers opens it; a misnamed tag stays its signal's issue
             try
             {
-                await anyTag.ReadAsync(ct).ConfigureAwait(false);
+                for (var i = 0; ; i++) { try { await anyTag[i].ReadAsync(ct).ConfigureAwait(false); break; } catch when (i < anyTag.Count - 1 && !ct.IsCancellationRequested) { } }
             }
             catch (Exception ex)
             {
@@ -146,7 +146,7 @@ public sealed class EthernetIpWorker : WorkerBase, IDiscoveryCapable
             var tag = new CompiledTag { Name = sig.Name, TagName = sig.ProtocolAddress,
                 PlcType = info.PlcType, ElementSize = info.ElementSize };
 
-            if (wire.Contains("writable", StringComparison.OrdinalIgnoreCase))
+            if (wire.Contains("writable", StringComparison.OrdinalIgnoreCase) || sig.Type.Contains("writable", StringComparison.OrdinalIgnoreCase) || SignalDirection.IsInput(wire))
             {
                 _writeTags[sig.Name] = tag;
                 StoreUnsubscribes.Add(_store.Subscribe(sig.Name, v => _pendingWrites[sig.Name] = v));

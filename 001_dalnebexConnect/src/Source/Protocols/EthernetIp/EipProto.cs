@@ -11,6 +11,6 @@ namespace dalnebex.Connect.Protocols.EthernetIp
 
         public const string W_BOOL = "bool";
         public const string W_INT = "int";
-        public const string W_DOUBLE = "double";
+        public const string W_DOUBLE = "float";
     }
 }

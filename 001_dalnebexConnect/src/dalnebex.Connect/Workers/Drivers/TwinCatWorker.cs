@@ -201,7 +201,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
 
             if (!Core.SignalDirection.HasDirection(sig.Type) && (plcText || declaredText))
             {
-                direction = (direction.Contains(Core.SignalDirection.Input, StringComparison.OrdinalIgnoreCase)
+                direction = (Core.SignalDirection.IsInput(direction)
                                    ? Core.SignalDirection.Input
                                    : Core.SignalDirection.Output)
                                   + Core.SignalDirection.Text;
@@ -230,7 +230,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
                 WireKind = info.WireKind,
                 IsWide = info.IsWide
             };
-            if (direction.Contains(Core.SignalDirection.Input, StringComparison.OrdinalIgnoreCase))
+            if (Core.SignalDirection.IsInput(direction))
             {
                 _writeTags[sig.Name] = tag;
                 StoreUnsubscribes.Add(_store.Subscribe(sig.Name, v => _pendingWrites[sig.Name] = v));
@@ -365,6 +365,8 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
         var settings = new AdsDotNet.NotificationSettings(
             transMode, _config.UpdateCycleMs, _config.UpdateCycleMs);
         var notified = 0;
+        _client.ValueNotification += OnAdsNotificationEx;
+        _client.RawNotification += OnRawNotification;
         foreach (var tag in _readTags)
         {
             if (tag.IsText)
@@ -380,6 +382,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
                 {
                     _logger.LogWarning(ex, "TwinCAT {Worker} string notification failed for {Symbol} ({Tag})",
                         WorkerName, tag.SymbolName, tag.Name);
+                    AddBindingIssue(tag.Name, "unknown_tag", $"TwinCAT signal '{tag.SymbolName}' could not be resolved (notification failed).");
                 }
 
                 continue;
@@ -397,12 +400,12 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
             {
                 _logger.LogWarning(ex, "TwinCAT {Worker} notification failed for {Symbol} ({Tag})",
                     WorkerName, tag.SymbolName, tag.Name);
+                AddBindingIssue(tag.Name, "unknown_tag", $"TwinCAT signal '{tag.SymbolName}' could not be resolved (notification failed).");
             }
         }
 
         SetBoundReadTags(notified);
-        _client.ValueNotification += OnAdsNotificationEx;
-        _client.RawNotification += OnRawNotification;
+        SetSignalIssues(_bindingIssues.ToArray());
     }
 
     private void OnAdsNotificationEx(object? userData, object? value)

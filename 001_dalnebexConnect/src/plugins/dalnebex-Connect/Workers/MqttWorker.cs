@@ -160,7 +160,7 @@ public sealed class MqttWorker : WorkerBase, IDiscoveryCapable
         foreach (var sig in _config.Signals)
         {
             var type = ResolveType(sig);
-            _store.Register(sig.Name, type, type.Contains("Bool") ? false : 0f);
+            _store.Register(sig.Name, type, type.Contains("Bool", StringComparison.OrdinalIgnoreCase) ? false : 0f);
 
             if (type.Contains("Write", StringComparison.OrdinalIgnoreCase))
             {
@@ -753,10 +753,13 @@ public sealed class MqttWorker : WorkerBase, IDiscoveryCapable
     }
 
     private static string ResolveType(SignalConfig sig)
-        => SignalDirection.Resolve(sig.Type, sig.ProtocolAddress, sig.DataType);
+        => IsWriteType(sig.Type) ? sig.Type : SignalDirection.Resolve(sig.Type, sig.ProtocolAddress, sig.DataType);
 
     private static string ResolveJsonType(SignalConfig sig)
-        => SignalDirection.ResolveOpaqueAddress(sig.Type, sig.DataType);
+        => IsWriteType(sig.Type) ? sig.Type : SignalDirection.ResolveOpaqueAddress(sig.Type, sig.DataType);
+
+    // "Write" is this worker's direction word; SignalDirection only keeps types carrying In/Out.
+    private static bool IsWriteType(string? type) => type?.Contains("Write", StringComparison.OrdinalIgnoreCase) == true;
 
     private static string TypeOf(MqttTopicConfig topic, SignalConfig sig)
         => IsJson(topic) ? ResolveJsonType(sig) : ResolveType(sig);
