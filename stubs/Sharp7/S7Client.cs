@@ -1,7 +1,8 @@
 // Stand-in for the Sharp7 S7 client library (not served by NuGet): the client members the project calls
 // (S7Client, S7MultiVar, S7Consts, the S7 Get/Set helpers), working over an in-memory CPU image
-// (S7MemoryPlc) registered under the address the client connects to. The repo's own Sharp7 fragments
-// (src/Sharp7/S7DrvConsts.cs, S7NckConsts.cs) stay as they are.
+// (S7MemoryPlc) registered under the address the client connects to. A multi-variable read must fit the
+// negotiated PDU both ways (S7 Var-Job framing); a PLC taken offline breaks its connected clients' calls.
+// The repo's own Sharp7 fragments (src/Sharp7/S7DrvConsts.cs, S7NckConsts.cs) stay as they are.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 
@@ -27,8 +28,10 @@ public static class S7Consts
     // Result codes: transport failures in the low 20 bits, PLC/area answers above.
     public const int ResultOk = 0;
     public const int errTCPConnectionFailed = 0x00000003;
+    public const int errTCPDataReceive = 0x00000004;
     public const int errTCPNotConnected = 0x00000009;
     public const int errCliInvalidParams = 0x00200000;
+    public const int errCliSizeOverPDU = 0x00500000;
     public const int errCliAddressOutOfRange = 0x00900000;
     public const int errCliInvalidWordLen = 0x00A00000;
     public const int errCliItemNotAvailable = 0x00C00000;
@@ -61,6 +64,15 @@ public sealed class S7MemoryPlc
     public byte[] Flags { get; }
     public int PduSize { get; set; }
     public int CpuStatus { get; set; } = S7Consts.S7CpuStatusRun;
+
+    /// <summary>False: the PLC is unreachable; connects fail and connected clients get transport errors.</summary>
+    public bool Online { get; set; } = true;
+
+    /// <summary>What the PLC has served: successful connects, status requests, multi-variable read jobs and the largest one (items).</summary>
+    public int Connections;
+    public int StatusPolls;
+    public int ReadJobs;
+    public int LargestReadJob;
 
     public void AddDataBlock(int number, int size) { lock (SyncRoot) _dbs[number] = new byte[size]; }
 
@@ -120,14 +132,21 @@ public class S7Client
 
     public bool Connected => _plc != null;
 
-    internal S7MemoryPlc? Plc => _plc;
+    /// <summary>The connected PLC, or the error code of a call made now (not connected, link lost).</summary>
+    internal int Link(out S7MemoryPlc? plc)
+    {
+        plc = _plc;
+        if (plc == null) return S7Consts.errTCPNotConnected;
+        return plc.Online ? 0 : S7Consts.errTCPDataReceive;
+    }
 
     public int ConnectTo(string address, int rack, int slot)
     {
         Disconnect();
         if (string.IsNullOrWhiteSpace(address) || rack < 0 || slot < 0) return S7Consts.errCliInvalidParams;
         var plc = S7MemoryPlc.Find(address.Trim());
-        if (plc == null) return S7Consts.errTCPConnectionFailed;
+        if (plc == null || !plc.Online) return S7Consts.errTCPConnectionFailed;
+        Interlocked.Increment(ref plc.Connections);
         _plc = plc;
         PduSizeNegotiated = plc.PduSize;
         return 0;
@@ -142,23 +161,26 @@ public class S7Client
 
     public int PlcGetStatus(ref int status)
     {
-        var plc = _plc;
-        if (plc == null) return S7Consts.errTCPNotConnected;
-        status = plc.CpuStatus;
+        var rc = Link(out var plc);
+        if (rc != 0) return rc;
+        status = plc!.CpuStatus;
+        Interlocked.Increment(ref plc.StatusPolls);
         return 0;
     }
 
     public int ReadArea(int area, int dbNumber, int start, int amount, int wordLen, byte[] buffer)
-        => _plc?.Transfer(area, dbNumber, start, amount, wordLen, buffer, write: false) ?? S7Consts.errTCPNotConnected;
+        => Link(out var plc) is var rc && rc != 0 ? rc : plc!.Transfer(area, dbNumber, start, amount, wordLen, buffer, write: false);
 
     public int WriteArea(int area, int dbNumber, int start, int amount, int wordLen, byte[] buffer)
-        => _plc?.Transfer(area, dbNumber, start, amount, wordLen, buffer, write: true) ?? S7Consts.errTCPNotConnected;
+        => Link(out var plc) is var rc && rc != 0 ? rc : plc!.Transfer(area, dbNumber, start, amount, wordLen, buffer, write: true);
 
     public string ErrorText(int error) => error switch
     {
         0 => "OK",
         S7Consts.errTCPConnectionFailed => "TCP Connection failed.",
         S7Consts.errTCPNotConnected => "Client not connected",
+        S7Consts.errTCPDataReceive => "TCP Data receive error",
+        S7Consts.errCliSizeOverPDU => "CLI : Data size exceeds the negotiated PDU",
         S7Consts.errCliInvalidParams => "CPU : Invalid parameter",
         S7Consts.errCliAddressOutOfRange => "CPU : Address out of range",
         S7Consts.errCliInvalidWordLen => "CPU : Invalid Transport size",
@@ -194,12 +216,24 @@ public class S7MultiVar
     {
         if (_items.Count == 0) return S7Consts.errCliInvalidParams;
         if (_items.Count > S7Consts.MaxVars) return S7Consts.errCliTooManyItems;
-        var plc = _client.Plc;
-        if (plc == null) return S7Consts.errTCPNotConnected;
+        var rc = _client.Link(out var plc);
+        if (rc != 0) return rc;
+        // Var-Job request: 10-byte header, 2-byte parameter head, 12 bytes per item spec.
+        // Ack-data response: 12-byte header, 2-byte parameter, per item 4 bytes + data, padded to even between items.
+        var request = 10 + 2 + 12 * _items.Count;
+        var response = 12 + 2;
+        for (var i = 0; i < _items.Count; i++)
+        {
+            var data = _items[i].WordLen == S7Consts.S7WLBit ? 1 : _items[i].Amount;
+            response += 4 + data + (i < _items.Count - 1 && data % 2 != 0 ? 1 : 0);
+        }
+        if (request > _client.PduSizeNegotiated || response > _client.PduSizeNegotiated) return S7Consts.errCliSizeOverPDU;
+        Interlocked.Increment(ref plc!.ReadJobs);
+        lock (plc.SyncRoot) plc.LargestReadJob = Math.Max(plc.LargestReadJob, _items.Count);
         for (var i = 0; i < _items.Count; i++)
         {
             var it = _items[i];
-            Results[i] = plc.Transfer(it.Area, it.DbNumber, it.Start, it.Amount, it.WordLen, it.Buffer, write: false);
+            Results[i] = plc!.Transfer(it.Area, it.DbNumber, it.Start, it.Amount, it.WordLen, it.Buffer, write: false);
         }
         return 0;
     }
@@ -207,12 +241,12 @@ public class S7MultiVar
     public int Write()
     {
         if (_items.Count == 0) return S7Consts.errCliInvalidParams;
-        var plc = _client.Plc;
-        if (plc == null) return S7Consts.errTCPNotConnected;
+        var rc = _client.Link(out var plc);
+        if (rc != 0) return rc;
         for (var i = 0; i < _items.Count; i++)
         {
             var it = _items[i];
-            Results[i] = plc.Transfer(it.Area, it.DbNumber, it.Start, it.Amount, it.WordLen, it.Buffer, write: true);
+            Results[i] = plc!.Transfer(it.Area, it.DbNumber, it.Start, it.Amount, it.WordLen, it.Buffer, write: true);
         }
         return 0;
     }

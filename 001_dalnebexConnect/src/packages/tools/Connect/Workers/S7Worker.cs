@@ -148,6 +148,7 @@ public sealed class S7Worker : WorkerBase, IDiscoveryCapable
             {
                 _logger.LogWarning("[{Worker}] Signal '{Name}' address '{Addr}' is not an S7 area address ({Err}) — excluded",
                     WorkerName, sc.Name, sc.ProtocolAddress, parseError);
+                _writeIssues[sc.Name] = "S7 configuration issue: " + parseError;
                 continue;
             }
             // TYPE omitted: bit areas normalize to DigitalInput, 2-byte areas to AnalogInput,
@@ -159,7 +160,7 @@ public sealed class S7Worker : WorkerBase, IDiscoveryCapable
                     : SignalDataType.ByteArray)
                 : sc.DataType.Trim();
             var tag = new CompiledTag { Name = sc.Name, DataType = dataType, Address = sc.ProtocolAddress ?? "", Addr = addr };
-            var isWrite = direction.Contains(SignalDirection.WriteToPlc, StringComparison.OrdinalIgnoreCase);
+            var isWrite = SignalDirection.IsInput(direction);
             _logger.LogDebug("[{Worker}] S7 signal '{Name}' ({Address}) -> area={Area} db={DB} byte={Byte} bit={Bit} len={Len} type={Type} dir={Dir}",
                 WorkerName, sc.Name, sc.ProtocolAddress, addr.Area, addr.DbNumber, addr.ByteOffset, addr.BitOffset, addr.Length,
                 dataType, isWrite ? "WriteToPlc" : "ReadFromPlc");
@@ -383,7 +384,8 @@ public sealed class S7Worker : WorkerBase, IDiscoveryCapable
             int data = t.Addr.IsBit ? 1 : t.Addr.Length;
             if (data % 2 != 0) data++; // response data areas are word-padded
             int estimate = 12 + 2 + 4 * (cur.Count + 1) + curData + data; // header + param + items + data
-            if (cur.Count > 0 && (cur.Count >= MaxVarsPerBatch || estimate > payloadLimit))
+            int request = 10 + 2 + 12 * (cur.Count + 1); // request: header + param + item specs
+            if (cur.Count > 0 && (cur.Count >= MaxVarsPerBatch || estimate > payloadLimit || request > pduLength))
             { batches.Add(cur); cur = new List<CompiledTag>(); curData = 0; }
             cur.Add(t); curData += data;
         }
