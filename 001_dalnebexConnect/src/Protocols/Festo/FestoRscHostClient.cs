@@ -91,9 +91,9 @@ internal sealed class FestoRscHostClient : IDisposable
         try
         {
             _process.Start();
-            _job = DevServerProcessHandle.SafeJobHandle.CreateKillOnClose()
-                ?? throw new FestoHostException(Names.FestoRscHostDiagJob);
-            if (!_job.TryAssign(_process)) throw new FestoHostException(Names.FestoRscHostDiagAssign);
+            _job = DevServerProcessHandle.SafeJobHandle.CreateKillOnClose();
+            if (_job is null && OperatingSystem.IsWindows()) throw new FestoHostException(Names.FestoRscHostDiagJob);
+            if (_job is not null && !_job.TryAssign(_process)) throw new FestoHostException(Names.FestoRscHostDiagAssign);
 
             _stderr = DrainStderrAsync(_process);
         }

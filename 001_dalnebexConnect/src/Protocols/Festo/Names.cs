@@ -4,7 +4,7 @@ namespace dalnebex.Connect.Protocols.Festo;
 internal static class Names
 {
     // Bundled host executable
-    public const string EnvFestoRscHostPath = "FESTO_RSC_HOST_PATH";
+    public const string EnvFestoRscHostPath = "FestoRscHost";   // tool folder: Packages/FestoRscHost, or configuration "ConverterTools:FestoRscHost"
     public const string FestoRscHostExe = "FestoRscHost.exe";
     public const string FlagSelfTest = "--self-test";
 
@@ -30,7 +30,7 @@ internal static class Names
 
     // Diagnostics
     public const string FestoRscHostDiagExe1 = "FestoRscHost executable not found: '";
-    public const string FestoRscHostDiagExe2 = "'. Reinstall dalnebex Connect or set " + EnvFestoRscHostPath + ".";
+    public const string FestoRscHostDiagExe2 = "'. Reinstall dalnebex Connect or set ConverterTools:" + EnvFestoRscHostPath + ".";
     public const string FestoRscHostDiagJob = "FestoRscHost: the process lifetime job could not be created.";
     public const string FestoRscHostDiagAssign = "FestoRscHost: the process could not be assigned to its lifetime job.";
     public const string FestoRscHostDiagStderr = "FestoRscHost stderr: {Line}";

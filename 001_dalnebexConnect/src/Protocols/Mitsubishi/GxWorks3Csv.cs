@@ -130,7 +130,7 @@ internal static class GxWorks3CsvParser
             error = "String and octal device types are not supported.";
             return false;
         }
-        if (normalized.Contains("long") || normalized.Contains("dword")
+        if (normalized.Contains("long") || normalized.Contains("dword") || normalized.Contains("double word")
             || normalized.Contains("32-bit") || normalized.Contains("32 bit"))
         {
             resolved = address with { ValueType = MitsubishiValueType.Int32 };

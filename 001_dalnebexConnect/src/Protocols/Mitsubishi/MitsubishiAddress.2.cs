@@ -34,7 +34,7 @@ internal readonly record struct MitsubishiAddress(
     {
         MitsubishiValueType.Bool => "Bool",
         MitsubishiValueType.Float => "Float",
-        _ => "Word",
+        _ => "Int",
     };
 
     /// <summary>Device number in its device's own numbering base (hex for X/Y/W).</summary>

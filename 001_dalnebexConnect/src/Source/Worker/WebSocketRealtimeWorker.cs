@@ -278,8 +278,9 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
         var defaultDirection = s.DefaultSignalDirection?.Trim() ?? "";
         if (defaultDirection.Length > 0
             && !defaultDirection.Equals("Input", StringComparison.OrdinalIgnoreCase)
-            && !defaultDirection.Equals("Output", StringComparison.OrdinalIgnoreCase))
-            return $"defaultSignalDirection '{s.DefaultSignalDirection}' is not valid (Input, Output or empty)";
+            && !defaultDirection.Equals("Output", StringComparison.OrdinalIgnoreCase)
+            && !defaultDirection.Equals("Both", StringComparison.OrdinalIgnoreCase))
+            return $"defaultSignalDirection '{s.DefaultSignalDirection}' is not valid (Input, Output, Both or empty)";
         if (!s.IsServer)
         {
             // Client mode owns an outbound connection; it neither binds an address nor speaks

@@ -526,7 +526,7 @@ public abstract class WorkerBase : BackgroundService
     /// Pass null after the condition recovers.</summary>
     protected void SetDataStale(string? error)
     {
-        if (Status is not WorkerStatus.Connected and not WorkerStatus.Error)
+        if (Status is not WorkerStatus.Connected and not WorkerStatus.Error and not WorkerStatus.Stale)
             return;
         LastError = error;
         Status = error is null ? WorkerStatus.Connected : WorkerStatus.Stale;

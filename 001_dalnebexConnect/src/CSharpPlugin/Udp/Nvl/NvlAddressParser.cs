@@ -55,9 +55,9 @@ internal static partial class NvlAddressParser
             return false;
         }
 
-        if (type == NvlTypes.Type.Bytes || type == NvlTypes.Type.BytesStuffing)
+        if (type is NvlTypes.Type.Bytes or NvlTypes.Type.BytesStuffing or NvlTypes.Type.String or NvlTypes.Type.WString)
         {
-            if (capacity < 1 || capacity > 255)
+            if (capacity < 1 || capacity > 255 || NvlTypes.Size(type, capacity) == 0)
             {
                 return false;
             }
@@ -82,11 +82,11 @@ internal static partial class NvlAddressParser
     /// direction wins; otherwise the type is derived from the address kind.
     /// </summary>
     public static string EffectiveWireType(NvlAddress address, string? signalType)
-        => SignalDirection.HasDirection(signalType) ? signalType!.Trim() : WireTypes.Scalar + address.Kind;
+        => SignalDirection.HasDirection(signalType) || IsSend(signalType ?? "") ? signalType!.Trim() : WireTypes.Scalar + address.Kind;
 
     /// <summary>True when a declared wire type would materialize at this address's kind.</summary>
     public static bool KindMatches(NvlAddress address, string? wireType)
-        => SignalCoercion.KindOf(wireType).ToString() == address.Kind;
+        => UdpAddressParser.KindOfWire(wireType).ToString() == address.Kind;
 
     /// <summary>True when the wire type is transmit (engine to NVLink); everything else is receive.</summary>
     public static bool IsSend(string? wireType) => UdpAddressParser.IsSend(wireType);

@@ -5,9 +5,9 @@ internal static class UdpInterfaceConfig
 {
     /// <summary>The text has the NVL shape ('/') but not a valid list, offset, type or capacity.</summary>
     public const string AddressShapeHint =
-        "Invalid NVL address: list and offset are 0..65535, the type a CODESYS type (BOOL, INT, REAL, STRING, ...); only BYTES and BYTES_STUFFING take a capacity (1..255).";
+        "Invalid NVL address: list and offset are 0..65535, the type a CODESYS type (BOOL, INT, REAL, STRING, ...); only STRING and WSTRING take a capacity (1..255, 80 when omitted).";
 
     /// <summary>The text is not an NVL address at all.</summary>
     public const string ExpectedAddressFormat =
-        "Expected an NVL address '{ListId}/{Offset}:{Type}', for example '101/2:BOOL' or '201/216:BYTES(64)'.";
+        "Expected an NVL address '{ListId}/{Offset}:{Type}', for example '101/2:BOOL' or '201/216:STRING(64)'.";
 }

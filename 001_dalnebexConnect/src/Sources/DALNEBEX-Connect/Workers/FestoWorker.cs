@@ -211,7 +211,7 @@ public sealed partial class FestoWorker : WorkerBase, IDiscoveryCapable
             {
                 _logger.LogWarning("{Worker}: signal '{Signal}' has no type, ignored.", WorkerName, sig.Name);
             }
-            else if (kind.Contains("write", StringComparison.OrdinalIgnoreCase))
+            else if (SignalDirection.IsInput(kind))
             {
                 _writeSignals[sig.Name] = sig.ProtocolAddress;
                 StoreUnsubscribes.Add(_store.Subscribe(sig.Name, v => _pendingWrites[sig.Name] = v));

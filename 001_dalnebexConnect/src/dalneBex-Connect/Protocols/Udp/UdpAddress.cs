@@ -82,12 +82,12 @@ internal static partial class UdpAddressParser
     /// or the address kind when the signal type carries no direction.
     /// </summary>
     public static string EffectiveWireType(UdpAddress address, string? signalType) =>
-        !Core.SignalDirection.HasDirection(signalType) ? "" + address.Kind : signalType!.Trim();
+        !Core.SignalDirection.HasDirection(signalType) && !IsSend(signalType ?? "") ? "" + address.Kind : signalType!.Trim();
 
     /// <summary>Type compatibility between address type and signal type (by coercion kind).</summary>
     public static bool KindMatches(UdpAddress address, string wireType)
     {
-        var kind = Core.SignalCoercion.KindOf(wireType);
+        var kind = KindOfWire(wireType);
         return address.Type switch
         {
             UdpValueType.Bool => kind == Core.SignalCoercion.Kind.Bool,
@@ -95,6 +95,12 @@ internal static partial class UdpAddressParser
             _ => kind == Core.SignalCoercion.Kind.Float,
         };
     }
+
+    /// <summary>Value kind of a wire type; the IEC words REAL and STRING/TEXT name Float and Text.</summary>
+    internal static Core.SignalCoercion.Kind KindOfWire(string? wireType) =>
+        (wireType ?? "").Contains(Core.SignalDirection.Real, StringComparison.OrdinalIgnoreCase) ? Core.SignalCoercion.Kind.Float
+        : (wireType ?? "").Contains(Core.SignalDirection.Text, StringComparison.OrdinalIgnoreCase) ? Core.SignalCoercion.Kind.Text
+        : Core.SignalCoercion.KindOf(wireType ?? "");
 
     /// <summary>True for the write direction.</summary>
     public static bool IsSend(string wireType) => wireType.Contains(Core.SignalDirection.Send, StringComparison.OrdinalIgnoreCase);

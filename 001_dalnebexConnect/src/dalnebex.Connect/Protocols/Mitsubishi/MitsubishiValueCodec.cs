@@ -11,7 +11,7 @@ internal static class MitsubishiValueCodec
     {
         return type switch
         {
-            MitsubishiValueType.Int32 => CombineInt32(words[offset], words[offset + 1]),
+            MitsubishiValueType.Int32 => (object)CombineInt32(words[offset], words[offset + 1]),
             MitsubishiValueType.Float => BitConverter.Int32BitsToSingle(CombineInt32(words[offset], words[offset + 1])),
             _ => (int)words[offset],
         };

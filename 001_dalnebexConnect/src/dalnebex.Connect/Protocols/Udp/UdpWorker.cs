@@ -93,7 +93,7 @@ public sealed class UdpWorker : WorkerBase, IDiscoveryCapable
 
     protected override int ReconnectDelaySec { get => _config.ReconnectDelaySec; }
 
-    public override string WorkerName { get => "Interface '" + _config.Id; }
+    public override string WorkerName { get => "Interface '" + _config.Id + "'"; }
     public string InterfaceId { get => _config.Id; }
 
     // Writes — TWO orthogonal gates (Konzept-UDP-Zyklisch.md §4.4; the static

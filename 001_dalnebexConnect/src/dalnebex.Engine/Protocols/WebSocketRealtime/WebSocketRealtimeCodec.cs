@@ -60,7 +60,7 @@ internal static partial class WebSocketRealtimeCodec
             }
 
             // Legacy format: {"tag": "...", "content": ...}.
-            if (!root.TryGetProperty(nameof(WsRtMessage.Type), out JsonElement typeElement) &&
+            if (!root.TryGetProperty("type", out JsonElement typeElement) &&
                 root.TryGetProperty("tag", out JsonElement tagElement))
             {
                 root.TryGetProperty("content", out JsonElement contentElement);
@@ -81,7 +81,7 @@ internal static partial class WebSocketRealtimeCodec
             {
                 Type = typeElement.ValueKind == JsonValueKind.String ? typeElement.GetString() ?? "" : "",
                 Version = root.TryGetProperty("v", out JsonElement vElement) && vElement.ValueKind == JsonValueKind.Number && vElement.TryGetInt32(out int v) ? v : 0,
-                Name = StringOrNull(root, nameof(WsRtMessage.Name)),
+                Name = StringOrNull(root, "name"),
                 Signals = ReadSignals(root),
                 SignalTypes = ReadSignalTypes(root),
                 Subscribe = ReadSubscribe(root),
@@ -90,7 +90,7 @@ internal static partial class WebSocketRealtimeCodec
                           (okElement.ValueKind == JsonValueKind.True || okElement.ValueKind == JsonValueKind.False)
                               ? okElement.GetBoolean()
                               : null,
-                Message = StringOrNull(root, nameof(WsRtMessage.Message)),
+                Message = StringOrNull(root, "message"),
             };
         }
     }
@@ -162,7 +162,7 @@ internal static partial class WebSocketRealtimeCodec
         Header(w, TypeInit);
         if (name is not null)
         {
-            w.WriteString(nameof(WsRtMessage.Name), name);
+            w.WriteString("name", name);
         }
     });
 
@@ -217,7 +217,7 @@ internal static partial class WebSocketRealtimeCodec
 
     private static void Header(Utf8JsonWriter w, string type)
     {
-        w.WriteString(nameof(WsRtMessage.Type), type);
+        w.WriteString("type", type);
         w.WriteNumber("v", ProtocolVersion);
     }
 

@@ -443,7 +443,7 @@ namespace dalnebex.Connect.Api
                 Type: "webSocket",
                 Label: "WebSocket (realTimeData)",
                 Description: "Plugin WebSocket stream on ws://<Host>:<Port>/ws that pushes the runtime's iolSignals.signalValues as JSON twice per second. Read-only; web clients drive the IOL through the REST control surface.",
-                Defaults: new { WebSocket = new WebSocketRealtimeSettings() },
+                Defaults: new { WebSocketRealtime = new WebSocketRealtimeSettings() },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: true, SupportsManualAdd: true, AddressValidatable: true,
                     DirectionFromAddress: false,

@@ -550,7 +550,7 @@ public sealed class CtrlXWorker : WorkerBase, IDiscoveryCapable
 
     private static string NormalizePath(string? path)
     {
-        if (string.IsNullOrEmpty(path)) return "/";
+        if (string.IsNullOrEmpty(path) || path.Equals("auto", StringComparison.OrdinalIgnoreCase)) return "/";
         if (!path.StartsWith('/')) return "/" + path;
         return path;
     }

@@ -399,7 +399,7 @@ internal sealed class NvlFraming
             _publishedForeignListCount++;
         }
 
-        _foreignHint = string.Join(", ", _foreignListIds.Take(count).Select(id => $"list {id} is "));
+        _foreignHint = string.Join(", ", _foreignListIds.Take(count).Select(id => $"list {id} is not configured here"));
         return true;
     }
 
