@@ -12,7 +12,7 @@ namespace dalnebex.Connect.Protocols.CtrlXDataLayer
         // Data Layer scalar type names, matched case-insensitively.
         private static readonly HashSet<string> KnownScalarTypes = new(StringComparer.OrdinalIgnoreCase)
         {
-            "boolean", "int8", "int16", "int32", "int64", "uint8", "uint16", "uint32", "float32", "float64"
+            "boolean", "bool8", "int8", "int16", "int32", "int64", "uint8", "uint16", "uint32", "uint64", "float32", "float64"
         };
 
         // Generic PLC word declarations. They are accepted, and the dlType then follows the wire type.
@@ -32,6 +32,7 @@ namespace dalnebex.Connect.Protocols.CtrlXDataLayer
             return wireType.Contains("bool", StringComparison.OrdinalIgnoreCase)
                 || wireType.Contains("int", StringComparison.OrdinalIgnoreCase)
                 || wireType.Contains("double", StringComparison.OrdinalIgnoreCase)
+                || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)
                 || wireType.Contains("pose", StringComparison.OrdinalIgnoreCase);
         }
 
@@ -44,7 +45,8 @@ namespace dalnebex.Connect.Protocols.CtrlXDataLayer
             if (!string.IsNullOrWhiteSpace(dataType) && KnownScalarTypes.Contains(dataType))
                 return dataType.ToLowerInvariant();
             if (wireType.Contains("bool", StringComparison.OrdinalIgnoreCase)) return "boolean";
-            if (wireType.Contains("double", StringComparison.OrdinalIgnoreCase)) return "float64";
+            if (wireType.Contains("double", StringComparison.OrdinalIgnoreCase)
+                || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)) return "float64";
             if (wireType.Contains("pose", StringComparison.OrdinalIgnoreCase)) return "int64";
             return "int64";
         }

@@ -11,6 +11,9 @@ namespace dalnebex.Connect.Protocols.CtrlXDataLayer;
 /// ctrlX CORE Data Layer over its REST API: login at the identity manager, one named SSE
 /// subscription per chunk of at most <see cref="CtrlXDataLayerSettings.MaxSubscriptionNodes"/> read
 /// nodes, REST writes of the pending values, token refresh before expiry and re-login on a 401.
+/// Each read node is read once over REST on connect (its first value; a node the controller does not
+/// know becomes a signal issue and stays out of the subscription); signals with <c>pollValue</c> (or
+/// without <c>subscribeValue</c>) are read over REST every <c>pollCycleMs</c> instead of subscribed.
 /// </summary>
 public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
 {
@@ -21,13 +24,16 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
     private readonly ILogger<CtrlXDataLayerWorker> _logger;
     private readonly TokenRefreshSchedule _tokenSchedule = new();
 
-    private sealed record ReadSignal(string Name, string WireType);
+    private sealed record ReadSignal(string Name, string WireType, bool Poll, int PollCycleMs);
     private sealed record WriteSignal(string Node, string WireType, string DlType);
 
     private readonly Dictionary<string, ReadSignal> _readByNode = new(StringComparer.Ordinal);
     private readonly Dictionary<string, WriteSignal> _writeByName = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, object> _pendingWrites = new(StringComparer.Ordinal);
     private readonly List<CtrlXSseSubscription> _subscriptions = new();
+    private readonly ConcurrentDictionary<string, SignalIssue> _runtimeIssues = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, DateTime> _nextPoll = new(StringComparer.Ordinal);
+    private List<SignalIssue> _configIssues = new();
 
     private CtrlXDataLayerClient? _client;
     private HttpClient? _streamHttp;
@@ -55,6 +61,9 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
     protected override int ReconnectDelaySec =>
         Math.Min(Math.Max(1, _config.ReconnectDelaySec) << Math.Min(_failures, 4), 300);
 
+    /// <summary>Login plus one REST read per read node.</summary>
+    protected override TimeSpan ConnectTimeout => TimeSpan.FromSeconds(30);
+
     public override object? StatusDetails => _config.CtrlXDataLayer is { } s
         ? new { address = s.Address, port = s.Port, reads = _readByNode.Count, writes = _writeByName.Count, subscriptions = _subscriptions.Count }
         : null;
@@ -81,6 +90,7 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
         await LoginAsync(ct).ConfigureAwait(false);
 
         CompileSignals();
+        await ReadInitialAsync(ct).ConfigureAwait(false);
         StartStreams();
         _connectedSince = DateTime.UtcNow;
         ClearFault();
@@ -101,12 +111,15 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
         _readByNode.Clear();
         _writeByName.Clear();
         _pendingWrites.Clear();
+        _runtimeIssues.Clear();
+        _nextPoll.Clear();
         ClearStoreSubscriptions();
         var issues = new List<SignalIssue>();
         foreach (var sig in _config.Signals)
         {
             if (string.IsNullOrWhiteSpace(sig.Name)) continue;
-            var wireType = SignalDirection.ResolveOpaqueAddress(sig.Type, sig.DataType);
+            // A Data Layer type (float64, bool8, …) names its family for the store's wire type.
+            var wireType = SignalDirection.ResolveOpaqueAddress(sig.Type, KindOf(sig.DataType ?? "") ?? sig.DataType ?? "");
             _store.Register(sig.Name, wireType, SignalValues.Default(wireType));
             var node = sig.ProtocolAddress?.Trim().TrimStart('/') ?? "";
             if (node.Length == 0)
@@ -130,11 +143,53 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
             }
             else
             {
-                _readByNode[node] = new ReadSignal(sig.Name, wireType);
+                _readByNode[node] = new ReadSignal(sig.Name, wireType, sig.PollValue || !sig.SubscribeValue,
+                    sig.PollCycleMs > 0 ? sig.PollCycleMs : Math.Max(10, _config.UpdateCycleMs));
             }
         }
-        SetSignalIssues(issues);
+        _configIssues = issues;
+        PublishIssues();
+        SetBoundReadTags(_readByNode.Count);
+        SetProgressIsPeriodic(false);
     }
+
+    private void PublishIssues() =>
+        SetSignalIssues(_configIssues.Concat(_runtimeIssues.Values.OrderBy(i => i.Signal, StringComparer.Ordinal)).ToList());
+
+    /// <summary>Reads every read node once over REST. A node the controller answers with an error (unknown
+    /// path, not readable) becomes a signal issue and is dropped from this connection's reads.</summary>
+    private async Task ReadInitialAsync(CancellationToken ct)
+    {
+        var failed = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+        await Parallel.ForEachAsync(_readByNode.Keys.ToList(), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct },
+            async (node, token) =>
+            {
+                try
+                {
+                    var (_, value) = await _client!.ReadNodeAsync(_baseUrl, node, token).ConfigureAwait(false);
+                    Deliver(node, value);
+                }
+                catch (Exception ex) when (IsRefusal(ex))
+                {
+                    failed[node] = ex.Message;
+                }
+            }).ConfigureAwait(false);
+        foreach (var (node, message) in failed)
+        {
+            var signal = _readByNode[node];
+            _readByNode.Remove(node);
+            _runtimeIssues[signal.Name] = new SignalIssue(signal.Name, SignalIssueKind.AddressInvalid, message);
+        }
+        if (!failed.IsEmpty)
+        {
+            PublishIssues();
+            SetBoundReadTags(_readByNode.Count);
+        }
+    }
+
+    /// <summary>An answer of the controller (an HTTP status other than 401) rather than a lost connection.</summary>
+    private static bool IsRefusal(Exception ex) =>
+        ex is not (CtrlXAuthExpiredException or HttpRequestException or OperationCanceledException or TimeoutException);
 
     private void StartStreams()
     {
@@ -145,7 +200,7 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
         _streamHttp = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         _streamCts = new CancellationTokenSource();
 
-        var nodes = _readByNode.Keys.OrderBy(n => n, StringComparer.Ordinal).ToList();
+        var nodes = _readByNode.Where(r => !r.Value.Poll).Select(r => r.Key).OrderBy(n => n, StringComparer.Ordinal).ToList();
         if (nodes.Count == 0) return;
         var generation = Interlocked.Increment(ref _generationCounter);
         var chunks = CtrlXSubscriptionBody.Chunk(nodes, s.MaxSubscriptionNodes);
@@ -155,7 +210,8 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
             _subscriptions.Add(subscription);
             var id = CtrlXSubscriptionBody.SubscriptionId(_config.Id, generation, i);
             var chunk = chunks[i];
-            var token = _streamCts.Token;
+            var streams = _streamCts;
+            var token = streams.Token;
             _streams.Add(Task.Run(async () =>
             {
                 try
@@ -168,8 +224,9 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
                 catch (Exception ex)
                 {
                     // A 401 (CtrlXAuthExpiredException) or a dead stream: ProcessAsync rethrows it and the
-                    // worker reconnects, logging in afresh.
+                    // worker reconnects, logging in afresh; the other streams of this connection end with it.
                     Fault(ex);
+                    try { streams.Cancel(); } catch (ObjectDisposedException) { }
                 }
             }));
         }
@@ -177,11 +234,17 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
 
     private void OnUpdate(CtrlXSseParser.NodeUpdate update)
     {
-        var node = update.Node.TrimStart('/');
+        Deliver(update.Node.TrimStart('/'), update.Value);
+    }
+
+    private void Deliver(string node, object? value)
+    {
         if (!_readByNode.TryGetValue(node, out var signal)) return;
         try
         {
-            _store.Set(signal.Name, SignalValues.Coerce(update.Value, signal.WireType));
+            _store.Set(signal.Name, SignalValues.Coerce(value, signal.WireType));
+            MarkTagValid(node);
+            ReportReadProgress();
         }
         catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
         {
@@ -203,14 +266,39 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
             // The streams carry the token they were opened with: refresh, then rebuild them.
             _tokenSchedule.Disarm();
             await StopStreamsAsync().ConfigureAwait(false);
+            await _client!.LogoutAsync(_baseUrl, ct).ConfigureAwait(false);   // frees the old session slot
             await LoginAsync(ct).ConfigureAwait(false);
             StartStreams();
             _logger.LogDebug("{Worker}: token refreshed", WorkerName);
         }
 
         await FlushWritesAsync(ct).ConfigureAwait(false);
+        await PollAsync(ct).ConfigureAwait(false);
         await Task.Delay(Math.Max(10, Math.Min(_config.UpdateCycleMs, (int)TokenRefreshSchedule.CheckInterval.TotalMilliseconds)), ct)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>REST reads of the polled nodes whose cycle is due.</summary>
+    private async Task PollAsync(CancellationToken ct)
+    {
+        if (_client == null) return;
+        var now = DateTime.UtcNow;
+        foreach (var (node, signal) in _readByNode)
+        {
+            if (!signal.Poll || (_nextPoll.TryGetValue(node, out var due) && due > now)) continue;
+            _nextPoll[node] = now.AddMilliseconds(signal.PollCycleMs);
+            try
+            {
+                var (_, value) = await _client.ReadNodeAsync(_baseUrl, node, ct).ConfigureAwait(false);
+                Deliver(node, value);
+                if (_runtimeIssues.TryRemove(signal.Name, out _)) PublishIssues();
+            }
+            catch (Exception ex) when (IsRefusal(ex))
+            {
+                _runtimeIssues[signal.Name] = new SignalIssue(signal.Name, SignalIssueKind.ReadError, ex.Message);
+                PublishIssues();
+            }
+        }
     }
 
     private async Task FlushWritesAsync(CancellationToken ct)
@@ -232,16 +320,21 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
             if (!_pendingWrites.TryRemove(name, out var value) || !_writeByName.TryGetValue(name, out var target)) continue;
             try
             {
-                await _client.WriteNodeAsync(_baseUrl, target.Node, target.DlType, value, ct).ConfigureAwait(false);
+                using (BeginWriteOperation())
+                    await _client.WriteNodeAsync(_baseUrl, target.Node, target.DlType, value, ct).ConfigureAwait(false);
+                if (_runtimeIssues.TryRemove(name, out _)) PublishIssues();
             }
             catch (CtrlXAuthExpiredException)
             {
                 _pendingWrites.TryAdd(name, value);   // keep the newest value for after the re-login
                 throw;
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (IsRefusal(ex))
             {
+                // The controller refused this value (unknown node, type mismatch, read-only): the link is fine.
                 ReportWriteFailure(name);
+                _runtimeIssues[name] = new SignalIssue(name, SignalIssueKind.WriteError, ex.Message);
+                PublishIssues();
                 _logger.LogWarning("{Worker}: write {Node} failed: {Message}", WorkerName, target.Node, ex.Message);
             }
         }
@@ -320,7 +413,7 @@ public sealed class CtrlXDataLayerWorker : WorkerBase, IDiscoveryCapable
             if (path.Length == 0) continue;
             string type;
             try { (type, _) = await client.ReadNodeAsync(baseUrl, path, ct).ConfigureAwait(false); }
-            catch (HttpRequestException) { continue; }   // not readable (a method or a folder without children)
+            catch (Exception ex) when (IsRefusal(ex)) { continue; }   // not readable (a method or a folder without children)
             var kind = KindOf(type);
             if (kind == null) continue;
             result.Add(new DiscoveredSignal

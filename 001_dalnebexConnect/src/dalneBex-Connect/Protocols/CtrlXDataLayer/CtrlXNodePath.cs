@@ -49,7 +49,7 @@ public static class CtrlXNodePath
         $"{baseUrl}{ApiBase}/events/stateless/nodes/{string.Join(',', nodes.Select(EncodePath))}?publishInterval={publishIntervalMs}";
 
     public static string AuthTokenUrl(string baseUrl) =>
-        $"{baseUrl}{ApiBase}/auth/getToken";
+        $"{baseUrl}/identity-manager/api/v2/auth/token";
 }
 
 /// <summary>Pure SSE parsing for the event stream.</summary>
