@@ -493,7 +493,7 @@ public sealed class FmiWorker : WorkerBase, IDiscoveryCapable
             int rc = variable.Type switch
             {
                 "REAL" => _native.SetStartReal(_master, _fmuIndex, vr, double.Parse(value, CultureInfo.InvariantCulture)),
-                "SINT" or "DINT" => _native.SetStartInt(_master, _fmuIndex, vr, int.Parse(value, CultureInfo.InvariantCulture)),
+                "SINT" or "DINT" or FmuVariableType.Enumeration => _native.SetStartInt(_master, _fmuIndex, vr, int.Parse(value, CultureInfo.InvariantCulture)),
                 "BOOL" => _native.SetStartBool(_master, _fmuIndex, vr, value == "true"),
                 _ => _native.SetStartString(_master, _fmuIndex, vr, value),
             };

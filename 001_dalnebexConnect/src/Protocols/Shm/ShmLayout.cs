@@ -164,7 +164,7 @@ internal sealed class ShmLayout
     internal static ShmType TypeFromWire(string wireType)
     {
         if (wireType.Contains("BOOL", StringComparison.OrdinalIgnoreCase)) return ShmType.Bool;
-        if (wireType.Contains("REAL", StringComparison.OrdinalIgnoreCase)) return ShmType.Real;
+        if (wireType.Contains("REAL", StringComparison.OrdinalIgnoreCase) || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)) return ShmType.Real;
         return ShmType.DInt;
     }
 

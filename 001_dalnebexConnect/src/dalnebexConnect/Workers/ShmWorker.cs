@@ -44,7 +44,7 @@ public sealed class ShmWorker : WorkerBase
         _logger = logger;
     }
 
-    public override string WorkerName => "ShmWorker[" + _config.Id;
+    public override string WorkerName => "ShmWorker[" + _config.Id + "]";
 
     /// <summary>True only when allowed AND the dalnebex sim owns the web-write seat (sim
     /// priority). Outputs are read freely; inputs are written ONLY under this gate.</summary>
@@ -78,7 +78,7 @@ public sealed class ShmWorker : WorkerBase
             if (!createdNew && !TryAcquire(_mutex, TimeSpan.FromSeconds(5)))
                 throw new Exception("Mutex " + layout.MutexName + " is locked by somebody else");
 
-            _file = MemoryMappedFile.CreateOrOpen(mmfName, layout.TotalSize);
+            _file = OpenMap(mmfName, layout.TotalSize);
             _accessor = _file.CreateViewAccessor();
             layout.WriteHeader(_accessor, (uint)Math.Max(1, _config.UpdateCycleMs));
             _mutex.ReleaseMutex();
@@ -105,6 +105,9 @@ public sealed class ShmWorker : WorkerBase
     /// <summary>Test seam: number of queued (not-yet-flushed) foreign writes.</summary>
     internal int PendingWriteCount => _pendingWrites.Count;
 
+    /// <summary>Opens the named map (named maps exist only on Windows); a test hands a map it created.</summary>
+    internal Func<string, long, MemoryMappedFile> OpenMap { get; set; } = (name, size) => MemoryMappedFile.CreateOrOpen(name, size);
+
     private ShmLayout CompileSignals(SharedMemorySettings settings, string mmfName)
     {
         _readEntries.Clear();
@@ -125,7 +128,7 @@ public sealed class ShmWorker : WorkerBase
             var type = ShmLayout.TypeFromDataType(s.DataType) ?? ShmLayout.TypeFromWire(wire);
             var key = string.IsNullOrWhiteSpace(s.ProtocolAddress) ? s.Name : s.ProtocolAddress.Trim();
             if (string.IsNullOrEmpty(key) || !seen.Add(key)) continue;                // explicit duplicate key -> skip
-            var isInput = wire.Contains("INPUT", StringComparison.OrdinalIgnoreCase); // foreign -> dalnebex
+            var isInput = SignalDirection.IsInput(wire);                               // dalnebex -> foreign (PLC input)
             signals.Add((key, type, isInput));
             bindings.Add(new Binding(s.Name, wire, isInput));
             _store.Register(s.Name, wire, SignalValues.Default(wire));

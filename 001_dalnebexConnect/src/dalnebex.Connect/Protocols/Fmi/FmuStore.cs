@@ -373,7 +373,8 @@ namespace dalnebex.Connect.Protocols.Fmi
                 {
                     return Invalid("FMU_NO_CO_SIMULATION", "The FMU has no CoSimulation element.");
                 }
-                if (!seenNames.Contains("binaries/" + entryPoint + ".dll"))
+                if (!seenNames.Contains("binaries/" + entryPoint + ".dll") && !seenNames.Any(n => n.StartsWith("binaries/", StringComparison.Ordinal)
+                        && (n.EndsWith("/" + entryPoint + ".dll", StringComparison.Ordinal) || n.EndsWith("/" + entryPoint + ".so", StringComparison.Ordinal) || n.EndsWith("/" + entryPoint + ".dylib", StringComparison.Ordinal))))
                 {
                     return Invalid("FMU_NO_BINARY", $"The FMU declares entry point '{entryPoint}' but ships no binary for this platform.");
                 }
@@ -386,12 +387,12 @@ namespace dalnebex.Connect.Protocols.Fmi
 
                 var meta = new FmuMeta(
                     sha,
-                    guid,
                     (string)root.Attribute("modelName") ?? "",
+                    guid,
                     fmiVersion,
                     entryPoint,
-                    (string)root.Attribute("description"),
                     (string)root.Attribute("generationTool"),
+                    (string)root.Attribute("generationDateAndTime"),
                     byteLength,
                     ParseVariables(root),
                     null,
@@ -412,17 +413,19 @@ namespace dalnebex.Connect.Protocols.Fmi
             // Declared interpretations (TypeDefinitions). References are resolved
             // once here so per-variable lookup is a map hit.
             var declaredTypes = new Dictionary<string, XElement>(StringComparer.Ordinal);
-            foreach (var el in root.Element("TypeDefinitions")?.Elements("SimpleType") ?? Enumerable.Empty<XElement>())
+            foreach (var el in root.Element("TypeDefinitions")?.Elements() ?? Enumerable.Empty<XElement>())
             {
                 var typeName = (string)el.Attribute("name");
-                var first = el.Elements().FirstOrDefault();
+                // FMI 3.0: <EnumerationType name=..>; FMI 2.0: <SimpleType name=..><Enumeration>.
+                var first = el.Name.LocalName == "SimpleType" ? el.Elements().FirstOrDefault() : el;
                 if (!string.IsNullOrEmpty(typeName) && first != null)
                 {
                     declaredTypes.TryAdd(typeName, first);
                 }
             }
 
-            foreach (var element in model.Elements("ScalarVariable"))
+            // FMI 3.0 declares each variable as its type element (<Float64 .../>); the FMI 2.0 layout wraps it in <ScalarVariable>.
+            foreach (var element in model.Elements())
             {
                 var name = (string)element.Attribute("name");
                 uint vr;
@@ -430,11 +433,15 @@ namespace dalnebex.Connect.Protocols.Fmi
                 {
                     continue;
                 }
-                var typeElement = element.Elements().FirstOrDefault(e =>
+                var typeElement = (element.Name.LocalName == "ScalarVariable" ? element.Elements() : new[] { element }).FirstOrDefault(e =>
                 {
                     var t = e.Name.LocalName;
-                    return t == "Float32" || t == "Float64" || t == "Int32" || t == "Boolean" || t == "Enumeration";
+                    return t == "Float32" || t == "Float64" || t == "Int32" || t == "Int64" || t == "Boolean" || t == "String" || t == "Enumeration";
                 });
+                if (typeElement == null && element.Name.LocalName != "ScalarVariable")
+                {
+                    continue;
+                }
                 var typeName = typeElement?.Name.LocalName ?? "Float32";
                 var declaredName = (string)typeElement?.Attribute("declaredType");
                 XElement declared = declaredName != null && declaredTypes.TryGetValue(declaredName, out var found) ? found : null;
@@ -444,7 +451,7 @@ namespace dalnebex.Connect.Protocols.Fmi
                     ((string)typeElement?.Attribute(attribute)) ?? (string)declared?.Attribute(attribute);
 
                 List<FmuEnumItem> items = null;
-                if (typeName == "Enumeration" && declared != null && declared.Name?.LocalName == "Enumeration")
+                if (typeName == "Enumeration" && declared != null && declared.Name?.LocalName is "Enumeration" or "EnumerationType")
                 {
                     items = new List<FmuEnumItem>();
                     foreach (var item in declared.Elements("Item"))
@@ -463,7 +470,7 @@ namespace dalnebex.Connect.Protocols.Fmi
                     (string)element.Attribute("causality") ?? "local",
                     (string)element.Attribute("variability") ?? "continuous",
                     FmiVariableMap.CanonicalDataType(typeName) ?? typeName.ToUpperInvariant(),
-                    (string)typeElement?.Attribute("start"),
+                    (string)typeElement?.Attribute("start") ?? (string)typeElement?.Element("Start")?.Attribute("value"),
                     Attr("unit"),
                     (string)element.Attribute("description"),
                     (string)element.Attribute("initial"),

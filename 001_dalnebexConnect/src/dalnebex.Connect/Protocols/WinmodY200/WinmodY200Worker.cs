@@ -96,6 +96,10 @@ public sealed class WinmodY200Worker : WorkerBase, IDiscoveryCapable
 		_logger = logger;
 	}
 	public override string WorkerName => nameof(WinmodY200Worker) + ">" + _config.Id;
+
+	// Seam beneath the OS call: named memory-mapped files exist only on Windows; tests hand in a map they create.
+	internal Func<string, MemoryMappedFile> OpenSegment { get; set; } =
+		name => MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.ReadWrite);
 	public string InterfaceId => _config.Id;
 
 	internal static string ResolveMutexName(WinmodY200Settings settings) =>
@@ -124,7 +128,11 @@ public sealed class WinmodY200Worker : WorkerBase, IDiscoveryCapable
 		
 		CompileSignals();
 		
-		try { _file = MemoryMappedFile.OpenExisting(mmfName, MemoryMappedFileRights.ReadWrite); }
+		try { _file = OpenSegment(mmfName); }
+		catch (PlatformNotSupportedException ex)
+		{
+			throw new Exception($"shared-memory segment '{mmfName}': named shared memory is available on Windows only", ex);
+		}
 		catch (FileNotFoundException ex)
 		{
 			throw new Exception($"shared-memory segment '{mmfName}' not found - ctrlX app not built against " +

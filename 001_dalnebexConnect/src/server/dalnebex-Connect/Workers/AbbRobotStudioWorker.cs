@@ -37,6 +37,9 @@ public sealed class AbbRobotStudioWorker : WorkerBase
         _logger = logger;
     }
 
+    /// <summary>Opens the named map (Windows-only in .NET); tests hand in a map they created.</summary>
+    internal Func<string, long, MemoryMappedFile> OpenMap { get; set; } = (name, size) => MemoryMappedFile.CreateOrOpen(name, size);
+
     protected override int ReconnectDelaySec => _config.ReconnectDelaySec;
     public override string WorkerName => "abbrobotstudio:" + _config.Id;
 
@@ -63,7 +66,7 @@ public sealed class AbbRobotStudioWorker : WorkerBase
             if (!createdOwnership && !TryAcquire(_mutex, TimeSpan.FromSeconds(5)))
                 throw new Exception($"Mutex '{layout.MutexName}' is owned by another process — is another interface already connected to this ABB app?");
 
-            _file = MemoryMappedFile.CreateOrOpen(settings.SharedMemoryName, layout.TotalSize);
+            _file = OpenMap(settings.SharedMemoryName, layout.TotalSize);
             _accessor = _file.CreateViewAccessor();
             layout.WriteHeader(_accessor, (uint)Math.Max(1, _config.UpdateCycleMs));
             _mutex.ReleaseMutex();
@@ -121,7 +124,7 @@ public sealed class AbbRobotStudioWorker : WorkerBase
             }
 
             string memberName = string.IsNullOrWhiteSpace(s.ProtocolAddress) ? s.Name : s.ProtocolAddress.Trim();
-            bool isInput = typeStr.Contains(SignalDirection.In, StringComparison.OrdinalIgnoreCase);
+            bool isInput = SignalDirection.IsInput(typeStr);
             signals.Add((memberName, kind.Value, isInput));
             storeNames.Add((s.Name, typeStr));
             _store.Register(s.Name, typeStr, SignalValues.Default(typeStr), logChange: false);
@@ -152,14 +155,14 @@ public sealed class AbbRobotStudioWorker : WorkerBase
     private static string KindName(string? dataType) => dataType?.Trim().ToUpperInvariant() switch
     {
         SignalValues.KindBool => SignalValues.KindBool,
-        SignalValues.Int or SignalValues.Dint or SignalValues.Uint => SignalValues.KindReal,
-        _ => SignalValues.Int,
+        SignalValues.Int or SignalValues.Dint or SignalValues.Uint => SignalValues.Int,
+        _ => SignalValues.KindReal,
     };
 
     private static AbbShmLayout.SignalKind? KindOf(string type)
     {
         if (type.Contains(SignalValues.KindBool, StringComparison.OrdinalIgnoreCase)) return AbbShmLayout.SignalKind.Bool;
-        if (type.Contains(SignalValues.KindReal, StringComparison.OrdinalIgnoreCase)) return AbbShmLayout.SignalKind.Real;
+        if (type.Contains(SignalValues.KindReal, StringComparison.OrdinalIgnoreCase) || type.Contains(SignalDirection.Number, StringComparison.OrdinalIgnoreCase)) return AbbShmLayout.SignalKind.Real;
         if (type.Contains(SignalValues.Int, StringComparison.OrdinalIgnoreCase)) return AbbShmLayout.SignalKind.Int;
         return null;
     }

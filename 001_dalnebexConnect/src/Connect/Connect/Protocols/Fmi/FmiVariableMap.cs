@@ -13,7 +13,7 @@ namespace dalnebex.Connect.Protocols.Fmi
     {
         /// <summary>
         /// Maps one model-description variable. <paramref name="isInput"/> reports the direction
-        /// (parameter or discrete output => true; input or structural parameter => false).
+        /// (input or parameter => true, written into the FMU; output or structural parameter => false, read from it).
         /// Returns false with a <paramref name="reason"/> for unsupported types / causality.
         /// </summary>
         public static bool TryMap(FmuVariable variable, out string wireType, out string dataType, out bool isInput, out string reason)
@@ -26,22 +26,15 @@ namespace dalnebex.Connect.Protocols.Fmi
             switch (variable.Causality)
             {
                 case FmuCausality.Input:
-                    break;
                 case FmuCausality.Parameter:
                     isInput = true;
                     break;
                 case FmuCausality.StructuralParameter:
-                    break;
                 case FmuCausality.Output:
-                default:
-                    if (variable.Causality == FmuCausality.Output && variable.Variability == FmuVariability.Discrete)
-                        isInput = true;
-                    else
-                    {
-                        reason = variable.Causality == FmuCausality.Output ? "non-discrete output variability '" + variable.Variability + "'" : "causality '" + variable.Causality + "'";
-                        return false;
-                    }
                     break;
+                default:
+                    reason = "causality '" + variable.Causality + "'";
+                    return false;
             }
 
             string suffix;
@@ -96,7 +89,9 @@ namespace dalnebex.Connect.Protocols.Fmi
                     && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i))
                     return i;
             }
-            return SignalValues.Default(wireType);
+            // SignalValues.Default does not know the _BL/_FL/_DI suffixes.
+            return wireType.EndsWith(SignalSuffixes.Bool, StringComparison.Ordinal) ? false
+                : wireType.EndsWith(SignalSuffixes.Float, StringComparison.Ordinal) ? 0f : SignalValues.Default(wireType);
         }
     }
 }

@@ -78,7 +78,7 @@ public static class Y200SignalTable
             char area = char.ToUpperInvariant(m.Groups["area"].Value[0]);
             bool isInput = area is 'E' or 'I';
             string sub = m.Groups["sub"].Success ? m.Groups["sub"].Value.ToUpperInvariant() : "";
-            bool hasBit = m.Groups["bit"].Success || sub == "X";
+            bool hasBit = m.Groups["bit"].Success || sub == "X" || (sub.Length == 0 && m.Groups["db"].Success); // "E0.3": byte.bit
             string kind;
             if (hasBit)
             {

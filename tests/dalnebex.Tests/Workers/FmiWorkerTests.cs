@@ -1,0 +1,361 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using dalnebex.Connect.Config;
+using dalnebex.Connect.Core;
+using dalnebex.Connect.Protocols.Fmi;
+using dalnebex.Connect.Workers;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace dalnebex.Tests.Workers;
+
+/// <summary>
+/// The FMI worker: an FMI 3.0 FMU built here, imported into the FMU store, run through the co-simulation
+/// master stand-in (<see cref="FmiCoSimStandIn"/>) with a test clock.
+/// </summary>
+public class FmiWorkerTests : IDisposable
+{
+    private const string ModelDescription = """
+        <?xml version="1.0" encoding="UTF-8"?>
+        <fmiModelDescription fmiVersion="3.0" modelName="Tank" instantiationToken="{7d1c-tank}" description="a tank"
+            generationTool="TestGen 1.0" generationDateAndTime="2026-01-02T03:04:05Z">
+          <CoSimulation modelIdentifier="tank"/>
+          <TypeDefinitions>
+            <EnumerationType name="Mode"><Item name="Off" value="1"/><Item name="On" value="2"/></EnumerationType>
+          </TypeDefinitions>
+          <ModelVariables>
+            <Float64 name="u" valueReference="0" causality="input" start="2" unit="m3/s" description="inflow" min="0" max="10"/>
+            <Float64 name="y" valueReference="1" causality="output" variability="continuous" initial="exact" start="0"/>
+            <Int32 name="k" valueReference="2" causality="parameter" variability="fixed" start="3"/>
+            <Int32 name="count" valueReference="3" causality="output" variability="discrete" start="0"/>
+            <Boolean name="on" valueReference="4" causality="input" start="false"/>
+            <Boolean name="full" valueReference="5" causality="output" variability="discrete" start="false"/>
+            <String name="label" valueReference="6" causality="parameter" variability="fixed"><Start value="tank-1"/></String>
+            <Enumeration name="mode" valueReference="7" causality="parameter" variability="fixed" declaredType="Mode" start="1"/>
+            <Float64 name="h" valueReference="8" causality="local" start="0"/>
+            <Float64 name="yAlias" valueReference="1" causality="output" start="0"/>
+          </ModelVariables>
+        </fmiModelDescription>
+        """;
+
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "fmi-test-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>An FMU package: modelDescription.xml plus a binary under binaries/&lt;platform&gt;/.</summary>
+    private static byte[] BuildFmu(string modelDescription)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("modelDescription.xml").Open(), new UTF8Encoding(false)))
+                w.Write(modelDescription);
+            using (var b = zip.CreateEntry("binaries/x86_64-linux/tank.so").Open())
+                b.Write("\u007fELF"u8);
+        }
+        return ms.ToArray();
+    }
+
+    private async Task<(FmuStore Store, string Sha, FmuImportResult Result)> ImportAsync(string modelDescription = ModelDescription, bool trust = true)
+    {
+        var fmu = BuildFmu(modelDescription);
+        string sha = Convert.ToHexString(SHA256.HashData(fmu)).ToLowerInvariant();
+        var store = new FmuStore(_dir, new FmuOptions(), NullLogger<FmuStore>.Instance);
+        var result = await store.ImportAsync(new MemoryStream(fmu), sha, long.MaxValue, CancellationToken.None);
+        if (trust) await store.SetTrustedAsync(sha, "test");
+        return (store, sha, result);
+    }
+
+    private static InterfaceConfig Interface(string sha, string signals, string overrides = "", bool allow = true) =>
+        JsonConvert.DeserializeObject<InterfaceConfig>($$"""
+            {
+              "id": "fmi1", "type": "FMI", "updateCycleMs": 10, "reconnectDelaySec": 1, "allowWebToPlc": {{(allow ? "true" : "false")}},
+              "fmi": { "fmuSha256": "{{sha}}", "stepSize": 0.01 {{(overrides == "" ? "" : ", \"startOverrides\": {" + overrides + "}")}} },
+              "signals": [ {{signals}} ]
+            }
+            """, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace })!;
+
+    private static string Signal(string name, string address) => $$"""{ "name": "{{name}}", "protocolAddress": "{{address}}" }""";
+
+    private static readonly string AllSignals = string.Join(",",
+        Signal("inflow", "u"), Signal("level", "1"), Signal("gain", "k"), Signal("count", "count"),
+        Signal("on", "on"), Signal("full", "full"), Signal("label", "label"), Signal("mode", "mode"));
+
+    /// <summary>The tank: level integrates the inflow, count adds the gain each step, full follows on.</summary>
+    private static FmiCoSimStandIn Master() => new()
+    {
+        StepRule = (m, dt) =>
+        {
+            m["y"] = (double)m["y"] + (double)m["u"] * dt;
+            m["count"] = (int)m["count"] + (int)m["k"];
+            m["full"] = (bool)m["on"];
+        },
+    };
+
+    private sealed class TestClock { public double Now; }
+
+    /// <summary>As WorkerManager.CreateWorker builds it, with the master stand-in and a test clock.</summary>
+    private static (FmiWorker Worker, SignalStore Store, TestClock Clock) Create(InterfaceConfig config, FmuStore fmus, IFmiNative native)
+    {
+        var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
+        var clock = new TestClock();
+        var worker = new FmiWorker(config, store, fmus, NullLogger<FmiWorker>.Instance, native) { WriteSeatGate = () => true };
+        worker.Clock = () => clock.Now;
+        return (worker, store, clock);
+    }
+
+    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 8000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) Assert.Fail("timed out waiting for " + what);
+            await Task.Delay(5);
+        }
+    }
+
+    [Fact]
+    public async Task Import_reads_the_FMI3_model_description_into_metadata_and_variables()
+    {
+        var (store, sha, result) = await ImportAsync();
+
+        Assert.Equal(FmuImportStatus.Created, result.Status);
+        var meta = store.GetMeta(sha)!;
+        Assert.Equal(("Tank", "{7d1c-tank}", "tank"), (meta.ModelName, meta.Guid, meta.ModelIdentifier));
+        Assert.Equal(("TestGen 1.0", "2026-01-02T03:04:05Z"), (meta.GenerationTool, meta.GenerationDateAndTime));
+        Assert.NotNull(store.GetExtractedDirectory(sha));
+
+        var u = meta.Variables.Single(v => v.Name == "u");
+        Assert.Equal(("REAL", "2", "m3/s", "inflow", 0.0, 10.0), (u.Type, u.Start, u.Unit, u.Description, u.Min, u.Max));
+        Assert.Equal("exact", meta.Variables.Single(v => v.Name == "y").Initial);
+        Assert.Equal(("STRING", "tank-1"), (meta.Variables.Single(v => v.Name == "label").Type, meta.Variables.Single(v => v.Name == "label").Start));
+        var mode = meta.Variables.Single(v => v.Name == "mode");
+        Assert.Equal(("ENUMERATION", "Mode"), (mode.Type, mode.DeclaredType));
+        Assert.Equal([1, 2], mode.EnumItems!.Select(i => i.Value));
+        Assert.Equal(10, meta.Variables.Count);
+
+        // Another FMI version, or no binary for the entry point, is refused.
+        var (_, _, v2) = await ImportAsync(ModelDescription.Replace("fmiVersion=\"3.0\"", "fmiVersion=\"2.0\""));
+        Assert.Equal(("FMU_UNSUPPORTED_VERSION", FmuImportStatus.Invalid), (v2.Reason, v2.Status));
+        var (_, _, noBin) = await ImportAsync(ModelDescription.Replace("modelIdentifier=\"tank\"", "modelIdentifier=\"pump\""));
+        Assert.Equal("FMU_NO_BINARY", noBin.Reason);
+    }
+
+    [Fact]
+    public void Variable_map_and_start_override_rules()
+    {
+        FmuVariable V(string causality, string type, string variability = "continuous", string? start = null) =>
+            new("x", 1, causality, variability, type, start!, "", "");
+
+        // Inputs and parameters are written into the FMU, outputs and structural parameters read from it.
+        Assert.True(FmiVariableMap.TryMap(V("input", "REAL"), out var wire, out var dt, out var isIn, out _));
+        Assert.Equal(("Input_FL", "REAL", true), (wire, dt, isIn));
+        Assert.True(FmiVariableMap.TryMap(V("output", "ENUMERATION"), out wire, out dt, out isIn, out _));
+        Assert.Equal(("Signal_DI", "SINT", false), (wire, dt, isIn));
+        Assert.True(FmiVariableMap.TryMap(V("parameter", "STRING"), out wire, out _, out isIn, out _));
+        Assert.Equal(("Input_SD", true), (wire, isIn));
+        Assert.False(FmiVariableMap.TryMap(V("local", "REAL"), out _, out _, out _, out var reason));
+        Assert.Contains("local", reason);
+        Assert.False(FmiVariableMap.TryMap(V("input", "BINARY"), out _, out _, out _, out _));
+
+        // Start values take the wire's CLR type; an absent start is the wire's typed default.
+        Assert.Equal(2.5f, FmiVariableMap.StartValue("Signal_FL", "2.5"));
+        Assert.Equal(0f, FmiVariableMap.StartValue("Signal_FL", null!));
+        Assert.Equal(false, FmiVariableMap.StartValue("Input_BL", null!));
+        Assert.Equal(true, FmiVariableMap.StartValue("Input_BL", "1"));
+        Assert.Equal(7, FmiVariableMap.StartValue("Input_DI", " 7 "));
+
+        // Overrides: parameters and outputs only, never constants; values normalized per type.
+        Assert.True(FmiStartOverrideRules.IsAllowed(V("parameter", "REAL"), out _));
+        Assert.False(FmiStartOverrideRules.IsAllowed(V("input", "REAL"), out _));
+        Assert.False(FmiStartOverrideRules.IsAllowed(V("parameter", "REAL", "constant"), out _));
+        Assert.True(FmiStartOverrideRules.TryNormalize(V("parameter", "REAL"), "1.50", out var c, out _));
+        Assert.Equal("1.5", c);
+        Assert.False(FmiStartOverrideRules.TryNormalize(V("parameter", "BOOL"), "1", out _, out _));
+        var mode = new FmuVariable("m", 7, "parameter", "fixed", "ENUMERATION", "1", "", "", EnumItems: [new("Off", 1), new("On", 2)]);
+        Assert.True(FmiStartOverrideRules.TryNormalize(mode, "2", out _, out _));
+        Assert.False(FmiStartOverrideRules.TryNormalize(mode, "3", out _, out _));
+        Assert.Equal(1.5f, FmiStartOverrideRules.StoreValue("Input_FL", "1.5"));
+    }
+
+    [Fact]
+    public async Task Steps_in_real_time_and_outputs_arrive_in_the_store()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var native = Master();
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
+        await worker.ConnectForTestAsync();
+        try
+        {
+            // Start values are in the store under the configured names and wire types before any step.
+            Assert.Equal(("Input_FL", 2f), (store.GetType("inflow"), store.Get("inflow")));
+            Assert.Equal(("Signal_FL", "Input_SD", "tank-1"), (store.GetType("level"), store.GetType("label"), store.Get("label")));
+            Assert.Equal(0, await worker.StepCycleForTestAsync());
+
+            clock.Now = 0.05; // 50 ms of wall clock: five 10 ms steps
+            Assert.Equal(5, await worker.StepCycleForTestAsync());
+            Assert.Equal(0.1f, (float)store.Get("level"), 5);
+            Assert.Equal(15, store.Get("count"));
+            Assert.Equal(false, store.Get("full"));
+            Assert.Equal(0.05, worker.SimStateForTest.Time, 9);
+
+            clock.Now = 10; // a long stall: at most 50 catch-up steps, the rest skipped
+            Assert.Equal(FmiWorker.MaxCatchUpSteps, await worker.StepCycleForTestAsync());
+            Assert.Equal(55, worker.SimStateForTest.Steps);
+            clock.Now = 10.01;
+            Assert.Equal(1, await worker.StepCycleForTestAsync());
+        }
+        finally { await worker.DisconnectForTestAsync(); }
+    }
+
+    [Fact]
+    public async Task Store_writes_reach_the_FMU_inputs_only_with_AllowWebToPlc()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var native = Master();
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
+        await worker.ConnectForTestAsync();
+        try
+        {
+            store.Set("inflow", 5f);
+            store.Set("on", true);
+            store.Set("gain", 10);
+            clock.Now = 0.01;
+            await worker.StepCycleForTestAsync();
+            Assert.Contains("Set 0=5", native.Calls);
+            Assert.Contains("Set 4=True", native.Calls);
+            Assert.Equal(10, (int)native.Last!["k"]);
+            Assert.Equal(0.05f, (float)store.Get("level"), 5);
+            Assert.Equal(true, store.Get("full"));
+        }
+        finally { await worker.DisconnectForTestAsync(); }
+
+        var closed = Master();
+        var (gated, gatedStore, gatedClock) = Create(Interface(sha, AllSignals, allow: false), fmus, closed);
+        await gated.ConnectForTestAsync();
+        try
+        {
+            gatedStore.Set("inflow", 5f);
+            gatedClock.Now = 0.01;
+            await gated.StepCycleForTestAsync();
+            Assert.DoesNotContain(closed.Calls, c => c.StartsWith("Set ", StringComparison.Ordinal));
+            Assert.Equal(2.0, (double)closed.Last!["u"]);
+        }
+        finally { await gated.DisconnectForTestAsync(); }
+    }
+
+    [Fact]
+    public async Task Start_overrides_go_in_before_setup_with_the_variable_type()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var native = Master();
+        var (worker, store, clock) = Create(Interface(sha, AllSignals, "\"k\": \"4\", \"mode\": \"2\", \"label\": \"north\", \"count\": \"100\""), fmus, native);
+        await worker.ConnectForTestAsync();
+        try
+        {
+            var calls = native.Calls.ToList();
+            int setup = calls.IndexOf("Setup");
+            Assert.True(setup > 0);
+            Assert.Equal(["SetStart 3=100", "SetStart 2=4", "SetStart 6=north", "SetStart 7=2"], calls.Take(setup));
+            // Input-side overrides are the store's start values.
+            Assert.Equal((4, "north", 2), (store.Get("gain"), store.Get("label"), store.Get("mode")));
+            clock.Now = 0.01;
+            await worker.StepCycleForTestAsync();
+            Assert.Equal(104, store.Get("count"));
+        }
+        finally { await worker.DisconnectForTestAsync(); }
+    }
+
+    [Fact]
+    public async Task Discovery_lists_the_mappable_variables_from_the_model_description()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var (worker, _, _) = Create(Interface(sha, "", "\"k\": \"9\""), fmus, Master());
+
+        var found = await worker.DiscoverAsync(CancellationToken.None);
+
+        Assert.DoesNotContain(found, s => s.Name == "h"); // local
+        var u = found.Single(s => s.Name == "u");
+        Assert.Equal(("REAL", "Write", "0", 2f), (u.DataType, u.Direction, u.ProtocolAddress, u.CurrentValue));
+        Assert.Equal(("Read", "SINT"), (found.Single(s => s.Name == "count").Direction, found.Single(s => s.Name == "count").DataType));
+        Assert.Equal(9, found.Single(s => s.Name == "k").CurrentValue);
+        // Variables sharing a value reference (aliases) are addressed by name.
+        Assert.Equal(("y", "yAlias"), (found.Single(s => s.Name == "y").ProtocolAddress, found.Single(s => s.Name == "yAlias").ProtocolAddress));
+    }
+
+    [Fact]
+    public async Task Unknown_or_unsupported_variables_become_signal_issues_and_preflight_names_the_cause()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var (worker, store, _) = Create(Interface(sha, string.Join(",", Signal("inflow", "u"), Signal("ghost", "nope"), Signal("local", "h"))), fmus, Master());
+        Assert.Null(worker.PreflightConfigurationError());
+        await worker.ConnectForTestAsync();
+        try
+        {
+            Assert.Equal(["ghost:Unknown variable", "local:Unsupported variable"],
+                worker.SignalIssues.Select(i => i.Signal + ":" + i.Kind));
+            Assert.True(store.IsRegistered("inflow"));
+            Assert.False(store.IsRegistered("ghost"));
+        }
+        finally { await worker.DisconnectForTestAsync(); }
+
+        Assert.Equal("Select an FMU file", Create(Interface("", ""), fmus, Master()).Worker.PreflightConfigurationError());
+        var (untrustedStore, untrustedSha, _) = await ImportAsync(ModelDescription.Replace("a tank", "another tank"), trust: false);
+        Assert.Equal("FMU is not trusted — re-import the file",
+            Create(Interface(untrustedSha, ""), untrustedStore, Master()).Worker.PreflightConfigurationError());
+    }
+
+    [Fact]
+    public async Task A_failed_step_reconnects_and_load_failures_are_permanent_configuration_errors()
+    {
+        var (fmus, sha, _) = await ImportAsync();
+        var native = Master();
+        bool failed = false;
+        native.FailStep = m => !failed && m.Time >= 0.02 && (failed = true);
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
+        var ticker = new CancellationTokenSource();
+        var tick = Task.Run(async () => { while (!ticker.IsCancellationRequested) { clock.Now += 0.01; await Task.Delay(5); } });
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            await Until(() => failed && native.AddFmuCount >= 2 && worker.Status == WorkerStatus.Connected, "reconnect after the failed step");
+            float before = (float)store.Get("level");
+            await Until(() => (float)store.Get("level") > before, "outputs after the reconnect");
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+            ticker.Cancel();
+            await tick;
+        }
+
+        foreach (var (log, expected) in new[]
+        {
+            ("There has already been one created", "Restart the gateway"),
+            ("dlopen: wrong ELF class: ELFCLASS32", "built for another architecture"),
+        })
+        {
+            var failing = Master();
+            failing.LoadFailureLog = log;
+            var (w, _, _) = Create(Interface(sha, AllSignals), fmus, failing);
+            await w.StartAsync(CancellationToken.None);
+            try
+            {
+                await Until(() => w.LastError?.Contains(expected) == true, expected);
+                Assert.Equal(1, failing.AddFmuCount);
+            }
+            finally { await w.StopAsync(CancellationToken.None); }
+        }
+
+        // An override the FMU forbids (an input) stops the worker with the reason.
+        var (bad, _, _) = Create(Interface(sha, AllSignals, "\"u\": \"3\""), fmus, Master());
+        await bad.StartAsync(CancellationToken.None);
+        try { await Until(() => bad.LastError?.Contains("causality is 'input'") == true, "override error"); }
+        finally { await bad.StopAsync(CancellationToken.None); }
+    }
+}
