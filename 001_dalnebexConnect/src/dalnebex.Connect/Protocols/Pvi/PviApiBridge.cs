@@ -434,7 +434,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
     private (Variable Variable, PviVariableHandle Handle) NewVariable(CpuEntry cpu, PviScope scope, string nameOrPath, bool isWrite)
     {
         long id = NextId();
-        string objName = cpu.Name + "_v" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        string objName = cpu.Name + ".v" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         string address = scope.VariableAddress(nameOrPath);
 
         var variable = scope.Task is not null
@@ -472,7 +472,7 @@ internal sealed partial class PviApiBridge : IPviApi, IDisposable
             return existing;
 
         long id = NextId();
-        string objName = cpu.Name + "_t" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        string objName = cpu.Name + ".t" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var task = new Task(cpu.Cpu, objName) { Address = address };
 
         task.Connected += (_, e) => Safe(() => Emit(new PviConnectedEvent(objName, PviObjectKind.Task, id, e.ErrorCode, Text(e))));

@@ -6,7 +6,7 @@ namespace dalnebex.Connect.Protocols.Pvi
 	public sealed record PviScope(string Module = null, string Task = null)
 	{
 		/// <summary>Global (module-free) keyspace.</summary>
-		public static readonly PviScope Global = new(null);
+		public static readonly PviScope Global = new(Module: null);
 
 		/// <summary>Task address for a task scope, otherwise <c>null</c>.</summary>
 		public string TaskAddress => Task is null ? null : Module is null ? Task : $"{Module}{PviClient.Separator}{Task}";

@@ -49,7 +49,7 @@ public sealed class PviThread
         _logger = logger;
         _lastPumpTick = Environment.TickCount64;
         _thread = new Thread(Run) { Name = name, IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) _thread.SetApartmentState(ApartmentState.STA); // elsewhere: a plain queue pump (no COM/user32)
     }
 
     /// <summary>Create and start the STA thread. The pump idles (window-message wait) until work arrives.</summary>
@@ -208,10 +208,11 @@ public sealed class PviThread
             while (!_stopRequested)
             {
                 // Idle: wait for queued work or input (sent window messages wake this immediately).
-                MsgWaitForMultipleObjectsEx(1, wakeHandle, IdleWaitMs, QsAllInput, MwmoInputAvailable);
+                if (!OperatingSystem.IsWindows()) _wake.WaitOne((int)IdleWaitMs);
+                else MsgWaitForMultipleObjectsEx(1, wakeHandle, IdleWaitMs, QsAllInput, MwmoInputAvailable);
 
                 // Window messages (XCommand completions may post these).
-                while (PeekMessageW(out var msg, IntPtr.Zero, 0, 0, PmRemove))
+                while (OperatingSystem.IsWindows() && PeekMessageW(out var msg, IntPtr.Zero, 0, 0, PmRemove))
                 {
                     TranslateMessage(ref msg);
                     try
