@@ -1,27 +1,29 @@
 // Stand-in for the Siemens PLCSIM Advanced runtime API (Siemens.Simatic.Simulation.Runtime.Api.x64; a vendor
 // library, not served by NuGet). Only the members dalnebex Connect calls, over an in-memory image of simulated
-// instances (operating state and tag table). Its enums are the dalnebex mirrors, so the bridge assigns them as is.
+// instances (operating state and tag table). Built as its own x64 assembly under the vendor's assembly name, so the
+// gateway finds it the way it finds the vendor's: SiemensApiLocator validates it, SiemensApiResolver loads it.
 using System.Text.RegularExpressions;
-using dalnebex.Connect.Protocols.PlcSimAdvanced;
 
 namespace Siemens.Simatic.Simulation.Runtime
 {
     public delegate void Delegate_Void();
     public delegate void Delegate_SoftwareConfigurationChanged(IInstance sender, DateTime time);
-    public delegate void Delegate_II_EREC_DT_EOS_EOS(IInstance sender, PlcSimErrorCode errorCode, DateTime time, PlcSimOperatingState previous, PlcSimOperatingState current);
+    public delegate void Delegate_II_EREC_DT_EOS_EOS(IInstance sender, ERuntimeErrorCode errorCode, DateTime time, EOperatingState previous, EOperatingState current);
 
-    /// <summary>Operating states, spelled as the runtime API names them.</summary>
-    public static class EOperatingState
+    /// <summary>Operating states of a simulated instance.</summary>
+    public enum EOperatingState { InvalidOperatingState, Off, Booting, Stop, Startup, Run, Freeze, ShuttingDown, Hold }
+
+    /// <summary>Memory areas a tag lives in.</summary>
+    public enum EArea { InvalidArea, Input, Marker, Output, Counter, Timer, DataBlock }
+
+    /// <summary>Primitive data types of a tag value.</summary>
+    public enum EPrimitiveDataType { Unspecific, Struct, Bool, Int8, Int16, Int32, Int64, UInt8, UInt16, UInt32, UInt64, Float, Double, Char, WChar }
+
+    /// <summary>Result codes of the runtime (the ones this stand-in raises).</summary>
+    public enum ERuntimeErrorCode
     {
-        public const PlcSimOperatingState InvalidOperatingState = PlcSimOperatingState.Invalid;
-        public const PlcSimOperatingState Off = PlcSimOperatingState.Off;
-        public const PlcSimOperatingState Booting = PlcSimOperatingState.Booting;
-        public const PlcSimOperatingState Stop = PlcSimOperatingState.Stop;
-        public const PlcSimOperatingState Startup = PlcSimOperatingState.Startup;
-        public const PlcSimOperatingState Run = PlcSimOperatingState.Run;
-        public const PlcSimOperatingState Freeze = PlcSimOperatingState.Freeze;
-        public const PlcSimOperatingState ShuttingDown = PlcSimOperatingState.ShuttingDown;
-        public const PlcSimOperatingState Hold = PlcSimOperatingState.Hold;
+        Ok = 0, WarningAlreadyExists = 18, InvalidOperatingState = -39, TypeMismatch = -29, ApiNotInitialized = -17,
+        InstanceNotRunning = -14, ConnectionError = -10, WrongArgument = -8, DoesNotExist = -4,
     }
 
     /// <summary>Which areas <see cref="IInstance.UpdateTagList"/> lists: inputs/outputs/markers, or those plus data blocks.</summary>
@@ -29,7 +31,7 @@ namespace Siemens.Simatic.Simulation.Runtime
 
     public struct SDataValue
     {
-        public PlcSimPrimitiveType Type;
+        public EPrimitiveDataType Type;
         public bool Bool;
         public sbyte Int8;
         public short Int16;
@@ -49,37 +51,37 @@ namespace Siemens.Simatic.Simulation.Runtime
     {
         public string Name;
         public SDataValue DataValue;
-        public PlcSimErrorCode ErrorCode;
+        public ERuntimeErrorCode ErrorCode;
     }
 
     public struct SDataValueByNameWithCheck
     {
         public string Name;
         public SDataValue DataValue;
-        public PlcSimErrorCode ErrorCode;
+        public ERuntimeErrorCode ErrorCode;
         public bool ValueHasChanged;
     }
 
     public struct STagInfo
     {
         public string Name;
-        public PlcSimArea Area;
-        public PlcSimPrimitiveType PrimitiveDataType;
+        public EArea Area;
+        public EPrimitiveDataType PrimitiveDataType;
         public uint[] Dimension;
     }
 
     public class SimulationRuntimeException : Exception
     {
-        public SimulationRuntimeException(PlcSimErrorCode code, string? message = null)
+        public SimulationRuntimeException(ERuntimeErrorCode code, string? message = null)
             : base(message ?? $"Runtime error {code}") { RuntimeErrorCode = code; }
-        public PlcSimErrorCode RuntimeErrorCode { get; }
+        public ERuntimeErrorCode RuntimeErrorCode { get; }
     }
 
     public class SimulationInitializationException : Exception
     {
-        public SimulationInitializationException(PlcSimErrorCode code, string? message = null)
+        public SimulationInitializationException(ERuntimeErrorCode code, string? message = null)
             : base(message ?? $"Initialization error {code}") { RuntimeErrorCode = code; }
-        public PlcSimErrorCode RuntimeErrorCode { get; }
+        public ERuntimeErrorCode RuntimeErrorCode { get; }
     }
 
     public interface IRemoteRuntimeManager
@@ -90,9 +92,9 @@ namespace Siemens.Simatic.Simulation.Runtime
     public interface IInstance
     {
         string Name { get; }
-        PlcSimOperatingState OperatingState { get; }
-        PlcSimErrorCode PowerOn(uint timeoutMs);
-        PlcSimErrorCode Run(uint timeoutMs);
+        EOperatingState OperatingState { get; }
+        ERuntimeErrorCode PowerOn(uint timeoutMs);
+        ERuntimeErrorCode Run(uint timeoutMs);
         void UpdateTagList(ETagListDetails details, bool isHmiVisibleOnly, string? dataBlockFilterList = null);
         STagInfo[] TagInfos { get; }
         void ReadSignals(ref SDataValueByNameWithCheck[] signals, ref bool signalHasChanged);
@@ -134,10 +136,10 @@ namespace Siemens.Simatic.Simulation.Runtime
             lock (Gate)
             {
                 ThrowIfShutdown();
-                if (string.IsNullOrWhiteSpace(name)) throw new SimulationRuntimeException(PlcSimErrorCode.WrongArgument, "Instance name is empty.");
+                if (string.IsNullOrWhiteSpace(name)) throw new SimulationRuntimeException(ERuntimeErrorCode.WrongArgument, "Instance name is empty.");
                 return Instances.TryGetValue(name, out var instance)
                     ? instance
-                    : throw new SimulationRuntimeException(PlcSimErrorCode.DoesNotExist, $"Instance '{name}' does not exist.");
+                    : throw new SimulationRuntimeException(ERuntimeErrorCode.DoesNotExist, $"Instance '{name}' does not exist.");
             }
         }
 
@@ -145,7 +147,7 @@ namespace Siemens.Simatic.Simulation.Runtime
         public static IRemoteRuntimeManager RemoteConnect(byte ip3, byte ip2, byte ip1, byte ip0, ushort port)
         {
             lock (Gate) ThrowIfShutdown();
-            throw new SimulationRuntimeException(PlcSimErrorCode.ConnectionError,
+            throw new SimulationRuntimeException(ERuntimeErrorCode.ConnectionError,
                 $"Remote runtime manager {ip3}.{ip2}.{ip1}.{ip0}:{port} is not reachable.");
         }
 
@@ -169,7 +171,7 @@ namespace Siemens.Simatic.Simulation.Runtime
 
         private static void ThrowIfShutdown()
         {
-            if (_shutdown) throw new SimulationInitializationException(PlcSimErrorCode.ApiNotInitialized, "The runtime API was shut down.");
+            if (_shutdown) throw new SimulationInitializationException(ERuntimeErrorCode.ApiNotInitialized, "The runtime API was shut down.");
         }
     }
 
@@ -178,21 +180,21 @@ namespace Siemens.Simatic.Simulation.Runtime
     {
         private readonly object _gate = new();
         private readonly Dictionary<string, (STagInfo Info, SDataValue Value, bool HmiVisible)> _tags = new(StringComparer.Ordinal);
-        private PlcSimOperatingState _state = PlcSimOperatingState.Off;
+        private EOperatingState _state = EOperatingState.Off;
         private STagInfo[] _listed = Array.Empty<STagInfo>();
         private bool _softwareArmed, _stateArmed;
 
         internal SimulatedInstance(string name) { Name = name; }
 
         public string Name { get; }
-        public PlcSimOperatingState OperatingState { get { lock (_gate) return _state; } }
+        public EOperatingState OperatingState { get { lock (_gate) return _state; } }
         public STagInfo[] TagInfos { get { lock (_gate) return _listed; } }
 
         public event Delegate_SoftwareConfigurationChanged? OnSoftwareConfigurationChanged;
         public event Delegate_II_EREC_DT_EOS_EOS? OnOperatingStateChanged;
 
         /// <summary>Declares (or replaces) a tag, as a download of a new software configuration does.</summary>
-        public void DefineTag(string name, PlcSimArea area, PlcSimPrimitiveType type, bool hmiVisible = true, uint[]? dimension = null)
+        public void DefineTag(string name, EArea area, EPrimitiveDataType type, bool hmiVisible = true, uint[]? dimension = null)
         {
             lock (_gate)
                 _tags[name] = (new STagInfo { Name = name, Area = area, PrimitiveDataType = type, Dimension = dimension ?? Array.Empty<uint>() },
@@ -200,31 +202,31 @@ namespace Siemens.Simatic.Simulation.Runtime
             if (_softwareArmed) OnSoftwareConfigurationChanged?.Invoke(this, DateTime.UtcNow);
         }
 
-        public PlcSimErrorCode PowerOn(uint timeoutMs)
+        public ERuntimeErrorCode PowerOn(uint timeoutMs)
         {
             lock (_gate)
-                if (_state != PlcSimOperatingState.Off) return PlcSimErrorCode.WarningAlreadyExists;
-            SetState(PlcSimOperatingState.Stop);
-            return PlcSimErrorCode.Ok;
+                if (_state != EOperatingState.Off) return ERuntimeErrorCode.WarningAlreadyExists;
+            SetState(EOperatingState.Stop);
+            return ERuntimeErrorCode.Ok;
         }
 
-        public PlcSimErrorCode Run(uint timeoutMs)
+        public ERuntimeErrorCode Run(uint timeoutMs)
         {
             lock (_gate)
             {
-                if (_state == PlcSimOperatingState.Off) throw new SimulationRuntimeException(PlcSimErrorCode.InvalidOperatingState, "Instance is powered off.");
-                if (_state == PlcSimOperatingState.Run) return PlcSimErrorCode.Ok;
+                if (_state == EOperatingState.Off) throw new SimulationRuntimeException(ERuntimeErrorCode.InvalidOperatingState, "Instance is powered off.");
+                if (_state == EOperatingState.Run) return ERuntimeErrorCode.Ok;
             }
-            SetState(PlcSimOperatingState.Run);
-            return PlcSimErrorCode.Ok;
+            SetState(EOperatingState.Run);
+            return ERuntimeErrorCode.Ok;
         }
 
         /// <summary>Switches the operating state and raises the state event when armed.</summary>
-        public void SetState(PlcSimOperatingState state)
+        public void SetState(EOperatingState state)
         {
-            PlcSimOperatingState previous;
+            EOperatingState previous;
             lock (_gate) { previous = _state; _state = state; }
-            if (_stateArmed && previous != state) OnOperatingStateChanged?.Invoke(this, PlcSimErrorCode.Ok, DateTime.UtcNow, previous, state);
+            if (_stateArmed && previous != state) OnOperatingStateChanged?.Invoke(this, ERuntimeErrorCode.Ok, DateTime.UtcNow, previous, state);
         }
 
         public void UpdateTagList(ETagListDetails details, bool isHmiVisibleOnly, string? dataBlockFilterList = null)
@@ -240,10 +242,10 @@ namespace Siemens.Simatic.Simulation.Runtime
                     if (isHmiVisibleOnly && !hmi) continue;
                     var wanted = info.Area switch
                     {
-                        PlcSimArea.Input or PlcSimArea.Output => (details & ETagListDetails.IO) != 0,
-                        PlcSimArea.Marker => (details & ETagListDetails.M) != 0,
-                        PlcSimArea.Counter or PlcSimArea.Timer => (details & ETagListDetails.CT) != 0,
-                        PlcSimArea.DataBlock => (details & ETagListDetails.DB) != 0 && (dbNames is null || dbNames.Count == 0 || dbNames.Contains(DataBlockOf(info.Name))),
+                        EArea.Input or EArea.Output => (details & ETagListDetails.IO) != 0,
+                        EArea.Marker => (details & ETagListDetails.M) != 0,
+                        EArea.Counter or EArea.Timer => (details & ETagListDetails.CT) != 0,
+                        EArea.DataBlock => (details & ETagListDetails.DB) != 0 && (dbNames is null || dbNames.Count == 0 || dbNames.Contains(DataBlockOf(info.Name))),
                         _ => false,
                     };
                     if (wanted) list.Add(info);
@@ -273,12 +275,12 @@ namespace Siemens.Simatic.Simulation.Runtime
                 for (var i = 0; i < signals.Length; i++)
                 {
                     ref var s = ref signals[i];
-                    if (s.Name is null || !_tags.TryGetValue(s.Name, out var tag)) { s.ErrorCode = PlcSimErrorCode.DoesNotExist; s.ValueHasChanged = false; continue; }
-                    if (s.DataValue.Type != PlcSimPrimitiveType.Unspecific && s.DataValue.Type != tag.Info.PrimitiveDataType)
-                    { s.ErrorCode = PlcSimErrorCode.TypeMismatch; s.ValueHasChanged = false; continue; }
-                    var changed = !SameValue(s.DataValue, tag.Value) || s.ErrorCode != PlcSimErrorCode.Ok;
+                    if (s.Name is null || !_tags.TryGetValue(s.Name, out var tag)) { s.ErrorCode = ERuntimeErrorCode.DoesNotExist; s.ValueHasChanged = false; continue; }
+                    if (s.DataValue.Type != EPrimitiveDataType.Unspecific && s.DataValue.Type != tag.Info.PrimitiveDataType)
+                    { s.ErrorCode = ERuntimeErrorCode.TypeMismatch; s.ValueHasChanged = false; continue; }
+                    var changed = !SameValue(s.DataValue, tag.Value) || s.ErrorCode != ERuntimeErrorCode.Ok;
                     s.DataValue = tag.Value;
-                    s.ErrorCode = PlcSimErrorCode.Ok;
+                    s.ErrorCode = ERuntimeErrorCode.Ok;
                     s.ValueHasChanged = changed;
                     any |= changed;
                 }
@@ -295,35 +297,35 @@ namespace Siemens.Simatic.Simulation.Runtime
                 for (var i = 0; i < signals.Length; i++)
                 {
                     ref var s = ref signals[i];
-                    if (s.Name is null || !_tags.TryGetValue(s.Name, out var tag)) { s.ErrorCode = PlcSimErrorCode.DoesNotExist; continue; }
-                    if (s.DataValue.Type != tag.Info.PrimitiveDataType) { s.ErrorCode = PlcSimErrorCode.TypeMismatch; continue; }
+                    if (s.Name is null || !_tags.TryGetValue(s.Name, out var tag)) { s.ErrorCode = ERuntimeErrorCode.DoesNotExist; continue; }
+                    if (s.DataValue.Type != tag.Info.PrimitiveDataType) { s.ErrorCode = ERuntimeErrorCode.TypeMismatch; continue; }
                     _tags[s.Name] = (tag.Info, s.DataValue, tag.HmiVisible);
-                    s.ErrorCode = PlcSimErrorCode.Ok;
+                    s.ErrorCode = ERuntimeErrorCode.Ok;
                 }
             }
         }
 
         private void RequireRunningImage()
         {
-            if (_state == PlcSimOperatingState.Off)
-                throw new SimulationRuntimeException(PlcSimErrorCode.InstanceNotRunning, $"Instance '{Name}' is powered off.");
+            if (_state == EOperatingState.Off)
+                throw new SimulationRuntimeException(ERuntimeErrorCode.InstanceNotRunning, $"Instance '{Name}' is powered off.");
         }
 
         private static bool SameValue(in SDataValue a, in SDataValue b) => a.Type == b.Type && a.Type switch
         {
-            PlcSimPrimitiveType.Bool => a.Bool == b.Bool,
-            PlcSimPrimitiveType.Int8 => a.Int8 == b.Int8,
-            PlcSimPrimitiveType.Int16 => a.Int16 == b.Int16,
-            PlcSimPrimitiveType.Int32 => a.Int32 == b.Int32,
-            PlcSimPrimitiveType.Int64 => a.Int64 == b.Int64,
-            PlcSimPrimitiveType.UInt8 => a.UInt8 == b.UInt8,
-            PlcSimPrimitiveType.UInt16 => a.UInt16 == b.UInt16,
-            PlcSimPrimitiveType.UInt32 => a.UInt32 == b.UInt32,
-            PlcSimPrimitiveType.UInt64 => a.UInt64 == b.UInt64,
-            PlcSimPrimitiveType.Float => a.Float.Equals(b.Float),
-            PlcSimPrimitiveType.Double => a.Double.Equals(b.Double),
-            PlcSimPrimitiveType.Char => a.Char == b.Char,
-            PlcSimPrimitiveType.WChar => a.WChar == b.WChar,
+            EPrimitiveDataType.Bool => a.Bool == b.Bool,
+            EPrimitiveDataType.Int8 => a.Int8 == b.Int8,
+            EPrimitiveDataType.Int16 => a.Int16 == b.Int16,
+            EPrimitiveDataType.Int32 => a.Int32 == b.Int32,
+            EPrimitiveDataType.Int64 => a.Int64 == b.Int64,
+            EPrimitiveDataType.UInt8 => a.UInt8 == b.UInt8,
+            EPrimitiveDataType.UInt16 => a.UInt16 == b.UInt16,
+            EPrimitiveDataType.UInt32 => a.UInt32 == b.UInt32,
+            EPrimitiveDataType.UInt64 => a.UInt64 == b.UInt64,
+            EPrimitiveDataType.Float => a.Float.Equals(b.Float),
+            EPrimitiveDataType.Double => a.Double.Equals(b.Double),
+            EPrimitiveDataType.Char => a.Char == b.Char,
+            EPrimitiveDataType.WChar => a.WChar == b.WChar,
             _ => true,
         };
 

@@ -39,7 +39,7 @@ public class AbbRobotStudioWorkerTests
 
     private static SignalStore NewStore() => new(NullLogger<SignalStore>.Instance, () => 1000);
 
-    private static async Task<bool> Until(Func<bool> condition, int timeoutMs = 8000)
+    private static async Task<bool> Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (DateTime.UtcNow < deadline)

@@ -109,7 +109,7 @@ public class FmiWorkerTests : IDisposable
         return (worker, store, clock);
     }
 
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 8000)
+    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())

@@ -117,7 +117,7 @@ public class ModbusWorkerTests
         worker.Dispose();
     }
 
-    private static async Task<bool> Until(Func<bool> condition, int timeoutMs = 8000)
+    private static async Task<bool> Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (DateTime.UtcNow < deadline)

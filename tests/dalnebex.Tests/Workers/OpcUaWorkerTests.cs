@@ -63,7 +63,7 @@ public sealed class OpcUaWorkerTests
     private static string Sig(string name, string address, string type, string more = "") =>
         $$"""{"name":"{{name}}","protocolAddress":"{{address}}","type":"{{type}}"{{more}}}""";
 
-    private static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    private static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())

@@ -111,4 +111,30 @@ public class PviWorkerTests
         Assert.True(PviBrowser.TrySplitModule("gVar", out module, out name));
         Assert.Equal((null, "gVar"), (module, name));
     }
+    [Fact]
+    public void Type_mapping_into_the_store_and_onto_the_plc()
+    {
+        // Into the store: by the signal's type family; out-of-range integers and structs become issues.
+        Assert.True(PviTypeMapping.TryToStore(PviValue.FromInt(1, PviDataType.Int16), "Outbool", out var stored, out _, out _));
+        Assert.Equal(true, stored);
+        Assert.True(PviTypeMapping.TryToStore(PviValue.FromTimeSpan(TimeSpan.FromSeconds(2)), "Outint", out stored, out _, out _));
+        Assert.Equal(2000, stored);
+        Assert.False(PviTypeMapping.TryToStore(PviValue.FromUInt(5_000_000_000, PviDataType.UInt64), "Outint", out _, out var kind, out _));
+        Assert.Equal(dalnebex.Connect.Protocols.TwinCatParser.IssueKindAsTypeMismatch, kind);
+        Assert.False(PviTypeMapping.TryToStore(new PviValue(PviDataType.Structure, null!), "Outint", out _, out kind, out _));
+        Assert.Equal(dalnebex.Connect.Protocols.TwinCatParser.IssueKindTypeMismatch, kind);
+        Assert.True(PviTypeMapping.TryToStore(new PviValue(PviDataType.DT, new DateTime(2026, 12, 10, 8, 5, 3)), "Outstring", out stored, out _, out _));
+        Assert.Equal("2026-12-10-08:05:03", stored);
+
+        // Onto the PLC: the tag's declared type decides; fractions never truncate, ranges are checked.
+        Assert.True(PviTypeMapping.TryToPlc(3, PviDataType.Single, out var value, out _));
+        Assert.Equal(PviValue.FromDouble(3, PviDataType.Single), value);
+        Assert.False(PviTypeMapping.TryToPlc(2.5, PviDataType.Int32, out _, out _));
+        Assert.False(PviTypeMapping.TryToPlc(-1, PviDataType.UInt16, out _, out _));
+        Assert.False(PviTypeMapping.TryToPlc(300, PviDataType.SByte, out _, out _));
+        Assert.True(PviTypeMapping.TryToPlc(65535, PviDataType.WORD, out value, out _));
+        Assert.Equal(PviValue.FromUInt(65535, PviDataType.WORD), value);
+        Assert.False(PviTypeMapping.TryToPlc(2, PviDataType.Boolean, out _, out _));
+        Assert.False(PviTypeMapping.TryToPlc("x", PviDataType.DT, out _, out _));
+    }
 }

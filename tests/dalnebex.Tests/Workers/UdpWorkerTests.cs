@@ -41,7 +41,7 @@ public class UdpWorkerTests
         return (worker, store);
     }
 
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 5000)
+    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())

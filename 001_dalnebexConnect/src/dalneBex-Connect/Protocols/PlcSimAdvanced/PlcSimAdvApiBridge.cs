@@ -82,7 +82,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
 
         // The handlers only forward to our own events.
         _softwareChangedHandler = (_, _) => SoftwareConfigurationChanged?.Invoke();
-        _operatingStateHandler = (_, _, _, _, state) => OperatingStateChanged?.Invoke(state);
+        _operatingStateHandler = (_, _, _, _, state) => OperatingStateChanged?.Invoke((PlcSimOperatingState)state);
         _managerLostHandler = () => RuntimeManagerLost?.Invoke();
         Guard(() =>
         {
@@ -99,7 +99,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
     public PlcSimOperatingState GetOperatingState()
     {
         var instance = Required();
-        return Guard(() => instance.OperatingState, "read operating state");
+        return Guard(() => (PlcSimOperatingState)instance.OperatingState, "read operating state");
     }
 
     public void PowerOnAndRun(TimeSpan timeout)
@@ -110,7 +110,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
         {
             if (instance.OperatingState == EOperatingState.Off)
             {
-                var result = instance.PowerOn(ms);
+                var result = (PlcSimErrorCode)instance.PowerOn(ms);
                 if (result != PlcSimErrorCode.Ok && !PlcSimErrorCodes.IsWarning(result))
                     throw new PlcSimApiException($"PowerOn: {PlcSimErrorCodes.Describe(result)}", result);
             }
@@ -131,7 +131,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
             var infos = instance.TagInfos ?? Array.Empty<STagInfo>();
             var result = new List<PlcSimTagInfo>(infos.Length);
             foreach (var info in infos)
-                if (!string.IsNullOrEmpty(info.Name)) result.Add(new PlcSimTagInfo(info.Name, info.Area, info.PrimitiveDataType, info.Dimension is { Length: > 0 }));
+                if (!string.IsNullOrEmpty(info.Name)) result.Add(new PlcSimTagInfo(info.Name, (PlcSimArea)info.Area, (PlcSimPrimitiveType)info.PrimitiveDataType, info.Dimension is { Length: > 0 }));
             return result;
         }, "browse tags");
     }
@@ -232,7 +232,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
         for (var i = 0; i < batch.Count; i++)
         {
             _readArray[i] = new SDataValueByNameWithCheck { Name = batch.Names[i] };
-            _readArray[i].DataValue.Type = batch.Values[i].Type;
+            _readArray[i].DataValue.Type = (EPrimitiveDataType)batch.Values[i].Type;
         }
         _readArrayOwner = batch;
     }
@@ -259,7 +259,7 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
 
     private static SDataValue ToDataValue(in PlcSimValue value)
     {
-        var dv = new SDataValue { Type = value.Type };
+        var dv = new SDataValue { Type = (EPrimitiveDataType)value.Type };
         switch (value.Type)
         {
             case PlcSimPrimitiveType.Bool: dv.Bool = value.Bool; break;
@@ -286,12 +286,12 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
         catch (PlcSimApiException) { throw; }
         catch (SimulationRuntimeException ex)
         {
-            var code = ex.RuntimeErrorCode;
+            var code = (PlcSimErrorCode)ex.RuntimeErrorCode;
             throw new PlcSimApiException($"PLCSIM Advanced API: {what} failed: {PlcSimErrorCodes.Describe(code)}", code, ex);
         }
         catch (SimulationInitializationException ex)
         {
-            var code = ex.RuntimeErrorCode;
+            var code = (PlcSimErrorCode)ex.RuntimeErrorCode;
             throw new PlcSimApiException($"PLCSIM Advanced API: {what} failed: {PlcSimErrorCodes.Describe(code)}", code, ex);
         }
         catch (Exception ex)
