@@ -164,6 +164,7 @@ public sealed class DensoWorker : WorkerBase
         _positions.Clear();
         _pendingWrites.Clear();
         ClearStoreSubscriptions();
+        var issues = new List<SignalIssue>();
         foreach (var sig in _config.Signals)
         {
             if (AutoSignalRegistry.TryParseAxisAddress(sig.ProtocolAddress, out var joint))
@@ -173,10 +174,10 @@ public sealed class DensoWorker : WorkerBase
                 continue;
             }
 
-            var type = SignalDirection.HasDirection(sig.Type) ? sig.Type : "R " + KindOf(sig.DataType);
+            var type = SignalDirection.HasDirection(sig.Type) ? sig.Type : (sig.Type.Contains("write", StringComparison.OrdinalIgnoreCase) ? "W " : "R ") + KindOf(sig.DataType);
             if (DensoSymbol.TryParsePosition(sig.ProtocolAddress, out var positionSymbol))
             {
-                CompilePosition(sig.Name, positionSymbol, type.Contains("W", StringComparison.OrdinalIgnoreCase));
+                CompilePosition(sig.Name, positionSymbol, type.Contains("W", StringComparison.OrdinalIgnoreCase) || SignalDirection.IsInput(type));
                 continue;
             }
 
@@ -184,10 +185,11 @@ public sealed class DensoWorker : WorkerBase
             if (symbol == null)
             {
                 _logger.LogWarning("[{Worker}] Denso signal '{Name}': unsupported symbol '{Symbol}', skipping.", WorkerName, sig.Name, sig.ProtocolAddress);
+                issues.Add(new SignalIssue(sig.Name, SignalIssueReason.InvalidAddress, $"'{sig.ProtocolAddress}' is not a b-CAP variable symbol"));
                 continue;
             }
             _store.Register(sig.Name, type, DensoSymbol.DefaultValue(type), false);
-            var isWrite = type.Contains("W", StringComparison.OrdinalIgnoreCase);
+            var isWrite = type.Contains("W", StringComparison.OrdinalIgnoreCase) || SignalDirection.IsInput(type);
             var compiled = new CompiledSignal(sig.Name, symbol, type, isWrite);
             _signals.Add(compiled);
             if (isWrite)
@@ -199,6 +201,7 @@ public sealed class DensoWorker : WorkerBase
             }
         }
         AxisSignals.RegisterDefaults(_store, _config.Id, settings.AxisCount, _axisSignals);
+        SetSignalIssues(issues);
     }
 
     private void CompilePosition(string name, string symbol, bool isWrite)
@@ -233,10 +236,10 @@ public sealed class DensoWorker : WorkerBase
 
     private static string KindOf(string? dataType) => dataType?.Trim().ToUpperInvariant() switch
     {
-        "BOOL" => "B",
-        "INT" or "INT4" or "UINT" => "I",
-        "FLOAT" or "REAL" => "D",
-        _ => "D"
+        "BOOL" => "bool",
+        "INT" or "INT4" or "UINT" => "int",
+        "FLOAT" or "REAL" => "real",
+        _ => "real"
     };
 
     protected override async Task ProcessAsync(CancellationToken ct)

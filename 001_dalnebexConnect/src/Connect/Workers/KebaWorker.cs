@@ -192,7 +192,7 @@ public sealed class KebaWorker : WorkerBase, IDiscoveryCapable
                 continue;
             }
 
-            if (localType.Contains("Input", StringComparison.OrdinalIgnoreCase))
+            if (SignalDirection.IsInput(localType))
             {
                 _writeWireNames[sig.Name] = sig.ProtocolAddress;
                 StoreUnsubscribes.Add(_store.Subscribe(sig.Name, v => { _ = SendWriteAsync(sig.Name, v); }));
@@ -439,7 +439,8 @@ public sealed class KebaWorker : WorkerBase, IDiscoveryCapable
         var (token, _) = await AuthenticateAsync(http, settings.Host, settings.HttpPort, settings.Username ?? KebaWireProtocol.DefaultUsername, settings.Password ?? KebaWireProtocol.DefaultPassword, ct);
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Token", token);
 
-        var rootPaths = settings.ImportRootPaths.Count > 0 ? settings.ImportRootPaths : new List<string> { KebaWireProtocol.DefaultRootPath };
+        var rootPaths = settings.ImportRootPaths.Where(p => !string.Equals(p?.Trim(), "none", StringComparison.OrdinalIgnoreCase)).ToList();  // "none": no import filter
+        if (rootPaths.Count == 0) rootPaths.Add(KebaWireProtocol.DefaultRootPath);
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var result = new List<DiscoveredSignal>();
         foreach (var path in rootPaths)

@@ -39,7 +39,8 @@ internal readonly record struct UniversalRobotsAddress(UrAddressKind Kind, int I
 /// Parses the Universal Robots addresses: <c>axisN</c> (actual joint angle, 1 to 6), <c>doN</c> /
 /// <c>coN</c> (standard / configurable digital output, 0 to 7, written), <c>diN</c> / <c>ciN</c>
 /// (standard / configurable digital input, 0 to 7, read), <c>status.robotMode</c>,
-/// <c>status.safetyMode</c>, <c>runtime.state</c> and <c>runtime.running</c>.
+/// <c>status.safetyMode</c>, <c>runtime.state</c> and <c>runtime.running</c> (the first three also under their RTDE
+/// names <c>robot_mode</c>, <c>safety_mode</c>, <c>runtime_state</c>).
 /// </summary>
 internal static partial class UniversalRobotsAddressParser
 {
@@ -56,7 +57,7 @@ internal static partial class UniversalRobotsAddressParser
     public const string RuntimeState = "state";
     public const string RuntimeRunning = "running";
 
-    [GeneratedRegex(@"^(?:(axis|do|co|di|ci)(\d{1,2})|status\.(robotmode|safetymode)|runtime\.(state|running))$",
+    [GeneratedRegex(@"^(?:(axis|do|co|di|ci)(\d{1,2})|status\.(robotmode|safetymode)|runtime\.(state|running)|(robot_mode|safety_mode|runtime_state))$",
         RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex AddressRegex();
 
@@ -68,10 +69,16 @@ internal static partial class UniversalRobotsAddressParser
         if (!m.Success)
         {
             error = $"Universal Robots address '{a}' is not supported. Use axisN (1 to {MaxAxes}), doN/coN/diN/ciN (0 to {BitsPerBank - 1}), " +
-                    "status.robotMode, status.safetyMode, runtime.state or runtime.running";
+                    "status.robotMode, status.safetyMode, runtime.state or runtime.running (or robot_mode, safety_mode, runtime_state)";
             return false;
         }
-        if (m.Groups[3].Success)
+        if (m.Groups[5].Success) // the RTDE variable names of the status items
+        {
+            string v = m.Groups[5].Value.ToLowerInvariant();
+            parsed = v == "runtime_state" ? new UniversalRobotsAddress(UrAddressKind.Runtime, 0, RuntimeState)
+                : new UniversalRobotsAddress(UrAddressKind.Status, 0, v == "robot_mode" ? StatusRobotMode : StatusSafetyMode);
+        }
+        else if (m.Groups[3].Success)
         {
             parsed = new UniversalRobotsAddress(UrAddressKind.Status, 0,
                 m.Groups[3].Value.Equals("robotmode", StringComparison.OrdinalIgnoreCase) ? StatusRobotMode : StatusSafetyMode);

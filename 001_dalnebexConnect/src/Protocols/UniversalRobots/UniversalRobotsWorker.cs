@@ -168,8 +168,8 @@ public sealed class UniversalRobotsWorker : WorkerBase
         {
             if (types[i] == RtdeClient.NotFound)
                 throw new WorkerConfigurationException($"RTDE {kind} variable '{names[i]}' is not known to this controller");
-            if (types[i] == RtdeClient.InUse)
-                throw new WorkerConfigurationException($"RTDE {kind} variable '{names[i]}' is already controlled by another RTDE client");
+            if (types[i] == RtdeClient.InUse) // held by another client (or our own dropped session): retry with back-off
+                throw new IOException($"RTDE {kind} variable '{names[i]}' is already controlled by another RTDE client");
         }
     }
 

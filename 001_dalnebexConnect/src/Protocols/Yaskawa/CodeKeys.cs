@@ -6,5 +6,5 @@ namespace dalnebex.Connect.Protocols.Yaskawa;
 internal static class CodeKeys
 {
     /// <summary>Prefix of a writable (read/write) wire type: the PLC-input marker, i.e. Connect writes it.</summary>
-    public const string Rw = SignalDirection.WriteToPlc;
+    public const string Rw = "PLCInput";
 }

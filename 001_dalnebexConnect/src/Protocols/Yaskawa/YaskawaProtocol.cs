@@ -111,9 +111,9 @@ internal sealed record YaskawaAddress(YaskawaAddressKind Kind, string Normalized
     int Bit = 0, char VariableType = '\0', string Status = "")
 {
     internal bool IsWritable => Kind == YaskawaAddressKind.Variable || Kind == YaskawaAddressKind.Io && Number is >= 2701 and <= 2956;
-    internal string WireType => Kind == YaskawaAddressKind.Axis ? "Variable" :
-        Kind == YaskawaAddressKind.Variable ? VariableType == 'R' ? "Variable" : "Integer" :
-        IsWritable ? "Input" : "Output";
+    internal string WireType => Kind == YaskawaAddressKind.Axis ? "PLCOutputFloat" :
+        Kind == YaskawaAddressKind.Variable ? VariableType == 'R' ? "PLCOutputFloat" : "PLCOutputInt" :
+        IsWritable ? "PLCInputBool" : "PLCOutputBool";
 
     /// <summary>Uses the configured type when it names a direction, otherwise the wire type. A
     /// variable may also be configured in its input form.</summary>

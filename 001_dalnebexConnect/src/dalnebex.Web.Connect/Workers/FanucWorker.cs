@@ -101,6 +101,7 @@ public sealed class FanucWorker : WorkerBase
         _readSignals.Clear(); _writeSignals.Clear(); _axisSignals.Clear(); _pendingWrites.Clear();
         ClearStoreSubscriptions();
 
+        var issues = new List<SignalIssue>();
         foreach (var sig in _config.Signals)
         {
             // The protocol address (raw tag name) selects the FANUC type.
@@ -118,6 +119,7 @@ public sealed class FanucWorker : WorkerBase
                 _logger.LogWarning(
                     "{Worker}: signal {Name} ('{Tag}') has no recognized FANUC io tag (DataBi/Bo/Bl/Di/Do/Dl) — ignored",
                     WorkerName, sig.Name, sig.ProtocolAddress);
+                issues.Add(new SignalIssue(sig.Name, SignalIssueReason.InvalidAddress, $"'{sig.ProtocolAddress}' is not a FANUC io tag"));
                 continue;
             }
 
@@ -125,7 +127,7 @@ public sealed class FanucWorker : WorkerBase
             _store.Register(sig.Name, profileName, SignalValues.Default(profileName), false);
 
             var normalized = FanucSignalName.Normalize(nameKey);
-            if (profileName.Contains("writable", StringComparison.OrdinalIgnoreCase))
+            if (profileName.Contains("writable", StringComparison.OrdinalIgnoreCase) || SignalDirection.IsInput(profileName))
             {
                 _writeSignals[sig.Name] = normalized; // server signal -> robot Data name
                 StoreUnsubscribes.Add(_store.Subscribe(sig.Name, v => _pendingWrites[sig.Name] = v));
@@ -139,6 +141,7 @@ public sealed class FanucWorker : WorkerBase
         }
 
         AxisSignals.RegisterDefaults(_store, _config.Id, settings.AxisCount, _axisSignals);
+        SetSignalIssues(issues);
     }
 
     // ----- loop: pull robot data -> normalized values; drain pending writes -----

@@ -8,14 +8,16 @@ namespace dalnebex.Connect.Protocols.Keba;
 /// <summary>
 /// KEBA controller REST/WebSocket conventions: login at /rest/v2/auth, variable browse at
 /// /rest/v2/variables, and the WebSocket command channel (topics ctp/atp/stp/utp, writes wrv).
+/// Wire member names are PascalCase (the worker recognises topic data by its "Data" array and command
+/// answers by their "Status"); a command answer echoes the command's "Request" number.
 /// </summary>
 internal static class KebaWireProtocol
 {
     /// <summary>No built-in account: the settings name the login.</summary>
     internal const string DefaultUsername = "";
     internal const string DefaultPassword = "";
-    /// <summary>Browse root when the settings name none.</summary>
-    internal const string DefaultRootPath = "APPL";
+    /// <summary>Browse root when the settings name none: the whole variable tree.</summary>
+    internal const string DefaultRootPath = "/";
 
     /// <summary>Host without scheme, path or trailing slash.</summary>
     internal static string CleanHost(string host)
@@ -71,13 +73,16 @@ internal static class KebaWireProtocol
         }
     }
 
-    /// <summary>"Input" when the name matches an input pattern (the gateway writes it), else "Output".
-    /// Without pattern matching every variable is read.</summary>
+    /// <summary>Discovery direction of a variable: <see cref="SignalDirection.Write"/> when the name matches an input
+    /// pattern (the PLC consumes it, the gateway writes it), <see cref="SignalDirection.Read"/> when it matches an
+    /// output pattern (the PLC emits it), else <see cref="SignalDirection.ToBeDecided"/>; without pattern matching
+    /// every variable is to be decided.</summary>
     internal static string InferDirection(string name, bool usePatterns, IEnumerable<string>? inputPatterns, IEnumerable<string>? outputPatterns)
     {
-        if (!usePatterns) return "Output";
-        if (inputPatterns?.Any(p => Matches(name, p)) == true) return "Input";
-        return "Output";
+        if (!usePatterns) return SignalDirection.ToBeDecided;
+        if (inputPatterns?.Any(p => Matches(name, p)) == true) return SignalDirection.Write;
+        if (outputPatterns?.Any(p => Matches(name, p)) == true) return SignalDirection.Read;
+        return SignalDirection.ToBeDecided;
     }
 
     private static bool Matches(string name, string pattern)
@@ -90,87 +95,87 @@ internal static class KebaWireProtocol
 
 internal sealed class KebaWsCommand
 {
-    [JsonProperty("request")] public long Request { get; set; }
-    [JsonProperty("cmd")] public string Cmd { get; set; } = "";
-    [JsonProperty("args")] public object? Args { get; set; }
+    [JsonProperty("Request")] public long Request { get; set; }
+    [JsonProperty("Cmd")] public string Cmd { get; set; } = "";
+    [JsonProperty("Args")] public object? Args { get; set; }
 }
 
 internal sealed class KebaWsResponse
 {
-    [JsonProperty("status")] public int Status { get; set; }
-    [JsonProperty("request")] public long RequestId { get; set; }
+    [JsonProperty("Status")] public int Status { get; set; }
+    [JsonProperty("Request")] public long RequestId { get; set; }
 }
 
 internal sealed class KebaCreateTopicArgs
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
+    [JsonProperty("Name")] public string Name { get; set; } = "";
 }
 
 internal sealed class KebaUnsubscribeTopicArgs
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
+    [JsonProperty("Name")] public string Name { get; set; } = "";
 }
 
 internal sealed class KebaTopicVariable
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("onChange")] public bool OnChange { get; set; }
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("OnChange")] public bool OnChange { get; set; }
 }
 
 internal sealed class KebaAddToTopicArgs
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("vars")] public KebaTopicVariable[] Vars { get; set; } = [];
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("Vars")] public KebaTopicVariable[] Vars { get; set; } = [];
 }
 
 internal sealed class KebaSubscribeTopicArgs
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("cycleTime")] public int CycleTimeMs { get; set; }
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("CycleTime")] public int CycleTimeMs { get; set; }
 }
 
 internal sealed class KebaWriteVariable
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("value")] public object? Value { get; set; }
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("Value")] public object? Value { get; set; }
 }
 
 internal sealed class KebaWriteVarsArgs
 {
-    [JsonProperty("vars")] public KebaWriteVariable[] Vars { get; set; } = [];
+    [JsonProperty("Vars")] public KebaWriteVariable[] Vars { get; set; } = [];
 }
 
 internal sealed class KebaTopicValue
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("value")] public object? Value { get; set; }
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("Value")] public object? Value { get; set; }
 }
 
 internal sealed class KebaTopicData
 {
-    [JsonProperty("data")] public KebaTopicValue[]? Data { get; set; }
+    [JsonProperty("Data")] public KebaTopicValue[]? Data { get; set; }
 }
 
 internal sealed class KebaLoginRequest
 {
-    [JsonProperty("username")] public string Username { get; set; } = "";
-    [JsonProperty("password")] public string Password { get; set; } = "";
+    [JsonProperty("Username")] public string Username { get; set; } = "";
+    [JsonProperty("Password")] public string Password { get; set; } = "";
 }
 
 internal sealed class KebaLoginResponse
 {
-    [JsonProperty("effectiveToken")] public string? EffectiveToken { get; set; }
-    [JsonProperty("lifetime")] public int LifetimeSeconds { get; set; }
+    [JsonProperty("EffectiveToken")] public string? EffectiveToken { get; set; }
+    [JsonProperty("Lifetime")] public int LifetimeSeconds { get; set; }
 }
 
 internal sealed class KebaVariable
 {
-    [JsonProperty("name")] public string Name { get; set; } = "";
-    [JsonProperty("type")] public string? Type { get; set; }
-    [JsonProperty("value")] public object? Value { get; set; }
+    [JsonProperty("Name")] public string Name { get; set; } = "";
+    [JsonProperty("Type")] public string? Type { get; set; }
+    [JsonProperty("Value")] public object? Value { get; set; }
 }
 
 internal sealed class KebaVariableResponse
 {
-    [JsonProperty("data")] public KebaVariable[]? Data { get; set; }
+    [JsonProperty("Data")] public KebaVariable[]? Data { get; set; }
 }

@@ -143,8 +143,8 @@ namespace dalnebex.Connect.Protocols.Denso
         private static string? KindPrefix(string wireType)
         {
             if (wireType.Contains("bool", StringComparison.OrdinalIgnoreCase)) return "IO";
-            if (wireType.Contains("int", StringComparison.OrdinalIgnoreCase)) return "S";
-            if (wireType.Contains("double", StringComparison.OrdinalIgnoreCase)) return "F";
+            if (wireType.Contains("int", StringComparison.OrdinalIgnoreCase)) return "I";
+            if (wireType.Contains("double", StringComparison.OrdinalIgnoreCase) || wireType.Contains("real", StringComparison.OrdinalIgnoreCase) || wireType.Contains("float", StringComparison.OrdinalIgnoreCase)) return "F";
             if (wireType.Contains("pose", StringComparison.OrdinalIgnoreCase)) return "P";
             return null; // null / unknown wire type
         }

@@ -10,10 +10,10 @@ namespace dalnebex.Connect.Protocols.Fanuc
         private static readonly string[] OutputPrefixes = { "do", "uo", "ao", "sdo", "ro", "wo" };
         private static readonly string[] InputPrefixes = { "di", "ui", "ai", "sdi", "ri", "wi" };
 
-        [System.Text.RegularExpressions.GeneratedRegex("^(sdo|sdi|do|di|uo|ui|ao|ai|ro|ri|wo|wi)(\\d+)$", System.Text.RegularExpressions.RegexOptions.Compiled)]
+        [System.Text.RegularExpressions.GeneratedRegex("^(sdo|sdi|do|di|uo|ui|ao|ai|ro|ri|wo|wi)(\\d+)$", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial Regex SignalRegex();
 
-        [System.Text.RegularExpressions.GeneratedRegex("^axis(\\d+)$", System.Text.RegularExpressions.RegexOptions.Compiled)]
+        [System.Text.RegularExpressions.GeneratedRegex("^axis(\\d+)$", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
         private static partial Regex AxisRegex();
 
         internal static bool IsValid(string name) => !string.IsNullOrWhiteSpace(name) && SignalRegex().IsMatch(name.Trim());
@@ -41,7 +41,7 @@ namespace dalnebex.Connect.Protocols.Fanuc
             var prefix = m.Groups[1].Value.ToLowerInvariant();
             var output = Array.IndexOf(OutputPrefixes, prefix) >= 0;
             var dir = output ? "OUT" : "IN";
-            var digital = prefix == "sdo" || prefix == "sdi" || prefix == "wo" || prefix == "wi";
+            var digital = prefix != "ao" && prefix != "ai"; // only the analog ports carry a number
             var kind = digital ? "BOOL" : "REAL";
             return dir + kind;
         }

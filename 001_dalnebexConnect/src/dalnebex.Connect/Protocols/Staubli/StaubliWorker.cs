@@ -203,7 +203,7 @@ public sealed partial class StaubliWorker : WorkerBase
             foreach (var read in ioReads)
             {
                 var value = byName[read.Address.IoName];
-                updates[read.Name] = read.Type.Equals(SignalTypes.Bool, StringComparison.OrdinalIgnoreCase) ? value != 0.0 : (object)(float)value;
+                updates[read.Name] = read.Type.Contains(SignalTypes.Bool, StringComparison.OrdinalIgnoreCase) ? value != 0.0 : (object)(float)value;
             }
         }
         lock (_generationLock)
