@@ -15,13 +15,13 @@ internal static partial class RosAutoSignals
 
     /// <summary>An entry without a direction Type reads as "Read " followed by its data kind (Double when unknown).</summary>
     internal static string WireType(SignalConfig signal)
-        => SignalDirection.HasDirection(signal.Type) ? signal.Type : "Read " + (SignalDataType.KindOf(signal.DataType) ?? "Double");
+        => SignalDirection.HasDirection(signal.Type) ? signal.Type : (signal.Type.Contains("write", StringComparison.OrdinalIgnoreCase) ? "Write " : "Read ") + (SignalDataType.KindOf(signal.DataType) ?? "Double");
 
     internal static bool IsWrite(SignalConfig signal) => WireType(signal).Contains("write", StringComparison.OrdinalIgnoreCase);
 
     internal static bool IsFloat(SignalConfig signal)
         => !WireType(signal).Contains("Vector", StringComparison.OrdinalIgnoreCase)
-           && WireType(signal).Contains("Double", StringComparison.OrdinalIgnoreCase);
+           && (WireType(signal).Contains("Double", StringComparison.OrdinalIgnoreCase) || WireType(signal).Contains(SignalDataType.Float, StringComparison.OrdinalIgnoreCase));
 
     internal static bool ValidTopic(string name)
         => RosAddressParser.TryParse(name + "#x", out _, out _);

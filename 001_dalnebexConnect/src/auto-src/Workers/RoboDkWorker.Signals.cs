@@ -91,32 +91,21 @@ public sealed partial class RoboDkWorker
                     break;
 
                 default:
-                    if (!hasProgram)
-                    {
-                        issues.Add(new SignalIssue(signal.Name, SignalIssueKinds.BadAddress,
-                            $"{address.Normalized} needs a configured RoboDK program name"));
-                        continue;
-                    }
-                    _store.Register(signal.Name, wireType, false);
-                    if (address.Kind == RoboDkAddressKind.ProgLoop)
-                    {
-                        _loopSignal = signal.Name;
-                        break;
-                    }
-                    var trigger = new CommandTrigger<bool>(signal.Name, () => ShouldWriteToPlc, () => true);
-                    StoreUnsubscribes.Add(_store.Subscribe(signal.Name, trigger.OnValue));
-                    if (address.Kind == RoboDkAddressKind.ProgRun) _runTrigger = trigger;
-                    else _stopTrigger = trigger;
+                    SignalIssue? progIssue = ProgramCommandSignals.Bind(_store, StoreUnsubscribes, signal.Name, wireType,
+                        address.Kind switch
+                        {
+                            RoboDkAddressKind.ProgRun => ProgramCommand.Run,
+                            RoboDkAddressKind.ProgStop => ProgramCommand.Stop,
+                            _ => ProgramCommand.Loop,
+                        }, hasProgram, $"{address.Normalized} needs a configured RoboDK program name",
+                        () => ShouldWriteToPlc, ref _loopSignal, ref _runTrigger, ref _stopTrigger);
+                    if (progIssue is not null) issues.Add(progIssue);
                     break;
             }
         }
 
         AxisSignals.RegisterDefaults(_store, _config.Id, axisCount, _axisSignals);
-        if (hasProgram)
-        {
-            _feedback = new CommandFeedback(_config.Id, RoboDkAutoSignals.ProgramFamily);
-            _feedback.Register(_store);
-        }
+        _feedback = ProgramCommandSignals.Feedback(_store, _config.Id, RoboDkAutoSignals.ProgramFamily, hasProgram);
         _runtimeIssues.Clear();
         _compileIssues = issues;
         PublishIssues();

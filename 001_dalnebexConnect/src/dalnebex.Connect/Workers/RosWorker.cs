@@ -165,7 +165,7 @@ public sealed class RosWorker : WorkerBase, dalnebex.Connect.Api.IDiscoveryCapab
 		foreach (var signal in _config.Signals)
 		{
 			var wireType = SignalDirection.HasDirection(signal.Type)
-				? signal.Type : RosWireProtocol.DefaultTypePrefix + (SignalDataType.KindOf(signal.DataType) ?? SignalDataType.Double);
+				? signal.Type : (signal.Type.Contains(RosWireProtocol.WriteDirection, StringComparison.OrdinalIgnoreCase) ? RosWireProtocol.WriteDirection + " " : RosWireProtocol.DefaultTypePrefix) + (SignalDataType.KindOf(signal.DataType) ?? SignalDataType.Double);
 			var kind = ValueKind(wireType);
 			_store.Register(signal.Name, wireType, kind == SignalDataType.String ? string.Empty : SignalValues.Default(wireType));
 			var isWrite = wireType.Contains(RosWireProtocol.WriteDirection, StringComparison.OrdinalIgnoreCase);
@@ -726,7 +726,7 @@ public sealed class RosWorker : WorkerBase, dalnebex.Connect.Api.IDiscoveryCapab
 				AxisSignals.RegisterDefaults(_store, _config.Id, Math.Max(0, _config.Ros!.AxisCount), slots);
 			else
 			{
-				var pose = new PoseSignals(_config.Id);
+				var pose = new PoseSignals(_config.Id + ".pose");
 				if (slots.Count == 0)
 					pose.Register(_store, topic.PoseWrite ? RosAutoSignals.PoseWriteType : RosAutoSignals.PoseReadType);
 				for (int i = 0; i < pose.SignalNames.Count; i++)
@@ -811,8 +811,8 @@ public sealed class RosWorker : WorkerBase, dalnebex.Connect.Api.IDiscoveryCapab
 		var orientation = pose?[geometry ? RosConventions.GeometryOrientationField : RosConventions.OrientationField] as JsonObject;
 		foreach (var (slot, binding) in topic.ShapeBindings.Where(p => p.Key < 3))
 		{
-			if (position is null || !position.ContainsKey(PoseSignals.Components[slot])) RuntimeIssue(binding, "rosMissingField", "ROS Pose does not contain the configured tag");
-			else { ClearRuntimeIssue(binding, "rosMissingField"); ReadShapeNumber(binding, position[PoseSignals.Components[slot]]!, RosUnit.Length, topic.Settings.UnitMode, values); }
+			if (position is null || !position.ContainsKey(PoseSignals.Components[slot].ToLowerInvariant())) RuntimeIssue(binding, "rosMissingField", "ROS Pose does not contain the configured tag");
+			else { ClearRuntimeIssue(binding, "rosMissingField"); ReadShapeNumber(binding, position[PoseSignals.Components[slot].ToLowerInvariant()]!, RosUnit.Length, topic.Settings.UnitMode, values); }
 		}
 		var q = new double[4];
 		bool quaternionOk = orientation is not null;
@@ -843,7 +843,7 @@ public sealed class RosWorker : WorkerBase, dalnebex.Connect.Api.IDiscoveryCapab
 			else ClearRuntimeIssue(binding, "rosWriteCodec");
 		}
 		if (!ok) return false;
-		RosConventions.EulerToQuaternion(cartesian[3], cartesian[4], cartesian[5], out double qx, out double qy, out double qz, out double w);
+		RosConventions.EulerToQuaternion(cartesian[3] * RosConventions.RadiansToDegrees, cartesian[4] * RosConventions.RadiansToDegrees, cartesian[5] * RosConventions.RadiansToDegrees, out double qx, out double qy, out double qz, out double w);
 		var pose = PoseObject(topic, topic.Cache!)!;
 		var isGeometry = RosWireProtocol.NormalizeTypeName(topic.Settings.MessageType).Contains(RosConventions.GeometryMsgType);
 		pose[isGeometry ? RosConventions.GeometryPositionField : RosConventions.PositionField] = new JsonObject { [RosConventions.X] = cartesian[0], [RosConventions.Y] = cartesian[1], [RosConventions.Z] = cartesian[2] };

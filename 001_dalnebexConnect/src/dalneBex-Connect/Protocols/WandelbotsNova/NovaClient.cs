@@ -120,7 +120,7 @@ internal sealed class NovaClient : IDisposable
 
     /// <summary>Percent-encodes one URI path segment (names may contain dashes, spaces …).</summary>
     internal static string EscapeSegment(string segment)
-        => Uri.EscapeDataString(segment).Replace("%20", "+", StringComparison.Ordinal);
+        => Uri.EscapeDataString(segment);
 
     // ----- request/response -----
 

@@ -20,10 +20,10 @@ internal readonly record struct KukaRsiAddress(KukaRsiAddressKind Kind, int Numb
 
     public string Normalized => Kind switch
     {
-        KukaRsiAddressKind.DigIn  => "in" + Number,
-        KukaRsiAddressKind.DigOut => "out" + Number,
-        KukaRsiAddressKind.AnaIn  => "ain" + Number,
-        KukaRsiAddressKind.AnaOut => "aout" + Number,
+        KukaRsiAddressKind.DigIn  => "digin" + Number,
+        KukaRsiAddressKind.DigOut => "digout" + Number,
+        KukaRsiAddressKind.AnaIn  => "anain" + Number,
+        KukaRsiAddressKind.AnaOut => "anaout" + Number,
         _                         => "axis" + Number,
     };
 }

@@ -174,7 +174,7 @@ internal static class RosTypeRegistry
             for (int i = 0; i < definition.FieldNames.Count; i++)
             {
                 string fieldName = definition.FieldNames[i];
-                if (!RosAddressParser.TryParse("/" + fieldName, out RosAddress address, out _) || address.Segments.Length != 1 ||
+                if (!RosAddressParser.TryParse("/x#" + fieldName, out RosAddress address, out _) || address.Segments.Length != 1 ||
                     address.Segments[0].Index.HasValue || fields.Any(f => f.Name == fieldName) ||
                     definition.FieldArrayLen[i] < -1 || definition.FieldArrayLen[i] > 65536)
                     throw new FormatException("typedesc 欄位名稱或陣列長度不合法：" + name + "." + fieldName);

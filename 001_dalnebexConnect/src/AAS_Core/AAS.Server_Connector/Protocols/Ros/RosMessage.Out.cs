@@ -10,7 +10,7 @@ internal static class Out
     /// <summary>Connect signal kinds a primitive maps to (the kinds RosWorker compiles).</summary>
     public static string Vi() => SignalDataType.Bool;
     public static string fm() => SignalDataType.String;
-    public static string VJ() => "int";
+    public static string VJ() => SignalDataType.Double;
     public static string fk() => SignalDataType.Float;
 
     public static string abm() => "bool";

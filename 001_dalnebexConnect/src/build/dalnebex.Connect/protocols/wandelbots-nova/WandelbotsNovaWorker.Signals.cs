@@ -82,32 +82,21 @@ public sealed partial class WandelbotsNovaWorker
                     break;
 
                 default:
-                    if (!hasProgram)
-                    {
-                        issues.Add(new SignalIssue(signal.Name, SignalIssueKinds.BadAddress,
-                            $"{address.Normalized} needs a configured program template"));
-                        continue;
-                    }
-                    _store.Register(signal.Name, wireType, false);
-                    if (address.Kind == NovaAddressKind.ProgLoop)
-                    {
-                        _loopSignal = signal.Name;
-                        break;
-                    }
-                    var trigger = new CommandTrigger<bool>(signal.Name, () => ShouldWriteToPlc, () => true);
-                    StoreUnsubscribes.Add(_store.Subscribe(signal.Name, trigger.OnValue));
-                    if (address.Kind == NovaAddressKind.ProgRun) _runTrigger = trigger;
-                    else _stopTrigger = trigger;
+                    var progIssue = ProgramCommandSignals.Bind(_store, StoreUnsubscribes, signal.Name, wireType,
+                        address.Kind switch
+                        {
+                            NovaAddressKind.ProgRun => ProgramCommand.Run,
+                            NovaAddressKind.ProgStop => ProgramCommand.Stop,
+                            _ => ProgramCommand.Loop,
+                        }, hasProgram, $"{address.Normalized} needs a configured program template",
+                        () => ShouldWriteToPlc, ref _loopSignal, ref _runTrigger, ref _stopTrigger);
+                    if (progIssue != null) issues.Add(progIssue);
                     break;
             }
         }
 
         AxisSignals.RegisterDefaults(_store, _config.Id, axisCount, _axisSignals);
-        if (hasProgram)
-        {
-            _feedback = new CommandFeedback(_config.Id, WandelbotsNovaAutoSignals.ProgramFamily);
-            _feedback.Register(_store);
-        }
+        _feedback = ProgramCommandSignals.Feedback(_store, _config.Id, WandelbotsNovaAutoSignals.ProgramFamily, hasProgram);
 
         _compileIssues = issues;
         UpdateCounts();

@@ -610,6 +610,7 @@ public sealed partial class WandelbotsNovaWorker : WorkerBase, IDiscoveryCapable
             _logger.LogWarning("[{Worker}] Nova stop command failed: {Message}", WorkerName, ex.Message);
         }
         DropProgramTask();
+        if (_programRunning) _feedback!.Stopped(_batch);
         _programRunning = false;
     }
 
@@ -763,6 +764,6 @@ public sealed partial class WandelbotsNovaWorker : WorkerBase, IDiscoveryCapable
         Direction = d.IsInput ? "input" : "output",
         BrowsePath = "IO/" + d.Id,
         SymbolKey = d.Id,
-        ProtocolAddress = "IO/" + d.Id
+        ProtocolAddress = ByteVerbs.vg() + d.Id
     };
 }
