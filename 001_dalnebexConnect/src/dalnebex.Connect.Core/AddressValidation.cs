@@ -87,10 +87,10 @@ public static class AddressValidation
     // DTrack signals are generated (createSignals) — manual signals are never
     // exchanged end-to-end, so any typed address is reported as invalid.
     internal const string DTrackManualSignalError =
-        "DTrack signals are generated from BodyCount, FlystickCount and ButtonCount (<id>.frame, <id>.body<N>.*, <id>.fly<N>.*) — manual signals are not exchanged";
+        "DTrack signals are generated from BodyCount, FlystickCount and ButtonCount (<id>_FrameCounter, <id>_Body<N>.*, <id>_Flystick<N>.*) — manual signals are not exchanged";
 
     internal const string NatNetManualSignalError =
-        "NatNet signals are generated from BodyIds (<id>.frame, <id>.body<N>.*) — manual signals are not exchanged";
+        "NatNet signals are generated from BodyIds (<id>_FrameCounter, <id>_Body<N>.*) — manual signals are not exchanged";
 
     private static Result ValidateStaubli(string addr, string signalType)
     {

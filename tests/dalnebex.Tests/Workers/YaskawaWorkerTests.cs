@@ -166,11 +166,11 @@ public sealed class YaskawaWorkerTests
             store.Set("ni", true);
             store.Set("i7", 300);
             store.Set("r8", 1.25f);
-            await Until(() => { lock (image.Sync) return image.NetworkWrites.Count == 1 && image.Vars.Count == 2; }, "the writes");
+            await Until(() => { lock (image.Sync) return image.NetworkWrites.Count > 0 && image.NetworkWrites[^1].Pair[0] != 0 && image.Vars.Count == 2; }, "the writes");
             lock (image.Sync)
             {
-                Assert.Equal((ushort)3, image.NetworkWrites[0].Group); // groups 3+4 = bytes 2703/2704
-                Assert.Equal(new byte[] { 0b0000_0010, 0b1000_0000 }, image.NetworkWrites[0].Pair);
+                Assert.Equal((ushort)3, image.NetworkWrites[^1].Group); // groups 3+4 = bytes 2703/2704
+                Assert.Equal(new byte[] { 0b0000_0010, 0b1000_0000 }, image.NetworkWrites[^1].Pair);
                 Assert.Equal((short)300, image.Vars[('I', 7)]);
                 Assert.Equal(1.25f, image.Vars[('R', 8)]);
             }

@@ -106,7 +106,7 @@ namespace dalnebex.Connect.Protocols.Tracking
     /// fr &lt;N&gt;
     /// ts &lt;seconds&gt;
     /// 6d &lt;count&gt; [id quality][x y z][r0 ... r8] ...
-    /// 6df &lt;count&gt; &lt;count&gt; [id quality buttonCount][x y z][r0 ... r8][buttons joyX joyY] ...
+    /// 6df2 &lt;count&gt; &lt;count&gt; [id quality buttonCount 2][x y z][r0 ... r8][buttons joyX joyY] ...
     /// </code>
     /// The rotation matrix is written column-major.
     /// </summary>
@@ -148,14 +148,14 @@ namespace dalnebex.Connect.Protocols.Tracking
 
         public DTrackPacketBuilder Flysticks(System.Collections.Generic.IReadOnlyList<DTrackFlystickSample> flysticks)
         {
-            _sb.Append("6df ").Append(flysticks.Count).Append(' ').Append(flysticks.Count);
+            _sb.Append("6df2 ").Append(flysticks.Count).Append(' ').Append(flysticks.Count);
             foreach (var f in flysticks)
             {
                 var pose = f.Pose;
                 _sb.Append(" [")
                     .Append(pose.Id).Append(' ')
                     .Append(F(pose.Quality, "F4")).Append(' ')
-                    .Append(f.ButtonCount).Append(']');
+                    .Append(f.ButtonCount).Append(" 2]");
 
                 var effective = pose.Quality >= 0.0 ? pose : pose with { X = 0, Y = 0, Z = 0, Qx = 0, Qy = 0, Qz = 0, Qw = 0 };
                 AppendPose(effective);

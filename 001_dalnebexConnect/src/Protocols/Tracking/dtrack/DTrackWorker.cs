@@ -28,13 +28,13 @@ public sealed class DTrackWorker : WorkerBase
         get
         {
             var dt = _config.DTrack; if (dt is null) { return null; }
-            var (bodies, butt, buttonLimit, updateRate) = dt.Clamped();
+            var (bodies, butt, buttonLimit, timeoutMs) = dt.Clamped();
             var remote = _receiver?.LastSender;
             return new
             {
                 localBindAddress = dt.LocalBindAddress, localPort = dt.LocalPort,
                 bodies, flysticks = butt, maxButtonsPerFlystick = buttonLimit,
-                sourceUpAxis = dt.SourceUpAxis.ToString(), updateRateHz = updateRate,
+                sourceUpAxis = dt.SourceUpAxis.ToString(), timeoutMs,
                 packetsReceived = Interlocked.Read(ref _packetsReceived),
                 frameCounter = Volatile.Read(ref _sharedFrameCounter),
                 malformedLines = Interlocked.Read(ref _malformedLines),
@@ -438,7 +438,7 @@ public sealed class DTrackWorker : WorkerBase
         {
             Volatile.Write(ref _stale, true);
             InvalidatePoses();
-            var error = $"no tracking data within {_timeoutMs} ms (last sender {_receiver?.Endpoint ?? "(none)"})";
+            var error = $"no tracking data within {_timeoutMs} ms (last sender {_receiver?.LastSender ?? "(none)"})";
             SetDataStale(error);
             _logger.LogWarning("{Worker} data stale: {Error}", WorkerName, error);
         }

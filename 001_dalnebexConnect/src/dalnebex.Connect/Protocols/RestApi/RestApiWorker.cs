@@ -34,7 +34,7 @@ public sealed class RestApiWorker : WorkerBase
     private HttpClient? _http;
     private Uri? _baseUri;
     private string? _accessToken;
-    private DateTimeOffset _tokenExpiresUtc;
+    private DateTimeOffset _tokenExpiresUtc, _tokenRefreshUtc;
     private long _requests, _failures;
     private int _lastStatus;
     private DateTimeOffset? _lastRequestUtc;
@@ -126,10 +126,10 @@ public sealed class RestApiWorker : WorkerBase
             await Task.Delay(Timeout.Infinite, ct).ConfigureAwait(false);
             return;
         }
-        var due = _tokenExpiresUtc - TokenRefreshMargin - DateTimeOffset.UtcNow;
+        var due = _tokenRefreshUtc - DateTimeOffset.UtcNow;
         if (due > TimeSpan.Zero)
             await Task.Delay(due < TimeSpan.FromHours(1) ? due : TimeSpan.FromHours(1), ct).ConfigureAwait(false);
-        if (DateTimeOffset.UtcNow >= _tokenExpiresUtc - TokenRefreshMargin)
+        if (DateTimeOffset.UtcNow >= _tokenRefreshUtc)
             await RefreshTokenAsync(ct).ConfigureAwait(false);
     }
 
@@ -313,7 +313,7 @@ public sealed class RestApiWorker : WorkerBase
         await _tokenGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            if (_accessToken != null && DateTimeOffset.UtcNow < _tokenExpiresUtc - TokenRefreshMargin)
+            if (_accessToken != null && DateTimeOffset.UtcNow < _tokenRefreshUtc)
                 return;
             var http = _http ?? throw new HttpRequestException("REST API interface '" + _config.Id + "' is not connected.");
             var auth = Settings.Auth;
@@ -342,6 +342,8 @@ public sealed class RestApiWorker : WorkerBase
                 : TimeSpan.FromMinutes(5);
             _accessToken = token.GetString();
             _tokenExpiresUtc = DateTimeOffset.UtcNow + lifetime;
+            // Renew a minute early, or at half-life for short tokens (never in a tight loop).
+            _tokenRefreshUtc = _tokenExpiresUtc - (lifetime < 2 * TokenRefreshMargin ? lifetime / 2 : TokenRefreshMargin);
             _logger.LogDebug("[{Worker}] OAuth2 token valid for {Seconds} s", WorkerName, (int)lifetime.TotalSeconds);
         }
         finally
