@@ -12,6 +12,9 @@ using dalnebex.Connect.Config;
 using dalnebex.Connect.Core;
 using dalnebex.Connect.Licensing;
 using dalnebex.Connect.Protocols.Fmi;
+using dalnebex.Connect.Protocols.TwinCat;
+using dalnebex.Connect.Workers;
+using Microsoft.AspNetCore.Hosting.Server;
 
 namespace dalnebex.Connect
 {
@@ -70,6 +73,30 @@ namespace dalnebex.Connect
                 PlatformPaths.ResolveDataRoot(sp.GetRequiredService<IConfiguration>()),
                 FmuOptions.From(sp.GetRequiredService<IConfiguration>()),
                 sp.GetRequiredService<ILogger<FmuStore>>()));
+            services.AddSingleton(_ => new TcpRouterService());
+            services.AddSingleton(_ => new WriteGateStats());
+            services.AddSingleton(sp => new ConnectListener(sp.GetRequiredService<IServer>(), ConfiguredPort(sp.GetRequiredService<IConfiguration>())));
+            services.AddSingleton(sp => new WorkerManager(
+                sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<SignalStore>(),
+                sp.GetRequiredService<TcpRouterService>(),
+                sp.GetRequiredService<ILoggerFactory>(),
+                sp.GetRequiredService<ILogger<WorkerManager>>(),
+                sp.GetRequiredService<LicenseService>(),
+                sp.GetRequiredService<InterfaceAllowList>(),
+                sp.GetRequiredService<FmuStore>(),
+                writeGateStats: sp.GetRequiredService<WriteGateStats>(),
+                listener: sp.GetRequiredService<ConnectListener>(),
+                configuration: sp.GetRequiredService<IConfiguration>(),
+                writeSeats: sp.GetService<WriteSeatRegistry>(),
+                lifetime: sp.GetRequiredService<IHostApplicationLifetime>()));
+            services.AddHostedService(sp => sp.GetRequiredService<WorkerManager>());
+            services.AddSingleton(sp => new SignalMappingService(sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<SignalStore>(), sp.GetRequiredService<ILogger<SignalMappingService>>(),
+                sp.GetService<WriteSeatRegistry>()));
+            services.AddHostedService(sp => sp.GetRequiredService<SignalMappingService>());
+            services.AddSingleton(_ => new DiscoveryResultCache());
+            services.AddSingleton(sp => new SignalRenameOperations(sp.GetRequiredService<ILogger<SignalRenameOperations>>()));
 
             var app = builder.Build();
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
@@ -79,7 +106,14 @@ namespace dalnebex.Connect
             logger.LogInformation("Configuration: {Path}", projectRoot ?? Path.Combine(
                 PlatformPaths.ResolveConfigDirectory(), ConfigStore.ConfigFileName));
 
+            app.MapConfigEndpoints();
             app.MapConfigOpsEndpoints();
+            app.MapInterfaceTypeEndpoints();
+            app.MapStatusEndpoints();
+            app.MapDiscoveryEndpoints();
+            app.MapSignalValidationEndpoints();
+            app.MapSignalRenameEndpoints();
+            app.MapApiBridgeEndpoints();
             app.MapProfileEndpoints();
             app.MapLogEndpoints();
             app.MapThirdPartyNoticesEndpoint();
