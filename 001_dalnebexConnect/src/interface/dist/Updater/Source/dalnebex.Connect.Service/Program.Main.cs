@@ -13,6 +13,7 @@ using dalnebex.Connect.Core;
 using dalnebex.Connect.Licensing;
 using dalnebex.Connect.Protocols.Fmi;
 using dalnebex.Connect.Protocols.TwinCat;
+using dalnebex.Connect.Security;
 using dalnebex.Connect.Workers;
 using Microsoft.AspNetCore.Hosting.Server;
 
@@ -97,6 +98,9 @@ namespace dalnebex.Connect
             services.AddHostedService(sp => sp.GetRequiredService<SignalMappingService>());
             services.AddSingleton(_ => new DiscoveryResultCache());
             services.AddSingleton(sp => new SignalRenameOperations(sp.GetRequiredService<ILogger<SignalRenameOperations>>()));
+            services.AddSingleton(sp => new BridgePairingService(sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<ILogger<BridgePairingService>>()));
+            services.AddSingleton(sp => new OriginPolicy(sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<BridgePairingService>(), sp.GetRequiredService<ILogger<OriginPolicy>>()));
 
             var app = builder.Build();
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
@@ -106,6 +110,7 @@ namespace dalnebex.Connect
             logger.LogInformation("Configuration: {Path}", projectRoot ?? Path.Combine(
                 PlatformPaths.ResolveConfigDirectory(), ConfigStore.ConfigFileName));
 
+            app.UseApiBridgeHeaders();
             app.MapConfigEndpoints();
             app.MapConfigOpsEndpoints();
             app.MapInterfaceTypeEndpoints();
