@@ -216,7 +216,7 @@ public static class SignalRenamePlanner
             WireChanges = wireChanges,
             AffectedInterfaceIds = affected,
             InactiveProfiles = inactiveProfiles,
-            Collisions = collisions,
+            Collisions = collisions.Select(c => (c.Conflicting, c.Name)).ToList(),
         };
     }
 
