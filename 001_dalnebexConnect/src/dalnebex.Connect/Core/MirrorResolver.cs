@@ -29,7 +29,7 @@ public static class MirrorResolver
     /// only for input/provider connectors, not egress connectors.
     /// </summary>
     private static readonly HashSet<string> SinkTypes =
-        new(StringComparer.OrdinalIgnoreCase) { "S7_1200", "TwinCAT" };
+        new(StringComparer.OrdinalIgnoreCase) { "S71", "TwinCAT" };
 
     public static bool IsSinkType(string? type) =>
         type is not null && SinkTypes.Contains(type);

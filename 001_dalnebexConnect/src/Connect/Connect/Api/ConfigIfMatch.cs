@@ -55,7 +55,7 @@ namespace dalnebex.Connect.Api
                 return new ConfigPrecondition(text[..colon], revision);
             }
 
-            error = Results.Json(new { error = "malformed.data", message = $"{Header} must be `v<revision>|i<instance>`" }, statusCode: StatusCodes.Status400BadRequest);
+            error = Results.Json(new { error = "malformed.data", message = $"{Header} must be `<instance>:<revision>`" }, statusCode: StatusCodes.Status400BadRequest);
             return null;
         }
 

@@ -295,8 +295,8 @@ public static class ConfigEndpoints
                     if (!allowList.IsAllowed) return InterfaceTypeNotAllowedError(allowList);
                     var signalLimit = store.EnforceSignalLimit(new ConnectConfig { Interfaces = draft.Interfaces.Select(item => item.Id == id ? iface : item).ToList() });
                     if (!signalLimit.IsAllowed) return SignalLimitError(signalLimit);
-                    draft.ReplaceInterface(iface);
-                    return null;
+                    return draft.ReplaceInterface(iface) ? null
+                        : Results.NotFound(new { error = "not-found", message = "Interface " + id + " not found" });
                 }, Results.Ok(new { updated = true }), ct, http);
             }));
 

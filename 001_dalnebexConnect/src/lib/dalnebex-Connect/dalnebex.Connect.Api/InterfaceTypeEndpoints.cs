@@ -97,7 +97,7 @@ namespace dalnebex.Connect.Api
                 Type: "mqtt",
                 Label: "MQTT",
                 Description: "MQTT client to a broker. Map topics to simulation fields via JSON path.",
-                Defaults: new { Host = "localhost" },
+                Defaults: new { BrokerUrl = "mqtt://localhost:1883" },
                 Signals: MqttSignals,
                 Group: GroupFieldbusAndIt,
                 Keywords: new[] { "mqtt-client", "broker", "publish", "subscribe", "telemetry", "mqtt5", "iot" },
@@ -108,7 +108,7 @@ namespace dalnebex.Connect.Api
                 Description: "MQTT + container: spawns a local Mosquitto broker, scans the shared container mount for <ProductName>.onlineScripting.simulation.json3.md, builds topics from RV_MQTT_SIMULATION_STATE, and connects. Linux only.",
                 Defaults: new
                 {
-                    Host = "localhost",
+                    BrokerUrl = "mqtt://localhost:1883",
                     Topics = new[] { new MqttTopicConfig {
                         Topic = "rv/simulation-state",
                         Mode = "tophat",
@@ -131,7 +131,7 @@ namespace dalnebex.Connect.Api
                 Type: "opcua",
                 Label: "OPC UA",
                 Description: "OPC UA client. Browses the server address space and subscribes to variables by their NodeId.",
-                Defaults: new { EndpointUrl = "opc.tcp://localhost:4840" },
+                Defaults: new { Endpoint = "opc.tcp://localhost:4840" },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: true, SupportsManualAdd: true, AddressValidatable: false,
                     DirectionFromAddress: false,
@@ -147,7 +147,7 @@ namespace dalnebex.Connect.Api
                 Type: "s71",
                 Label: "Siemens S7 (native)",
                 Description: "Siemens S7 native backend supporting DataBlocks and Variable Table.",
-                Defaults: new { Host = "127.0.0.1", Rack = 0, Slot = 1, S7 = new S7Settings() },
+                Defaults: new { IpAddress = "127.0.0.1", Rack = 0, Slot = 1, S7 = new S7Settings() },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: true, SupportsManualAdd: true, AddressValidatable: true,
                     DirectionFromAddress: true,
@@ -195,7 +195,7 @@ namespace dalnebex.Connect.Api
                 Type: "modbus-server",
                 Label: "Modbus TCP (server)",
                 Description: "Modbus TCP server. External clients read and write the simulation's coils and registers.",
-                Defaults: new { Server = true, Modbus = new ModbusSettings { Host = "ip", IsServer = true } },
+                Defaults: new { Modbus = new ModbusSettings { IsServer = true } },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: false, SupportsManualAdd: true, AddressValidatable: true,
                     DirectionFromAddress: false,
@@ -381,7 +381,7 @@ namespace dalnebex.Connect.Api
                 Type: "udp",
                 Label: "UDP listener (TCP/IP send list, filtered)",
                 Description: "TcpIp UDP listener with a signal filter. Only signals declared in the filter are stored; others are dropped.",
-                Defaults: new { Udp = new UdpSettings(), IdleRateMs = 20 },
+                Defaults: new { Udp = new UdpSettings(), UpdateCycleMs = 20 },
                 Preset: "filtered",
                 Signals: UdpSignals,
                 Group: GroupPlcs,
@@ -399,7 +399,7 @@ namespace dalnebex.Connect.Api
                         LocalPort = 1202,
                         RemotePort = 1202
                     },
-                    IdleRateMs = 10
+                    UpdateCycleMs = 10
                 },
                 Signals: NvlSignals,
                 Preset: "nvl",
@@ -651,7 +651,7 @@ namespace dalnebex.Connect.Api
                 Type: "plcsim-advanced",
                 Label: "Siemens PLCSIM Advanced",
                 Description: "Siemens S7-PLCSIM Advanced virtual controller via its runtime API. Reads and writes tags of the selected instance. Windows-only at runtime.",
-                Defaults: new { ApiVersion = 2, PlcSimAdvanced = new PlcSimAdvancedSettings() },
+                Defaults: new { PlcSimAdvanced = new PlcSimAdvancedSettings() },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: true, SupportsManualAdd: true, AddressValidatable: false,
                     DirectionFromAddress: false,
@@ -667,7 +667,7 @@ namespace dalnebex.Connect.Api
                 Type: "fmi",
                 Label: "FMI (FMU co-simulation)",
                 Description: "Functional Mock-up Unit in co-simulation mode. Loads an FMU and steps it with the simulation; its inputs and outputs map to signals.",
-                Defaults: new { StepSizeMs = 10, Fmi = new FmiSettings() },
+                Defaults: new { Fmi = new FmiSettings() },
                 Signals: new SignalSchemaInfo(
                     SupportsDiscovery: true, SupportsManualAdd: true, AddressValidatable: false,
                     DirectionFromAddress: false,
