@@ -148,7 +148,7 @@ public sealed class FmuLeaseReaper : BackgroundService
     }
 
     public static IEnumerable<string> ManagedInterfaceIds(ConnectConfig config) =>
-        config.Interfaces.Where(i => string.Equals(i.Type, "Fmu", StringComparison.OrdinalIgnoreCase)
+        config.Interfaces.Where(i => string.Equals(i.Type, InterfaceTypes.Fmi, StringComparison.OrdinalIgnoreCase)
                                      && !string.IsNullOrEmpty(i.Fmi?.InstanceKey))
                       .Select(i => i.Id);
 

@@ -17,7 +17,7 @@ namespace dalnebex.Tests.Workers;
 /// </summary>
 public class FmiWorkerTests : IDisposable
 {
-    private const string ModelDescription = """
+    internal const string ModelDescription = """
         <?xml version="1.0" encoding="UTF-8"?>
         <fmiModelDescription fmiVersion="3.0" modelName="Tank" instantiationToken="{7d1c-tank}" description="a tank"
             generationTool="TestGen 1.0" generationDateAndTime="2026-01-02T03:04:05Z">
@@ -48,7 +48,7 @@ public class FmiWorkerTests : IDisposable
     }
 
     /// <summary>An FMU package: modelDescription.xml plus a binary under binaries/&lt;platform&gt;/.</summary>
-    private static byte[] BuildFmu(string modelDescription)
+    internal static byte[] BuildFmu(string modelDescription)
     {
         using var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
@@ -87,7 +87,7 @@ public class FmiWorkerTests : IDisposable
         Signal("on", "on"), Signal("full", "full"), Signal("label", "label"), Signal("mode", "mode"));
 
     /// <summary>The tank: level integrates the inflow, count adds the gain each step, full follows on.</summary>
-    private static FmiCoSimStandIn Master() => new()
+    internal static FmiCoSimStandIn Master() => new()
     {
         StepRule = (m, dt) =>
         {

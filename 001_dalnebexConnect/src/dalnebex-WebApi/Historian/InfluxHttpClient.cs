@@ -28,7 +28,7 @@ public sealed class InfluxHttpClient : IInfluxHttpClient
         var bucket = Uri.EscapeDataString(BucketResolver.Raw(project));
 
         using var request = CreateRequest(HttpMethod.Get,
-            $"{BaseUrl(config)}/api/v2/health?org={org}&bucket={bucket}", config.Token);
+            $"{BaseUrl(config)}/health?org={org}&bucket={bucket}", config.Token);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         await EnsureSuccessAsync(response, ct);
     }

@@ -406,7 +406,7 @@ public sealed class FmuInstanceService
     private static string SettingsWithoutOverrides(FmiSettings settings)
     {
         if (JsonSerializer.SerializeToNode(settings) is not JsonObject node) return "";
-        node.Remove("startOverrides");
+        node.Remove(nameof(FmiSettings.StartOverrides));
         return node.ToJsonString();
     }
 }

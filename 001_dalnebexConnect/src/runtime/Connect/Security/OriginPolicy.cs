@@ -207,16 +207,18 @@ public sealed class OriginPolicy
     }
 
     /// <summary>
-    /// True for a path of the form <c>/api/{segment}/trust</c>.
+    /// True for a path of the form <c>/api/models/fmu/{sha}/trust</c> (the FMU trust routes).
     /// </summary>
     public static bool IsFmuTrustPath(PathString path)
     {
         var segments = (path.Value ?? string.Empty).Split('/');
-        return segments.Length == 4 &&
+        return segments.Length == 6 &&
                segments[0].Length == 0 &&
                segments[1].Equals("api", StringComparison.OrdinalIgnoreCase) &&
-               segments[2].Length > 0 &&
-               segments[3].Equals("trust", StringComparison.OrdinalIgnoreCase);
+               segments[2].Equals("models", StringComparison.OrdinalIgnoreCase) &&
+               segments[3].Equals("fmu", StringComparison.OrdinalIgnoreCase) &&
+               segments[4].Length > 0 &&
+               segments[5].Equals("trust", StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool IsOfficialWebOrigin(string origin)

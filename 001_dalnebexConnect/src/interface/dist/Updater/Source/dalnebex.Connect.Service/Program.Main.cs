@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using dalnebex.Connect.Api;
 using dalnebex.Connect.Config;
 using dalnebex.Connect.Core;
+using dalnebex.Connect.Historian;
 using dalnebex.Connect.Licensing;
 using dalnebex.Connect.Protocols.Fmi;
 using dalnebex.Connect.Protocols.TwinCat;
@@ -72,7 +73,7 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<ILogger<SignalStore>>(), sp.GetRequiredService<LicenseService>()));
             services.AddSingleton(sp => new FmuStore(
                 PlatformPaths.ResolveDataRoot(sp.GetRequiredService<IConfiguration>()),
-                FmuOptions.From(sp.GetRequiredService<IConfiguration>()),
+                sp.GetRequiredService<FmuOptions>(),
                 sp.GetRequiredService<ILogger<FmuStore>>()));
             services.AddSingleton(_ => new TcpRouterService());
             services.AddSingleton(_ => new WriteGateStats());
@@ -101,6 +102,15 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => new BridgePairingService(sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<ILogger<BridgePairingService>>()));
             services.AddSingleton(sp => new OriginPolicy(sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<ConfigStore>(),
                 sp.GetRequiredService<BridgePairingService>(), sp.GetRequiredService<ILogger<OriginPolicy>>()));
+            services.AddHistorian();
+            services.AddSingleton(sp => FmuOptions.From(sp.GetRequiredService<IConfiguration>()));
+            services.AddSingleton(sp => new FmuUploadRateLimiter(sp.GetRequiredService<FmuOptions>()));
+            services.AddSingleton(sp => new FmuLeaseRegistry(sp.GetRequiredService<FmuOptions>()));
+            services.AddSingleton(sp => new FmuInstanceService(sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<FmuStore>(), sp.GetRequiredService<FmuLeaseRegistry>()));
+            services.AddSingleton(sp => new FmuLeaseReaper(sp.GetRequiredService<FmuLeaseRegistry>(),
+                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<FmuOptions>(), sp.GetRequiredService<ILogger<FmuLeaseReaper>>()));
+            services.AddHostedService(sp => sp.GetRequiredService<FmuLeaseReaper>());
 
             var app = builder.Build();
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
@@ -119,6 +129,8 @@ namespace dalnebex.Connect
             app.MapSignalValidationEndpoints();
             app.MapSignalRenameEndpoints();
             app.MapApiBridgeEndpoints();
+            app.MapFmuEndpoints();
+            app.MapHistorianEndpoints();
             app.MapProfileEndpoints();
             app.MapLogEndpoints();
             app.MapThirdPartyNoticesEndpoint();
