@@ -590,8 +590,8 @@ namespace caa
         public static string BPS() => "document.lease.transfer.answer";
         public static string BPR() => "document.lease.state";
         public static string aop() => "document.active";
-        public static string ut() => "write_seat_held";
-        public static string aog() => "write_seat_held";
+        public static string ut() => "write-seat-held";
+        public static string aog() => "write-seat-held";
         public static string BDY() => "document_mismatch";
         public static string SU() => "input";
 

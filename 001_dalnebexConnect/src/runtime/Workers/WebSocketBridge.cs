@@ -13,7 +13,7 @@ namespace dalnebex.Connect.Workers;
 /// <c>data</c> writes (stored with origin <see cref="ViewerOriginPrefix"/> + session), answers <c>clock</c>, and
 /// publishes changed store values to every client that did not write them itself.
 /// </summary>
-public sealed class WebSocketBridge : BackgroundService
+public sealed partial class WebSocketBridge : BackgroundService
 {
     /// <summary>Origin prefix of store writes made by a viewer session.</summary>
     public const string ViewerOriginPrefix = "viewer:";
@@ -27,10 +27,15 @@ public sealed class WebSocketBridge : BackgroundService
     private readonly ConcurrentDictionary<long, Client> _clients = new();
     private long _nextClientId;
 
-    public WebSocketBridge(SignalStore store, ILogger<WebSocketBridge> logger)
+    public WebSocketBridge(SignalStore store, ILogger<WebSocketBridge> logger, ConfigStore? config = null,
+        Licensing.LicenseService? license = null, WorkerManager? workers = null, Api.DiscoveryResultCache? discovery = null)
     {
         _store = store;
         _logger = logger;
+        _config = config;
+        _license = license;
+        _workers = workers;
+        _discovery = discovery;
     }
 
     public int ClientCount => _clients.Count;
@@ -72,7 +77,7 @@ public sealed class WebSocketBridge : BackgroundService
     /// <summary>Serves one viewer socket until it closes.</summary>
     public async Task HandleClientAsync(WebSocket socket, string? sessionId, CancellationToken ct)
     {
-        var client = new Client(socket, NormalizeSessionId(sessionId));
+        var client = new Client(socket, NormalizeSessionId(sessionId) ?? Guid.NewGuid().ToString("N"));
         var id = Interlocked.Increment(ref _nextClientId);
         _clients[id] = client;
         try
@@ -89,6 +94,7 @@ public sealed class WebSocketBridge : BackgroundService
         finally
         {
             _clients.TryRemove(id, out _);
+            await OnClosedAsync(client).ConfigureAwait(false);
         }
     }
 
@@ -117,10 +123,25 @@ public sealed class WebSocketBridge : BackgroundService
                 if (message.Signals is not { Count: > 0 } signals) break;
                 var writes = signals.Where(p => p.Value is not null)
                     .ToDictionary(p => p.Key, p => Unwrap(p.Value!), StringComparer.Ordinal);
-                client.Remember(writes!);
-                var origin = ViewerOriginPrefix + (client.SessionId ?? "anonymous");
+                var origin = ViewerOriginPrefix + client.SessionId;
                 var result = _store.SetMany(writes, origin);
+                if (result.IsAdmitted) client.Remember(writes!);
                 _logger.LogDebug("viewer {Origin} wrote {Count} signals: {Result}", origin, writes.Count, result);
+                break;
+            case MessageAction.InitValues:
+                if (message.Signals is { Count: > 0 } initial)
+                    client.Remember(_store.TryInitialize(initial.Where(p => p.Value is not null)
+                        .ToDictionary(p => p.Key, p => Unwrap(p.Value!), StringComparer.Ordinal))
+                        .ToDictionary(n => n, n => (object?)_store.Get(n), StringComparer.Ordinal));
+                break;
+            case MessageAction.ResyncBegin:
+            case MessageAction.ResyncEnd:
+            case MessageAction.LeaseActivate:
+            case MessageAction.LeaseRelease:
+            case MessageAction.ConfigGet:
+            case MessageAction.ConfigSet:
+            case MessageAction.DiscoverRequest:
+                await OnRequestAsync(client, message, ct).ConfigureAwait(false);
                 break;
             case MessageAction.Clock:
                 await client.SendAsync(new WsMessage { Type = message.Type, RequestId = message.RequestId, Timestamp = Now() }, ct)
@@ -132,14 +153,14 @@ public sealed class WebSocketBridge : BackgroundService
     /// <summary>Publishes changed store values to the viewers every publish interval.</summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        long seen = -1;
+        (long, int) seen = (-1, -1);
         using var timer = new PeriodicTimer(PublishInterval);
         try
         {
             while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false))
             {
                 if (_clients.IsEmpty) continue;
-                var version = _store.Version;
+                var version = (_store.Version, _store.AdmittedCount);
                 if (version == seen) continue;
                 seen = version;
                 var snapshot = _store.GetAll();
@@ -197,6 +218,12 @@ public sealed class WebSocketBridge : BackgroundService
 
         public string? SessionId { get; } = sessionId;
         public string? Name { get; set; }
+
+        /// <summary>Forgets what this viewer holds, so the next publish sends it every value again.</summary>
+        public void Forget()
+        {
+            lock (_gate) _known.Clear();
+        }
 
         public void Subscribe(IEnumerable<string>? names)
         {

@@ -51,7 +51,7 @@ public sealed class Codesys4ProjectReader
                 : throw Error(InterfaceFile, $"signal '{name}' has unsupported Modbus function '{functionText}'");
             if (dir != (kind == ModbusRegisterKind.Input ? "Input" : "Output")) throw Error(InterfaceFile, $"signal '{name}' direction '{dir}' conflicts with Modbus function '{functionText}'");
             string type = Text(it, "type", InterfaceFile);
-            string encoding = type switch { "INT" => "INT", "WORD" => "UInt16", "DINT" => "Int32", "REAL" => "Float32", _ => throw Error(InterfaceFile, $"signal '{name}' has unsupported type '{type}'") };
+            string encoding = type switch { "INT" => "INT", "WORD" => "WORD", "DINT" => "DINT", "REAL" => "REAL", _ => throw Error(InterfaceFile, $"signal '{name}' has unsupported type '{type}'") };
             if (it.TryGetProperty("wordOrder", out var rowOrder) && (rowOrder.ValueKind != JsonValueKind.String || rowOrder.GetString() != wordText)) throw Error(InterfaceFile, $"signal '{name}' wordOrder conflicts with runtime wordOrder '{wordText}'");
             int rel = Number(it, "byteOffset", InterfaceFile, 0, 65535), span = ModbusValueCodec.RegisterSpan(encoding);
             int visible = kind == ModbusRegisterKind.Input ? inCount : outCount;

@@ -12,6 +12,7 @@ using dalnebex.Connect.Config;
 using dalnebex.Connect.Core;
 using dalnebex.Connect.Historian;
 using dalnebex.Connect.Licensing;
+using dalnebex.Connect.Plc.Codesys4;
 using dalnebex.Connect.Protocols.Fmi;
 using dalnebex.Connect.Protocols.TwinCat;
 using dalnebex.Connect.Security;
@@ -102,6 +103,26 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => new BridgePairingService(sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<ILogger<BridgePairingService>>()));
             services.AddSingleton(sp => new OriginPolicy(sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<ConfigStore>(),
                 sp.GetRequiredService<BridgePairingService>(), sp.GetRequiredService<ILogger<OriginPolicy>>()));
+            services.AddSingleton(sp => new WebSocketBridge(sp.GetRequiredService<SignalStore>(),
+                sp.GetRequiredService<ILogger<WebSocketBridge>>(), sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<LicenseService>(), sp.GetRequiredService<WorkerManager>(),
+                sp.GetRequiredService<DiscoveryResultCache>()));
+            services.AddHostedService(sp => sp.GetRequiredService<WebSocketBridge>());
+            services.AddHostedService(sp => new ConfigChangeNotifier(sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<WebSocketBridge>().SendConfigAsync, sp.GetRequiredService<ILogger<ConfigChangeNotifier>>(),
+                ConfigChangeNotifier.DefaultDebounce, ConfigChangeNotifier.DefaultMaxWait,
+                sendSettings: sp.GetRequiredService<WebSocketBridge>().SendSettingsAsync));
+            services.AddSingleton(sp => sp.GetRequiredService<IConfiguration>().GetSection("Codesys4").Get<Codesys4Settings>() ?? new Codesys4Settings());
+            services.AddSingleton(sp => new Codesys4Jobs(sp.GetRequiredService<IHostApplicationLifetime>()));
+            services.AddSingleton(_ => new Codesys4BuildState());
+            services.AddSingleton<IProcessRunner>(_ => new ProcessRunner());
+            services.AddSingleton<IServiceController>(_ => OperatingSystem.IsWindows() ? new WindowsC4ServiceController() : new UnsupportedC4ServiceController());
+            services.AddSingleton<IC4ApplicationFiles>(_ => new C4ApplicationFiles());
+            services.AddSingleton<IC4ModbusReader>(_ => new C4ModbusReader());
+            services.AddSingleton(sp => new C4CliRunner(sp.GetRequiredService<IProcessRunner>(), sp.GetRequiredService<Codesys4BuildState>(),
+                sp.GetRequiredService<Codesys4Settings>()));
+            services.AddSingleton(sp => new Codesys4Deployer(sp.GetRequiredService<Codesys4BuildState>(), sp.GetRequiredService<Codesys4Settings>(),
+                sp.GetRequiredService<IServiceController>(), sp.GetRequiredService<IC4ApplicationFiles>(), sp.GetRequiredService<IC4ModbusReader>()));
             services.AddHistorian();
             services.AddSingleton(sp => FmuOptions.From(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(sp => new FmuUploadRateLimiter(sp.GetRequiredService<FmuOptions>()));
@@ -120,6 +141,7 @@ namespace dalnebex.Connect
             logger.LogInformation("Configuration: {Path}", projectRoot ?? Path.Combine(
                 PlatformPaths.ResolveConfigDirectory(), ConfigStore.ConfigFileName));
 
+            app.UseWebSockets();
             app.UseApiBridgeHeaders();
             app.MapConfigEndpoints();
             app.MapConfigOpsEndpoints();
@@ -129,6 +151,9 @@ namespace dalnebex.Connect
             app.MapSignalValidationEndpoints();
             app.MapSignalRenameEndpoints();
             app.MapApiBridgeEndpoints();
+            app.MapViewerSocket();
+            app.MapActiveDocumentEndpoints();
+            app.MapCodesys4Endpoints();
             app.MapFmuEndpoints();
             app.MapHistorianEndpoints();
             app.MapProfileEndpoints();
