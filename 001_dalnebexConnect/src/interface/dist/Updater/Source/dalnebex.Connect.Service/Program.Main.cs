@@ -103,6 +103,9 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => new BridgePairingService(sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<ILogger<BridgePairingService>>()));
             services.AddSingleton(sp => new OriginPolicy(sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<ConfigStore>(),
                 sp.GetRequiredService<BridgePairingService>(), sp.GetRequiredService<ILogger<OriginPolicy>>()));
+            services.AddSingleton(_ => new WebViewerBridge());
+            services.AddHostedService(sp => new WebViewerLogRelay(sp.GetRequiredService<BridgeLogChannel>(),
+                sp.GetRequiredService<WebViewerBridge>(), sp.GetRequiredService<ILogger<WebViewerLogRelay>>()));
             services.AddSingleton(sp => new WebSocketBridge(sp.GetRequiredService<SignalStore>(),
                 sp.GetRequiredService<ILogger<WebSocketBridge>>(), sp.GetRequiredService<ConfigStore>(),
                 sp.GetRequiredService<LicenseService>(), sp.GetRequiredService<WorkerManager>(),
@@ -152,6 +155,7 @@ namespace dalnebex.Connect
             app.MapSignalRenameEndpoints();
             app.MapApiBridgeEndpoints();
             app.MapViewerSocket();
+            app.MapBrowserBridge();
             app.MapActiveDocumentEndpoints();
             app.MapCodesys4Endpoints();
             app.MapFmuEndpoints();
