@@ -333,7 +333,12 @@ public sealed class MultiuserRelayBridge : BackgroundService
         while (true)
         {
             var result = await socket.ReceiveAsync(buffer, ct).ConfigureAwait(false);
-            if (result.MessageType == WebSocketMessageType.Close) return null;
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                if (socket.State == WebSocketState.CloseReceived)
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+                return null;
+            }
             frame.Write(buffer, 0, result.Count);
             if (frame.Length > maxBytes)
             {

@@ -124,8 +124,8 @@ public sealed partial class WebSocketBridge : BackgroundService
                 var writes = signals.Where(p => p.Value is not null)
                     .ToDictionary(p => p.Key, p => Unwrap(p.Value!), StringComparer.Ordinal);
                 var origin = ViewerOriginPrefix + client.SessionId;
+                client.Remember(writes!); // before the store publishes the change: the writer is never sent its own value
                 var result = _store.SetMany(writes, origin);
-                if (result.IsAdmitted) client.Remember(writes!);
                 _logger.LogDebug("viewer {Origin} wrote {Count} signals: {Result}", origin, writes.Count, result);
                 break;
             case MessageAction.InitValues:

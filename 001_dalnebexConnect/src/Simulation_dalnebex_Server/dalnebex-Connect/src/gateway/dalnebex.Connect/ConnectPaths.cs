@@ -41,7 +41,7 @@ public static class ApiPaths
     public const string Bind = "/api/interfaces/{interfaceId}/discover/bind";
     public const string RuntimeConfig = "/api/runtime-config";
     public const string Mcp = ConnectPaths.Mcp;
-    public const string BridgePairing = "/api/bridge/pairing";
+    public const string BridgePairing = BridgeAuth.WebSocketPath; // the browser bridge socket: pairable origins are admitted there
     public const string Studio = "/api/studio";
 }
 

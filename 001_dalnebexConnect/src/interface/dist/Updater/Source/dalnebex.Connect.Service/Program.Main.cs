@@ -18,6 +18,8 @@ using dalnebex.Connect.Protocols.TwinCat;
 using dalnebex.Connect.Security;
 using dalnebex.Connect.Workers;
 using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Cors.Infrastructure;
+using dalnebex.Connect.Diagnostics;
 
 namespace dalnebex.Connect
 {
@@ -126,7 +128,18 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<Codesys4Settings>()));
             services.AddSingleton(sp => new Codesys4Deployer(sp.GetRequiredService<Codesys4BuildState>(), sp.GetRequiredService<Codesys4Settings>(),
                 sp.GetRequiredService<IServiceController>(), sp.GetRequiredService<IC4ApplicationFiles>(), sp.GetRequiredService<IC4ModbusReader>()));
+            services.AddSingleton(sp => new LoopProbe(sp.GetRequiredService<SignalStore>(), sp.GetRequiredService<ConfigStore>(),
+                sp.GetRequiredService<WebSocketBridge>(), sp.GetRequiredService<WebViewerBridge>(),
+                sp.GetRequiredService<WorkerManager>(), sp.GetRequiredService<ILogger<LoopProbe>>()));
+            services.AddCors();
+            services.AddSingleton<ICorsPolicyProvider>(sp => new OriginCorsPolicyProvider(sp.GetRequiredService<OriginPolicy>()));
+            services.AddSingleton(sp => new RequestGate(sp.GetRequiredService<OriginPolicy>(), sp.GetRequiredService<ConfigStore>(),
+                new EmbeddedShellAssets([]), sp.GetRequiredService<ILogger<RequestGate>>(),
+                sp.GetRequiredService<IConfiguration>()[ConnectSettings.ApiKey], sp.GetRequiredService<IConfiguration>()[ConnectSettings.DevApiKey],
+                pairingEnabled: true));
             services.AddHistorian();
+            services.AddMultiuserRelay(builder.Configuration);
+            services.AddSingleton(sp => new ModelStore(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(sp => FmuOptions.From(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(sp => new FmuUploadRateLimiter(sp.GetRequiredService<FmuOptions>()));
             services.AddSingleton(sp => new FmuLeaseRegistry(sp.GetRequiredService<FmuOptions>()));
@@ -145,6 +158,10 @@ namespace dalnebex.Connect
                 PlatformPaths.ResolveConfigDirectory(), ConfigStore.ConfigFileName));
 
             app.UseWebSockets();
+            app.UseMiddleware<ApiKeyMiddleware>();
+            var requestGate = app.Services.GetRequiredService<RequestGate>();
+            app.Use(next => context => requestGate.InvokeAsync(context, next));
+            app.UseCors();
             app.UseApiBridgeHeaders();
             app.MapConfigEndpoints();
             app.MapConfigOpsEndpoints();
@@ -163,6 +180,19 @@ namespace dalnebex.Connect
             app.MapProfileEndpoints();
             app.MapLogEndpoints();
             app.MapThirdPartyNoticesEndpoint();
+            app.MapLoopProbeEndpoints();
+            MultiuserEndpoints.Map(app);
+            app.MapModelEndpoints();
+            // Uploaded models are downloaded under the URL prefix the model store answers with.
+            var models = app.Services.GetRequiredService<ModelStore>();
+            if (models.ModelsDir is { } modelsDir)
+                app.UseStaticFiles(new StaticFileOptions
+                {
+                    RequestPath = "/files/" + models.Layout.UrlPrefix,
+                    FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Directory.CreateDirectory(modelsDir).FullName),
+                    ContentTypeProvider = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider { Mappings = { [".dalnebex"] = "application/octet-stream" } },
+                });
+            app.MapLocalPageEndpoints(ConfiguredPort(app.Configuration));
             MapLicensing(app);
             return app;
         }
