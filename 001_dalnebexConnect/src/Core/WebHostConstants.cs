@@ -13,8 +13,11 @@ public static class EmbeddedWebHost
 /// <summary>Files the API host serves for an HMI build.</summary>
 public static class ApiHost
 {
+    /// <summary>Folder of a local delivery target holding the HMI build (its index page).</summary>
+    public const string WebIndexFile = "client";
+
     /// <summary>Entry page of every HMI build directory.</summary>
-    public const string WebIndexFile = "index.html";
+    public const string IndexPage = "index.html";
 }
 
 /// <summary>Identity of a web workspace folder, independent of how its path was spelled.</summary>

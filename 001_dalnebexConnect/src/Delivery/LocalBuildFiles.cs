@@ -32,7 +32,7 @@ public static partial class LocalBuildFiles
     private static string? RootOf(SyncManifest? manifest, string dataRoot, bool validate)
     {
         if (manifest?.BuildGeneration is not { } generation || !Guid.TryParseExact(generation, "D", out _)) return null;
-        var root = Path.Combine(dataRoot, "local-builds", "configuration", generation);
+        var root = Path.Combine(Path.GetFullPath(dataRoot), caa.fqz.BcO(), caa.fqz.Bco(), generation);
         if (validate) Validate(root);
         return root;
     }

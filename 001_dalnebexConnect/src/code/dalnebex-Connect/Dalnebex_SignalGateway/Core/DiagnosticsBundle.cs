@@ -191,7 +191,7 @@ public static class DiagnosticsBundle
 
             using (var sw = new StreamWriter(zip.CreateEntry("readme.txt").Open()))
                 sw.Write($"dalnebex.Connect merged diagnostics bundle ({input.WindowMinutes} min)\n" +
-                         "events.ndjson = log records; diagnostics-summary.json = supersession + context.\n");
+                         "merged-diagnostics.ndjson = log records; diagnostics-summary.json = supersession + context.\n");
 
             // Text-format logs last, after every redaction pass.
             using (var sw = new StreamWriter(zip.CreateEntry("logs.txt").Open()))

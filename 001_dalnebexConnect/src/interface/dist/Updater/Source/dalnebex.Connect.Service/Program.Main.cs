@@ -51,14 +51,21 @@ namespace dalnebex.Connect
             EarlyConfigurationDecorator?.Invoke(builder.Configuration);
             if (string.IsNullOrWhiteSpace(builder.Configuration["urls"]))
                 builder.WebHost.UseUrls(DefaultUrl);
+            var webHost = AddWebHost(builder, projectRoot);
 
             var logBuffer = new LogBuffer();
             var logChannel = new BridgeLogChannel();
             builder.Logging.AddProvider(new RingBufferLoggerProvider(logBuffer, logChannel));
+            var diagnosticsSink = new DiagnosticsLogSink();
+            builder.Logging.AddProvider(new DiagnosticsLoggerProvider(diagnosticsSink));
 
             var services = builder.Services;
             services.AddSingleton(logBuffer);
             services.AddSingleton(logChannel);
+            services.AddSingleton(diagnosticsSink);
+            services.AddSingleton(sp => new DiagnosticsLogWriter(
+                Path.Combine(PlatformPaths.ResolveDataRoot(sp.GetRequiredService<IConfiguration>()), "diagnostics"),
+                DiagnosticsLogOptions.FromConfiguration(sp.GetRequiredService<IConfiguration>())));
             AddLicensing(builder);
             services.AddSingleton(sp => InterfaceAllowList.FromConfiguration(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(_ => new ActiveDocumentLease());
@@ -134,7 +141,7 @@ namespace dalnebex.Connect
             services.AddCors();
             services.AddSingleton<ICorsPolicyProvider>(sp => new OriginCorsPolicyProvider(sp.GetRequiredService<OriginPolicy>()));
             services.AddSingleton(sp => new RequestGate(sp.GetRequiredService<OriginPolicy>(), sp.GetRequiredService<ConfigStore>(),
-                new EmbeddedShellAssets([]), sp.GetRequiredService<ILogger<RequestGate>>(),
+                sp.GetService<EmbeddedShellAssets>() ?? new EmbeddedShellAssets([]), sp.GetRequiredService<ILogger<RequestGate>>(),
                 sp.GetRequiredService<IConfiguration>()[ConnectSettings.ApiKey], sp.GetRequiredService<IConfiguration>()[ConnectSettings.DevApiKey],
                 pairingEnabled: true));
             services.AddHistorian();
@@ -150,6 +157,7 @@ namespace dalnebex.Connect
             services.AddHostedService(sp => sp.GetRequiredService<FmuLeaseReaper>());
 
             var app = builder.Build();
+            diagnosticsSink.Attach(app.Services.GetRequiredService<DiagnosticsLogWriter>());
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
             app.Services.GetRequiredService<LicenseService>().Initialize(null);
             var store = app.Services.GetRequiredService<ConfigStore>();
@@ -194,6 +202,7 @@ namespace dalnebex.Connect
                 });
             app.MapLocalPageEndpoints(ConfiguredPort(app.Configuration));
             MapLicensing(app);
+            UseWebHost(app, webHost);
             return app;
         }
     }
