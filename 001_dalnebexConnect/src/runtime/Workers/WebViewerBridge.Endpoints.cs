@@ -20,6 +20,8 @@ public static class WebViewerBridgeEndpoints
     public static IEndpointConventionBuilder MapBrowserBridge(this IEndpointRouteBuilder app)
         => app.Map(BridgeAuth.WebSocketPath, async (HttpContext context) =>
         {
+            if (await ViewerServiceChannel.TryHandleAsync(context))
+                return;
             if (!context.WebSockets.IsWebSocketRequest)
             {
                 context.Response.StatusCode = StatusCodes.Status400BadRequest;

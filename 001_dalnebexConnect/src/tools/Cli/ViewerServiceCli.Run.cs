@@ -94,6 +94,45 @@ public sealed partial class ViewerServiceCli
         }
     }
 
+    /// <summary>
+    /// Entry of the management verbs from <c>Main</c>: parses argv (a usage error prints its text and exits
+    /// with the code of <c>invalid_argument</c>), talks to the gateway named by the forwarded <c>--urls</c> or
+    /// <c>--port</c> (else the default loopback URL) and starts a detached gateway when none answers.
+    /// </summary>
+    public static async Task<int> RunMainAsync(string[] args, TextWriter output, IDetachedGatewayLauncher? launcher = null,
+        CancellationToken token = default)
+    {
+        ViewerServiceCliOptions options;
+        try
+        {
+            options = ViewerServiceCliOptions.Parse(args);
+        }
+        catch (ArgumentException exception)
+        {
+            await output.WriteLineAsync(exception.Message);
+            return ViewerServiceExitCodes.FromReason(caa.fqz.BNh());
+        }
+        using var client = new HttpClient { BaseAddress = GatewayAddress(options.GatewayArguments), Timeout = TimeSpan.FromSeconds(30) };
+        return await new ViewerServiceCli(client, launcher ?? new DetachedGatewayLauncher()).RunAsync(options, output, token);
+    }
+
+    /// <summary>The gateway URL from the forwarded gateway arguments (name/value pairs).</summary>
+    internal static Uri GatewayAddress(IReadOnlyList<string> gatewayArguments)
+    {
+        string? urls = null, port = null;
+        for (var i = 0; i + 1 < gatewayArguments.Count; i += 2)
+        {
+            if (gatewayArguments[i] == caa.fqz.BGb()) urls = gatewayArguments[i + 1];
+            else if (gatewayArguments[i] == caa.fqz.pr()) port = gatewayArguments[i + 1];
+        }
+        var first = urls?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault();
+        if (first is not null && Uri.TryCreate(first.Replace("://+", "://127.0.0.1").Replace("://*", "://127.0.0.1")
+                .Replace("://0.0.0.0", "://127.0.0.1"), UriKind.Absolute, out var uri))
+            return new Uri(uri.GetLeftPart(UriPartial.Authority));
+        return new Uri(port is not null && int.TryParse(port, out var number) && number is > 0 and <= 65535
+            ? "http://127.0.0.1:" + number : Program.DefaultUrl);
+    }
+
     private async Task<StatusView?> ReadStatusAsync(CancellationToken token)
     {
         try

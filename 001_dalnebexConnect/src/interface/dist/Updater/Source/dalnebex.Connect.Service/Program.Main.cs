@@ -34,6 +34,8 @@ namespace dalnebex.Connect
                 return licenseExit;
             if (await RunLicenseServerCliAsync(args) is { } licenseServerExit)
                 return licenseServerExit;
+            if (dalnebex.Connect.Cli.ViewerServiceCliOptions.IsInvocation(args))
+                return await dalnebex.Connect.Cli.ViewerServiceCli.RunMainAsync(args, Console.Out);
 
             var app = await BuildAsync(args);
             await app.RunAsync();
@@ -144,6 +146,30 @@ namespace dalnebex.Connect
                 sp.GetService<EmbeddedShellAssets>() ?? new EmbeddedShellAssets([]), sp.GetRequiredService<ILogger<RequestGate>>(),
                 sp.GetRequiredService<IConfiguration>()[ConnectSettings.ApiKey], sp.GetRequiredService<IConfiguration>()[ConnectSettings.DevApiKey],
                 pairingEnabled: true));
+            services.AddSingleton(sp => new ViewerServiceOptions
+            {
+                DataRoot = PlatformPaths.ResolveDataRoot(sp.GetRequiredService<IConfiguration>()),
+                Origin = new Uri("http://127.0.0.1:" + ConfiguredPort(sp.GetRequiredService<IConfiguration>())),
+            });
+            services.AddSingleton(sp => new ViewerServiceSupervisor(
+                sp.GetRequiredService<ViewerServiceOptions>(),
+                new ViewerProcessLauncher(),
+                () => sp.GetRequiredService<ConfigStore>().Config.ViewerService ?? new ViewerServiceConfig(),
+                () => true,
+                new ViewerServiceHooks
+                {
+                    Delay = Task.Delay,
+                    WatchdogDelay = Task.Delay,
+                    FileExists = File.Exists,
+                    ProcFs = OperatingSystem.IsLinux() ? new LinuxProcFs() : new UnsupportedProcFs(),
+                    BrowserFileSystem = new PhysicalViewerBrowserFileSystem(),
+                },
+                sp.GetRequiredService<ActiveDocumentLease>()));
+            services.AddSingleton(sp => new dalnebex.Connect.Api.Mcp.GatewayTools(sp.GetRequiredService<SignalStore>(),
+                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<LicenseService>()));
+            services.AddHostedService(sp => new ViewerServiceLifetime(sp.GetRequiredService<ViewerServiceSupervisor>(),
+                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<IHostApplicationLifetime>(),
+                sp.GetRequiredService<ILogger<ViewerServiceLifetime>>(), sp.GetRequiredService<IConfiguration>()));
             services.AddHistorian();
             services.AddMultiuserRelay(builder.Configuration);
             services.AddSingleton(sp => new ModelStore(sp.GetRequiredService<IConfiguration>()));
@@ -181,6 +207,13 @@ namespace dalnebex.Connect
             app.MapApiBridgeEndpoints();
             app.MapViewerSocket();
             app.MapBrowserBridge();
+            app.MapViewerServiceEndpoints();
+            // The gateway's identity, as the viewer-service CLI probes it before it talks to a running gateway.
+            app.MapGet("/health", (ConfigStore config) => Microsoft.AspNetCore.Http.Results.Json(new
+            {
+                instance = config.Instance,
+                version = typeof(Program).Assembly.GetName().Version?.ToString(),
+            }));
             app.MapActiveDocumentEndpoints();
             app.MapCodesys4Endpoints();
             app.MapFmuEndpoints();
