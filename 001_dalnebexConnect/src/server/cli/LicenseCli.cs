@@ -271,12 +271,13 @@ public static class LicenseCli
     private static CliResult Imported(JsonElement body) =>
         new(CliExitCode.Ok, "license_imported", $"The licence token was imported; licence state: {Text(body, "state")}.", "Check it with `license status`.");
 
+    /// <summary>Sends one request; a refusal is answered by <paramref name="failure"/> (default: the gateway's refusals).</summary>
     private static async Task<CliResult> SendAsync(HttpClient http, HttpMethod method, string path, object? body, CancellationToken cancellationToken,
-        Func<JsonElement, CliResult> success)
+        Func<JsonElement, CliResult> success, Func<HttpResponseMessage, CancellationToken, Task<CliResult>>? failure = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: CliResult.JsonOptions) };
         using var response = await http.SendAsync(request, cancellationToken);
-        if (!response.IsSuccessStatusCode) return await GatewayFailureAsync(response, cancellationToken);
+        if (!response.IsSuccessStatusCode) return await (failure ?? GatewayFailureAsync)(response, cancellationToken);
         return success(await ReadJsonAsync(response, cancellationToken));
     }
 
@@ -595,14 +596,8 @@ public static class LicenseCli
         }
     }
 
-    private static async Task<CliResult> AdminAsync(HttpClient http, HttpMethod method, string path, object? body, CancellationToken cancellationToken,
-        Func<JsonElement, CliResult> success)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body, options: CliResult.JsonOptions) };
-        using var response = await http.SendAsync(request, cancellationToken);
-        if (!response.IsSuccessStatusCode) return await AdminFailureAsync(response, cancellationToken);
-        return success(await ReadJsonAsync(response, cancellationToken));
-    }
+    private static Task<CliResult> AdminAsync(HttpClient http, HttpMethod method, string path, object? body, CancellationToken cancellationToken,
+        Func<JsonElement, CliResult> success) => SendAsync(http, method, path, body, cancellationToken, success, AdminFailureAsync);
 
     /// <summary>The licence server's refusals (<c>{code, message, nextStep, …}</c>) as CLI results.</summary>
     private static async Task<CliResult> AdminFailureAsync(HttpResponseMessage response, CancellationToken cancellationToken)
