@@ -37,8 +37,13 @@ namespace dalnebex.Connect
             if (dalnebex.Connect.Cli.ViewerServiceCliOptions.IsInvocation(args))
                 return await dalnebex.Connect.Cli.ViewerServiceCli.RunMainAsync(args, Console.Out);
 
+            if (OfferInstallUpgrade(args, Console.Out, AskOnConsole) is { } upgradeExit)
+                return upgradeExit;
+
             var app = await BuildAsync(args);
-            await app.RunAsync();
+            await app.StartAsync();
+            await ShowFirstRunAsync(app, Console.Out, AskOnConsole);
+            await app.WaitForShutdownAsync();
             return 0;
         }
 
@@ -181,6 +186,11 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => new FmuLeaseReaper(sp.GetRequiredService<FmuLeaseRegistry>(),
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<FmuOptions>(), sp.GetRequiredService<ILogger<FmuLeaseReaper>>()));
             services.AddHostedService(sp => sp.GetRequiredService<FmuLeaseReaper>());
+            services.AddSingleton(sp => new PortalNewsClient(PortalClient(sp.GetRequiredService<LicenseActivationOptions>().PortalBaseUri,
+                TimeSpan.FromSeconds(10)), sp.GetRequiredService<ILogger<PortalNewsClient>>()));
+            services.AddSingleton(sp => new NewsSeenStore(sp.GetRequiredService<ILogger<NewsSeenStore>>(),
+                PlatformPaths.ResolveDataRoot(sp.GetRequiredService<IConfiguration>())));
+            services.AddSingleton(sp => new NewsEgressOptions(sp.GetRequiredService<IConfiguration>().GetValue(nameof(NewsEgressOptions.NewsEgressAllowed), true)));
 
             var app = builder.Build();
             diagnosticsSink.Attach(app.Services.GetRequiredService<DiagnosticsLogWriter>());
@@ -224,6 +234,7 @@ namespace dalnebex.Connect
             app.MapLoopProbeEndpoints();
             MultiuserEndpoints.Map(app);
             app.MapModelEndpoints();
+            app.MapNewsEndpoints();
             // Uploaded models are downloaded under the URL prefix the model store answers with.
             var models = app.Services.GetRequiredService<ModelStore>();
             if (models.ModelsDir is { } modelsDir)
