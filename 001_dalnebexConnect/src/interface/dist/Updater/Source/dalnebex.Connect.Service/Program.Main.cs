@@ -36,6 +36,11 @@ namespace dalnebex.Connect
                 return licenseServerExit;
             if (dalnebex.Connect.Cli.ViewerServiceCliOptions.IsInvocation(args))
                 return await dalnebex.Connect.Cli.ViewerServiceCli.RunMainAsync(args, Console.Out);
+            if (await RunUpdateHelperAsync(args) is { } updateHelperExit)
+                return updateHelperExit;
+            if (await HandOverStagedUpdateAsync(CreateUpdateEnvironment(new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build(),
+                    ResolveProjectRoot(args)), dalnebex.Connect.Update.UpdateHelper.PlatformRestartCoordinator(), args))
+                return 0;
 
             if (OfferInstallUpgrade(args, Console.Out, AskOnConsole) is { } upgradeExit)
                 return upgradeExit;
@@ -186,6 +191,7 @@ namespace dalnebex.Connect
             services.AddSingleton(sp => new FmuLeaseReaper(sp.GetRequiredService<FmuLeaseRegistry>(),
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<FmuOptions>(), sp.GetRequiredService<ILogger<FmuLeaseReaper>>()));
             services.AddHostedService(sp => sp.GetRequiredService<FmuLeaseReaper>());
+            AddUpdates(services, projectRoot);
             services.AddSingleton(sp => new PortalNewsClient(PortalClient(sp.GetRequiredService<LicenseActivationOptions>().PortalBaseUri,
                 TimeSpan.FromSeconds(10)), sp.GetRequiredService<ILogger<PortalNewsClient>>()));
             services.AddSingleton(sp => new NewsSeenStore(sp.GetRequiredService<ILogger<NewsSeenStore>>(),
@@ -219,11 +225,14 @@ namespace dalnebex.Connect
             app.MapBrowserBridge();
             app.MapViewerServiceEndpoints();
             // The gateway's identity, as the viewer-service CLI probes it before it talks to a running gateway.
-            app.MapGet("/health", (ConfigStore config) => Microsoft.AspNetCore.Http.Results.Json(new
+            // The update helper probes the release section for the candidate's own version.
+            app.MapGet("/health", (ConfigStore config, dalnebex.Connect.Update.ReleaseIdentity release) => Microsoft.AspNetCore.Http.Results.Json(new
             {
                 instance = config.Instance,
                 version = typeof(Program).Assembly.GetName().Version?.ToString(),
+                backblueConnect = new { semver = release.Semver, build = release.Build },
             }));
+            app.MapUpdateEndpoints();
             app.MapActiveDocumentEndpoints();
             app.MapCodesys4Endpoints();
             app.MapFmuEndpoints();
