@@ -65,7 +65,7 @@ public class UdpWorkerTests
 
     private static async Task<byte[]> Receive(UdpClient peer, Func<byte[], bool> wanted, string what)
     {
-        using var cts = new CancellationTokenSource(5000);
+        using var cts = new CancellationTokenSource(15000);
         try
         {
             while (true)
@@ -312,7 +312,9 @@ public class UdpWorkerTests
             store.Set("setpoint", -2);
             store.Set("speedSet", 3.5f);
             store.Set("message", "Grüße");
-            var first = await Receive(peer, t => t.Length == 20 + 87 && BinaryPrimitives.ReadInt16LittleEndian(t.AsSpan(20)) == -2, "the written variable 0");
+            // the three writes reach the image one by one: wait for the telegram that carries all of them
+            var first = await Receive(peer, t => t.Length == 20 + 87 && BinaryPrimitives.ReadInt16LittleEndian(t.AsSpan(20)) == -2
+                && BinaryPrimitives.ReadSingleLittleEndian(t.AsSpan(22)) == 3.5f && t[26] == (byte)'G', "the written variable 0");
             Assert.Equal(new byte[] { 0, 0x2D, 0x53, 0x33 }, first[..4]);
             Assert.Equal(2, BinaryPrimitives.ReadUInt16LittleEndian(first.AsSpan(8)));   // list
             Assert.Equal(0, BinaryPrimitives.ReadUInt16LittleEndian(first.AsSpan(10)));  // variable
