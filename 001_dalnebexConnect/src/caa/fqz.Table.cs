@@ -79,7 +79,7 @@ namespace caa
         public static string BMF() => "queued";
         public static string BTv() => "json";
         public static string BUr() => "user";
-        public static string Bjw() => "failed";
+        public static string Bjw() => "completed";
         public static string CBR() => "requesty_api_key_missing";
         public static string CLE() => "The chat model returned an empty answer.";
         public static string CTL() => "name in the path and in the body differ";

@@ -44,7 +44,7 @@ internal sealed class ClaudeAiPromptBackend : IAiPromptBackend
         if (scope.SolidCraft is { } solidCraft)
             mcpServers[SolidCraftMcp.ServerName] = new { type = "stdio", command = solidCraft.CliPath, args = solidCraft.Arguments };
         var json = JsonSerializer.Serialize(new { mcpServers }, (JsonSerializerOptions?)null);
-        var args = new List<string> { "-p", "--input-format", "stream-json", "--output-format", "stream-json", "--verbose",
+        var args = new List<string> { "-p", "--input-format", "stream-json", "--output-format", "stream-json", "--verbose", "--replay-user-messages",
             "--permission-mode", "dontAsk", "--tools", "", "--mcp-config", json,
             "--allowedTools", "mcp__dalnebex-connect__*" };
         if (!string.IsNullOrWhiteSpace(attachments.ConversationDirectory))

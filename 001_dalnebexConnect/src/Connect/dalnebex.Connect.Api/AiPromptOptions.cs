@@ -13,9 +13,9 @@ public sealed class AiPromptOptions
         for (var dir = new DirectoryInfo(Path.GetFullPath(attachmentDirectory)); dir is not null; dir = dir.Parent)
         {
             var path = dir.FullName;
-            if (File.Exists(Path.Combine(path, MarkerFile))
-                || Directory.Exists(Path.Combine(path, MarkerEntry))
-                || File.Exists(Path.Combine(path, MarkerEntry)))
+            if (MarkerFile.Length > 0 && File.Exists(Path.Combine(path, MarkerFile))
+                || MarkerEntry.Length > 0 && (Directory.Exists(Path.Combine(path, MarkerEntry))
+                || File.Exists(Path.Combine(path, MarkerEntry))))
                 return path;
         }
         return null;

@@ -6,9 +6,11 @@ internal static partial class McpConnectOwnTools
 {
     // Job tools the REST facade calls; without a connected viewer the gateway answers them
     // with OfflineMessage(tool, port).
-    internal const string StartJob = "connect_start_job";
-    internal const string Status = "connect_job_status";
-    internal const string Cancel = "connect_cancel_job";
+    // Viewer catalog tools, so they carry the web tool prefix the proxy dispatches to the viewer.
+    internal const string StartJob = McpToolPrefix.Prefix + "start_job";
+    internal const string Status = McpToolPrefix.Prefix + "job_status";
+    internal const string Cancel = McpToolPrefix.Prefix + "cancel_job";
+    internal const string Activity = McpToolPrefix.Prefix + "client_activity";
 
     // REST error code when no Web-Viewer browser is connected (503).
     internal const string Offline = "viewer_offline";

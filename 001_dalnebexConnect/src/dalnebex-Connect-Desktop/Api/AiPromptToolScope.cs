@@ -12,7 +12,7 @@ internal sealed record AiPromptToolScope
     internal const string ConnectServerName = "dalnebex-CONNECT";
     internal const string SolidCraftServerName = "solidcraft-live";
 
-    internal static AiPromptToolScope ConnectOnly { get; } = new(null);
+    internal static AiPromptToolScope ConnectOnly { get; } = new(SolidCraft: null);
 
     public AiPromptToolScope(AiPromptSolidCraftServer? SolidCraft, string? BindingToken = null)
     {

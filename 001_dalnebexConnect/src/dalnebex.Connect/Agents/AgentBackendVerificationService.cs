@@ -240,6 +240,7 @@ public sealed class AgentBackendVerificationService
             return;
         }
 
+        Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
         await _stateLock.WaitAsync(ct).ConfigureAwait(false);
         var temporary = _statePath + ".tmp-" + Guid.NewGuid().ToString("N") + ".tmp";
         try

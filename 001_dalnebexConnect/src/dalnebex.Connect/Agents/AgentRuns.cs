@@ -132,9 +132,9 @@ public sealed class AgentStore
         var runs = await ReadAllRunsAsync(ct).ConfigureAwait(false);
         foreach (var record in runs)
         {
-            if (record.Status is not ("queued" or "running" or "waiting_for_approval")) continue;
+            if (record.Status is not ("queued" or "running" or "waiting_approval")) continue;
             if (onlyCreatedBefore is not null && record.CreatedAt >= onlyCreatedBefore.Value) continue;
-            var updated = record with { Status = "orphaned", FinishedAt = DateTimeOffset.UtcNow,
+            var updated = record with { Status = AgentRunStatus.Interrupted, FinishedAt = DateTimeOffset.UtcNow,
                 Error = "The AAS client or Instance disconnected before the run reached a terminal state." };
             await UpdateRunAsync(updated, ct).ConfigureAwait(false);
             interrupted.Add(updated);

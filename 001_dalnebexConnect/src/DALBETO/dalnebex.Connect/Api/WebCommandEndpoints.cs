@@ -64,7 +64,7 @@ public static class WebCommandEndpoints
             string session = "rest-call-" + WebCommandJobs.RandomId();
             CallToolResult result = await proxy.CallToolForRestAsync(session, new CallToolRequestParams
             {
-                Name = command.GetString() == "execute" ? "connect_start_job" : "connect_job_status",
+                Name = command.GetString() == "execute" ? McpConnectOwnTools.StartJob : McpConnectOwnTools.Status,
                 Arguments = arguments
             }, context.RequestAborted);
             return Map(result, jobs, session, tab, WebCommandJobs.Caller(context), null, listener.Port);
@@ -85,7 +85,7 @@ public static class WebCommandEndpoints
         if (entry.Tab != null) arguments["tab"] = JsonSerializer.SerializeToElement(entry.Tab);
         CallToolResult result = await proxy.CallToolForRestAsync(entry.Session, new CallToolRequestParams
         {
-            Name = entry.Kind == "activity" ? "connect_client_activity" : "connect_job_status",
+            Name = entry.Kind == "activity" ? McpConnectOwnTools.Activity : McpConnectOwnTools.Status,
             Arguments = arguments
         }, context.RequestAborted);
         return Map(result, jobs, entry.Session, entry.Tab, caller, entry, listener.Port);
@@ -173,7 +173,7 @@ public static class WebCommandEndpoints
         if (root.ValueKind == JsonValueKind.Object)
         {
             string? innerJob = String(root, "job_id");
-            bool invoked = innerJob != null && String(root, "tool") == "connect_job_status";
+            bool invoked = innerJob != null && String(root, "tool") == McpConnectOwnTools.Status;
             bool activityRunning = root.TryGetProperty("running", out JsonElement runningElement)
                 && runningElement.ValueKind == JsonValueKind.True
                 && root.TryGetProperty("activity_id", out JsonElement idElement)

@@ -61,7 +61,7 @@ public sealed partial class AgentRunService
             _runCancellation[runId] = cancellation;
             run = run with { Status = AgentRunStatus.Running, StartedAt = DateTimeOffset.UtcNow };
             await _store.UpdateRunAsync(run, stoppingToken).ConfigureAwait(false);
-            await AuditLifecycleAsync(AgentRunStatus.Running, runId, run.Agent, backend.Snapshot.BackendId, backend.Snapshot,
+            await AuditLifecycleAsync(AgentRunAuditEvents.Started, runId, run.Agent, backend.Snapshot.BackendId, backend.Snapshot,
                 AgentRunStatus.Running, null, stoppingToken).ConfigureAwait(false);
 
             var session = await _tools.CreateSessionAsync(cancellation.Token).ConfigureAwait(false);
@@ -120,7 +120,8 @@ public sealed partial class AgentRunService
                 Error = result.LimitReached ? caa.fqz.bHD() : null,
             };
             await _store.UpdateRunAsync(finished, CancellationToken.None).ConfigureAwait(false);
-            await AuditLifecycleAsync(status, runId, run.Agent, backend.Snapshot.BackendId, backend.Snapshot, status, finished.Error,
+            await AuditLifecycleAsync(result.LimitReached ? AgentRunAuditEvents.LimitReached : AgentRunAuditEvents.Completed,
+                runId, run.Agent, backend.Snapshot.BackendId, backend.Snapshot, status, finished.Error,
                 CancellationToken.None).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)

@@ -181,6 +181,7 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<IHostApplicationLifetime>(),
                 sp.GetRequiredService<ILogger<ViewerServiceLifetime>>(), sp.GetRequiredService<IConfiguration>()));
             services.AddHistorian();
+            AddAiPrompt(services, builder.Configuration);
             services.AddMultiuserRelay(builder.Configuration);
             services.AddSingleton(sp => new ModelStore(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(sp => FmuOptions.From(sp.GetRequiredService<IConfiguration>()));
@@ -192,6 +193,8 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<FmuOptions>(), sp.GetRequiredService<ILogger<FmuLeaseReaper>>()));
             services.AddHostedService(sp => sp.GetRequiredService<FmuLeaseReaper>());
             AddUpdates(services, projectRoot);
+            AddAgents(builder);
+            AddMcp(builder);
             services.AddSingleton(sp => new PortalNewsClient(PortalClient(sp.GetRequiredService<LicenseActivationOptions>().PortalBaseUri,
                 TimeSpan.FromSeconds(10)), sp.GetRequiredService<ILogger<PortalNewsClient>>()));
             services.AddSingleton(sp => new NewsSeenStore(sp.GetRequiredService<ILogger<NewsSeenStore>>(),
@@ -244,6 +247,8 @@ namespace dalnebex.Connect
             MultiuserEndpoints.Map(app);
             app.MapModelEndpoints();
             app.MapNewsEndpoints();
+            MapAgents(app);
+            MapAiPrompt(app);
             // Uploaded models are downloaded under the URL prefix the model store answers with.
             var models = app.Services.GetRequiredService<ModelStore>();
             if (models.ModelsDir is { } modelsDir)
@@ -255,6 +260,7 @@ namespace dalnebex.Connect
                 });
             app.MapLocalPageEndpoints(ConfiguredPort(app.Configuration));
             MapLicensing(app);
+            MapMcp(app);
             UseWebHost(app, webHost);
             return app;
         }

@@ -1,0 +1,41 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using dalnebex.Connect.Api;
+using dalnebex.Connect.Core;
+using dalnebex.Connect.Diagnosis;
+using dalnebex.Connect.Prompts;
+using dalnebex.Connect.Protocols.SolidCraft;
+using dalnebex.Connect.Workers;
+
+namespace dalnebex.Connect
+{
+    public partial class Program
+    {
+        /// <summary>Configuration section of <see cref="AiPromptOptions"/> (e.g. <c>--AiPrompt:ClaudePath=…</c>).</summary>
+        internal const string AiPromptSection = "AiPrompt";
+
+        /// <summary>The AI prompt relay: options, the Claude and Codex backends, binding tokens and the attachment store.</summary>
+        internal static void AddAiPrompt(IServiceCollection services, IConfiguration configuration)
+        {
+            services.Configure<AiPromptOptions>(configuration.GetSection(AiPromptSection));
+            services.AddSingleton<IValidateOptions<AiPromptOptions>, AiPromptOptionsValidator>();
+            services.TryAddSingleton(sp => new DiagnosisOptions(sp.GetRequiredService<IConfiguration>()));
+            services.TryAddSingleton(sp => new ClaudeCliAvailability(sp.GetRequiredService<DiagnosisOptions>()));
+            services.TryAddSingleton(_ => new CodexCliAvailability());
+            services.AddSingleton<IAiPromptBackend>(sp => new ClaudeAiPromptBackend(sp.GetRequiredService<ClaudeCliAvailability>()));
+            services.AddSingleton<IAiPromptBackend>(sp => new CodexAiPromptBackend(sp.GetRequiredService<CodexCliAvailability>()));
+            services.AddSingleton(_ => new AiPromptBindingTokens());
+            services.AddSingleton(sp => new AiPromptAttachmentStore(sp.GetRequiredService<IOptions<AiPromptOptions>>(),
+                sp.GetRequiredService<ILogger<AiPromptAttachmentStore>>()));
+            services.TryAddSingleton(sp => new SolidCraftSyncService(sp.GetRequiredService<WebViewerBridge>(),
+                sp.GetRequiredService<ConfigStore>(), null, sp.GetRequiredService<ILogger<SolidCraftSyncService>>()));
+        }
+
+        /// <summary>POST run / message and DELETE attachments of the AI prompt relay.</summary>
+        internal static void MapAiPrompt(WebApplication app) => app.MapAiPromptEndpoints(ConfiguredPort(app.Configuration));
+    }
+}
