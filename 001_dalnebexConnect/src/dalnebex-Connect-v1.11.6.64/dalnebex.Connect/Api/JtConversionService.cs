@@ -39,6 +39,8 @@ public sealed class JtConversionService
     internal JtConversionService(string cacheDir, string? converterExe, CadConversionThrottle throttle, ILogger logger)
         => _runner = new CadConversionRunner("JT", cacheDir, converterExe, ".glb", throttle, logger);
 
+    public string CacheDir => _runner.CacheDir;
+
     public async Task<JtSubmitResult> SubmitAsync(Stream upload, string lod, string up, CadLimit limit, CancellationToken ct)
     {
         var (work, observed, hash) = await _runner.ReceiveAsync(upload, ".jt", limit.Bytes, ct).ConfigureAwait(false);

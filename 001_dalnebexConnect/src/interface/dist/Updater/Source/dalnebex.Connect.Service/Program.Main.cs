@@ -195,6 +195,7 @@ namespace dalnebex.Connect
             AddUpdates(services, projectRoot);
             AddAgents(builder);
             AddMcp(builder);
+            AddImport(builder);
             services.AddSingleton(sp => new PortalNewsClient(PortalClient(sp.GetRequiredService<LicenseActivationOptions>().PortalBaseUri,
                 TimeSpan.FromSeconds(10)), sp.GetRequiredService<ILogger<PortalNewsClient>>()));
             services.AddSingleton(sp => new NewsSeenStore(sp.GetRequiredService<ILogger<NewsSeenStore>>(),
@@ -249,6 +250,7 @@ namespace dalnebex.Connect
             app.MapNewsEndpoints();
             MapAgents(app);
             MapAiPrompt(app);
+            MapImport(app);
             // Uploaded models are downloaded under the URL prefix the model store answers with.
             var models = app.Services.GetRequiredService<ModelStore>();
             if (models.ModelsDir is { } modelsDir)
