@@ -77,7 +77,7 @@ public sealed class ClaudeCliAvailability
     public async Task<ChatProviderStatus> ProbeAsync(CancellationToken ct = default)
     {
         if (_status is ChatProviderStatus.Disabled or ChatProviderStatus.Ready
-            or ChatProviderStatus.Unverified or ChatProviderStatus.Unauthenticated)
+            or ChatProviderStatus.Unauthenticated)
         {
             return _status;
         }

@@ -24,7 +24,7 @@ public sealed class ClaudeCliChatProvider : IDiagnosisChatProvider
         _processGate = new SemaphoreSlim(options.ClaudeCliMaxConcurrent, options.ClaudeCliMaxConcurrent);
     }
 
-    public string Name => "ClaudeCli";
+    public string Name => DiagnosisOptions.ProviderLocal;
 
     public ChatProviderStatus Status => _availability.Status;
 

@@ -15,7 +15,7 @@ public sealed class PdfIngestionService
     // veraltetes Manifest (fehlende/ältere Version) löst beim nächsten Lauf
     // einen kompletten Mirror-Neuaufbau aus (alte Mirror-Ordner löschen,
     // vollständiger Re-Run).
-    internal const int MirrorPipelineVersion = 1;
+    internal const int MirrorPipelineVersion = 2;
 
     private readonly DiagnosisOptions _options;
     private readonly VectorIndex _index;
@@ -220,7 +220,7 @@ public sealed class PdfIngestionService
     /// <summary>
     /// Baut das Claude-CLI-Spiegelverzeichnis aus dem gescannten Korpus auf –
     /// je PDF ein Ordner (relPfad ohne ".pdf") mit einer Datei je Seite,
-    /// Inhalt: Kopfzeilen (#file/#doc/#page) + gefilterter Seitentext.
+    /// Inhalt: Kopfzeilen (# SOURCE_FILE / # PROJECT_ROOT = Seitennummer) + gefilterter Seitentext.
     /// Manifest (SHA-256-Hash je Datei) verhindert bei unverändertem
     /// Korpus einen erneuten Extraktionslauf. Seiten,
     /// deren Quelldatei weg ist, werden entfernt.
@@ -260,7 +260,7 @@ public sealed class PdfIngestionService
 
                     // Mirror-Layout: je PDF ein Ordner mit einer Datei je Seite –
                     // dateibasiertes Grep arbeitet dann nur auf EINER Seite je Treffer.
-                    // Jede Seite beginnt mit einer Kopfzeile (#file/#doc/#page).
+                    // Jede Seite (page_NNNN.md) beginnt mit den Kopfzeilen, die ClaudeCliChatProvider prüft.
                     if (!manifest.Files.TryGetValue(rel, out var prev)
                         || !string.Equals(prev.Sha256, sha, StringComparison.Ordinal)
                         || !Directory.Exists(MirrorDocumentDirectory(mirrorRoot, rel)))
@@ -272,8 +272,8 @@ public sealed class PdfIngestionService
                         Directory.CreateDirectory(documentDirectory);
                         for (int i = 0; i < pages.Count; i++)
                         {
-                            string file2 = Path.Combine(documentDirectory, $"page_{i + 1:D3}{LanguageTexts.Localized(LanguageText.Diagnose_MirrorPageExtension)}");
-                            string header = $"#file: {rel}{Environment.NewLine}#doc: {i + 1}{Environment.NewLine}#page: {Environment.NewLine}";
+                            string file2 = Path.Combine(documentDirectory, $"page_{i + 1:D4}{LanguageTexts.Localized(LanguageText.Diagnose_MirrorPageExtension)}");
+                            string header = $"# SOURCE_FILE: {rel}{Environment.NewLine}# PROJECT_ROOT: {i + 1}{Environment.NewLine}";
                             await File.WriteAllTextAsync(file2, header + pages[i], ct).ConfigureAwait(false);
                         }
                         manifest.Files[rel] = new MirrorFile(sha, pages.Count);

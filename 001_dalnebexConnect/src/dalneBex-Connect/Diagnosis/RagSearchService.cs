@@ -95,3 +95,61 @@ public sealed class NoopRerankProvider : IRerankProvider
     {
     }
 }
+
+/// <summary>
+/// The default rerank stage (<see cref="ChunkReranker.ProviderEmbedding"/>): embeds the query and each candidate's
+/// text with the index's embedding provider and orders the candidates by cosine similarity to the query.
+/// </summary>
+public sealed class EmbeddingRerankProvider : IRerankProvider
+{
+    private readonly IEmbeddingProvider _embeddings;
+
+    public EmbeddingRerankProvider(IEmbeddingProvider embeddings) => _embeddings = embeddings;
+
+    public RerankStatus Status => RerankStatus.Ready;
+
+    public string StatusDetail => "Reranking by embedding similarity.";
+
+    public async Task<IReadOnlyList<(DocChunk, double)>> RerankAsync(
+        string queryText,
+        IReadOnlyList<(DocChunk, double)> candidates,
+        int topK,
+        CancellationToken ct = default)
+    {
+        if (candidates.Count == 0)
+        {
+            return candidates;
+        }
+
+        var texts = new List<string>(candidates.Count + 1) { queryText };
+        texts.AddRange(candidates.Select(static candidate => candidate.Item1.Text));
+        var vectors = await _embeddings.EmbedAsync(texts, ct).ConfigureAwait(false);
+        if (vectors.Length != texts.Count)
+        {
+            return candidates.Take(Math.Max(0, topK)).ToList();
+        }
+
+        return candidates
+            .Select((candidate, i) => (candidate.Item1, Cosine(vectors[0], vectors[i + 1])))
+            .OrderByDescending(static pair => pair.Item2)
+            .Take(Math.Max(0, topK))
+            .ToList();
+    }
+
+    private static double Cosine(float[] a, float[] b)
+    {
+        double dot = 0, na = 0, nb = 0;
+        for (var i = 0; i < Math.Min(a.Length, b.Length); i++)
+        {
+            dot += a[i] * b[i];
+            na += a[i] * a[i];
+            nb += b[i] * b[i];
+        }
+
+        return na == 0 || nb == 0 ? 0 : dot / Math.Sqrt(na * nb);
+    }
+
+    public void Dispose()
+    {
+    }
+}

@@ -58,6 +58,8 @@ public static class SimReadyEndpoints
                 return Results.NotFound();
             }
 
+            // The '/' inside dataset and asset arrive escaped (%2F), which the server leaves in the route values.
+            (dataset, asset) = (dataset.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase), asset.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase));
             if (!SimReadyIds.AreValid(dataset, commit, asset))
             {
                 return InvalidIds();
@@ -166,7 +168,7 @@ public static class SimReadyEndpoints
                 return Results.NotFound(new { error = "Unknown job " + jobId + "." });
             }
 
-            if (job.Snapshot().Status != "done" || job.GlbPath is null || !System.IO.File.Exists(job.GlbPath))
+            if (job.Snapshot().Status != "Completed" || job.GlbPath is null || !System.IO.File.Exists(job.GlbPath))
             {
                 return Error(StatusCodes.Status409Conflict, "not_ready", "The conversion has not finished.");
             }

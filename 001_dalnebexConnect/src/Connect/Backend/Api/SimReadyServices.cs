@@ -69,17 +69,20 @@ public sealed class UsdConverterLocator(IConfiguration configuration)
 public sealed class SimReadyPackageFetcher
 {
     public const string PngContentType = "image/png";
-    private const string Hub = "https://huggingface.co";
+    private const string DefaultHub = "https://huggingface.co";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private readonly string _thumbDir;
+    private readonly string Hub;
 
-    public SimReadyPackageFetcher(UsdImportOptions options)
+    /// <param name="hub">The dataset hub (<c>UsdImport:HubUrl</c>); Hugging Face when not set.</param>
+    public SimReadyPackageFetcher(UsdImportOptions options, string? hub = null)
     {
+        Hub = string.IsNullOrWhiteSpace(hub) ? DefaultHub : hub.TrimEnd('/');
         _thumbDir = Path.Combine(options.DataRoot, "usd-import", "thumbnails");
         Directory.CreateDirectory(_thumbDir);
     }
 
-    public static string FileUrl(string dataset, string commit, string path) =>
+    public string FileUrl(string dataset, string commit, string path) =>
         $"{Hub}/datasets/{dataset}/resolve/{commit}/{string.Join('/', path.Split('/').Select(Uri.EscapeDataString))}";
 
     /// <summary>The asset's thumbnail (<c>.thumbs/256x256/{file}.png</c> beside it), cached on disk.</summary>

@@ -41,7 +41,7 @@ public sealed class UsdConversionCache
 				return false;
 			}
 
-			string text2 = Path.ChangeExtension(text, ".glb");
+			string text2 = Path.ChangeExtension(Path.ChangeExtension(text, null), ".glb");
 			if (!File.Exists(text2))
 			{
 				return false;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using dalnebex.Connect.Agents;
 using dalnebex.Connect.Api;
@@ -19,27 +18,13 @@ namespace dalnebex.Connect
         /// <summary>
         /// Agents: options (AGENTS:*), the project's agent folder, definitions and runs, the backend registry with
         /// verification, the egress consent, the read-only tool surface (gateway read tools, rag_search, historian,
-        /// signal docs) and the run queue as a hosted service. The retrieval services the tools use are shared with
-        /// diagnosis and registered only where diagnosis has not registered them.
+        /// signal docs) and the run queue as a hosted service. The retrieval services the tools use are diagnosis's
+        /// (<see cref="AddDiagnosis"/>).
         /// </summary>
         internal static void AddAgents(WebApplicationBuilder builder)
         {
             var services = builder.Services;
-            services.TryAddSingleton(_ => RagBundleStartupState.NoBundle);
-            services.TryAddSingleton(sp => new DiagnosisOptions(sp.GetRequiredService<IConfiguration>(), sp.GetRequiredService<RagBundleStartupState>()));
-            services.TryAddSingleton(_ => new VectorIndex());
-            services.TryAddSingleton<IEmbeddingProvider>(sp => new RequestyEmbeddingProvider(new HttpClient(),
-                sp.GetRequiredService<DiagnosisOptions>(), sp.GetRequiredService<ILogger<RequestyEmbeddingProvider>>()));
-            services.TryAddSingleton(sp => new PdfIngestionService(sp.GetRequiredService<DiagnosisOptions>(), sp.GetRequiredService<VectorIndex>(),
-                sp.GetRequiredService<IEmbeddingProvider>(), sp.GetRequiredService<ILogger<PdfIngestionService>>(),
-                sp.GetRequiredService<RagBundleStartupState>()));
-            services.TryAddSingleton<IRerankProvider>(_ => new NoopRerankProvider());
-            services.TryAddSingleton<IRagSearchService>(sp => new RagSearchService(sp.GetRequiredService<DiagnosisOptions>(),
-                sp.GetRequiredService<VectorIndex>(), sp.GetRequiredService<PdfIngestionService>(),
-                sp.GetRequiredService<IEmbeddingProvider>(), sp.GetRequiredService<IRerankProvider>()));
-            services.TryAddSingleton<ISignalDocumentationService>(sp => new SignalDocumentationService(sp.GetRequiredService<SignalStore>(),
-                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<VectorIndex>(), sp.GetRequiredService<IEmbeddingProvider>()));
-
+            AddDiagnosis(services);
             services.AddSingleton(sp => new AgentOptions(sp.GetRequiredService<IConfiguration>()));
             services.AddSingleton(sp => new AgentProjectContext(sp.GetRequiredService<AgentOptions>(), sp.GetRequiredService<DiagnosisOptions>()));
             services.AddSingleton(sp => new AgentStore(sp.GetRequiredService<AgentOptions>(), sp.GetRequiredService<AgentProjectContext>()));

@@ -18,13 +18,13 @@ namespace dalnebex.Connect
         /// <summary>Configuration section of <see cref="AiPromptOptions"/> (e.g. <c>--AiPrompt:ClaudePath=…</c>).</summary>
         internal const string AiPromptSection = "AiPrompt";
 
-        /// <summary>The AI prompt relay: options, the Claude and Codex backends, binding tokens and the attachment store.</summary>
+        /// <summary>The AI prompt relay: options, the Claude and Codex backends, binding tokens and the attachment store.
+        /// The Claude CLI probe (<see cref="ClaudeCliAvailability"/>) is diagnosis's (<see cref="AddDiagnosis"/>).</summary>
         internal static void AddAiPrompt(IServiceCollection services, IConfiguration configuration)
         {
             services.Configure<AiPromptOptions>(configuration.GetSection(AiPromptSection));
             services.AddSingleton<IValidateOptions<AiPromptOptions>, AiPromptOptionsValidator>();
-            services.TryAddSingleton(sp => new DiagnosisOptions(sp.GetRequiredService<IConfiguration>()));
-            services.TryAddSingleton(sp => new ClaudeCliAvailability(sp.GetRequiredService<DiagnosisOptions>()));
+            AddDiagnosis(services);
             services.TryAddSingleton(_ => new CodexCliAvailability());
             services.AddSingleton<IAiPromptBackend>(sp => new ClaudeAiPromptBackend(sp.GetRequiredService<ClaudeCliAvailability>()));
             services.AddSingleton<IAiPromptBackend>(sp => new CodexAiPromptBackend(sp.GetRequiredService<CodexCliAvailability>()));

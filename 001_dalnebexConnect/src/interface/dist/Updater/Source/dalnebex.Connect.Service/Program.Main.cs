@@ -181,6 +181,7 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<IHostApplicationLifetime>(),
                 sp.GetRequiredService<ILogger<ViewerServiceLifetime>>(), sp.GetRequiredService<IConfiguration>()));
             services.AddHistorian();
+            AddDiagnosis(services);
             AddAiPrompt(services, builder.Configuration);
             services.AddMultiuserRelay(builder.Configuration);
             services.AddSingleton(sp => new ModelStore(sp.GetRequiredService<IConfiguration>()));
@@ -196,6 +197,7 @@ namespace dalnebex.Connect
             AddAgents(builder);
             AddMcp(builder);
             AddImport(builder);
+            AddUsd(builder);
             services.AddSingleton(sp => new PortalNewsClient(PortalClient(sp.GetRequiredService<LicenseActivationOptions>().PortalBaseUri,
                 TimeSpan.FromSeconds(10)), sp.GetRequiredService<ILogger<PortalNewsClient>>()));
             services.AddSingleton(sp => new NewsSeenStore(sp.GetRequiredService<ILogger<NewsSeenStore>>(),
@@ -248,9 +250,11 @@ namespace dalnebex.Connect
             MultiuserEndpoints.Map(app);
             app.MapModelEndpoints();
             app.MapNewsEndpoints();
+            MapDiagnosis(app);
             MapAgents(app);
             MapAiPrompt(app);
             MapImport(app);
+            MapUsd(app);
             // Uploaded models are downloaded under the URL prefix the model store answers with.
             var models = app.Services.GetRequiredService<ModelStore>();
             if (models.ModelsDir is { } modelsDir)
