@@ -199,8 +199,7 @@ public sealed class CadLiveSyncService : BackgroundService
                     ? debounceValue
                     : 0;
             var hinted = Text(request.Message, "designPath") ?? Text(request.Message, "filePath");
-            var source = new CadLiveProtocolSource(protocol, host, Text(request.Message, "ldrawDir"),
-                hinted, null, 67108864, 50331648);
+            var source = new CadLiveProtocolSource(protocol, host, null, null, null, 67108864, 50331648);
             _session = new SolidCraftSyncSession(Guid.NewGuid().ToString("N"),
                 new SolidCraftConnectRequest(port, debounce, hinted, request.OwnerGeneration,
                 OwnerOrigin: BridgeOwnerOrigin.Unknown) { TabId = request.TabId, ConnectionId = request.ConnectionId,

@@ -182,6 +182,7 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<ILogger<ViewerServiceLifetime>>(), sp.GetRequiredService<IConfiguration>()));
             services.AddHistorian();
             AddDiagnosis(services);
+            AddCad(builder);
             AddAiPrompt(services, builder.Configuration);
             services.AddMultiuserRelay(builder.Configuration);
             services.AddSingleton(sp => new ModelStore(sp.GetRequiredService<IConfiguration>()));
@@ -253,6 +254,7 @@ namespace dalnebex.Connect
             MapDiagnosis(app);
             MapAgents(app);
             MapAiPrompt(app);
+            MapCad(app);
             MapImport(app);
             MapUsd(app);
             // Uploaded models are downloaded under the URL prefix the model store answers with.
