@@ -28,7 +28,7 @@ def glb(points, extras):
         views.append({"buffer": 0, "byteOffset": len(positions), "byteLength": len(indices)})
         accessors.append({"bufferView": 1, "componentType": 5125, "count": len(indices) // 4, "type": "SCALAR"})
         primitive = {"attributes": {"POSITION": 0}, "indices": 1, "mode": 4}
-    doc = {"asset": {"version": "2.0", "generator": "JtConverter stand-in", "extras": extras},
+    doc = {"asset": {"version": "2.0", "generator": os.path.splitext(os.path.basename(sys.argv[0]))[0] + " stand-in", "extras": extras},
            "scene": 0, "scenes": [{"nodes": [0]}], "nodes": [{"mesh": 0}], "meshes": [{"primitives": [primitive]}],
            "accessors": accessors, "bufferViews": views, "buffers": [{"byteLength": len(binary)}]}
     text = json.dumps(doc, separators=(",", ":")).encode()
@@ -56,13 +56,18 @@ def main():
     if not points:
         print("the JT file has no vertices", file=sys.stderr)
         return 3
+    return finish(target, points, {"version": header.strip(), "lod": lod, "up": up, "vertices": len(points)})
+
+
+def finish(target, points, extras):
+    """Waits while the CONVERTER_STANDIN_HOLD file exists, then writes the GLB (shared with the STEP stand-in)."""
     hold = os.environ.get("CONVERTER_STANDIN_HOLD")
     deadline = time.time() + 60
     while hold and os.path.exists(hold) and time.time() < deadline:
         print("progress 50", flush=True)
         time.sleep(0.1)
     with open(target, "wb") as f:
-        f.write(glb(points, {"version": header.strip(), "lod": lod, "up": up, "vertices": len(points)}))
+        f.write(glb(points, extras))
     print("progress 100", flush=True)
     return 0
 
