@@ -182,7 +182,7 @@ public sealed class AiPromptTests
         public static async Task<Relay> StartAsync()
         {
             var relay = new Relay { _root = Directory.CreateTempSubdirectory("dalnebex-aiprompt-").FullName };
-            var stubs = StubsFolder();
+            var stubs = Path.GetDirectoryName(Path.GetDirectoryName(StubFiles.Find("Servers", "ClaudeCli", "claude")))!;
             foreach (var cli in new[] { Path.Combine(stubs, "ClaudeCli", "claude"), Path.Combine(stubs, "CodexCli", "codex") })
                 File.SetUnixFileMode(cli, File.GetUnixFileMode(cli) | UnixFileMode.UserExecute);
             Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator,
@@ -232,16 +232,6 @@ public sealed class AiPromptTests
             Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
             Assert.Equal(AiPromptApiContract.NdjsonMediaType, response.Content.Headers.ContentType!.MediaType);
             return body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList();
-        }
-
-        private static string StubsFolder()
-        {
-            for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-            {
-                var candidate = Path.Combine(directory.FullName, "stubs", "Servers");
-                if (File.Exists(Path.Combine(candidate, "ClaudeCli", "claude"))) return candidate;
-            }
-            throw new FileNotFoundException("stubs/Servers/ClaudeCli/claude");
         }
 
         public async ValueTask DisposeAsync()

@@ -98,7 +98,7 @@ public sealed class DiagnosisTests
                 File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(folder).FullName, "pump-manual.pdf"), pdf);
             var chat = await OpenAiCompatibleStandIn.StartAsync(apiKey: Key);
             chat.Responders.Add(DiagnosisResponder.Reply);
-            var claude = Path.Combine(StubsFolder(), "ClaudeCli", "claude");
+            var claude = StubFiles.Find("Servers", "ClaudeCli", "claude");
             File.SetUnixFileMode(claude, File.GetUnixFileMode(claude) | UnixFileMode.UserExecute);
             var host = await GatewayHost.StartAsync(root,
             [
@@ -135,16 +135,6 @@ public sealed class DiagnosisTests
                     page.AddText(lines[i], 12, new PdfPoint(50, 750 - 20 * i), font);
             }
             return builder.Build();
-        }
-
-        private static string StubsFolder()
-        {
-            for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-            {
-                var candidate = Path.Combine(directory.FullName, "stubs", "Servers");
-                if (File.Exists(Path.Combine(candidate, "ClaudeCli", "claude"))) return candidate;
-            }
-            throw new FileNotFoundException("stubs/Servers/ClaudeCli/claude");
         }
 
         public async ValueTask DisposeAsync()

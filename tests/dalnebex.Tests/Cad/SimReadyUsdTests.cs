@@ -196,7 +196,7 @@ public sealed class SimReadyUsdTests : IClassFixture<SimReadyUsdTests.Library>
             [
                 "--UsdImport:HubUrl=" + Hub.BaseUri,
                 $"--UsdImport:SimReadyDatasets={Dataset}@{Commit}",
-                "--UsdImport:ConverterPath=" + ConverterPath(),
+                "--UsdImport:ConverterPath=" + StubFiles.Find("Servers", "UsdConverter", "UsdConverter"),
                 "--UsdImport:RateLimitPerMinute=100",
             ]);
         }
@@ -208,14 +208,5 @@ public sealed class SimReadyUsdTests : IClassFixture<SimReadyUsdTests.Library>
             await Hub.DisposeAsync();
         }
 
-        private static string ConverterPath()
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            {
-                var candidate = Path.Combine(dir.FullName, "stubs", "Servers", "UsdConverter", "UsdConverter");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/Servers/UsdConverter/UsdConverter");
-        }
     }
 }

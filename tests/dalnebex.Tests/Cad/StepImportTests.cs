@@ -174,7 +174,7 @@ internal sealed class ImportCell : IAsyncDisposable
     public static async Task<ImportCell> StartAsync(long licenseBytes = 100_000, string[]? extraArgs = null)
     {
         var cell = new ImportCell { Root = Directory.CreateTempSubdirectory("dalnebex-import-").FullName };
-        var stubs = StubsFolder();
+        var stubs = Path.GetDirectoryName(Path.GetDirectoryName(StubFiles.Find("Servers", "StepConverter", "StepConverter.py")))!;
         Environment.SetEnvironmentVariable("CONVERTER_STANDIN_HOLD", cell.HoldFile);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -235,16 +235,6 @@ internal sealed class ImportCell : IAsyncDisposable
         Assert.Equal(2, BitConverter.ToInt32(glb, 4));
         Assert.Equal(glb.Length, BitConverter.ToInt32(glb, 8));
         return JsonDocument.Parse(glb.AsMemory(20, BitConverter.ToInt32(glb, 12))).RootElement;
-    }
-
-    private static string StubsFolder()
-    {
-        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-        {
-            var candidate = Path.Combine(directory.FullName, "stubs", "Servers");
-            if (File.Exists(Path.Combine(candidate, "StepConverter", "StepConverter.py"))) return candidate;
-        }
-        throw new FileNotFoundException("stubs/Servers/StepConverter/StepConverter.py");
     }
 
     public async ValueTask DisposeAsync()

@@ -79,11 +79,8 @@ internal sealed class C4Project : IDisposable
     /// <summary>The c4-cli stand-in from stubs/, copied here and made executable.</summary>
     public string Cli()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "Codesys4Cli", "c4-cli.py")))
-            dir = Path.GetDirectoryName(dir) ?? throw new FileNotFoundException("stubs/Codesys4Cli/c4-cli.py");
         var cli = Path.Combine(Root, "c4-cli");
-        File.Copy(Path.Combine(dir, "stubs", "Codesys4Cli", "c4-cli.py"), cli, true);
+        File.Copy(StubFiles.Find("Codesys4Cli", "c4-cli.py"), cli, true);
         File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return cli;
     }

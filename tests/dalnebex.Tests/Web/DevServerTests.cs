@@ -141,7 +141,7 @@ public sealed class DevServerTests
             }
             _bin = Directory.CreateTempSubdirectory("dalnebex-npm-").FullName;
             Npm = Path.Combine(_bin, "npm");
-            File.Copy(StandIn(), Npm);
+            File.Copy(StubFiles.Find("Servers", "ViteDevServer", "npm"), Npm);
             File.SetUnixFileMode(Npm, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Environment.SetEnvironmentVariable("PATH", _bin + Path.PathSeparator + _path);
             using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -174,14 +174,5 @@ public sealed class DevServerTests
             try { Directory.Delete(_bin, true); Directory.Delete(Path.GetDirectoryName(Root)!, true); } catch (IOException) { }
         }
 
-        private static string StandIn()
-        {
-            for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
-            {
-                var candidate = Path.Combine(directory.FullName, "stubs", "Servers", "ViteDevServer", "npm");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("stubs/Servers/ViteDevServer/npm");
-        }
     }
 }

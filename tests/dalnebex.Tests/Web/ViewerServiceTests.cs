@@ -1,3 +1,4 @@
+using dalnebex.Tests.Core;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
@@ -384,10 +385,7 @@ public sealed class ViewerServiceTests
         public Kiosk()
         {
             Root = Directory.CreateTempSubdirectory("dalnebex-kiosk-").FullName;
-            var dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "Servers", "KioskBrowser", "KioskBrowser.py")))
-                dir = Path.GetDirectoryName(dir) ?? throw new FileNotFoundException("stubs/Servers/KioskBrowser/KioskBrowser.py");
-            Script = Path.Combine(dir, "stubs", "Servers", "KioskBrowser", "KioskBrowser.py");
+            Script = StubFiles.Find("Servers", "KioskBrowser", "KioskBrowser.py");
             using var probe = Process.Start(new ProcessStartInfo("python3", ["-c", "import os,sys;print(os.path.realpath(sys.executable))"])
                 { RedirectStandardOutput = true })!;
             Python = probe.StandardOutput.ReadToEnd().Trim();
