@@ -206,6 +206,7 @@ public sealed class AiPromptTests
             services.AddSingleton(sp => new OriginPolicy(sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>(),
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<BridgePairingService>(), NullLogger<OriginPolicy>.Instance));
             services.AddSingleton(_ => new WebViewerBridge());
+            Program.AddCad(builder);
             Program.AddAiPrompt(services, builder.Configuration);
             var app = relay._app = builder.Build();
             var store = app.Services.GetRequiredService<ConfigStore>();

@@ -15,7 +15,7 @@ public sealed class PdfIngestionService
     // veraltetes Manifest (fehlende/ältere Version) löst beim nächsten Lauf
     // einen kompletten Mirror-Neuaufbau aus (alte Mirror-Ordner löschen,
     // vollständiger Re-Run).
-    internal const int MirrorPipelineVersion = 2;
+    internal const int MirrorPipelineVersion = 1;
 
     private readonly DiagnosisOptions _options;
     private readonly VectorIndex _index;

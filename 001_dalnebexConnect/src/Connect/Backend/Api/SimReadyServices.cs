@@ -72,18 +72,18 @@ public sealed class SimReadyPackageFetcher
     private const string DefaultHub = "https://huggingface.co";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private readonly string _thumbDir;
-    private readonly string Hub;
+    private readonly string _hub;
 
     /// <param name="hub">The dataset hub (<c>UsdImport:HubUrl</c>); Hugging Face when not set.</param>
     public SimReadyPackageFetcher(UsdImportOptions options, string? hub = null)
     {
-        Hub = string.IsNullOrWhiteSpace(hub) ? DefaultHub : hub.TrimEnd('/');
+        _hub = string.IsNullOrWhiteSpace(hub) ? DefaultHub : hub.TrimEnd('/');
         _thumbDir = Path.Combine(options.DataRoot, "usd-import", "thumbnails");
         Directory.CreateDirectory(_thumbDir);
     }
 
     public string FileUrl(string dataset, string commit, string path) =>
-        $"{Hub}/datasets/{dataset}/resolve/{commit}/{string.Join('/', path.Split('/').Select(Uri.EscapeDataString))}";
+        $"{_hub}/datasets/{dataset}/resolve/{commit}/{string.Join('/', path.Split('/').Select(Uri.EscapeDataString))}";
 
     /// <summary>The asset's thumbnail (<c>.thumbs/256x256/{file}.png</c> beside it), cached on disk.</summary>
     public async Task<byte[]> GetThumbnailAsync(string dataset, string commit, string asset, CancellationToken ct)
@@ -122,7 +122,7 @@ public sealed class SimReadyPackageFetcher
     /// <summary>The files of the dataset at the commit (recursive listing of the hub API).</summary>
     public async Task<(List<string> Files, bool RateLimited)> ListAsync(string dataset, string commit, CancellationToken ct)
     {
-        using var response = await Http.GetAsync($"{Hub}/api/datasets/{dataset}/tree/{commit}?recursive=true", ct).ConfigureAwait(false);
+        using var response = await Http.GetAsync($"{_hub}/api/datasets/{dataset}/tree/{commit}?recursive=true", ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.TooManyRequests) return ([], true);
         if (!response.IsSuccessStatusCode)
             throw new SimReadyException(502, "fetch_failed", $"Listing {dataset} failed with {(int)response.StatusCode}.");

@@ -5,11 +5,8 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using dalnebex.Connect.Api;
-using dalnebex.Connect.Core;
 using dalnebex.Connect.Diagnosis;
 using dalnebex.Connect.Prompts;
-using dalnebex.Connect.Protocols.SolidCraft;
-using dalnebex.Connect.Workers;
 
 namespace dalnebex.Connect
 {
@@ -19,7 +16,8 @@ namespace dalnebex.Connect
         internal const string AiPromptSection = "AiPrompt";
 
         /// <summary>The AI prompt relay: options, the Claude and Codex backends, binding tokens and the attachment store.
-        /// The Claude CLI probe (<see cref="ClaudeCliAvailability"/>) is diagnosis's (<see cref="AddDiagnosis"/>).</summary>
+        /// The Claude CLI probe (<see cref="ClaudeCliAvailability"/>) is diagnosis's (<see cref="AddDiagnosis"/>), the SolidCraft
+        /// live link the CAD sync's (<see cref="AddCad"/>).</summary>
         internal static void AddAiPrompt(IServiceCollection services, IConfiguration configuration)
         {
             services.Configure<AiPromptOptions>(configuration.GetSection(AiPromptSection));
@@ -31,8 +29,6 @@ namespace dalnebex.Connect
             services.AddSingleton(_ => new AiPromptBindingTokens());
             services.AddSingleton(sp => new AiPromptAttachmentStore(sp.GetRequiredService<IOptions<AiPromptOptions>>(),
                 sp.GetRequiredService<ILogger<AiPromptAttachmentStore>>()));
-            services.TryAddSingleton(sp => new SolidCraftSyncService(sp.GetRequiredService<WebViewerBridge>(),
-                sp.GetRequiredService<ConfigStore>(), null, sp.GetRequiredService<ILogger<SolidCraftSyncService>>()));
         }
 
         /// <summary>POST run / message and DELETE attachments of the AI prompt relay.</summary>

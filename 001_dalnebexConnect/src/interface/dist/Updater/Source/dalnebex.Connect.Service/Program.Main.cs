@@ -175,8 +175,6 @@ namespace dalnebex.Connect
                     BrowserFileSystem = new PhysicalViewerBrowserFileSystem(),
                 },
                 sp.GetRequiredService<ActiveDocumentLease>()));
-            services.AddSingleton(sp => new dalnebex.Connect.Api.Mcp.GatewayTools(sp.GetRequiredService<SignalStore>(),
-                sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<LicenseService>()));
             services.AddHostedService(sp => new ViewerServiceLifetime(sp.GetRequiredService<ViewerServiceSupervisor>(),
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<IHostApplicationLifetime>(),
                 sp.GetRequiredService<ILogger<ViewerServiceLifetime>>(), sp.GetRequiredService<IConfiguration>()));
