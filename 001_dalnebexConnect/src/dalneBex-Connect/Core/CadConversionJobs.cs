@@ -138,11 +138,11 @@ public sealed class CadConversionRunner
     }
 
     /// <summary>Starts a job converting the work file; the work file belongs to the job from here on.</summary>
-    public void Start(CadConversionJob job, string workFile, string key, IReadOnlyList<string> options, string resultPrefix)
+    public Task Start(CadConversionJob job, string workFile, string key, IReadOnlyList<string> options, string resultPrefix)
     {
         _jobs[job.JobId] = job;
         Prune();
-        _ = Task.Run(() => RunAsync(job, workFile, key, options, resultPrefix));
+        return Task.Run(() => RunAsync(job, workFile, key, options, resultPrefix));
     }
 
     public bool TryGet(string jobId, out CadConversionJob? job) => _jobs.TryGetValue(jobId, out job);

@@ -43,6 +43,12 @@ public sealed class StepConversionService
 
     public string CacheDir => _runner.CacheDir;
 
+    /// <summary>A conversion job started (the tray counts and announces running conversions).</summary>
+    public event Action? ConversionStarted;
+
+    /// <summary>A conversion job ended; true when it produced a result.</summary>
+    public event Action<bool>? ConversionFinished;
+
     public async Task<StepSubmitResult> SubmitAsync(Stream upload, string quality, double lin, double ang, string ext,
         CadLimit limit, CancellationToken ct)
     {
@@ -61,9 +67,10 @@ public sealed class StepConversionService
         }
 
         var job = new StepJob(Guid.NewGuid().ToString("N"));
-        _runner.Start(job, work, key,
+        ConversionStarted?.Invoke();
+        _ = _runner.Start(job, work, key,
             ["--lin", lin.ToString("R", CultureInfo.InvariantCulture), "--ang", ang.ToString("R", CultureInfo.InvariantCulture)],
-            "/files/" + ResultPrefix);
+            "/files/" + ResultPrefix).ContinueWith(_ => ConversionFinished?.Invoke(job.Snapshot().Status == "done"), TaskScheduler.Default);
         return new StepSubmitResult(StepSubmitStatus.Accepted, JobId: job.JobId, ObservedBytes: observed);
     }
 

@@ -1175,7 +1175,7 @@ public sealed class TrayIcon : IDisposable
         if (entries.Count == 0) return;
         foreach (var entry in entries)
         {
-            var configured = entry.SettingKey == "WebProjectRoot"
+            var configured = entry.SettingKey == WebProjectRootSetting.Key
                 ? configuredProjectRoot
                 : configuredDevRoot;
             var current = configured is not null

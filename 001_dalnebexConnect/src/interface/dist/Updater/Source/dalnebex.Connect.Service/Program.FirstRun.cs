@@ -51,10 +51,7 @@ namespace dalnebex.Connect
             var store = app.Services.GetRequiredService<ConfigStore>();
             if (store.Config.FirstRunCompleted)
                 return;
-            var web = app.Services.GetRequiredService<WebRuntimeInfo>();
-            var offer = FirstRunPlan.For(Environment.ProcessPath ?? string.Empty,
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                Environment.GetFolderPath(Environment.SpecialFolder.Programs), web.Layout.DataRoot, web.ViewerUrl, web.WorkspaceRoot);
+            var offer = FirstRunOffer(app);
             output.WriteLine(FirstRunPlan.WelcomeText(offer));
             // The Start menu exists on Windows only.
             if (offer.ShouldOfferShortcut && OperatingSystem.IsWindows() && ask(FirstRunPlan.ShortcutQuestion(offer)))
@@ -69,6 +66,15 @@ namespace dalnebex.Connect
                 output.WriteLine(FirstRunPlan.CreatedText(offer));
             }
             await store.UpdateSettingsAsync(config => config.FirstRunCompleted = true);
+        }
+
+        /// <summary>The welcome of this start (also shown again from the tray's "Show welcome window").</summary>
+        internal static FirstRunOffer FirstRunOffer(WebApplication app)
+        {
+            var web = app.Services.GetRequiredService<WebRuntimeInfo>();
+            return FirstRunPlan.For(Environment.ProcessPath ?? string.Empty,
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.Programs), web.Layout.DataRoot, web.ViewerUrl, web.WorkspaceRoot);
         }
 
         /// <summary>A yes/no question on the console; no answer (no console input) is no.</summary>

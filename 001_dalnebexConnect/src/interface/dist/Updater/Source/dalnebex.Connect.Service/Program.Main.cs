@@ -45,8 +45,16 @@ namespace dalnebex.Connect
             if (OfferInstallUpgrade(args, Console.Out, AskOnConsole) is { } upgradeExit)
                 return upgradeExit;
 
+#if WINDOWS
+            var splash = Environment.UserInteractive ? SplashScreen.Show("Starting the gateway…") : null;
+#endif
             var app = await BuildAsync(args);
             await app.StartAsync();
+#if WINDOWS
+            splash?.Close();
+            if (Environment.UserInteractive)
+                RunTray(app);
+#endif
             await ShowFirstRunAsync(app, Console.Out, AskOnConsole);
             await app.WaitForShutdownAsync();
             return 0;
