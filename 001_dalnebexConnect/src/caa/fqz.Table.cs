@@ -69,6 +69,7 @@ namespace caa
             [12484] = "OPC UA Connect failed: ", // CQC (OPC UA)
             [12482] = "connection closed", // CQB (OPC UA)
             [5704] = "signal", // BcS
+            [5710] = "log.read", // BcV (McpCommandClassAllowlist key: a safe read command, see the keys below)
             [5583] = "vector-index.json", // Bbj
             [5632] = "meta", // BCI
             [5633] = "embeddingModel", // BCi

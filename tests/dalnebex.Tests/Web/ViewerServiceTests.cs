@@ -102,23 +102,7 @@ public sealed class ViewerServiceTests
         if (!OperatingSystem.IsLinux()) return;
         using var kiosk = new Kiosk();
         await using var supervisor = kiosk.Supervisor();
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Logging.ClearProviders();
-        builder.Services.AddSingleton(supervisor);
-        builder.Services.AddSingleton(kiosk.Options);
-        // Only to bind the attest route's parameters (no licence: attestation stays refused).
-        builder.Services.AddSingleton(new dalnebex.Connect.Licensing.LicenseService(new dalnebex.Connect.Licensing.LicenseStore(
-            NullLogger<dalnebex.Connect.Licensing.LicenseStore>.Instance, directory: Path.Combine(kiosk.Root, "license")),
-            NullLogger<dalnebex.Connect.Licensing.LicenseService>.Instance));
-        builder.Services.AddSingleton(new WebViewerBridge());
-        builder.Services.AddSingleton(new GatewayTools(new SignalStore(NullLogger<SignalStore>.Instance, () => 1000),
-            new ConfigStore(NullLogger<ConfigStore>.Instance, Path.Combine(kiosk.Root, "connect-config.json"))));
-        await using var app = builder.Build();
-        app.UseWebSockets();
-        app.MapBrowserBridge();
-        app.MapViewerServiceEndpoints();
-        await app.StartAsync();
+        await using var app = await kiosk.StartAppAsync(supervisor);
         var url = app.Urls.First();
         using var client = new HttpClient { BaseAddress = new Uri(url) };
 
@@ -127,24 +111,8 @@ public sealed class ViewerServiceTests
         Assert.True(supervisor.TryAttest(launch.Token, out var session));
 
         // The kiosk page: opens the bridge socket with its session and answers the service tool calls.
-        using var socket = new ClientWebSocket();
-        await socket.ConnectAsync(new Uri(url.Replace("http://", "ws://") + BridgeAuth.WebSocketPath + "?" +
-            ViewerServiceSupervisor.ClientQueryProperty + "=" + session), CancellationToken.None);
-        var page = Task.Run(async () =>
-        {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
-            {
-                var frame = await socket.ReceiveAsync(buffer, CancellationToken.None);
-                if (frame.MessageType == WebSocketMessageType.Close) return;
-                var call = JsonDocument.Parse(buffer.AsMemory(0, frame.Count)).RootElement;
-                var name = call.GetProperty("params").GetProperty("arguments").GetProperty("name").GetString();
-                var reply = JsonSerializer.SerializeToUtf8Bytes(new { jsonrpc = "2.0", id = call.GetProperty("id").GetInt64(),
-                    result = new { ok = true, name, uri = call.GetProperty("params").GetProperty("uri").GetString() } });
-                await socket.SendAsync(reply, WebSocketMessageType.Text, true, CancellationToken.None);
-            }
-        });
-
+        var (socket, page) = await Kiosk.PlayPageAsync(url, session!, (name, uri, _) => new { ok = true, name, uri });
+        using var pageSocket = socket;
         JsonElement answer = default;
         await Until(() =>
         {
@@ -353,7 +321,7 @@ public sealed class ViewerServiceTests
         return stat is { State: not 'Z' };
     }
 
-    private static async Task Until(Func<bool> condition, string what, int seconds = 20)
+    internal static async Task Until(Func<bool> condition, string what, int seconds = 20)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
@@ -363,7 +331,7 @@ public sealed class ViewerServiceTests
         }
     }
 
-    private sealed class RefusingLauncher : IDetachedGatewayLauncher
+    internal sealed class RefusingLauncher : IDetachedGatewayLauncher
     {
         public int Starts;
 
@@ -374,13 +342,13 @@ public sealed class ViewerServiceTests
         }
     }
 
-    private sealed record Launch(int Pid, int Pgid, int Child, string Url, string Home)
+    internal sealed record Launch(int Pid, int Pgid, int Child, string Url, string Home)
     {
         public string Token => Url[(Url.IndexOf("#dalnebex-viewer-service-token=", StringComparison.Ordinal) + 31)..];
     }
 
     /// <summary>A data folder, the stand-in and the real python binary that runs it.</summary>
-    private sealed class Kiosk : IDisposable
+    internal sealed class Kiosk : IDisposable
     {
         public Kiosk()
         {
@@ -435,6 +403,77 @@ public sealed class ViewerServiceTests
                 catch (Exception ex) when (ex is IOException or JsonException) { return false; }
             }, "the kiosk stand-in");
             return launch!;
+        }
+
+        /// <summary>
+        /// The gateway's viewer-service group as Program maps it (bridge socket, viewer-service endpoints, the
+        /// <c>/health</c> identity the CLIs probe) around <paramref name="supervisor"/>, on a free loopback port.
+        /// Composed here because the kiosk's attestation is behind the licence.
+        /// </summary>
+        public async Task<WebApplication> StartAppAsync(ViewerServiceSupervisor supervisor)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            builder.Services.AddSingleton(supervisor);
+            builder.Services.AddSingleton(Options);
+            // Only to bind the attest route's parameters (no licence: attestation stays refused).
+            builder.Services.AddSingleton(new dalnebex.Connect.Licensing.LicenseService(new dalnebex.Connect.Licensing.LicenseStore(
+                NullLogger<dalnebex.Connect.Licensing.LicenseStore>.Instance, directory: Path.Combine(Root, "license")),
+                NullLogger<dalnebex.Connect.Licensing.LicenseService>.Instance));
+            builder.Services.AddSingleton(new WebViewerBridge());
+            builder.Services.AddSingleton(new GatewayTools(new SignalStore(NullLogger<SignalStore>.Instance, () => 1000),
+                new ConfigStore(NullLogger<ConfigStore>.Instance, Path.Combine(Root, "connect-config.json"))));
+            var app = builder.Build();
+            app.UseWebSockets();
+            app.MapBrowserBridge();
+            app.MapViewerServiceEndpoints();
+            app.MapGet("/health", () => Microsoft.AspNetCore.Http.Results.Json(new { instance = "kiosk-test", version = "0" }));
+            await app.StartAsync();
+            return app;
+        }
+
+        /// <summary>
+        /// Plays the kiosk page: opens the bridge socket with its <paramref name="session"/> and answers each service
+        /// tool call with <paramref name="answer"/>(name, uri, arguments) as the JSON-RPC result; an
+        /// <see cref="InvalidOperationException"/> it throws is the page's refusal (a JSON-RPC error).
+        /// </summary>
+        public static async Task<(ClientWebSocket Socket, Task Page)> PlayPageAsync(string url, string session,
+            Func<string, string, JsonElement, object> answer)
+        {
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri(url.Replace("http://", "ws://").TrimEnd('/') + BridgeAuth.WebSocketPath + "?" +
+                ViewerServiceSupervisor.ClientQueryProperty + "=" + session), CancellationToken.None);
+            var page = Task.Run(async () =>
+            {
+                var buffer = new byte[2 * 1024 * 1024];
+                while (socket.State == WebSocketState.Open)
+                {
+                    var count = 0;
+                    WebSocketReceiveResult frame;
+                    do
+                    {
+                        frame = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                        count += frame.Count;
+                    } while (!frame.EndOfMessage && frame.MessageType != WebSocketMessageType.Close);
+                    if (frame.MessageType == WebSocketMessageType.Close) return;
+                    var call = JsonDocument.Parse(buffer.AsMemory(0, count)).RootElement;
+                    var arguments = call.GetProperty("params").GetProperty("arguments");
+                    object reply;
+                    try
+                    {
+                        reply = new { jsonrpc = "2.0", id = call.GetProperty("id").GetInt64(),
+                            result = answer(arguments.GetProperty("name").GetString()!, call.GetProperty("params").GetProperty("uri").GetString()!,
+                                arguments.TryGetProperty("arguments", out var inner) ? inner : default) };
+                    }
+                    catch (InvalidOperationException refusal)
+                    {
+                        reply = new { jsonrpc = "2.0", id = call.GetProperty("id").GetInt64(), error = new { code = -32000, message = refusal.Message } };
+                    }
+                    await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply), WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+            });
+            return (socket, page);
         }
 
         public void Exit() => File.WriteAllText(Path.Combine(Profile, "exit"), "0");

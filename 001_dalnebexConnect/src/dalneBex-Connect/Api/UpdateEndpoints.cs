@@ -185,6 +185,12 @@ public static class ViewerServiceChannel
         return false;
     }
 
+    private static double? Number(JsonElement status, string name)
+        => status.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetDouble() : null;
+
+    private static string? Text(JsonElement status, string name)
+        => status.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
     public static async Task<bool> TryHandleAsync(HttpContext context)
     {
         if (!context.Request.Query.ContainsKey(ViewerServiceSupervisor.ClientQueryProperty))
@@ -205,7 +211,9 @@ public static class ViewerServiceChannel
         }
         WebSocket accepted = await context.WebSockets.AcceptWebSocketAsync();
         await context.RequestServices.GetRequiredService<WebViewerBridge>()
-            .HandleServiceClientAsync(accepted, generation, context.RequestAborted);
+            .HandleServiceClientAsync(accepted, generation, context.RequestAborted, status => supervisor.ReportStatus(generation,
+                status.TryGetProperty("ready", out var ready) && ready.ValueKind == JsonValueKind.True, Number(status, "simTime"),
+                Number(status, "executedStepsPerSecond"), Text(status, "renderingMode"), Text(status, "reason"), Number(status, "loopPace")));
         return true;
     }
 }

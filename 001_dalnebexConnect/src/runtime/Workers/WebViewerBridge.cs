@@ -507,8 +507,12 @@ public sealed class WebViewerBridge
                && Encoding.UTF8.GetByteCount(args.GetRawText()) <= MaxServiceArgumentBytes;
     }
 
-    /// <summary>Serves the viewer service's socket (one at a time; a newer generation replaces the older).</summary>
-    public async Task HandleServiceClientAsync(WebSocket socket, long generation, CancellationToken ct)
+    /// <summary>
+    /// Serves the viewer service's socket (one at a time; a newer generation replaces the older). Besides the answers
+    /// to service calls the page sends <c>status</c> notifications, whose <c>params</c> go to <paramref name="onStatus"/>.
+    /// </summary>
+    public async Task HandleServiceClientAsync(WebSocket socket, long generation, CancellationToken ct,
+        Action<JsonElement>? onStatus = null)
     {
         var client = new ServiceClient(socket, generation);
         ServiceClient? previous;
@@ -531,6 +535,9 @@ public sealed class WebViewerBridge
                     if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("id", out var id)
                         && id.TryGetInt64(out var callId) && _serviceCalls.TryRemove(callId, out var waiter))
                         waiter.TrySetResult(root.Clone());
+                    else if (root.ValueKind == JsonValueKind.Object && Text(root, "method") == "status"
+                             && root.TryGetProperty("params", out var status) && status.ValueKind == JsonValueKind.Object)
+                        onStatus?.Invoke(status);
                 }
                 catch (JsonException) { }
             }

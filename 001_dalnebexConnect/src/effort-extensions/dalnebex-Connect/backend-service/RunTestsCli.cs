@@ -6,7 +6,7 @@ using dalnebex.Connect.Core;
 namespace dalnebex.Connect.Cli;
 
 /// <summary>CI test-run client: posts run-test requests to the viewer service and classifies failed replies.</summary>
-public sealed class RunTestsCli
+public sealed partial class RunTestsCli
 {
     private readonly HttpClient http;
     private readonly IDetachedGatewayLauncher gatewayLauncher;

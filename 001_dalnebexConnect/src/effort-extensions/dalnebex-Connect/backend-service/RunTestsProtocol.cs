@@ -1,10 +1,16 @@
 namespace dalnebex.Connect.Cli;
 
-/// <summary>Gateway routes the run-tests client posts to.</summary>
+/// <summary>Gateway route the run-tests client posts to, and the viewer-service tools it calls there.</summary>
 public static class ViewerToolRoutes
 {
-    /// <summary>Runs a batch of test cases in the viewer service tab.</summary>
-    public const string RunTest = "/api/internal/viewer-service/run-test";
+    /// <summary>The gateway's viewer-service call (<c>{name, arguments}</c>, forwarded as one tools/call of 15 s at most).</summary>
+    public const string RunTest = "/api/internal/viewer-service/call";
+
+    /// <summary>Tool that starts a test run: arguments <c>{cases, reset, runId, seed, filter, files}</c>.</summary>
+    public const string StartTool = "start";
+
+    /// <summary>Tool polled with <c>{runId}</c>; answers <c>{finished, report}</c>, the report once finished.</summary>
+    public const string ResultTool = "result";
 }
 
 /// <summary>Keys of a gateway error body.</summary>
@@ -31,8 +37,8 @@ public static class RunTestLockPhases
 public static class ViewerControlErrorCodes
 {
     /// <summary>The viewer took the request, but its answer did not arrive: the outcome is unknown (504).</summary>
-    public const string PeerConfirmationUnknown = "peer_confirmation_unknown";
+    public const string PeerConfirmationUnknown = "Remote service tool did not complete within the service timeout.";
 
-    /// <summary>The viewer control lock is held by another caller; retry later.</summary>
-    public const string LockBusy = "lock_busy";
+    /// <summary>The viewer is not (or no longer) connected to the gateway during the call (409); retry later.</summary>
+    public const string LockBusy = "Viewer service connection changed during the call.";
 }

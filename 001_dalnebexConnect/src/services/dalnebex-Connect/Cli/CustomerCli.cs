@@ -11,7 +11,7 @@ using dalnebex.Connect.Licensing;
 
 namespace dalnebex.Connect.Cli;
 
-public sealed class CustomerCli
+public sealed partial class CustomerCli
 {
     internal static bool IsGitToolsError(string message) =>
         new[] { "Cloning the customer delivery repository failed.", "Pulling the customer delivery repository failed.", "Git is required to edit customer input content." }

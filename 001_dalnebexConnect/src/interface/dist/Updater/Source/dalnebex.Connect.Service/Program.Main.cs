@@ -34,8 +34,12 @@ namespace dalnebex.Connect
                 return licenseExit;
             if (await RunLicenseServerCliAsync(args) is { } licenseServerExit)
                 return licenseServerExit;
+            if (dalnebex.Connect.Cli.RunTestsCliOptions.IsInvocation(args))
+                return await dalnebex.Connect.Cli.RunTestsCli.RunMainAsync(args, Console.Out);
             if (dalnebex.Connect.Cli.ViewerServiceCliOptions.IsInvocation(args))
                 return await dalnebex.Connect.Cli.ViewerServiceCli.RunMainAsync(args, Console.Out);
+            if (await RunCustomerCliAsync(args) is { } customerExit)
+                return customerExit;
             if (await RunUpdateHelperAsync(args) is { } updateHelperExit)
                 return updateHelperExit;
             if (await HandOverStagedUpdateAsync(CreateUpdateEnvironment(new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build(),
