@@ -1,10 +1,7 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
