@@ -41,7 +41,7 @@ internal sealed class CadBrowser : IAsyncDisposable
     public async Task<JObject> UpdateAsync(Func<JObject, bool> match, int after = 0)
     {
         JObject? found = null;
-        await BridgeTab.Until(() =>
+        await Wait.Until(() =>
         {
             lock (_updates) found = _updates.Skip(after).Select(u => u.Update).FirstOrDefault(match);
             return found is not null;
@@ -98,7 +98,7 @@ public sealed class CadLiveSyncTests
         Assert.Equal(2, snapshot["geometry"]!.Count());
         var keys = snapshot["bodies"]!.ToDictionary(b => (string)b["name"]!, b => (string)b["key"]!);
         // the body identity lands in the design, one uuid per body, with the fingerprint of its 3MF
-        await BridgeTab.Until(() => app.Metadata("io.dalnebex")?["bodies"]?.AsObject().Count == 2, "identity metadata");
+        await Wait.Until(() => app.Metadata("io.dalnebex")?["bodies"]?.AsObject().Count == 2, "identity metadata");
         var written = app.Metadata("io.dalnebex")!["bodies"]!.AsObject();
         Assert.Equal(keys["Base"], written.Single(p => (string?)p.Value!["name"] == "Base").Key);
         Assert.Equal(1000.0, (double)written[keys["Base"]]!["fp"]!["volume"]!, 3);
@@ -118,12 +118,12 @@ public sealed class CadLiveSyncTests
 
         await browser.ControlAsync("solidCraft", "syncControlIdentityResolved", new { name = "Plate", designUuid = keys["Base"] });
         await browser.ControlAsync("solidCraft", "syncControlIdentityReset");
-        await BridgeTab.Until(() => app.Methods.Contains("metadata.remove"), "identity reset");
+        await Wait.Until(() => app.Methods.Contains("metadata.remove"), "identity reset");
         Assert.Equal(new[] { SolidCraftWire.PropertyRequestId }, browser.Tools);
 
         var service = host.Service<SolidCraftSyncService>();
         await browser.ControlAsync("solidCraft", "syncControlStop");
-        await BridgeTab.Until(() => service.CurrentSession is null, "stopped session");
+        await Wait.Until(() => service.CurrentSession is null, "stopped session");
     }
 
     [Fact]
@@ -153,7 +153,7 @@ public sealed class CadLiveSyncTests
         Assert.Contains(SolidCraftWire.PropertyRequestId, browser.Tools);
         Assert.Contains(SolidCraftWire.PropertyAsyncRequestId, browser.Tools);
         await browser.ControlAsync("cadLive", "stop");
-        await BridgeTab.Until(() => host.Service<SolidCraftSyncService>().CurrentSession is null, "stopped delegation");
+        await Wait.Until(() => host.Service<SolidCraftSyncService>().CurrentSession is null, "stopped delegation");
     }
 }
 

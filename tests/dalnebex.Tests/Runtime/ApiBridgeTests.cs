@@ -10,6 +10,7 @@ using dalnebex.Tests.Core;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -24,16 +25,6 @@ public class ApiBridgeTests
             {"id":"{{id}}","type":"codesys","enabled":true,"reconnectDelaySec":1,
              "restApi":{"baseUrl":"{{baseUrl}}","timeoutSec":5{{extra}} } }
             """, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace })!;
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private static async Task<string> ErrorOf(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString()!;

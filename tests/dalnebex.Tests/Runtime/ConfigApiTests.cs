@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Sharp7;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -61,16 +62,6 @@ internal sealed class S7Cell : IDisposable
         var worker = new S7Worker(copy, store, NullLogger<S7Worker>.Instance) { WriteSeatGate = () => true };
         await worker.StartAsync(CancellationToken.None);
         return (worker, store);
-    }
-
-    public static async Task Until(Func<bool> condition, string what, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(20);
-        }
     }
 
     public void Dispose() => S7MemoryPlc.Unregister(Address);
@@ -236,14 +227,14 @@ public class ConfigApiTests
         // Behind the licence check: the worker runs in the host's own manager.
         var (worker, _) = await S7Cell.StartWorkerAsync(host.Service<ConfigStore>().Config.Interfaces.Single());
         Assert.True(host.Service<WorkerManager>().RegisterWorkerForTest("s7a", worker));
-        await S7Cell.Until(() => worker.Status == WorkerStatus.Connected, "the S7 connect");
+        await Wait.Until(() => worker.Status == WorkerStatus.Connected, "the S7 connect");
 
         var resync = await host.Client.PostAsync("/api/interfaces/s7a/resync", null);
         Assert.Equal(HttpStatusCode.OK, resync.StatusCode);
         Assert.Equal(["s7a"], (await ReadAsync(resync)).GetProperty("pushed").EnumerateArray().Select(p => p.GetString()));
         var all = await ReadAsync(await host.Client.PostAsync("/api/config/resync", null));
         Assert.Equal("resync-requested", all.GetProperty("status").GetString());
-        await S7Cell.Until(() => worker.WriteHealth.ResyncCount >= 1, "the resync pass");
+        await Wait.Until(() => worker.WriteHealth.ResyncCount >= 1, "the resync pass");
 
         var level = await SendAsync(host, HttpMethod.Put, "/api/config/performance", """{"performance":"Low"}""");
         Assert.Equal("Low", (await ReadAsync(level)).GetProperty("performance").GetString());
@@ -263,14 +254,14 @@ public class ConfigApiTests
         await manager.StartAsync(CancellationToken.None);
         try
         {
-            await S7Cell.Until(() => manager.GetInterfaceStatus("s7a")?.Status == WorkerStatus.Connected, "the first worker");
+            await Wait.Until(() => manager.GetInterfaceStatus("s7a")?.Status == WorkerStatus.Connected, "the first worker");
             var first = manager.GetWorker("s7a");
 
             var result = await manager.TryRestartInterfacesAsync(["s7a", "nope"], true);
             Assert.Equal(["s7a"], result.Restarted);
             Assert.Empty(result.Quiesced);
             Assert.NotSame(first, manager.GetWorker("s7a"));
-            await S7Cell.Until(() => manager.GetInterfaceStatus("s7a")?.Status == WorkerStatus.Connected, "the restarted worker");
+            await Wait.Until(() => manager.GetInterfaceStatus("s7a")?.Status == WorkerStatus.Connected, "the restarted worker");
             Assert.Equal(["s7a"], manager.RequestWriteResync(null, "test"));
         }
         finally { await manager.StopAsync(CancellationToken.None); }

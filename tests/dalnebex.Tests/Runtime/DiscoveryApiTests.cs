@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -52,16 +53,6 @@ public class DiscoveryApiTests
             },
         },
     });
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(20);
-        }
-    }
 
     [Fact]
     public async Task Discovery_BrowsesARunningWorker_ImportsAFestoList_AndTheUnlicensedHostRefusesTheBind()

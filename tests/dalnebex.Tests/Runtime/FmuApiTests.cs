@@ -23,6 +23,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -39,16 +40,6 @@ public class FmuApiTests
 
     private static readonly byte[] Fmu = FmiWorkerTests.BuildFmu(FmiWorkerTests.ModelDescription);
     private static readonly string Sha = Convert.ToHexString(SHA256.HashData(Fmu)).ToLowerInvariant();
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, HttpMethod method,
         string url, HttpContent? content = null, string? origin = null)

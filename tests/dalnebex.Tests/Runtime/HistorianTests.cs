@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Text.Json;
@@ -15,6 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -92,16 +92,6 @@ public class HistorianTests
             {"Name":"Count","Type":"INT","Record":true},
             {"Name":"Other","Type":"REAL","Record":false}]}]}
         """;
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private static double[] Values(IEnumerable<InfluxPoint> points, string field) =>
         points.Where(p => p.Field == field).OrderBy(p => p.TimeNs).Select(p => p.Value).ToArray();

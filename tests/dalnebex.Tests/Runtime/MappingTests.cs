@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -9,6 +8,7 @@ using dalnebex.Conversion;
 using dalnebex.Tests.Core;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -19,16 +19,6 @@ namespace dalnebex.Tests.Runtime;
 public class MappingTests
 {
     private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private sealed class Rig : IAsyncDisposable
     {

@@ -37,7 +37,7 @@ public class StatusApiTests
         // Behind the licence check: the worker runs in the host's own manager.
         var (worker, signals) = await S7Cell.StartWorkerAsync(store.Config.Interfaces.Single(i => i.Id == "s7a"));
         Assert.True(host.Service<WorkerManager>().RegisterWorkerForTest("s7a", worker));
-        await S7Cell.Until(() => Equals(signals.Get("Level"), 42), "the first read");
+        await Wait.Until(() => Equals(signals.Get("Level"), 42), "the first read");
 
         var running = await StatusAsync(host);
         var s7 = Interface(running, "s7a");

@@ -11,6 +11,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
@@ -22,16 +23,6 @@ namespace dalnebex.Tests.Runtime;
 [Collection(GatewayCollection.Name)]
 public class WorkerLifecycleTests
 {
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private static UdpClient Peer() => new(new IPEndPoint(IPAddress.Loopback, 0));
     private static int Port(UdpClient c) => ((IPEndPoint)c.Client.LocalEndPoint!).Port;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -10,6 +9,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Core;
 
@@ -65,16 +65,6 @@ internal sealed class BridgeTab : IAsyncDisposable
             return found is not null;
         }, type + " frame");
         return found!;
-    }
-
-    public static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("no " + what);
-            await Task.Delay(10);
-        }
     }
 
     private async Task PumpAsync()
@@ -134,7 +124,7 @@ public sealed class BrowserBridgeTests
         Assert.True(bridge.AuthenticateTab((string?)status["tabKey"]).Grant!.SolidCraftAllowed);
 
         await tab.SendAsync(new { type = "claim" });
-        await BridgeTab.Until(() => bridge.HasOwner, "owner");
+        await Wait.Until(() => bridge.HasOwner, "owner");
         var entry = Assert.Single(bridge.GetTabList());
         Assert.Equal("tab-1", entry.TabId);
 

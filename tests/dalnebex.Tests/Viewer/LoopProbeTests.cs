@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Core;
 
@@ -130,16 +131,6 @@ public class LoopProbeTests
             }
         }
         catch (OperationCanceledException) { }
-    }
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     /// <summary>

@@ -1,81 +1,9 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.WebSockets;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace dalnebex.Tests.Core;
-
-/// <summary>A client of the multi-user relay <c>/relay</c>: a ClientWebSocket whose received messages are collected in order.</summary>
-internal sealed class RelayPeer : IAsyncDisposable
-{
-    private readonly ClientWebSocket _socket = new();
-    private readonly List<JObject> _received = new();
-    private Task? _pump;
-
-    public static async Task<RelayPeer> ConnectAsync(Uri http)
-    {
-        var peer = new RelayPeer();
-        await peer._socket.ConnectAsync(new UriBuilder(http) { Scheme = "ws", Path = "/relay" }.Uri, CancellationToken.None);
-        peer._pump = peer.PumpAsync();
-        return peer;
-    }
-
-    public IReadOnlyList<JObject> Received { get { lock (_received) return _received.ToList(); } }
-
-    public Task SendAsync(object message) => _socket.SendAsync(Encoding.UTF8.GetBytes(JObject.FromObject(message).ToString()),
-        WebSocketMessageType.Text, true, CancellationToken.None);
-
-    /// <summary>The first message of <paramref name="type"/> (optionally matching), waited for up to 15 s.</summary>
-    public async Task<JObject> NextAsync(string type, Func<JObject, bool>? match = null)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (true)
-        {
-            var found = Received.FirstOrDefault(m => (string?)m["type"] == type && (match is null || match(m)));
-            if (found is not null) return found;
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("no " + type + " message");
-            await Task.Delay(10);
-        }
-    }
-
-    public Task<JObject> ErrorAsync(string code) => NextAsync("error", m => (string?)m["code"] == code);
-
-    private async Task PumpAsync()
-    {
-        var buffer = new byte[64 * 1024];
-        try
-        {
-            while (_socket.State == WebSocketState.Open)
-            {
-                using var frame = new MemoryStream();
-                WebSocketReceiveResult result;
-                do
-                {
-                    result = await _socket.ReceiveAsync(buffer, CancellationToken.None);
-                    if (result.MessageType == WebSocketMessageType.Close) return;
-                    frame.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                lock (_received) _received.Add(JObject.Parse(Encoding.UTF8.GetString(frame.ToArray())));
-            }
-        }
-        catch (WebSocketException) { }
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        try
-        {
-            if (_socket.State == WebSocketState.Open)
-                await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-        }
-        catch (WebSocketException) { }
-        if (_pump is not null) await _pump;
-        _socket.Dispose();
-    }
-}
 
 /// <summary>
 /// Job 3 of issue 11, the multi-user relay (<c>/relay</c>, MultiuserRelayBridge) and the host's scene checkpoint
@@ -108,9 +36,9 @@ public class RelayTests
         protected override bool TryComputeLength(out long length) { length = -1; return false; }
     }
 
-    private static async Task<(RelayPeer Host, string RoomId, string HostKey, string RoomKey)> HostRoomAsync(Uri http, string name)
+    private static async Task<(Viewer Host, string RoomId, string HostKey, string RoomKey)> HostRoomAsync(Uri http, string name)
     {
-        var host = await RelayPeer.ConnectAsync(http);
+        var host = await Viewer.OpenAsync(http, "/relay");
         await host.SendAsync(new { type = "host", name });
         var hosted = await host.NextAsync("hosted");
         return (host, (string)hosted["roomId"]!, (string)hosted["hostKey"]!, (string)hosted["roomKey"]!);
@@ -126,7 +54,7 @@ public class RelayTests
         Assert.Matches("^[A-Z2-9]{6}$", roomId);
         Assert.NotEqual(hostKey, roomKey);
 
-        await using var member = await RelayPeer.ConnectAsync(http);
+        await using var member = await Viewer.OpenAsync(http, "/relay");
         await member.SendAsync(new { type = "join", roomId, roomKey, name = "anna", color = "#f00" });
         var joined = await member.NextAsync("joined");
         Assert.True((bool)joined["hostPresent"]!);
@@ -170,7 +98,7 @@ public class RelayTests
         await using var _ = host;
 
         // Before joining nothing is relayed; a wrong room key or an unknown room is refused.
-        await using var stranger = await RelayPeer.ConnectAsync(http);
+        await using var stranger = await Viewer.OpenAsync(http, "/relay");
         await stranger.SendAsync(new { type = "relay", payload = 1 });
         await stranger.ErrorAsync("not_in_room");
         await stranger.SendAsync(new { type = "join", roomId, roomKey = "wrong" });

@@ -12,21 +12,27 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Core;
 
-/// <summary>A viewer on <c>/ws</c>: a ClientWebSocket whose received messages are collected in order.</summary>
+/// <summary>
+/// A viewer on <c>/ws</c> (or a peer of another JSON socket, e.g. the multi-user relay): a ClientWebSocket whose
+/// received messages are collected in order.
+/// </summary>
 internal sealed class Viewer : IAsyncDisposable
 {
     private readonly ClientWebSocket _socket = new();
     private readonly List<JObject> _received = new();
     private Task? _pump;
 
-    public static async Task<Viewer> ConnectAsync(Uri http, string session)
+    public static Task<Viewer> ConnectAsync(Uri http, string session)
+        => OpenAsync(http, "/ws", "session=" + session);
+
+    public static async Task<Viewer> OpenAsync(Uri http, string path, string? query = null)
     {
         var viewer = new Viewer();
-        var uri = new UriBuilder(http) { Scheme = "ws", Path = "/ws", Query = "session=" + session }.Uri;
-        await viewer._socket.ConnectAsync(uri, CancellationToken.None);
+        await viewer._socket.ConnectAsync(new UriBuilder(http) { Scheme = "ws", Path = path, Query = query }.Uri, CancellationToken.None);
         viewer._pump = viewer.PumpAsync();
         return viewer;
     }
@@ -48,6 +54,8 @@ internal sealed class Viewer : IAsyncDisposable
             await Task.Delay(10);
         }
     }
+
+    public Task<JObject> ErrorAsync(string code) => NextAsync("error", m => (string?)m["code"] == code);
 
     private async Task PumpAsync()
     {
@@ -93,15 +101,6 @@ internal sealed class Viewer : IAsyncDisposable
 [Collection(GatewayCollection.Name)]
 public class ViewerSocketTests
 {
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(15)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
 
     [Fact]
     public async Task Viewer_socket_through_the_composed_host()

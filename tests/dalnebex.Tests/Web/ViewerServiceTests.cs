@@ -16,6 +16,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using dalnebex.Connect.Config;
 using dalnebex.Connect.Core;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Core;
 
@@ -319,16 +320,6 @@ public sealed class ViewerServiceTests
     {
         var stat = new LinuxProcFs().ReadStat(pid);
         return stat is { State: not 'Z' };
-    }
-
-    internal static async Task Until(Func<bool> condition, string what, int seconds = 20)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(25);
-        }
     }
 
     internal sealed class RefusingLauncher : IDetachedGatewayLauncher

@@ -8,6 +8,7 @@ using dalnebex.Stubs.Servers.CtrlXDataLayer;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -31,16 +32,6 @@ public class CtrlXDataLayerWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new CtrlXDataLayerWorker(config, store, NullLogger<CtrlXDataLayerWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static async Task Run(CtrlXDataLayerWorker worker, Func<Task> body)

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -35,17 +36,6 @@ public class DTrackWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new DTrackWorker(config, store, NullLogger<DTrackWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     private static UdpClient Tracker() => new(new IPEndPoint(IPAddress.Loopback, 0));

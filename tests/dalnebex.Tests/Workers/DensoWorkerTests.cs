@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using ORiN2.bCAP;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -39,16 +40,6 @@ public class DensoWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new DensoWorker(config, store, NullLogger<DensoWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static async Task Run(DensoWorker worker, Func<Task> body)

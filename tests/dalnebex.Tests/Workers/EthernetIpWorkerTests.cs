@@ -8,6 +8,7 @@ using libplctag;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -51,16 +52,6 @@ public class EthernetIpWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new EthernetIpWorker(config, store, NullLogger<EthernetIpWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static int _beat;

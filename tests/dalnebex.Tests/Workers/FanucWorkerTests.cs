@@ -6,6 +6,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -38,16 +39,6 @@ public class FanucWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new FanucWorker(config, store, NullLogger<FanucWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static async Task Run(FanucWorker worker, Func<Task> body)

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -48,16 +49,6 @@ public class FestoWorkerTests
         var worker = new FestoWorker(config, store, NullLogger<FestoWorker>.Instance) { WriteSeatGate = () => true };
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static RscDeviceStandIn Device(bool tls = false)

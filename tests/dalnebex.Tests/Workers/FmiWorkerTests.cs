@@ -8,6 +8,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -107,16 +108,6 @@ public class FmiWorkerTests : IDisposable
         var worker = new FmiWorker(config, store, fmus, NullLogger<FmiWorker>.Instance, native) { WriteSeatGate = () => true };
         worker.Clock = () => clock.Now;
         return (worker, store, clock);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using dalnebex.Stubs.Servers.IgusCri;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -39,16 +40,6 @@ public class IgusRebelWorkerTests
         var worker = new IgusRebelWorker(config, store, NullLogger<IgusRebelWorker>.Instance) { WriteSeatGate = () => seat };
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static bool Near(object? value, double expected) => value is float f && Math.Abs(f - expected) < 1e-3;

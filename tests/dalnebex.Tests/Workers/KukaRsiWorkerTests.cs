@@ -9,6 +9,7 @@ using dalnebex.Stubs.Servers.KukaRsi;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -53,16 +54,6 @@ public class KukaRsiWorkerTests
     {
         robot.Run();
         return Until(condition, what, seconds);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     [Fact]

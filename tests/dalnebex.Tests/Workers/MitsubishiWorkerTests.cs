@@ -6,6 +6,7 @@ using dalnebex.Stubs.Servers.MitsubishiMc;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -39,16 +40,6 @@ public class MitsubishiWorkerTests
         var worker = new MitsubishiWorker(config, store, NullLogger<MitsubishiWorker>.Instance) { WriteSeatGate = () => true };
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static int ReadsOf(McDeviceServer plc) => plc.Requests.Count(r => r.Command == McDeviceServer.CommandBatchRead);

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Siemens.Simatic.Simulation.Runtime;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -29,16 +30,6 @@ public class PlcSimAdvancedWorkerTests
         });
         return JsonConvert.DeserializeObject<InterfaceConfig>(json,
             new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace })!;
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static SDataValue Read(SimulatedInstance cpu, string tag)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BR.AN.PviServices;
 using Task = System.Threading.Tasks.Task;
 using dalnebex.Connect.Config;
@@ -7,6 +6,7 @@ using dalnebex.Connect.Protocols.Pvi;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -34,16 +34,6 @@ public class PviWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new PviWorker(config, store, NullLogger<PviWorker>.Instance, host) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static SimulatedCpu Cpu(string ip)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using dalnebex.Connect.Config;
@@ -8,6 +7,7 @@ using dalnebex.Stubs.Servers.RestPlc;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -34,16 +34,6 @@ public class RestApiWorkerTests
         d.SetVariable("log.txt", "line 1\nline 2");
         return d;
     });
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (deadline.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
 
     private static async Task Run(RestApiWorker worker, Func<Task> body, bool connected = true)
     {

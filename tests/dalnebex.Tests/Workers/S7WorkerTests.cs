@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Sharp7;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -55,16 +56,6 @@ public class S7WorkerTests
         var worker = new S7Worker(config, store, NullLogger<S7Worker>.Instance) { WriteSeatGate = () => true };
         worker.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -56,16 +57,6 @@ public sealed class ShmWorkerTests : IDisposable
         var worker = new ShmWorker(iface, root, store, NullLogger<ShmWorker>.Instance) { WriteSeatGate = () => true };
         worker.OpenMap = open ?? ((_, size) => FileMap(size));
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     /// <summary>The foreign program's reading of the header: entry name → (memPos, isInput, bitOrType).</summary>
@@ -153,7 +144,7 @@ public sealed class ShmWorkerTests : IDisposable
         {
             await Until(() => worker.LastError?.Contains("Could not create shared memory") == true
                               || worker.Status == WorkerStatus.Reconnecting, "failure reported");
-            await Until(() => worker.Status == WorkerStatus.Connected, "reconnected", 15000);
+            await Until(() => worker.Status == WorkerStatus.Connected, "reconnected", 15);
             Assert.True(calls >= 2);
         }
         finally { await worker.StopAsync(CancellationToken.None); }

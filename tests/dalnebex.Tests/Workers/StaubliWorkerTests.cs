@@ -5,6 +5,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -98,17 +99,6 @@ public sealed class StaubliWorkerTests
         return (worker, store);
     }
 
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
-    }
-
     [Fact]
     public async Task Joints_physical_ios_and_running_state_arrive_in_the_store()
     {
@@ -161,7 +151,7 @@ public sealed class StaubliWorkerTests
 
             lock (image.Sync) image.Values["valve"] = 0;
             image.Lost = false;
-            await Until(() => Equals(store.Get("valve"), false) && worker.Status == WorkerStatus.Connected, "the reconnect", 8000);
+            await Until(() => Equals(store.Get("valve"), false) && worker.Status == WorkerStatus.Connected, "the reconnect", 8);
             Assert.True(image.Connects > connects);
         }
         finally { await worker.StopAsync(CancellationToken.None); }

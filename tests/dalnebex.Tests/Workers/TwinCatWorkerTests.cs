@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using TwinCAT.Ads;
 using TwinCAT.TypeSystem;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -41,17 +42,6 @@ public class TwinCatWorkerTests
             WriteSeatGate = () => true
         };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(10);
-        }
     }
 
     private static byte[] Int16(short v) { var b = new byte[2]; BinaryPrimitives.WriteInt16LittleEndian(b, v); return b; }

@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -39,17 +40,6 @@ public class UdpWorkerTests
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var worker = new UdpWorker(config, store, NullLogger<UdpWorker>.Instance) { WriteSeatGate = () => true };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     /// <summary>The peer station: a loopback UDP socket on a free port.</summary>
@@ -208,7 +198,7 @@ public class UdpWorkerTests
             Assert.Equal(WorkerStatus.Error, worker.Status);
 
             blocker.Dispose(); // the port is free again: the next attempt (after the back-off) binds
-            await Until(() => worker.Status == WorkerStatus.Connected, "the reconnect", 8000);
+            await Until(() => worker.Status == WorkerStatus.Connected, "the reconnect", 8);
 
             var issues = worker.SignalIssues.ToDictionary(i => i.Signal, i => i.Kind);
             Assert.Equal(SignalIssue.NotMapped, issues["garbled"]);

@@ -6,6 +6,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -67,17 +68,6 @@ public sealed class WinmodY200WorkerTests : IDisposable
             }
         };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     private static long Detail(WinmodY200Worker worker, string name) =>
@@ -192,13 +182,13 @@ public sealed class WinmodY200WorkerTests : IDisposable
 
             // The application stops and the segment is gone: keep-alive fault, then redials with back-off.
             _segmentPresent = false;
-            await Until(() => Detail(worker, "keepAliveTimeouts") == 1, "the keep-alive fault", 4000);
-            await Until(() => worker.LastError?.Contains("not found") == true, "the failed redial", 4000);
+            await Until(() => Detail(worker, "keepAliveTimeouts") == 1, "the keep-alive fault", 4);
+            await Until(() => worker.LastError?.Contains("not found") == true, "the failed redial", 4);
             Assert.NotEqual(WorkerStatus.Connected, worker.Status);
 
             _segmentPresent = true;
             _view.Write(84, 3.25f);
-            await Until(() => worker.Status == WorkerStatus.Connected && Equals(store.Get("Temp"), 3.25f), "the reconnect", 6000);
+            await Until(() => worker.Status == WorkerStatus.Connected && Equals(store.Get("Temp"), 3.25f), "the reconnect", 6);
         }
         finally { await worker.StopAsync(CancellationToken.None); }
     }

@@ -5,6 +5,7 @@ using dalnebex.Connect.Workers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
+using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Workers;
 
@@ -99,17 +100,6 @@ public sealed class YaskawaWorkerTests
             WriteSeatGate = () => true
         };
         return (worker, store);
-    }
-
-    private static async Task Until(Func<bool> condition, string what, int timeoutMs = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                Assert.Fail("timed out waiting for " + what);
-            await Task.Delay(5);
-        }
     }
 
     [Fact]
@@ -215,7 +205,7 @@ public sealed class YaskawaWorkerTests
 
             lock (image.Sync) image.Vars[('D', 1)] = 2;
             image.Lost = false;
-            await Until(() => Equals(store.Get("d1"), 2) && worker.Status == WorkerStatus.Connected, "the reconnect", 8000);
+            await Until(() => Equals(store.Get("d1"), 2) && worker.Status == WorkerStatus.Connected, "the reconnect", 8);
             Assert.True(image.Connects > connects);
         }
         finally { await worker.StopAsync(CancellationToken.None); }
