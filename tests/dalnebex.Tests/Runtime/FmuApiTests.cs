@@ -31,7 +31,7 @@ namespace dalnebex.Tests.Runtime;
 /// FMU models and instances (<c>MapFmuEndpoints</c>) with the FMI 3.0 FMU that <see cref="FmiWorkerTests"/> builds.
 /// Through the composed host the missing licence keeps the FMI worker from running; behind that check the same
 /// endpoints and services, with a <see cref="WorkerManager"/> built as Program builds it but without a LicenseService,
-/// run the FMI worker on the co-simulation stand-in.
+/// run the FMI worker that the manager creates on the co-simulation master the gateway loads.
 /// </summary>
 [Collection(GatewayCollection.Name)]
 public class FmuApiTests
@@ -165,7 +165,7 @@ public class FmuApiTests
         await Until(() => config.Config.Interfaces.All(i => i.Id != "orphan" && i.Id != expiring), "the reaper");
     }
 
-    // ---- behind the licence check: the FMI worker runs the provisioned instance on the co-simulation stand-in ----
+    // ---- behind the licence check: the FMI worker runs the provisioned instance on the co-simulation master ----
 
     [Fact]
     public async Task BehindLicence_ProvisionedInstanceRuns_TrustRestartsIt_RestartIsDebounced_AndTheLastReleaseStopsIt()
@@ -190,7 +190,7 @@ public class FmuApiTests
         Assert.Equal([id], trusted.GetProperty("restarted").EnumerateArray().Select(e => e.GetString()));
         await Until(() => rig.Store.Get("fmu.count") is int n && n >= 8, "steps counting by the overridden gain");
         Assert.Equal(0, (int)rig.Store.Get("fmu.count")! % 4);
-        Assert.Contains("SetStart 2=4", rig.Native.Calls);
+        Assert.Equal(WorkerStatus.Connected, rig.Manager.GetWorker(id)!.Status);
 
         // A second client shares the interface; a restart right after provisioning is debounced.
         (status, var second) = await Send(client, HttpMethod.Post, "/api/models/fmu/instances", Json(request));
@@ -199,10 +199,10 @@ public class FmuApiTests
         var (_, skipped) = await Send(client, HttpMethod.Post, $"/api/models/fmu/instances/{lease1}/restart");
         Assert.Equal("recent_restart", skipped.GetProperty("skipped").GetString());
         rig.Clock.Now += TimeSpan.FromSeconds(2);
-        int loads = rig.Native.AddFmuCount;
+        long starts = FmiWorker.StartGenerationOf(id);
         var (_, restarted) = await Send(client, HttpMethod.Post, $"/api/models/fmu/instances/{lease1}/restart");
         Assert.True(restarted.GetProperty("restarted").GetBoolean());
-        await Until(() => rig.Native.AddFmuCount > loads, "the reloaded FMU");
+        await Until(() => FmiWorker.StartGenerationOf(id) > starts, "the reloaded FMU");
 
         // The first release keeps the interface for the other lease; the last one removes it and its worker.
         var (_, r1) = await Send(client, HttpMethod.Delete, "/api/models/fmu/instances/" + lease1);
@@ -337,7 +337,7 @@ public class FmuApiTests
     }
 
     /// <summary>The FMU endpoints and services as Program registers them, with a WorkerManager without a
-    /// LicenseService whose FMI workers use the co-simulation stand-in; the lease clock is the test's.</summary>
+    /// LicenseService; the lease clock is the test's.</summary>
     private sealed class Rig : IAsyncDisposable
     {
         public sealed class TestClock { public DateTimeOffset Now = DateTimeOffset.UtcNow; }
@@ -348,7 +348,6 @@ public class FmuApiTests
         public required ConfigStore Config { get; init; }
         public required SignalStore Store { get; init; }
         public required WorkerManager Manager { get; init; }
-        public required FmiCoSimStandIn Native { get; init; }
         public required TestClock Clock { get; init; }
 
         public static async Task<Rig> StartAsync()
@@ -364,12 +363,8 @@ public class FmuApiTests
             var fmus = new FmuStore(root, options, NullLogger<FmuStore>.Instance);
             var clock = new TestClock();
             var leases = new FmuLeaseRegistry(options, () => clock.Now);
-            var native = FmiWorkerTests.Master();
             var manager = new WorkerManager(config, store, new TcpRouterService(), NullLoggerFactory.Instance,
-                NullLogger<WorkerManager>.Instance, licenseService: null, fmuStore: fmus, writeGateStats: new WriteGateStats())
-            {
-                WorkerFactoryForTest = iface => new FmiWorker(iface, store, fmus, NullLogger<FmiWorker>.Instance, native),
-            };
+                NullLogger<WorkerManager>.Instance, licenseService: null, fmuStore: fmus, writeGateStats: new WriteGateStats());
             var services = builder.Services;
             services.AddSingleton(config);
             services.AddSingleton(store);
@@ -390,7 +385,7 @@ public class FmuApiTests
             return new Rig
             {
                 Root = root, App = app, Client = new HttpClient { BaseAddress = new Uri(address) }, Config = config,
-                Store = store, Manager = manager, Native = native, Clock = clock,
+                Store = store, Manager = manager, Clock = clock,
             };
         }
 

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using dalnebex.Connect.Config;
@@ -13,8 +15,9 @@ using static dalnebex.Tests.Core.Wait;
 namespace dalnebex.Tests.Workers;
 
 /// <summary>
-/// The FMI worker: an FMI 3.0 FMU built here, imported into the FMU store, run through the co-simulation
-/// master stand-in (<see cref="FmiCoSimStandIn"/>) with a test clock.
+/// The FMI worker: an FMI 3.0 FMU built here around the tank model's binary (<c>FmiTank.c</c>, compiled with the
+/// system C compiler), imported into the FMU store and run by the co-simulation master the gateway loads
+/// (<see cref="FmiNativeBinding"/> over <c>libfmi2.so.0</c>) with a test clock.
 /// </summary>
 public class FmiWorkerTests : IDisposable
 {
@@ -37,6 +40,7 @@ public class FmiWorkerTests : IDisposable
             <Enumeration name="mode" valueReference="7" causality="parameter" variability="fixed" declaredType="Mode" start="1"/>
             <Float64 name="h" valueReference="8" causality="local" start="0"/>
             <Float64 name="yAlias" valueReference="1" causality="output" start="0"/>
+            <String name="echo" valueReference="9" causality="output" variability="discrete"/>
           </ModelVariables>
         </fmiModelDescription>
         """;
@@ -48,23 +52,43 @@ public class FmiWorkerTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    /// <summary>An FMU package: modelDescription.xml plus a binary under binaries/&lt;platform&gt;/.</summary>
-    internal static byte[] BuildFmu(string modelDescription)
+    /// <summary>The tank model's binary, compiled once from FmiTank.c.</summary>
+    private static readonly Lazy<byte[]> TankBinary = new(() =>
     {
+        var dir = Directory.CreateTempSubdirectory("fmi-tank-").FullName;
+        var output = Path.Combine(dir, "tank.so");
+        using var cc = Process.Start(new ProcessStartInfo("cc", ["-shared", "-fPIC", "-O2", "-o", output,
+            Path.Combine(AppContext.BaseDirectory, "FmiTank.c")]) { RedirectStandardError = true })!;
+        var errors = cc.StandardError.ReadToEnd();
+        cc.WaitForExit();
+        if (cc.ExitCode != 0) throw new InvalidOperationException("cc: " + errors);
+        var bytes = File.ReadAllBytes(output);
+        Directory.Delete(dir, true);
+        return bytes;
+    });
+
+    /// <summary>An FMU package: modelDescription.xml plus the binary under binaries/&lt;platform&gt;/ (the tank model's
+    /// unless given), and the resources given.</summary>
+    internal static byte[] BuildFmu(string modelDescription, byte[]? binary = null, params string[] resources)
+    {
+        var platform = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "aarch64-linux" : "x86_64-linux";
         using var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
         {
             using (var w = new StreamWriter(zip.CreateEntry("modelDescription.xml").Open(), new UTF8Encoding(false)))
                 w.Write(modelDescription);
-            using (var b = zip.CreateEntry("binaries/x86_64-linux/tank.so").Open())
-                b.Write("\u007fELF"u8);
+            using (var b = zip.CreateEntry($"binaries/{platform}/tank.so").Open())
+                b.Write(binary ?? TankBinary.Value);
+            foreach (var resource in resources)
+                zip.CreateEntry("resources/" + resource);
         }
         return ms.ToArray();
     }
 
-    private async Task<(FmuStore Store, string Sha, FmuImportResult Result)> ImportAsync(string modelDescription = ModelDescription, bool trust = true)
+    private async Task<(FmuStore Store, string Sha, FmuImportResult Result)> ImportAsync(string modelDescription = ModelDescription,
+        bool trust = true, byte[]? binary = null, params string[] resources)
     {
-        var fmu = BuildFmu(modelDescription);
+        var fmu = BuildFmu(modelDescription, binary, resources);
         string sha = Convert.ToHexString(SHA256.HashData(fmu)).ToLowerInvariant();
         var store = new FmuStore(_dir, new FmuOptions(), NullLogger<FmuStore>.Instance);
         var result = await store.ImportAsync(new MemoryStream(fmu), sha, long.MaxValue, CancellationToken.None);
@@ -85,27 +109,16 @@ public class FmiWorkerTests : IDisposable
 
     private static readonly string AllSignals = string.Join(",",
         Signal("inflow", "u"), Signal("level", "1"), Signal("gain", "k"), Signal("count", "count"),
-        Signal("on", "on"), Signal("full", "full"), Signal("label", "label"), Signal("mode", "mode"));
-
-    /// <summary>The tank: level integrates the inflow, count adds the gain each step, full follows on.</summary>
-    internal static FmiCoSimStandIn Master() => new()
-    {
-        StepRule = (m, dt) =>
-        {
-            m["y"] = (double)m["y"] + (double)m["u"] * dt;
-            m["count"] = (int)m["count"] + (int)m["k"];
-            m["full"] = (bool)m["on"];
-        },
-    };
+        Signal("on", "on"), Signal("full", "full"), Signal("label", "label"), Signal("mode", "mode"), Signal("echo", "echo"));
 
     private sealed class TestClock { public double Now; }
 
-    /// <summary>As WorkerManager.CreateWorker builds it, with the master stand-in and a test clock.</summary>
-    private static (FmiWorker Worker, SignalStore Store, TestClock Clock) Create(InterfaceConfig config, FmuStore fmus, IFmiNative native)
+    /// <summary>As WorkerManager.CreateWorker builds it (the master the gateway loads), with a test clock.</summary>
+    private static (FmiWorker Worker, SignalStore Store, TestClock Clock) Create(InterfaceConfig config, FmuStore fmus)
     {
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
         var clock = new TestClock();
-        var worker = new FmiWorker(config, store, fmus, NullLogger<FmiWorker>.Instance, native) { WriteSeatGate = () => true };
+        var worker = new FmiWorker(config, store, fmus, NullLogger<FmiWorker>.Instance) { WriteSeatGate = () => true };
         worker.Clock = () => clock.Now;
         return (worker, store, clock);
     }
@@ -128,7 +141,7 @@ public class FmiWorkerTests : IDisposable
         var mode = meta.Variables.Single(v => v.Name == "mode");
         Assert.Equal(("ENUMERATION", "Mode"), (mode.Type, mode.DeclaredType));
         Assert.Equal([1, 2], mode.EnumItems!.Select(i => i.Value));
-        Assert.Equal(10, meta.Variables.Count);
+        Assert.Equal(11, meta.Variables.Count);
 
         // Another FMI version, or no binary for the entry point, is refused.
         var (_, _, v2) = await ImportAsync(ModelDescription.Replace("fmiVersion=\"3.0\"", "fmiVersion=\"2.0\""));
@@ -178,8 +191,8 @@ public class FmiWorkerTests : IDisposable
     public async Task Steps_in_real_time_and_outputs_arrive_in_the_store()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var native = Master();
-        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus);
+        Assert.Null(worker.PreflightConfigurationError());
         await worker.ConnectForTestAsync();
         try
         {
@@ -188,11 +201,10 @@ public class FmiWorkerTests : IDisposable
             Assert.Equal(("Signal_FL", "Input_SD", "tank-1"), (store.GetType("level"), store.GetType("label"), store.Get("label")));
             Assert.Equal(0, await worker.StepCycleForTestAsync());
 
-            clock.Now = 0.05; // 50 ms of wall clock: five 10 ms steps
+            clock.Now = 0.05; // 50 ms of wall clock: five 10 ms steps, computed by the model's binary
             Assert.Equal(5, await worker.StepCycleForTestAsync());
             Assert.Equal(0.1f, (float)store.Get("level"), 5);
-            Assert.Equal(15, store.Get("count"));
-            Assert.Equal(false, store.Get("full"));
+            Assert.Equal((15, false, "tank-1"), (store.Get("count"), store.Get("full"), store.Get("echo")));
             Assert.Equal(0.05, worker.SimStateForTest.Time, 9);
 
             clock.Now = 10; // a long stall: at most 50 catch-up steps, the rest skipped
@@ -200,6 +212,7 @@ public class FmiWorkerTests : IDisposable
             Assert.Equal(55, worker.SimStateForTest.Steps);
             clock.Now = 10.01;
             Assert.Equal(1, await worker.StepCycleForTestAsync());
+            Assert.Equal(56 * 3, store.Get("count"));
         }
         finally { await worker.DisconnectForTestAsync(); }
     }
@@ -208,34 +221,31 @@ public class FmiWorkerTests : IDisposable
     public async Task Store_writes_reach_the_FMU_inputs_only_with_AllowWebToPlc()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var native = Master();
-        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus);
         await worker.ConnectForTestAsync();
         try
         {
             store.Set("inflow", 5f);
             store.Set("on", true);
             store.Set("gain", 10);
+            store.Set("label", "south");
             clock.Now = 0.01;
             await worker.StepCycleForTestAsync();
-            Assert.Contains("Set 0=5", native.Calls);
-            Assert.Contains("Set 4=True", native.Calls);
-            Assert.Equal(10, (int)native.Last!["k"]);
             Assert.Equal(0.05f, (float)store.Get("level"), 5);
-            Assert.Equal(true, store.Get("full"));
+            Assert.Equal((10, true, "south"), (store.Get("count"), store.Get("full"), store.Get("echo")));
         }
         finally { await worker.DisconnectForTestAsync(); }
 
-        var closed = Master();
-        var (gated, gatedStore, gatedClock) = Create(Interface(sha, AllSignals, allow: false), fmus, closed);
+        var (gated, gatedStore, gatedClock) = Create(Interface(sha, AllSignals, allow: false), fmus);
         await gated.ConnectForTestAsync();
         try
         {
             gatedStore.Set("inflow", 5f);
+            gatedStore.Set("on", true);
             gatedClock.Now = 0.01;
             await gated.StepCycleForTestAsync();
-            Assert.DoesNotContain(closed.Calls, c => c.StartsWith("Set ", StringComparison.Ordinal));
-            Assert.Equal(2.0, (double)closed.Last!["u"]);
+            Assert.Equal(0.02f, (float)gatedStore.Get("level"), 5);
+            Assert.Equal(false, gatedStore.Get("full"));
         }
         finally { await gated.DisconnectForTestAsync(); }
     }
@@ -244,20 +254,16 @@ public class FmiWorkerTests : IDisposable
     public async Task Start_overrides_go_in_before_setup_with_the_variable_type()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var native = Master();
-        var (worker, store, clock) = Create(Interface(sha, AllSignals, "\"k\": \"4\", \"mode\": \"2\", \"label\": \"north\", \"count\": \"100\""), fmus, native);
+        var (worker, store, clock) = Create(Interface(sha, AllSignals, "\"k\": \"4\", \"mode\": \"2\", \"label\": \"north\", \"count\": \"100\""), fmus);
         await worker.ConnectForTestAsync();
         try
         {
-            var calls = native.Calls.ToList();
-            int setup = calls.IndexOf("Setup");
-            Assert.True(setup > 0);
-            Assert.Equal(["SetStart 3=100", "SetStart 2=4", "SetStart 6=north", "SetStart 7=2"], calls.Take(setup));
-            // Input-side overrides are the store's start values.
+            Assert.Null(worker.LastError);
+            // Input-side overrides are the store's start values; the model computes with all four (Int32, Enumeration, String).
             Assert.Equal((4, "north", 2), (store.Get("gain"), store.Get("label"), store.Get("mode")));
             clock.Now = 0.01;
             await worker.StepCycleForTestAsync();
-            Assert.Equal(104, store.Get("count"));
+            Assert.Equal((108, "north"), (store.Get("count"), store.Get("echo")));
         }
         finally { await worker.DisconnectForTestAsync(); }
     }
@@ -266,7 +272,7 @@ public class FmiWorkerTests : IDisposable
     public async Task Discovery_lists_the_mappable_variables_from_the_model_description()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var (worker, _, _) = Create(Interface(sha, "", "\"k\": \"9\""), fmus, Master());
+        var (worker, _, _) = Create(Interface(sha, "", "\"k\": \"9\""), fmus);
 
         var found = await worker.DiscoverAsync(CancellationToken.None);
 
@@ -283,7 +289,7 @@ public class FmiWorkerTests : IDisposable
     public async Task Unknown_or_unsupported_variables_become_signal_issues_and_preflight_names_the_cause()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var (worker, store, _) = Create(Interface(sha, string.Join(",", Signal("inflow", "u"), Signal("ghost", "nope"), Signal("local", "h"))), fmus, Master());
+        var (worker, store, _) = Create(Interface(sha, string.Join(",", Signal("inflow", "u"), Signal("ghost", "nope"), Signal("local", "h"))), fmus);
         Assert.Null(worker.PreflightConfigurationError());
         await worker.ConnectForTestAsync();
         try
@@ -295,56 +301,49 @@ public class FmiWorkerTests : IDisposable
         }
         finally { await worker.DisconnectForTestAsync(); }
 
-        Assert.Equal("Select an FMU file", Create(Interface("", ""), fmus, Master()).Worker.PreflightConfigurationError());
+        Assert.Equal("Select an FMU file", Create(Interface("", ""), fmus).Worker.PreflightConfigurationError());
         var (untrustedStore, untrustedSha, _) = await ImportAsync(ModelDescription.Replace("a tank", "another tank"), trust: false);
         Assert.Equal("FMU is not trusted — re-import the file",
-            Create(Interface(untrustedSha, ""), untrustedStore, Master()).Worker.PreflightConfigurationError());
+            Create(Interface(untrustedSha, ""), untrustedStore).Worker.PreflightConfigurationError());
     }
 
     [Fact]
-    public async Task A_failed_step_reconnects_and_load_failures_are_permanent_configuration_errors()
+    public async Task A_failed_step_ends_the_connection_and_load_failures_are_permanent_configuration_errors()
     {
         var (fmus, sha, _) = await ImportAsync();
-        var native = Master();
-        bool failed = false;
-        native.FailStep = m => !failed && m.Time >= 0.02 && (failed = true);
-        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus, native);
-        var ticker = new CancellationTokenSource();
-        var tick = Task.Run(async () => { while (!ticker.IsCancellationRequested) { clock.Now += 0.01; await Task.Delay(5); } });
-        await worker.StartAsync(CancellationToken.None);
+        var (worker, store, clock) = Create(Interface(sha, AllSignals), fmus);
+        await worker.ConnectForTestAsync();
         try
         {
-            await Until(() => failed && native.AddFmuCount >= 2 && worker.Status == WorkerStatus.Connected, "reconnect after the failed step");
-            float before = (float)store.Get("level");
-            await Until(() => (float)store.Get("level") > before, "outputs after the reconnect");
+            store.Set("inflow", -1f); // the model refuses a negative inflow
+            clock.Now = 0.02;
+            var failed = await Assert.ThrowsAsync<FmiException>(worker.StepCycleForTestAsync);
+            Assert.Equal("Step failed: Error at t=0s — see the FMU log", failed.Message);
         }
-        finally
-        {
-            await worker.StopAsync(CancellationToken.None);
-            ticker.Cancel();
-            await tick;
-        }
+        finally { await worker.DisconnectForTestAsync(); }
 
-        foreach (var (log, expected) in new[]
+        // An FMU that allows one instance per process refuses a second interface on it while the first runs.
+        var (single, singleSha, _) = await ImportAsync(ModelDescription.Replace("a tank", "a single tank"), resources: "one-instance");
+        var (first, _, _) = Create(Interface(singleSha, AllSignals), single);
+        await first.ConnectForTestAsync();
+        try
         {
-            ("There has already been one created", "Restart the gateway"),
-            ("dlopen: wrong ELF class: ELFCLASS32", "built for another architecture"),
-        })
-        {
-            var failing = Master();
-            failing.LoadFailureLog = log;
-            var (w, _, _) = Create(Interface(sha, AllSignals), fmus, failing);
-            await w.StartAsync(CancellationToken.None);
-            try
-            {
-                await Until(() => w.LastError?.Contains(expected) == true, expected);
-                Assert.Equal(1, failing.AddFmuCount);
-            }
-            finally { await w.StopAsync(CancellationToken.None); }
+            var (second, _, _) = Create(Interface(singleSha, AllSignals), single);
+            await second.StartAsync(CancellationToken.None);
+            try { await Until(() => second.LastError?.Contains("Restart the gateway") == true, "the once-per-process refusal"); }
+            finally { await second.StopAsync(CancellationToken.None); }
         }
+        finally { await first.DisconnectForTestAsync(); }
+
+        // A binary that is no shared object for this platform (a Windows DLL's header) is named as such.
+        var (broken, brokenSha, _) = await ImportAsync(ModelDescription.Replace("a tank", "a broken tank"), binary: [(byte)'M', (byte)'Z', .. new byte[510]]);
+        var (w, _, _) = Create(Interface(brokenSha, AllSignals), broken);
+        await w.StartAsync(CancellationToken.None);
+        try { await Until(() => w.LastError?.Contains("ships no binary usable on this platform") == true, "the load diagnosis"); }
+        finally { await w.StopAsync(CancellationToken.None); }
 
         // An override the FMU forbids (an input) stops the worker with the reason.
-        var (bad, _, _) = Create(Interface(sha, AllSignals, "\"u\": \"3\""), fmus, Master());
+        var (bad, _, _) = Create(Interface(sha, AllSignals, "\"u\": \"3\""), fmus);
         await bad.StartAsync(CancellationToken.None);
         try { await Until(() => bad.LastError?.Contains("causality is 'input'") == true, "override error"); }
         finally { await bad.StopAsync(CancellationToken.None); }
