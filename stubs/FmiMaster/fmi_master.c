@@ -332,10 +332,12 @@ void fmiMaster_Terminate(int64_t handle)
     m->setUp = false;
 }
 
-/* The FMU and the access kind of value reference vr, checked against the kinds the caller's type allows. */
-static Fmu *Resolve(Master *m, int index, uint32_t vr, int first, int last, int *kind)
+/* The FMU and the access kind of value reference vr, checked against the kinds the caller's type allows;
+ * start values go in before setup only. */
+static Fmu *Resolve(Master *m, int index, uint32_t vr, int first, int last, int *kind, bool start)
 {
     if (!m) return NULL;
+    if (start && m->setUp) { Log(m, "start value for %u after setup", vr); return NULL; }
     if (index < 0 || index >= m->count) { Log(m, "no FMU with index %d", index); return NULL; }
     Fmu *fmu = &m->fmus[index];
     for (size_t i = 0; i < fmu->count; i++)
@@ -350,10 +352,8 @@ static Fmu *Resolve(Master *m, int index, uint32_t vr, int first, int last, int 
 
 static int SetReal(int64_t handle, int index, uint32_t vr, double value, bool start)
 {
-    Master *m = (Master *)(intptr_t)handle;
     int kind;
-    if (start && m && m->setUp) { Log(m, "start value for %u after setup", vr); return ST_ERROR; }
-    Fmu *fmu = Resolve(m, index, vr, F64, F32, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, F64, F32, &kind, start);
     if (!fmu) return ST_ERROR;
     float single = (float)value;
     return fmu->set[kind](fmu->instance, &vr, 1, kind == F64 ? (void *)&value : (void *)&single, 1);
@@ -361,10 +361,8 @@ static int SetReal(int64_t handle, int index, uint32_t vr, double value, bool st
 
 static int SetInt(int64_t handle, int index, uint32_t vr, int value, bool start)
 {
-    Master *m = (Master *)(intptr_t)handle;
     int kind;
-    if (start && m && m->setUp) { Log(m, "start value for %u after setup", vr); return ST_ERROR; }
-    Fmu *fmu = Resolve(m, index, vr, I32, I64, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, I32, I64, &kind, start);
     if (!fmu) return ST_ERROR;
     int32_t narrow = value;
     int64_t wide = value;
@@ -373,10 +371,8 @@ static int SetInt(int64_t handle, int index, uint32_t vr, int value, bool start)
 
 static int SetBool(int64_t handle, int index, uint32_t vr, int value, bool start)
 {
-    Master *m = (Master *)(intptr_t)handle;
     int kind;
-    if (start && m && m->setUp) { Log(m, "start value for %u after setup", vr); return ST_ERROR; }
-    Fmu *fmu = Resolve(m, index, vr, BOOLEAN, BOOLEAN, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, BOOLEAN, BOOLEAN, &kind, start);
     if (!fmu) return ST_ERROR;
     bool flag = value != 0;
     return fmu->set[kind](fmu->instance, &vr, 1, &flag, 1);
@@ -384,10 +380,8 @@ static int SetBool(int64_t handle, int index, uint32_t vr, int value, bool start
 
 static int SetString(int64_t handle, int index, uint32_t vr, const char *value, bool start)
 {
-    Master *m = (Master *)(intptr_t)handle;
     int kind;
-    if (start && m && m->setUp) { Log(m, "start value for %u after setup", vr); return ST_ERROR; }
-    Fmu *fmu = Resolve(m, index, vr, STRING, STRING, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, STRING, STRING, &kind, start);
     if (!fmu) return ST_ERROR;
     return fmu->set[kind](fmu->instance, &vr, 1, &value, 1);
 }
@@ -404,7 +398,7 @@ int fmiMaster_SetStartString(int64_t m, int fmu, uint32_t vr, const char *value)
 int fmiMaster_GetReal(int64_t handle, int index, uint32_t vr, double *value)
 {
     int kind;
-    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, F64, F32, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, F64, F32, &kind, false);
     if (!fmu) return ST_ERROR;
     float single = 0;
     int rc = fmu->get[kind](fmu->instance, &vr, 1, kind == F64 ? (void *)value : (void *)&single, 1);
@@ -415,7 +409,7 @@ int fmiMaster_GetReal(int64_t handle, int index, uint32_t vr, double *value)
 int fmiMaster_GetInt(int64_t handle, int index, uint32_t vr, int *value)
 {
     int kind;
-    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, I32, I64, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, I32, I64, &kind, false);
     if (!fmu) return ST_ERROR;
     int32_t narrow = 0;
     int64_t wide = 0;
@@ -427,7 +421,7 @@ int fmiMaster_GetInt(int64_t handle, int index, uint32_t vr, int *value)
 int fmiMaster_GetBool(int64_t handle, int index, uint32_t vr, int *value)
 {
     int kind;
-    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, BOOLEAN, BOOLEAN, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, BOOLEAN, BOOLEAN, &kind, false);
     if (!fmu) return ST_ERROR;
     bool flag = false;
     int rc = fmu->get[kind](fmu->instance, &vr, 1, &flag, 1);
@@ -447,7 +441,7 @@ static int CopyOut(const char *text, size_t length, char *buffer, int size)
 int fmiMaster_GetString(int64_t handle, int index, uint32_t vr, char *buffer, int size)
 {
     int kind;
-    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, STRING, STRING, &kind);
+    Fmu *fmu = Resolve((Master *)(intptr_t)handle, index, vr, STRING, STRING, &kind, false);
     if (!fmu) return -1;
     const char *value = NULL;
     int rc = fmu->get[kind](fmu->instance, &vr, 1, &value, 1);
