@@ -63,7 +63,7 @@ public static partial class LocalBuildFiles
             var prefixRoute = IsEndpointPrefix(app, path);
             var repositoryAsset = context.Request.Path.StartsWithSegments("/client-assets", StringComparison.OrdinalIgnoreCase);
             var explicitPrefix = IsReserved(path) && !repositoryAsset;
-            if (explicitEndpoint || prefixRoute || explicitPrefix || context.Request.Path.StartsWithSegments("/assets") || context.Request.Path.StartsWithSegments("/client") || context.Request.Path.StartsWithSegments("/static"))
+            if (explicitEndpoint || prefixRoute || explicitPrefix || (context.Request.Path.StartsWithSegments("/assets") && !ContainsAsset(target, dataRoot, path.TrimStart('/'))) || context.Request.Path.StartsWithSegments("/client") || context.Request.Path.StartsWithSegments("/static"))
             {
                 await next(context);
                 return;

@@ -115,10 +115,17 @@ public sealed class SolidCraftControlServer : JsonLinesPeer
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
         {
-            using (var writer = new StreamWriter(zip.CreateEntry("[Content_Types].xml").Open()))
+            // Entries carry a fixed time, so the same box always exports the same bytes.
+            ZipArchiveEntry Entry(string name)
+            {
+                var entry = zip.CreateEntry(name);
+                entry.LastWriteTime = new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                return entry;
+            }
+            using (var writer = new StreamWriter(Entry("[Content_Types].xml").Open()))
                 writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">"
                              + "<Default Extension=\"model\" ContentType=\"application/vnd.ms-package.3dmanufacturing-3dmodel+xml\"/></Types>");
-            using (var writer = new StreamWriter(zip.CreateEntry("3D/3dmodel.model").Open()))
+            using (var writer = new StreamWriter(Entry("3D/3dmodel.model").Open()))
                 writer.Write(model.ToString());
         }
         return buffer.ToArray();

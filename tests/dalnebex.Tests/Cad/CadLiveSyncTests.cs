@@ -106,9 +106,7 @@ public sealed class CadLiveSyncTests
         // a resized body goes as a delta; a renamed body keeps its key (same fingerprint)
         var seen = browser.Count;
         app.Edit(bodies => { bodies[1].Body.Size = new[] { 4.0, 4, 8 }; bodies[0].Body.Name = "Plate"; });
-        // (the delta of this edit: one that the identity write may have caused first carries no "Plate")
-        var delta = await browser.UpdateAsync(u => (string?)u["kind"] == "delta" && u["geometry"] is not null
-            && u["bodies"]?["updated"]?.Any(b => (string?)b["name"] == "Plate") == true, seen);
+        var delta = await browser.UpdateAsync(u => (string?)u["kind"] == "delta" && u["geometry"] is not null, seen);
         Assert.Equal(keys["Finger"], (string?)Assert.Single(delta["geometry"]!)["key"]);
         Assert.Equal(keys["Base"], (string?)delta["bodies"]!["updated"]!.Single(b => (string?)b["name"] == "Plate")["key"]);
 

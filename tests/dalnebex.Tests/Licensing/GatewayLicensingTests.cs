@@ -136,6 +136,10 @@ public class GatewayLicensingTests
         Assert.Equal(HttpStatusCode.BadRequest, (await host.Client.PostAsync("/api/customer/key", Json("""{"key":"rv_cust_short"}"""))).StatusCode);
         var set = await ReadAsync(await host.Client.PostAsync("/api/customer/key", Json($$"""{"key":"{{CustomerKeyText}}"}""")));
         Assert.True(set.GetProperty("status").GetProperty("hasKey").GetBoolean());
+        // Both status answers show the key masked, never the key itself.
+        var shown = await host.Client.GetStringAsync("/api/customer/key");
+        Assert.Equal("ak_Pres***", Text(JsonDocument.Parse(shown).RootElement, "key"));
+        Assert.DoesNotContain(CustomerKeyText, set.GetRawText() + shown);
         Assert.Equal(refusal, Text(set.GetProperty("validation"), "status"));
 
         var target = Path.Combine(host.Root, "repo");

@@ -48,8 +48,9 @@ public sealed class WebHostTests
         var build = Path.Combine(root, "data", "delivery", "builds", generation);
         var files = new Dictionary<string, string>
         {
-            ["index.html"] = "<html>local build</html>",
-            ["app.js"] = "console.log('local');",
+            ["index.html"] = "<html><script src=\"/assets/app.js\"></script>local build</html>",
+            ["assets/app.js"] = "console.log('local');",
+            ["assets/app.css"] = "body{}",
             ["logo.txt"] = "logo",
         };
         var entries = new List<object>();
@@ -57,12 +58,13 @@ public sealed class WebHostTests
         {
             foreach (var folder in new[] { Path.Combine(target, "client"), build })
             {
-                Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(Path.Combine(folder, "assets"));
                 File.WriteAllText(Path.Combine(folder, name), text);
             }
             entries.Add(new { path = "client/" + name, hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant(), revision = "abc1234" });
         }
         File.WriteAllText(Path.Combine(build, "logo.txt"), "altered");
+        File.WriteAllText(Path.Combine(build, "assets", "app.css"), "body{color:red}");
         File.WriteAllText(Path.Combine(target, ".rv-sync-manifest.json"), JsonSerializer.Serialize(new
         {
             version = 1, transaction = generation, buildGeneration = generation, files = entries,
@@ -72,7 +74,11 @@ public sealed class WebHostTests
         var selection = host.Service<WebHostSelection>();
         Assert.Equal(WebHostMode.LocalBuild, selection.Mode);
         Assert.Contains("local build", await host.Client.GetStringAsync("/"));
-        Assert.Equal("console.log('local');", await host.Client.GetStringAsync("/app.js"));
+        // The scripts the page names under /assets/ are served, cached for good; an altered asset is not.
+        using var script = await host.Client.GetAsync("/assets/app.js");
+        Assert.Equal(("console.log('local');", true, TimeSpan.FromDays(365)),
+            (await script.Content.ReadAsStringAsync(), script.Headers.CacheControl!.Public, script.Headers.CacheControl.MaxAge));
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/assets/app.css")).StatusCode);
         using var deepLink = new HttpRequestMessage(HttpMethod.Get, "/plant/line-2");
         deepLink.Headers.Accept.ParseAdd("text/html");
         Assert.Contains("local build", await (await host.Client.SendAsync(deepLink)).Content.ReadAsStringAsync());

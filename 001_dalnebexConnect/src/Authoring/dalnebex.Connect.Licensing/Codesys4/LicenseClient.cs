@@ -37,7 +37,7 @@ public sealed class CustomerKey
         return new CustomerKey(value.Trim(), match.Groups[1].Value);
     }
 
-    private static readonly Regex Format = new("^(ak_[A-Za-z0-9_-]{24,})$", RegexOptions.CultureInvariant);
+    private static readonly Regex Format = new("^ak_([A-Za-z0-9_-]{4})[A-Za-z0-9_-]{20,}$", RegexOptions.CultureInvariant);
 }
 
 /// <summary>Where the entitlement portal is: RV_PLC_PORTAL, else configuration, else the default. An origin

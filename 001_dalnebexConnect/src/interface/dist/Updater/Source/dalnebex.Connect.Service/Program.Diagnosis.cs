@@ -47,7 +47,7 @@ namespace dalnebex.Connect
             services.AddSingleton<IDiagnosisToolProvider>(sp => new DiagnosisToolProvider(sp.GetRequiredService<GatewayTools>(),
                 sp.GetRequiredService<WebToolRegistry>(), sp.GetRequiredService<WebViewerBridge>(), sp.GetRequiredService<SignalStore>(),
                 sp.GetRequiredService<ConfigStore>(), sp.GetRequiredService<VectorIndex>(), sp.GetRequiredService<IEmbeddingProvider>(),
-                sp.GetRequiredService<DiagnosisOptions>(), sp.GetRequiredService<LicenseService>(),
+                sp.GetRequiredService<DiagnosisOptions>(), sp.GetService<LicenseService>()!,
                 sp.GetRequiredService<ILogger<DiagnosisToolProvider>>(), sp.GetRequiredService<ISignalDocumentationService>()));
             services.AddSingleton<IDiagnosisChatProvider>(sp => new RequestyChatProvider(new HttpClient(), sp.GetRequiredService<DiagnosisOptions>(),
                 sp.GetRequiredService<IDiagnosisToolProvider>(), sp.GetRequiredService<ILogger<RequestyChatProvider>>()));
@@ -60,11 +60,12 @@ namespace dalnebex.Connect
                 sp.GetRequiredService<IRerankProvider>(), sp.GetRequiredService<ComparisonLog>(), sp.GetRequiredService<IRagSearchService>()));
         }
 
-        /// <summary><c>GET /api/diagnose/status</c> and <c>POST /diagnose</c> (the tray's "Test AI query").</summary>
+        /// <summary><c>GET /api/diagnose/status</c> and <c>POST /diagnose</c> (the tray's "Test AI query", like it behind the
+        /// AI-assistant licence feature).</summary>
         internal static void MapDiagnosis(WebApplication app)
         {
             app.MapDiagnoseStatusEndpoints();
-            app.MapPost("/diagnose", DiagnoseAsync);
+            app.MapPost("/diagnose", DiagnoseAsync).RequireLicenseFeature(LicenseFeatureKeys.AiAssistant);
         }
 
         /// <summary>Body of <c>POST /diagnose</c>.</summary>
