@@ -84,15 +84,14 @@ static void Log(Master *m, const char *format, ...)
     m->log[m->logLength] = '\0';
 }
 
-static void FmuLog(void *env, int status, const char *category, const char *message)
-{
-    Log((Master *)env, "[%s] %s: %s", status >= 0 && status <= ST_FATAL ? StatusNames[status] : "?",
-        category ? category : "", message ? message : "");
-}
-
 static const char *Name(int status)
 {
     return status >= 0 && status <= ST_FATAL ? StatusNames[status] : "unknown status";
+}
+
+static void FmuLog(void *env, int status, const char *category, const char *message)
+{
+    Log((Master *)env, "[%s] %s: %s", Name(status), category ? category : "", message ? message : "");
 }
 
 /* ---- modelDescription.xml: the root's instantiationToken, CoSimulation's modelIdentifier, each variable ---- */
