@@ -148,6 +148,11 @@ public sealed class LinuxProcFs : IProcFs
     {
       return null;
     }
+    catch (IOException) when (!File.Exists(ProcessPath(pid, "stat")))
+    {
+      // A process that disappears while its stat is read is unknown, as one gone before.
+      return null;
+    }
   }
 
   /// <inheritdoc />
