@@ -16,7 +16,7 @@ namespace dalnebex.Connect.Protocols.Udp.Nvl;
 internal static partial class NvlAddressParser
 {
     // Source-generated regex: the pattern is compiled at build time.
-    [GeneratedRegex(@"^\s*([0-9]{1,5})\s*/\s*([0-9]{1,5})\s*:\s*([A-Za-z]+)(?:\s*\(\s*([0-9]{1,3})\s*\))?\s*$",
+    [GeneratedRegex(@"^\s*([0-9]{1,5})\s*/\s*([0-9]{1,5})\s*:\s*([A-Za-z_]+)(?:\s*\(\s*([0-9]{1,3})\s*\))?\s*$",
         RegexOptions.CultureInvariant)]
     private static partial Regex AddressRegex();
 
