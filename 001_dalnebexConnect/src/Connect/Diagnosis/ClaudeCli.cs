@@ -345,6 +345,12 @@ public sealed class ClaudeCliAvailability
                     executablePath, arguments, ClaudeCliProcessRunner.ProbeMarker,
                     probeDirectory, apiKey, TimeSpan.FromSeconds(30), ct, probeDirectory)
                 .ConfigureAwait(false);
+            if (result.ExitCode != 0 && !IsAuthenticationFailure(result.Stdout + "\n" + result.Stderr))
+            {
+                throw new InvalidOperationException(
+                    $"The Claude Code CLI read-only probe exited with code {result.ExitCode}.");
+            }
+
             return result.ExitCode == 0
                 ? new ClaudeCliTransportProbeResult(ClaudeCliTransportProbeStatus.Ready, executablePath,
                     cliVersion, string.IsNullOrWhiteSpace(apiKey) ? "Using the local Claude login." : null)
