@@ -36,17 +36,15 @@ internal static partial class ClaudeCliProcessRunner
         if (executable.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || executable.EndsWith(".bat", StringComparison.OrdinalIgnoreCase))
         {
             startInfo.FileName = baseEnvironment.GetValueOrDefault("ComSpec") ?? "cmd.exe";
-            startInfo.ArgumentList.Add("/d");
-            startInfo.ArgumentList.Add("/s");
-            startInfo.ArgumentList.Add("/c");
-            startInfo.ArgumentList.Add(executable);
+            var commandLine = string.Join(" ", new[] { executable }.Concat(arguments).Select(QuoteArgument));
+            startInfo.Arguments = "/d /s /c \"" + commandLine + "\"";
         }
         else
         {
             startInfo.FileName = executable;
+            foreach (var argument in arguments)
+                startInfo.ArgumentList.Add(argument);
         }
-        foreach (var argument in arguments)
-            startInfo.ArgumentList.Add(argument);
 
         startInfo.Environment.Clear();
         foreach (var (name, value) in baseEnvironment)
@@ -127,6 +125,27 @@ internal static partial class ClaudeCliProcessRunner
         }
         if (target.Length < 1024 * 1024)
             target.AppendLine(line);
+    }
+
+    private static string QuoteArgument(string argument)
+    {
+        if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            return argument;
+        var builder = new StringBuilder("\"");
+        var backslashes = 0;
+        foreach (var c in argument)
+        {
+            if (c == '\\')
+            {
+                backslashes++;
+                continue;
+            }
+            builder.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+            builder.Append(c);
+            backslashes = 0;
+        }
+        builder.Append('\\', backslashes * 2).Append('"');
+        return builder.ToString();
     }
 
     private static void TryKill(Process process)
