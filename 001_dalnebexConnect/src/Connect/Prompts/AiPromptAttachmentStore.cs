@@ -151,9 +151,14 @@ internal sealed class AiPromptAttachmentStore
     /// <summary>Deletes a conversation's files now, or after its last lease when it is in use.</summary>
     internal AiPromptDeleteOutcome RequestDelete(string conversationId, string tabId)
     {
+        if (!AiPromptAttachmentPolicy.TryCanonicalId(conversationId, out var id))
+        {
+            return AiPromptDeleteOutcome.NotOwned;
+        }
+
         lock (_gate)
         {
-            if (_conversations.TryGetValue(conversationId, out var conversation))
+            if (_conversations.TryGetValue(id, out var conversation))
             {
                 if (!string.Equals(conversation.TabId, tabId, StringComparison.Ordinal))
                 {
@@ -166,11 +171,11 @@ internal sealed class AiPromptAttachmentStore
                     return AiPromptDeleteOutcome.Pending;
                 }
 
-                _conversations.Remove(conversationId);
+                _conversations.Remove(id);
             }
         }
 
-        DeleteDirectory(ConversationDirectory(conversationId));
+        DeleteDirectory(ConversationDirectory(id));
         return AiPromptDeleteOutcome.Deleted;
     }
 
