@@ -159,7 +159,8 @@ internal sealed class SolidCraftDesignState : CadLive.CadDesignState
                 }
 
                 foreach (var occId in occIds)
-                    resolved.Add((new ScBody(new ScBodyKey(occId, uuid), bodyName), bodyName, world));
+                    resolved.Add((new ScBody(new ScBodyKey(occId, uuid), bodyName), bodyName,
+                        comp.Id == 0 ? world : model.WorldOf(occId)));
             }
         }
 
