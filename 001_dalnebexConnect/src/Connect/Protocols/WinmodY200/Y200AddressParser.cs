@@ -50,9 +50,12 @@ public static class Y200AddressParser
 
         var keyword = char.ToUpperInvariant(match.Groups[1].Value[0]);
         var hasBit = match.Groups[3].Success;
-        if (hasBit && keyword != 'B')
+        var isBitKeyword = match.Groups[1].Value.Equals("Bit", StringComparison.OrdinalIgnoreCase);
+        if (hasBit != isBitKeyword)
         {
-            error = $"'{source}': a .bit sub-address is only valid with the 'Bit' keyword";
+            error = hasBit
+                ? $"'{source}': a .bit sub-address is only valid with the 'Bit' keyword"
+                : $"'{source}': the 'Bit' keyword requires a .bit sub-address (e.g. 'Bit 8.0')";
             return false;
         }
 
