@@ -173,7 +173,8 @@ public sealed class ProcessImageDecoder
 				var second = _tags[j];
 				var secondStart = second.ByteOffset;
 				var secondEnd = second.ByteOffset + second.Length - 1;
-				if (AreasCollide(first.Area, second.Area) && firstStart <= secondEnd && secondStart <= firstEnd)
+				if (AreasCollide(first.Area, second.Area) && firstStart <= secondEnd && secondStart <= firstEnd
+					&& !(first.IsBit && second.IsBit && first.ByteOffset == second.ByteOffset && first.BitOffset != second.BitOffset))
 					issues.Add(new SignalIssue(first.Name, caa.fqz.XL(), caa.fqz.Bpe() + first.Name + caa.fqz.aKt() + Describe(first, firstStart, firstEnd) + caa.fqz.BpF() + second.Name + caa.fqz.aKt() + Describe(second, secondStart, secondEnd) + caa.fqz.Eq()));
 			}
 		}
