@@ -230,7 +230,7 @@ public static class WebHostModeResolver
             foreach (var marker in RepositoryMarkers)
             {
                 var candidate = Path.Combine(directory.FullName, marker.Replace('/', Path.DirectorySeparatorChar));
-                if (probes.FileExists(candidate)) return Path.GetDirectoryName(candidate);
+                if (probes.FileExists(candidate)) return Path.Combine(directory.FullName, "HMI");
             }
         }
         return null;
