@@ -118,8 +118,21 @@ public static partial class ProjectSecrets
     {
         keyFactory ??= DefaultKeyFactory;
         bool changed = false;
+        List<CredentialField> fields = [.. EnumerateCredentialFields(roots)];
+        HashSet<string> taken = new(StringComparer.Ordinal);
+        foreach (CredentialField field in fields)
+        {
+            if (field.Property.GetValue(field.Owner) is string held && held.Length > 0)
+            {
+                string? heldReference = IsReference(held) ? held : resolution.Shadow.TryGetValue(held, out string? known) ? known : null;
+                if (heldReference is not null)
+                {
+                    taken.Add(ReferenceNameOf(heldReference));
+                }
+            }
+        }
 
-        foreach ((object? owner, PropertyInfo property, string path, string? interfaceId) in EnumerateCredentialFields(roots))
+        foreach ((object? owner, PropertyInfo property, string path, string? interfaceId) in fields)
         {
             if (property.GetValue(owner) is not string value || value.Length == 0 || IsReference(value))
             {
@@ -132,7 +145,12 @@ public static partial class ProjectSecrets
                 continue;
             }
 
-            string key = keyFactory(interfaceId!, property.Name);
+            string baseKey = keyFactory(interfaceId!, property.Name);
+            string key = baseKey;
+            for (int n = 2; !taken.Add(key); n++)
+            {
+                key = baseKey + "." + n;
+            }
             sidecar[key] = value;
             string reference2 = SidecarSentinel(key);
             resolution.Remember(value, reference2);
