@@ -310,7 +310,7 @@ namespace dalnebex.Connect.Api.Mcp
                         throw new ArgumentException("the signal holds a boolean value.");
                     }
 
-                    if (current is float || IsFloatType(plcType))
+                    if (current is float || (current is not double && IsFloatType(plcType)))
                     {
                         return value.GetSingle();
                     }
