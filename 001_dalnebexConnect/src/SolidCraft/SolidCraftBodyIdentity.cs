@@ -70,7 +70,8 @@ internal sealed class SolidCraftBodyIdentity
             return (null, "Metadatenelement ist kein Objekt");
         }
 
-        if (!entry.TryGetProperty("schema", out var schema) || !schema.TryGetInt32(out var version) || version != Schema)
+        if (!entry.TryGetProperty("schema", out var schema) || schema.ValueKind != JsonValueKind.Number
+            || !schema.TryGetInt32(out var version) || version != Schema)
         {
             return (null, $"Ungültiges {MetadataKey}: schema ist nicht {Schema}");
         }
