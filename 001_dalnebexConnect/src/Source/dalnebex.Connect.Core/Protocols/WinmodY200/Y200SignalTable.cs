@@ -10,7 +10,7 @@ public static class Y200SignalTable
 
     // I0.0 / E0.3 / M12.7 / A1.0 / DB17.W4 / DB17.X2.5 , optional trailing [n]
     private static readonly Regex AddressPattern = new(
-        @"^\s*(?<area>[IEMAQ])(\.(?<sub>[BWDXbwdx]))?\s*(?<db>\d+)?\s*\.\s*(?<byte>\d+)(\.(?<bit>\d))?\s*(\[\s*(?<elem>\d+)\s*\])?\s*$",
+        @"^\s*(?<area>DB|[IEMAQ])(\.(?<sub>[BWDXbwdx]))?\s*(?<db>\d+)?\s*\.\s*(?<sub>[BWDXbwdx])?(?<byte>\d+)(\.(?<bit>\d))?\s*(\[\s*(?<elem>\d+)\s*\])?\s*$",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     // Trailing comment after ';' or '//'.
