@@ -38,7 +38,7 @@ internal static partial class NvlTypes
                 value = (int)raw;   // wrap bits — values past 2^31 land negative and the read reports false.
                 return raw <= int.MaxValue;
             case CN.REAL: value = BinaryPrimitives.ReadSingleLittleEndian(slice); return true;
-            case CN.LREAL: value = (float)BinaryPrimitives.ReadDoubleLittleEndian(slice); return true;
+            case CN.LREAL: value = BinaryPrimitives.ReadDoubleLittleEndian(slice); return true;
             case CN.STRING:
                 int stop = slice.IndexOf((byte)0);
                 value = StringEncoding(encoding).GetString(stop < 0 ? slice : slice[..stop]);
