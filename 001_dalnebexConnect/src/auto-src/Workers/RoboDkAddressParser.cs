@@ -110,7 +110,7 @@ internal static class RoboDkAutoSignals
 {
     public const string ProgramFamily = "prog";
 
-    public static int AxisCount(InterfaceConfig iface) => Math.Clamp(iface.RoboDk?.AxisCount ?? 0, 0, 6);
+    public static int AxisCount(InterfaceConfig iface) => Math.Clamp(iface.RoboDk?.AxisCount ?? 0, 0, RoboDkAddressParser.MaxAxes);
 
     public static bool HasProgram(InterfaceConfig iface) => !string.IsNullOrWhiteSpace(iface.RoboDk?.ProgramName);
 

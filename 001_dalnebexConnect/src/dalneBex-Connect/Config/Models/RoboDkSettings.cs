@@ -14,7 +14,7 @@ namespace dalnebex.Connect.Config;
 /// <param name="ProgramName">Optional program to start automatically on Connect. Empty disables auto-start.</param>
 /// <param name="RunProgramOnConnect">Start <see cref="ProgramName"/> on Connect (after forcing simulation mode). Manual opt-in — barn orchestrators usually don't want unprompted motion.</param>
 /// <param name="LoopProgram">If true, restart the auto-started program on disconnect (handy for simulation visualisation runs).</param>
-/// <param name="AxisCount">Number of robot axes to expose into the NvlBus (1..6).</param>
+/// <param name="AxisCount">Number of robot axes to expose into the NvlBus (1..12).</param>
 /// <param name="ParamPollMs">Background poll period for param reads (Speed, BaseFrame, ToolFrame, JointMotion, CartesianMotion, IsMoving). Cheap reads against RoboDK's modelling-only API.</param>
 /// <param name="SimulationSpeed">RoboDK Simulate() sim-speed scalar (0..1). Not exposed in UI; tweak via side-loaded config.</param>
 /// <param name="ForceSimulateRunMode">If true, calls robot.setRunMode(SIMULATE) on every Connect(). Recommended default — no path silently runs against the real robot.</param>
