@@ -130,7 +130,7 @@ var matches = args.Where(arg =>
 arg.StartsWith(name, StringComparison.Ordinal)).ToArray();
 return matches.Length == 1 && matches[0] == fence;
 })
-&& args.Where(arg => arg.StartsWith("--kiosk", StringComparison.OrdinalIgnoreCase)
+&& args.Where(arg => !arg.StartsWith("-", StringComparison.Ordinal)
 || arg.StartsWith("--app=", StringComparison.OrdinalIgnoreCase)).ToArray() is { Length: 1 } startup
 && Uri.TryCreate(startup[0], UriKind.Absolute, out var uri)
 && uri.UserInfo.Length == 0
