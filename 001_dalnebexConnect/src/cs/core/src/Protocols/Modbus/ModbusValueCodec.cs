@@ -128,7 +128,7 @@ public static partial class ModbusValueCodec
         long l => l,
         float f => (long)f,
         double d => (long)d,
-        string s => long.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var r) ? r : 0,
+        string s => long.Parse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture),
         _ => Convert.ToInt64(v),
     };
 
@@ -139,7 +139,7 @@ public static partial class ModbusValueCodec
         int i => i,
         long l => l,
         bool b => b ? 1f : 0f,
-        string s => float.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var r) ? r : 0f,
+        string s => float.Parse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture),
         _ => Convert.ToSingle(v),
     };
 }
