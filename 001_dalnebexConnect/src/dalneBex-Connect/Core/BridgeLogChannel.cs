@@ -137,6 +137,7 @@ public sealed partial class BridgeLogChannel
         {
             "info" or "information" => "info",
             "warn" or "warning" => "warn",
+            "error" or "fatal" or "critical" => "error",
             _ => "debug",
         };
 }
