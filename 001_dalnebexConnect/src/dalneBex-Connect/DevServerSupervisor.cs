@@ -270,6 +270,8 @@ public sealed class DevServerSupervisor : IHostedService, IDisposable
         // Whatever holds the port at each (re)start is probed first: our workspace server is
         // adopted, a foreign occupant is a conflict, and only a free port proceeds to spawn.
         var acquired = await TryAdoptAsync (cancellationToken);
+        if (acquired is AdoptionOutcome.Adopted)
+          await WatchAdoptedAsync (cancellationToken);
         if (acquired is AdoptionOutcome.Adopted or AdoptionOutcome.Conflict)
           break;
 
@@ -324,6 +326,19 @@ public sealed class DevServerSupervisor : IHostedService, IDisposable
     Log (LogLevel.Information, "Adopted existing dalnebex-web dev server at http://localhost:{Port}", _options.Port);
     Log (LogLevel.Information, "Stopping or restarting this server will not affect the adopted external server");
     return AdoptionOutcome.Adopted;
+  }
+
+  /// <summary>Polls an adopted server until it no longer answers as our workspace, then returns the slot to this host.</summary>
+  private async Task WatchAdoptedAsync (CancellationToken cancellationToken)
+  {
+    while (true)
+    {
+      await _hooks.Delay (_options.PollInterval, cancellationToken);
+      var identity = await _hooks.ProbeIdentity (_options.Port, cancellationToken);
+      if (identity is null || !IsOurWorkspace (identity))
+        break;
+    }
+    SetState (DevServerState.Stopped, "The existing development server closed; start the dev server when you need it");
   }
 
   /// <summary>Accepts only a server launched from exactly this workspace; unvalidated identities are refused for adoption.</summary>
@@ -531,7 +546,7 @@ public sealed class DevServerSupervisor : IHostedService, IDisposable
       _state = state;
       _message = message;
       if (state is DevServerState.Stopped)
-        _ownership = _ownership == DevServerOwnership.External ? _ownership : DevServerOwnership.Own;
+        _ownership = DevServerOwnership.Own;
     }
   }
 
