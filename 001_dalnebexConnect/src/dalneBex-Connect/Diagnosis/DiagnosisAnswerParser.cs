@@ -20,7 +20,7 @@ internal static class DiagnosisAnswerParser
     {
         string cause = "", remedy = "";
         var cited = new List<(string Title, int? Page)>();
-        bool envelopeHadSources = false;
+        bool envelopeDeclaredNoSources = false;
 
         var json = ExtractJsonObject(content);
         if (json is not null)
@@ -35,9 +35,9 @@ internal static class DiagnosisAnswerParser
                     remedy = r.GetString() ?? "";
                 if (root.TryGetProperty("sources", out var s) && s.ValueKind == JsonValueKind.Array)
                 {
+                    envelopeDeclaredNoSources = s.GetArrayLength() == 0;
                     foreach (var item in s.EnumerateArray())
                     {
-                        envelopeHadSources = true;
                         if (item.ValueKind != JsonValueKind.Object)
                             continue;
                         string title = item.TryGetProperty("title", out var t) && t.ValueKind == JsonValueKind.String
@@ -75,7 +75,7 @@ internal static class DiagnosisAnswerParser
         // internally incoherent, so it also falls back to every retrieved chunk; only a
         // deliberately-empty array (the model declared N/A) is trusted as-is.
         if (sources.Count == 0
-            && !envelopeHadSources
+            && !envelopeDeclaredNoSources
             && HasSubstantiveAnswer(cause, remedy))
         {
             foreach (DocChunk chunk in chunks)
