@@ -265,7 +265,16 @@ public sealed class PdfIngestionService
                         || !string.Equals(prev.Sha256, sha, StringComparison.Ordinal)
                         || !Directory.Exists(MirrorDocumentDirectory(mirrorRoot, rel)))
                     {
-                        var pages = FilterPageTexts(ExtractPageTexts(file), rel);
+                        List<string> pages;
+                        try
+                        {
+                            pages = FilterPageTexts(ExtractPageTexts(file), rel);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger?.LogWarning(ex, LanguageTexts.PdfIngestion_ExtractFailed, rel);
+                            continue;
+                        }
                         string documentDirectory = MirrorDocumentDirectory(mirrorRoot, rel);
                         // Ordner komplett neu anlegen, damit bei weniger Seiten keine Altseiten zurueckbleiben.
                         if (Directory.Exists(documentDirectory)) Directory.Delete(documentDirectory, recursive: true);
