@@ -24,6 +24,7 @@ public sealed class InfluxWriterService : BackgroundService
     private readonly List<Action> _unsubscribe = new();
     private readonly object _sessionLock = new();
     private CancellationTokenSource? _sessionCancellation;
+    private List<HistorianSample>? _pendingBatch;
     private long _configurationGeneration;
 
     public InfluxWriterService(
@@ -128,6 +129,7 @@ public sealed class InfluxWriterService : BackgroundService
             _status.RefreshDroppedCount();
         });
         var subscribed = false;
+        _pendingBatch = null;
         var backoff = TimeSpan.FromSeconds(1);
         try
         {
@@ -171,7 +173,7 @@ public sealed class InfluxWriterService : BackgroundService
 
     private async Task ConsumeAsync(ChannelReader<HistorianSample> reader, ChannelWriter<HistorianSample> writer, SignalSampler sampler, InfluxDbConfig config, string project, CancellationToken ct)
     {
-        var batch = new List<HistorianSample>(config.BatchSize);
+        var batch = _pendingBatch ??= new List<HistorianSample>(config.BatchSize);
         var flushInterval = TimeSpan.FromMilliseconds(config.FlushIntervalMs);
         var heartbeatInterval = TimeSpan.FromMilliseconds(Math.Max(10, Math.Min(config.MaxIntervalMs / 2, 1000)));
         var flushDue = DateTimeOffset.UtcNow + flushInterval;
