@@ -86,6 +86,7 @@ namespace Siemens.Simatic.Simulation.Runtime
 
     public interface IRemoteRuntimeManager
     {
+        IInstance CreateInterface(string instanceName);
         void Disconnect();
     }
 

@@ -78,7 +78,10 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
 
     public void Attach(string instanceName)
     {
-        _instance = Guard(() => SimulationRuntimeManager.CreateInterface(instanceName), $"attach to instance '{instanceName}'");
+        IRemoteRuntimeManager remote = null;
+        if (_remoteKey is { } key)
+            lock (RemoteGate) { if (Remotes.TryGetValue(key, out var entry)) remote = entry.Mgr; }
+        _instance = Guard(() => remote is not null ? remote.CreateInterface(instanceName) : SimulationRuntimeManager.CreateInterface(instanceName), $"attach to instance '{instanceName}'");
 
         // The handlers only forward to our own events.
         _softwareChangedHandler = (_, _) => SoftwareConfigurationChanged?.Invoke();
@@ -115,7 +118,11 @@ internal sealed class PlcSimAdvApiBridge : IPlcSimAdvApi
                     throw new PlcSimApiException($"PowerOn: {PlcSimErrorCodes.Describe(result)}", result);
             }
             if (instance.OperatingState == EOperatingState.Stop)
-                instance.Run(ms);
+            {
+                var runResult = (PlcSimErrorCode)instance.Run(ms);
+                if (runResult != PlcSimErrorCode.Ok && !PlcSimErrorCodes.IsWarning(runResult))
+                    throw new PlcSimApiException($"Run: {PlcSimErrorCodes.Describe(runResult)}", runResult);
+            }
         }, "power-on/run");
     }
 
