@@ -969,8 +969,11 @@ public sealed partial class WorkerManager : IHostedService
         if (_writeSeats?.HasActiveSeat() ?? false) return CompletionOutcome();
         using var deadline = new CancellationTokenSource(StopTimeout, Clock);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, deadline.Token);
+        var gated = false;
         try
         {
+            await _reloadGate.WaitAsync(linked.Token).ConfigureAwait(false);
+            gated = true;
             foreach (var (id, worker) in _active.ToArray())
             {
                 var requiresProviderCleanup = _writeSeats?.HasActiveSeat() != true;
@@ -986,7 +989,7 @@ public sealed partial class WorkerManager : IHostedService
                     {
                         return CompletionOutcome();
                     }
-                    _active.TryRemove(id, out _);
+                    _active.TryRemove(new KeyValuePair<string, WorkerBase>(id, worker));
                     _leaseStoppedWorkers[id] = 0;
                 }
             }
@@ -999,6 +1002,10 @@ public sealed partial class WorkerManager : IHostedService
         catch (Exception)
         {
             return StopOutcome.Failed(new[] { holderKey });
+        }
+        finally
+        {
+            if (gated) _reloadGate.Release();
         }
     }
 
