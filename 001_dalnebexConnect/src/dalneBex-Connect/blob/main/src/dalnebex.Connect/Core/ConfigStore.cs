@@ -1251,6 +1251,15 @@ public sealed partial class ConfigStore
     {
         await WithLockAsync("Configuration update", async () =>
         {
+            var matches = ProfilesNamed(name);
+            if (matches.Count > 1)
+            {
+                // Saving by name would overwrite an arbitrary one of them.
+                _logger.LogError(
+                    "Cannot save profile '{Name}' by name: {Count} profiles share that name ({References}); rename one of them first",
+                    name, matches.Count, string.Join(", ", matches.Select(p => p.Ref ?? "(in project)")));
+                return;
+            }
             var profile = _config.Profiles.FirstOrDefault(p =>
                 string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
             if (profile == null)
