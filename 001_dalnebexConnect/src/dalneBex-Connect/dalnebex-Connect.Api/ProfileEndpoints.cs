@@ -85,6 +85,13 @@ public static class ProfileEndpoints
                 });
             }
 
+            if (!string.IsNullOrWhiteSpace(req.Name)
+                && store.Config.Profiles.Any(p => !ReferenceEquals(p, profile)
+                    && string.Equals(p.Name, req.Name.Trim(), StringComparison.OrdinalIgnoreCase)))
+            {
+                return Results.Conflict(new { error = $"A profile named '{req.Name.Trim()}' already exists." });
+            }
+
             await store.UpdateAsync(c =>
             {
                 if (!string.IsNullOrWhiteSpace(req.Name)
