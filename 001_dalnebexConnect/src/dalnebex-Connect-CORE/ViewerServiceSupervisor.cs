@@ -606,8 +606,8 @@ public sealed partial class ViewerServiceSupervisor : IAsyncDisposable
                 var arguments = ProcCmdline.ReadArguments(proc, pid);
                 if (arguments is null) continue;
                 matched = arguments.Any(arg => arg.StartsWith("--user-data-dir=/", StringComparison.Ordinal) &&
-                    Path.IsPathFullyQualified(arg["--user-data-dir=/".Length..]) &&
-                    Path.GetFullPath(arg["--user-data-dir=/".Length..]).StartsWith(
+                    Path.IsPathFullyQualified(arg["--user-data-dir=".Length..]) &&
+                    Path.GetFullPath(arg["--user-data-dir=".Length..]).StartsWith(
                         serviceRoot, StringComparison.Ordinal));
             }
             catch { continue; }
