@@ -161,7 +161,7 @@ namespace dalnebex.Connect.Core
             _interfaces.RemoveAt(index);
             _newObjects.Remove(id);
             _cloneOrigins.Remove(id);
-            if (!_added.Remove(id))
+            if (!_added.Remove(id) || _live.Interfaces.Any(i => string.Equals(i.Id, id, System.StringComparison.Ordinal)))
                 _removed.Add(id);
             return true;
         }
