@@ -50,7 +50,7 @@ public static partial class SecretRedactor
         @"(?<![\w.\-])[\w.\-]+:[^/\s:@=,?]+@(?=[\w.\-]+(?:\:\d+)?(?:/|,|\?name=|\s|$))", Options);
 
     private static readonly Regex Pairs = new(
-        @"(?<name>[\w\-.]{0,48}(?:" + EncodedKeys + @")[\s:=>]{1,4})(?!" + Mask + @"\b)(?<value>[^\s,;&'"")\]]{4,})",
+        @"(?<name>[\w\-.]{0,48}(?:" + EncodedKeys + @")[\s:=>]{1,4})(?!" + Regex.Escape(Mask) + @")(?<value>[^\s,;&'"")\]]{4,})",
         Options);
 
     private static readonly Regex JsonPairs = new(
