@@ -14,7 +14,8 @@ public static partial class SignalDirection
             return false;
         }
 
-        return type.Contains("In", StringComparison.OrdinalIgnoreCase) ||
+        string withoutInt = type.Replace("Int", string.Empty, StringComparison.OrdinalIgnoreCase);
+        return withoutInt.Contains("In", StringComparison.OrdinalIgnoreCase) ||
                type.Contains("Out", StringComparison.OrdinalIgnoreCase);
     }
 
