@@ -30,7 +30,8 @@ internal static class AiPromptMcpUrl
 
         foreach (var address in addresses ?? Array.Empty<string>())
         {
-            if (Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Port == port && uri.IsLoopback)
+            if (Uri.TryCreate(address.Replace("://+", "://localhost").Replace("://*", "://localhost"), UriKind.Absolute, out var uri) && uri.Port == port
+                && (uri.IsLoopback || IPAddress.TryParse(uri.Host, out var ip) && (ip.Equals(IPAddress.Any) || ip.Equals(IPAddress.IPv6Any))))
             {
                 return uri.Scheme + "://127.0.0.1:" + port + Path;
             }
