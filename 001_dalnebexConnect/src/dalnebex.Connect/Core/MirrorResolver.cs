@@ -141,8 +141,9 @@ public static class MirrorResolver
 
             if (hasSource && target != null && string.Equals(target.Type, "TwinCAT", StringComparison.OrdinalIgnoreCase))
             {
+                Regex glob = GlobToRegex(rule.SignalPattern);
                 foreach ((string name, _) in EnumerateSignals(byId[rule.SourceInterfaceId]))
-                    if (!IsAscii(name))
+                    if (!string.IsNullOrEmpty(name) && glob.IsMatch(name) && !IsAscii(name))
                         errors.Add($"Mirror into TwinCAT '{target.Id}' cannot type non-ASCII signal '{name}'.");
             }
         }
