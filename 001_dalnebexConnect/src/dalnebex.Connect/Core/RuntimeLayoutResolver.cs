@@ -34,7 +34,7 @@ public static class RuntimeLayoutResolver
         // Falls back to the supplied project root when no development root was selected.
         var workspaceDevelopmentRoot = workspaceRoot
             ?? (string.IsNullOrWhiteSpace(projectRoot) ? null : Path.GetFullPath(projectRoot));
-        var workspaceRuntimeRoot = workspaceDevelopmentRoot is null
+        var workspaceRuntimeRoot = workspaceDevelopmentRoot is null || selection.Mode != WebHostMode.Dev
             ? null
             : Path.Combine(workspaceDevelopmentRoot, RuntimeFolderName);
 
