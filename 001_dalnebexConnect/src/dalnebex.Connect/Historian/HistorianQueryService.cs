@@ -104,13 +104,13 @@ public sealed class HistorianQueryService : IHistorianQueryService
     {
         var signalFilter = string.Join(" or ", plan.Signals.Select(signal => $"r[\"_field\"] == \"{EscapeFlux(signal)}\""));
         var windowText = FormatFluxDuration(plan.Window);
-        return $"""
+        return string.Create(CultureInfo.InvariantCulture, $"""
 from(bucket: "{EscapeFlux(plan.Bucket)}")
   |> range(start: {plan.From.UtcDateTime:yyyy-MM-ddTHH:mm:ss.fffZ}, stop: {plan.To.UtcDateTime:yyyy-MM-ddTHH:mm:ss.fffZ})
   |> filter(fn: (r) => r["_measurement"] == "{EscapeFlux(plan.Project)}" and ({signalFilter}))
   |> aggregateWindow(every: {windowText}, period: {windowText}, fn: mean, createEmpty: false)
   |> keep(columns: ["_time", "_field", "_value"])
-""" + "\n  |> group(columns: [\"_field\"])\n  |> sort(columns: [\"_time\"])";
+""") + "\n  |> group(columns: [\"_field\"])\n  |> sort(columns: [\"_time\"])";
     }
 
     private async Task<IReadOnlySet<string>> DiscoverSignalsAsync(InfluxDbConfig config, string bucket, CancellationToken ct)
