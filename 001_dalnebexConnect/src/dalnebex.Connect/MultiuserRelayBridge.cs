@@ -110,7 +110,7 @@ public sealed class MultiuserRelayBridge : BackgroundService
 
     private async Task OnMessageAsync(Peer peer, JsonObject message, string raw)
     {
-        var type = (string?)message["type"];
+        var type = AsString(message["type"]);
         switch (type)
         {
             case "host":
@@ -142,12 +142,12 @@ public sealed class MultiuserRelayBridge : BackgroundService
             }
             case "rehost":
             {
-                var roomId = (string?)message["roomId"] ?? string.Empty;
+                var roomId = AsString(message["roomId"]) ?? string.Empty;
                 Room? room;
                 lock (_gate)
                 {
                     room = _rooms.TryGetValue(roomId, out var found) && found.Host is null
-                           && KeyEquals(found.HostKey, (string?)message["hostKey"]) ? found : null;
+                           && KeyEquals(found.HostKey, AsString(message["hostKey"])) ? found : null;
                     if (room is not null) { room.Host = peer; room.HostLeftAt = null; room.LastActive = Now; }
                 }
                 if (room is null) { await peer.SendAsync(Error("rehost_refused")).ConfigureAwait(false); return; }
@@ -164,12 +164,12 @@ public sealed class MultiuserRelayBridge : BackgroundService
                 if (peer.Room is not null) { await peer.SendAsync(Error("already_in_room")).ConfigureAwait(false); return; }
                 if (!AdmitJoin(peer.Ip)) { await peer.SendAsync(Error("join_rate")).ConfigureAwait(false); return; }
                 if (!TryProfile(peer, message, out var error)) { await peer.SendAsync(Error(error)).ConfigureAwait(false); return; }
-                var roomId = (string?)message["roomId"] ?? string.Empty;
+                var roomId = AsString(message["roomId"]) ?? string.Empty;
                 Room? room;
                 JsonArray members;
                 lock (_gate)
                 {
-                    room = _rooms.TryGetValue(roomId, out var found) && KeyEquals(found.RoomKey, (string?)message["roomKey"])
+                    room = _rooms.TryGetValue(roomId, out var found) && KeyEquals(found.RoomKey, AsString(message["roomKey"]))
                         ? found : null;
                     if (room is not null) { room.Members[peer.Id] = peer; room.LastActive = Now; room.EmptySince = null; }
                     members = new JsonArray(room?.Members.Values.Where(m => m != peer).Select(Describe).ToArray() ?? []);
@@ -220,11 +220,11 @@ public sealed class MultiuserRelayBridge : BackgroundService
     private bool TryProfile(Peer peer, JsonObject message, out string error)
     {
         error = string.Empty;
-        var name = (string?)message["name"] ?? string.Empty;
+        var name = AsString(message["name"]) ?? string.Empty;
         if (name.Length > _options.MaxNameLength) { error = "name_too_long"; return false; }
         var avatar = message["avatar"]?.ToJsonString();
         if (avatar is not null && Encoding.UTF8.GetByteCount(avatar) > _options.MaxAvatarBytes) { error = "avatar_too_large"; return false; }
-        var color = (string?)message["color"];
+        var color = AsString(message["color"]);
         if (color is not null && color.Length > _options.MaxShortFieldLength) { error = "field_too_long"; return false; }
         peer.Name = name;
         peer.Avatar = avatar;
@@ -319,6 +319,9 @@ public sealed class MultiuserRelayBridge : BackgroundService
     };
 
     private static JsonObject Error(string code) => new() { ["type"] = "error", ["code"] = code };
+
+    private static string? AsString(JsonNode? node)
+        => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
 
     private static string NewKey() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
