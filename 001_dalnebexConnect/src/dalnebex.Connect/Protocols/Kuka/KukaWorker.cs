@@ -127,6 +127,7 @@ public sealed class KukaWorker : WorkerBase
         _outSignals.Clear();
         _axisSignals.Clear();
         _pendingWrites.Clear(); // fresh compile → fresh store subscriptions; stale writes must not survive a reconnect
+        Array.Clear(_inBits);
         ClearStoreSubscriptions();
         int maxBits = Math.Clamp(settings.MaxDigitalSignals, 1, KukaAddressParser.MaxDigitalBits);
 
@@ -237,6 +238,10 @@ public sealed class KukaWorker : WorkerBase
     private void BuildRequest()
     {
         Array.Clear(_request); // bits that went false must be blanked too
+        if (!ShouldWriteToPlc)
+        {
+            Array.Clear(_inBits);
+        }
         foreach (int index in _inIndices)
         {
             if (_inBits[index])
