@@ -329,7 +329,8 @@ public sealed class MitsubishiWorker : WorkerBase, IDiscoveryCapable
         foreach (var run in BuildWrites())
         {
             apply(run);
-            foreach (var (name, value) in run.Signals) _lastWritten[name] = value;
+            foreach (var (name, value) in run.Signals)
+                if (!_runtimeIssues.ContainsKey(name + "\u0000" + SignalIssueKind.WriteError)) _lastWritten[name] = value;
         }
     }
 
