@@ -242,7 +242,8 @@ public sealed class RestApiWorker : WorkerBase
                     return null;
                 }
                 using var request = new HttpRequestMessage(HttpMethod.Get, current);
-                var withToken = UsesOAuth(Settings) && string.Equals(current.Host, baseHost, StringComparison.OrdinalIgnoreCase);
+                var withToken = UsesOAuth(Settings) && string.Equals(current.Host, baseHost, StringComparison.OrdinalIgnoreCase)
+                    && current.Scheme == _baseUri!.Scheme && current.Port == _baseUri.Port;
                 if (withToken)
                 {
                     if (_accessToken == null || DateTimeOffset.UtcNow >= _tokenExpiresUtc)
@@ -337,7 +338,8 @@ public sealed class RestApiWorker : WorkerBase
             if (!doc.RootElement.TryGetProperty("access_token", out var token) || token.ValueKind != JsonValueKind.String
                 || string.IsNullOrEmpty(token.GetString()))
                 throw new HttpRequestException("Token response carries no access_token.");
-            var lifetime = doc.RootElement.TryGetProperty("expires_in", out var exp) && exp.TryGetInt32(out var seconds) && seconds > 0
+            var lifetime = doc.RootElement.TryGetProperty("expires_in", out var exp) && exp.ValueKind == JsonValueKind.Number
+                && exp.TryGetInt32(out var seconds) && seconds > 0
                 ? TimeSpan.FromSeconds(seconds)
                 : TimeSpan.FromMinutes(5);
             _accessToken = token.GetString();
