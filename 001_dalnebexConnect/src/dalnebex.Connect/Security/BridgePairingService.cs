@@ -169,10 +169,7 @@ public sealed partial class BridgePairingService
     public void Reload()
     {
         var lists = _persistence.Read();
-        lock (_gate)
-        {
-            _snapshot = Snapshot.From(lists);
-        }
+        Publish(lists);
     }
 
     /// <summary>
