@@ -10,6 +10,7 @@ namespace dalnebex.Connect
     {
         private readonly Thread _thread;
         private Form? _form;
+        private int _closeRequested;
 
         private SplashScreen(string message)
         {
@@ -57,6 +58,11 @@ namespace dalnebex.Connect
                 form.Controls.Add(label);
                 form.Controls.Add(title);
                 form.Controls.Add(bar);
+                form.Shown += (s, e) =>
+                {
+                    if (Interlocked.CompareExchange(ref _closeRequested, 1, 1) == 1)
+                        form.Close();
+                };
                 Application.Run(form);
             });
             _thread.SetApartmentState(ApartmentState.STA);
@@ -74,6 +80,7 @@ namespace dalnebex.Connect
         {
             try
             {
+                Interlocked.Exchange(ref _closeRequested, 1);
                 var f = _form;
                 if (f != null && f.IsHandleCreated)
                     f.BeginInvoke(new Action(() => f.Close()));
