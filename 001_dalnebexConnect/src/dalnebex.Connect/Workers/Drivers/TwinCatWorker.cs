@@ -624,7 +624,7 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
     private void WriteSumBatch(List<(CompiledTag Tag, object? Value)> group)
     {
         Dictionary<CompiledTag, byte[]>? textBuffers = null;
-        if (group.Any(item => item.Tag.IsText))
+        if (group.Count > 0)
         {
             textBuffers = new Dictionary<CompiledTag, byte[]>();
             var written = new List<(CompiledTag Tag, object? Value)>();
@@ -636,6 +636,12 @@ public sealed class TwinCatWorker : WorkerBase, Api.IDiscoveryCapable
                     if (buffer == null)
                         continue; // skip this symbol; don't fail the whole batch
                     textBuffers[item.Tag] = buffer;
+                }
+                else if (!AdsTypeMap.TryEncode(item.Tag.PlcType, new byte[item.Tag.ByteLength], item.Value))
+                {
+                    _logger.LogWarning("TwinCAT {Worker} could not encode value for {Tag} (wire {Wire})",
+                        WorkerName, item.Tag.Name, item.Tag.PlcType);
+                    continue; // skip this symbol; don't fail the whole batch
                 }
                 written.Add(item);
             }
