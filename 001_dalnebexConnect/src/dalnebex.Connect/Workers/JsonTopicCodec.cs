@@ -182,7 +182,7 @@ namespace dalnebex.Connect.Workers
                 {
                     ReadObject(trimmed);
                 }
-                catch (JsonException ex)
+                catch (Exception ex) when (ex is JsonException or InvalidOperationException)
                 {
                     _result.Changed.Clear();                        // a malformed payload
                     _result.Error = ex.Message;                     // commits nothing
