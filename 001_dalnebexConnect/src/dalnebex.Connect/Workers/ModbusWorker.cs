@@ -38,6 +38,7 @@ public sealed class ModbusWorker : WorkerBase
     private readonly ConcurrentDictionary<int, ushort> _registerCache = new();
     private readonly List<SignalIssue> _addressIssues = new();
     private bool _writeGateWarned;
+    private bool _seedFailed;
 
     /// <summary>
     /// Codesys 4 ST project source watcher. Null when <c>modbus.projectSource</c> is not
@@ -300,7 +301,15 @@ public sealed class ModbusWorker : WorkerBase
             // device read so the other bits aren't clobbered.
             if (string.Equals(tag.DataType, ModbusValueCodec.Bool, StringComparison.OrdinalIgnoreCase) && addr.Bit != null)
             {
+                _seedFailed = false;
                 var current = _registerCache.TryGetValue(addr.Offset, out var cached) ? cached : SeedRegister(addr.Offset);
+                if (_seedFailed)
+                {
+                    // Device read failed: keep the value queued for the next cycle instead of
+                    // writing a word built on zero.
+                    _pendingWrites.TryAdd(name, value);
+                    continue;
+                }
                 var words = new[] { current };
                 if (!ModbusValueCodec.TryWriteValue(words, tag.DataType, _wordOrder, addr.Bit, value, out var error))
                 {
@@ -344,6 +353,7 @@ public sealed class ModbusWorker : WorkerBase
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Modbus {Worker}: failed to seed register {Offset} for RMW.", WorkerName, offset);
+            _seedFailed = true;
             return 0;
         }
     }
