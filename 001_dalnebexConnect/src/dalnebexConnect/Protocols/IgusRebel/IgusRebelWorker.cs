@@ -209,15 +209,12 @@ public sealed partial class IgusRebelWorker : WorkerBase
     private float[] ReadJointSetpoints(string[] names)
     {
         var angles = new float[names.Length];
-        for (int i = 0; i < names.Length; i++) angles[i] = ToFloat(_store.Get(names[i]));
+        for (int i = 0; i < names.Length; i++)
+        {
+            var raw = _store.Get(names[i]);
+            angles[i] = raw is null ? 0f : TryCoerce(raw, caa.fqz.Vv(), out var v) ? (float)v! : 0f;
+        }
         return angles;
-    }
-
-    private static float ToFloat(object? value)
-    {
-        if (value is null) return 0f;
-        try { return (float)SignalValues.Coerce(value, caa.fqz.Vv()); }
-        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { return 0f; }
     }
 
     /// <summary>Process one cycle: publish what was received, send anything due (moves, program
