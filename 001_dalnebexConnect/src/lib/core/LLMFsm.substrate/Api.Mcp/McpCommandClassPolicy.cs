@@ -93,18 +93,20 @@ public static class McpCommandClassPolicy
             return ClassSafe;
         }
 
-        if (TryGetCommand(arguments, out var commandId))
-        {
-            return CommandClass(commandId);
-        }
-
-        return McpToolClassAllowlist.ClassOf(toolName) switch
+        var toolClass = McpToolClassAllowlist.ClassOf(toolName) switch
         {
             "control-read" => ClassSafe,
             "write-scene" => ClassScene,
             "external-io" => ClassSystem,
             var other => other,
         };
+
+        if (TryGetCommand(arguments, out var commandId))
+        {
+            return McpToolClassAllowlist.IsKnown(toolName) ? Max(toolClass, CommandClass(commandId)) : CommandClass(commandId);
+        }
+
+        return toolClass;
     }
 
     /// <summary>Class of one viewer command id (a macro replay is always destructive).</summary>
