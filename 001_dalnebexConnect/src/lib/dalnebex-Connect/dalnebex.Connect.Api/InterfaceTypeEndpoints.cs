@@ -111,7 +111,7 @@ namespace dalnebex.Connect.Api
                     BrokerUrl = "mqtt://localhost:1883",
                     Topics = new[] { new MqttTopicConfig {
                         Topic = "rv/simulation-state",
-                        Mode = "tophat",
+                        Mode = "simulation-state",
                         Qos = 1, Retained = false,
                         Encoding = "json"
                     }, new MqttTopicConfig {
