@@ -145,30 +145,39 @@ public sealed partial class AgentRunService : BackgroundService
             CreatedAt: DateTimeOffset.UtcNow,
             Trace: Array.Empty<AgentRunTrace>(),
             Backend: backend.Snapshot);
-        var created = await _store.TryCreateRunAsync(record, ct).ConfigureAwait(false);
-
-        if (!created)
+        try
         {
-            _activeAgents.TryRemove(definition.Name, out _);
-            var duplicate = await _store.GetRunAsync(runId, ct).ConfigureAwait(false);
-            return new AgentRunStartResult(AgentRunStartStatus.Existing, duplicate);
-        }
+            var created = await _store.TryCreateRunAsync(record, ct).ConfigureAwait(false);
 
-        _admittedBackends[runId] = backend;
-        await AuditLifecycleAsync(caa.fqz.bHB(), runId, definition.Name, backend.Snapshot.BackendId, backend.Snapshot, caa.fqz.BMF(), null, ct).ConfigureAwait(false);
-        if (!_queue.Writer.TryWrite(runId))
+            if (!created)
+            {
+                _activeAgents.TryRemove(definition.Name, out _);
+                var duplicate = await _store.GetRunAsync(runId, ct).ConfigureAwait(false);
+                return new AgentRunStartResult(AgentRunStartStatus.Existing, duplicate);
+            }
+
+            _admittedBackends[runId] = backend;
+            await AuditLifecycleAsync(caa.fqz.bHB(), runId, definition.Name, backend.Snapshot.BackendId, backend.Snapshot, caa.fqz.BMF(), null, ct).ConfigureAwait(false);
+            if (!_queue.Writer.TryWrite(runId))
+            {
+                _admittedBackends.TryRemove(runId, out _);
+                var failed = record with
+                {
+                    Status = caa.fqz.Rn(),
+                    FinishedAt = DateTimeOffset.UtcNow,
+                    Error = caa.fqz.Ckw()
+                };
+                await _store.UpdateRunAsync(failed, ct).ConfigureAwait(false);
+                await AuditLifecycleAsync(caa.fqz.bHC(), runId, definition.Name, backend.Snapshot.BackendId, backend.Snapshot, caa.fqz.Rn(), failed.Error, ct).ConfigureAwait(false);
+                _activeAgents.TryRemove(definition.Name, out _);
+                return new AgentRunStartResult(AgentRunStartStatus.QueueFull, failed);
+            }
+        }
+        catch
         {
             _admittedBackends.TryRemove(runId, out _);
-            var failed = record with
-            {
-                Status = caa.fqz.Rn(),
-                FinishedAt = DateTimeOffset.UtcNow,
-                Error = caa.fqz.Ckw()
-            };
-            await _store.UpdateRunAsync(failed, ct).ConfigureAwait(false);
-            await AuditLifecycleAsync(caa.fqz.bHC(), runId, definition.Name, backend.Snapshot.BackendId, backend.Snapshot, caa.fqz.Rn(), failed.Error, ct).ConfigureAwait(false);
-            _activeAgents.TryRemove(definition.Name, out _);
-            return new AgentRunStartResult(AgentRunStartStatus.QueueFull, failed);
+            _activeAgents.TryRemove(new KeyValuePair<string, string>(definition.Name, runId));
+            throw;
         }
 
         return new AgentRunStartResult(AgentRunStartStatus.Started, record);
