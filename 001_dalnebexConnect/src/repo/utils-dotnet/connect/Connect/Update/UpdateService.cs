@@ -259,7 +259,7 @@ public sealed class UpdateService
             // apply always describes the exact build that will be downloaded and installed.
             var manifestClient = manifestClientFactory();
             var current = await manifestClient.FetchAsync(confirmed.Channel, cancellationToken);
-            if (current.Status != ManifestStatus.Ok || current.Manifest is null)
+            if (current.Status != ManifestStatus.Ok || current.Manifest is null || current.Manifest.Unsigned)
             {
                 return new UpdateApplyResult(false, current.ToReason() ?? caa.fqz.UH(), caa.fqz.amL());
             }
