@@ -422,7 +422,8 @@ public sealed class WebViewerBridge
                 if (isOwner) PublishOwnerCatalog(connection);
                 break;
             case "result":
-                if (root.TryGetProperty("id", out var idElement) && idElement.TryGetInt64(out var id))
+                if (root.TryGetProperty("id", out var idElement) && idElement.TryGetInt64(out var id)
+                    && _calls.TryGetValue(id, out var call) && call.ConnectionId == connection.Id)
                 {
                     if (root.TryGetProperty("error", out var error) && error.ValueKind != JsonValueKind.Null)
                         CompleteCall(id, true, error.ValueKind == JsonValueKind.String ? error.GetString()! : error.GetRawText());
