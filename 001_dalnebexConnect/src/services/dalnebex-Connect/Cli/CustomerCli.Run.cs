@@ -38,10 +38,10 @@ public sealed partial class CustomerCli
             {
                 var key = options.Key ?? await ReadKey(input, token) ?? string.Empty;
                 using var response = await http.PostAsJsonAsync("api/customer/key", new { key }, token);
+                if (!response.IsSuccessStatusCode)
+                    return Write(output, new(CliExitCode.Usage, "invalid_key", await ReadError(response, token), Usage));
                 using var body = await response.Content.ReadFromJsonAsync<JsonDocument>(token);
                 var root = body!.RootElement;
-                if (!response.IsSuccessStatusCode)
-                    return Write(output, new(CliExitCode.Usage, "invalid_key", root.GetProperty("error").GetString()!, Usage));
                 var validation = root.TryGetProperty("validation", out var v) ? v : root;
                 var status = validation.TryGetProperty("status", out var s) ? s.GetString() ?? "" : "";
                 var commercial = validation.TryGetProperty("commercial", out var c) && c.ValueKind == JsonValueKind.True;
@@ -76,6 +76,22 @@ public sealed partial class CustomerCli
             return Write(output, new(CliExitCode.Error, "sync_failed", exception.Message,
                 IsGitToolsError(exception.Message) ? "Install Git, then retry." : "See customer-delivery.log."));
         }
+    }
+
+    private static async Task<string> ReadError(HttpResponseMessage response, CancellationToken token)
+    {
+        var text = await response.Content.ReadAsStringAsync(token);
+        try
+        {
+            using var document = JsonDocument.Parse(text);
+            if (document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
+                return error.GetString()!;
+        }
+        catch (JsonException)
+        {
+        }
+        return string.IsNullOrWhiteSpace(text) ? $"The gateway answered {(int)response.StatusCode}." : text;
     }
 
     private static int Write(TextWriter output, CliResult result)
