@@ -14,7 +14,7 @@ public static class BuiltinBackendCatalog
             ["cloud-na"] = Definition("cloud-na", "xai", "grok-4.20-0309-non-reasoning", "us-east-1", true),
             ["cloud-subscription"] = Definition("cloud-subscription", "anthropic", "claude-sonnet-4-6", "us-east-1", false),
             ["claude-cli"] = new(
-                "claude-cli", "cli", "xai", "claude-cli", "fixed",
+                "claude-cli", "cli", "anthropic", "claude-cli", "fixed",
                 dalnebex.Connect.Cli.ClaudeCliRuntime.DefaultModel, "claude-cli",
                 "eu-west-par", true, new Dictionary<string, JsonElement>(StringComparer.Ordinal),
                 new AgentBackendLimits(600, 4096, 1), "EU France")
