@@ -161,7 +161,7 @@ namespace dalnebex.Connect.Core
                 return admission;
             }
 
-            var typeChanged = !_types.ContainsKey(name);
+            var typeChanged = !_types.TryGetValue(name, out var previousType) || !string.Equals(previousType, plcType, StringComparison.Ordinal);
             _types[name] = plcType;
             var added = false;
             if (!_values.ContainsKey(name))
@@ -467,19 +467,23 @@ namespace dalnebex.Connect.Core
                 return admission;
             }
 
-            if (_forced.ContainsKey(name))
+            long newVersion;
+            lock (_initLock)
             {
-                // Forced signal — ignore the set
-                return admission;
-            }
-            if (_values.TryGetValue(name, out var old) && Equals(old, value))
-            {
-                return admission;
-            }
+                if (_forced.ContainsKey(name))
+                {
+                    // Forced signal — ignore the set
+                    return admission;
+                }
+                if (_values.TryGetValue(name, out var old) && Equals(old, value))
+                {
+                    return admission;
+                }
 
-            _values[name] = value;
-            ConfirmInitialized(name);
-            var newVersion = Interlocked.Increment(ref _version);
+                _values[name] = value;
+                ConfirmInitialized(name);
+                newVersion = Interlocked.Increment(ref _version);
+            }
             SignalChanged();
             NotifySubscribers(name, value, origin, newVersion);
             return admission;
@@ -523,16 +527,19 @@ namespace dalnebex.Connect.Core
                     }
                     continue;
                 }
-                if (_forced.ContainsKey(name))
+                lock (_initLock)
                 {
-                    continue;
-                }
+                    if (_forced.ContainsKey(name))
+                    {
+                        continue;
+                    }
 
-                if (!_values.TryGetValue(name, out var old) || !Equals(old, value))
-                {
-                    _values[name] = value;
-                    ConfirmInitialized(name);
-                    changed.Add((name, value, Interlocked.Increment(ref _version)));
+                    if (!_values.TryGetValue(name, out var old) || !Equals(old, value))
+                    {
+                        _values[name] = value;
+                        ConfirmInitialized(name);
+                        changed.Add((name, value, Interlocked.Increment(ref _version)));
+                    }
                 }
             }
 
@@ -619,7 +626,7 @@ namespace dalnebex.Connect.Core
 
         /// <summary>
         /// True while a never-initialised PLC input may still need first-write protection.
-        /// Plain reads and ordinary non-PLC writes stay lock-free once this returns false.
+        /// Plain reads stay lock-free once this returns false.
         /// </summary>
         private bool NeedsInitLock(string name)
         {
@@ -857,14 +864,18 @@ namespace dalnebex.Connect.Core
                 return admission;
             }
 
-            // Mark as forced first so concurrent Set calls see it immediately
-            _forced[name] = value;
-            if (_values.TryGetValue(name, out var old) && Equals(old, value))
+            long newVersion;
+            lock (_initLock)
             {
-                return admission;
+                // Mark as forced first so concurrent Set calls see it immediately
+                _forced[name] = value;
+                if (_values.TryGetValue(name, out var old) && Equals(old, value))
+                {
+                    return admission;
+                }
+                _values[name] = value;
+                newVersion = Interlocked.Increment(ref _version);
             }
-            _values[name] = value;
-            var newVersion = Interlocked.Increment(ref _version);
             SignalChanged();
             NotifySubscribers(name, value, null, newVersion);
             return admission;
