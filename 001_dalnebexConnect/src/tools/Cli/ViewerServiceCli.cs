@@ -139,16 +139,20 @@ public sealed partial class ViewerServiceCli(
         if (response.IsSuccessStatusCode)
             return;
 
-        string? message;
-        using (var document = await response.Content.ReadFromJsonAsync<JsonDocument>(token))
+        string? message = null;
+        try
         {
-            message = document?.RootElement is { ValueKind: JsonValueKind.Object } body
-                ? new[] { caa.fqz.ape(), caa.fqz.WT(), caa.fqz.aBk() }
-                    .Select(key => body.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String
-                        ? value.GetString() : null)
-                    .FirstOrDefault(value => value is not null)
-                : null;
+            using (var document = await response.Content.ReadFromJsonAsync<JsonDocument>(token))
+            {
+                message = document?.RootElement is { ValueKind: JsonValueKind.Object } body
+                    ? new[] { caa.fqz.ape(), caa.fqz.WT(), caa.fqz.aBk() }
+                        .Select(key => body.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String
+                            ? value.GetString() : null)
+                        .FirstOrDefault(value => value is not null)
+                    : null;
+            }
         }
+        catch (JsonException) { }
 
         throw new ServiceCliException(message ?? ((int)response.StatusCode == 501
             ? caa.fqz.UD() : caa.fqz.CHE()));
