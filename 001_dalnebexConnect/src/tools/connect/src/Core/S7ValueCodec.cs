@@ -151,7 +151,7 @@ public static class S7ValueCodec
             long l => l,
             float f => (long)f,
             double d => (long)d,
-            string s => long.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0L,
+            string s => long.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : throw new FormatException("Cannot parse '" + s + "' as an integer"),
             _ => Convert.ToInt64(v)
         };
     }
@@ -165,7 +165,7 @@ public static class S7ValueCodec
             int i => i,
             long l => l,
             bool b => b ? 1f : 0f,
-            string s => float.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0f,
+            string s => float.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : throw new FormatException("Cannot parse '" + s + "' as a real"),
             _ => Convert.ToSingle(v)
         };
     }
@@ -179,7 +179,7 @@ public static class S7ValueCodec
             int i => i,
             long l => l,
             bool b => b ? 1d : 0d,
-            string s => double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0d,
+            string s => double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : throw new FormatException("Cannot parse '" + s + "' as an lreal"),
             _ => Convert.ToDouble(v)
         };
     }
