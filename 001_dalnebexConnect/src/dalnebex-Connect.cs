@@ -335,6 +335,7 @@ namespace dalnebex.Connect.Protocols.KukaRsi
             _anaOuts.Clear();
             _axisSignals.Clear();
             _pendingWrites.Clear();
+            ClearInputs();
             ClearStoreSubscriptions();
             _digitalChannels = Math.Clamp(settings.DigitalChannels, 0, MaxDigital);
             _analogChannels = Math.Clamp(settings.AnalogChannels, 0, MaxAnalog);
@@ -607,6 +608,8 @@ namespace dalnebex.Connect.Protocols.KukaRsi
         /// </summary>
         private void FlushWrites()
         {
+            if (!ShouldWriteToPlc && (_allowedDigin != 0 || Array.Exists(_allowedAnain, a => a != 0)))
+                ClearInputs();
             if (_pendingWrites.IsEmpty)
                 return;
             if (!ShouldWriteToPlc)
@@ -653,6 +656,18 @@ namespace dalnebex.Connect.Protocols.KukaRsi
             {
                 _sharedDigin = _allowedDigin;
                 Array.Copy(_allowedAnain, _sharedAnain, MaxAnalog);
+            }
+        }
+
+        /// <summary>Blanks the controller inputs set earlier, so they stop reaching the robot.</summary>
+        private void ClearInputs()
+        {
+            _allowedDigin = 0;
+            Array.Clear(_allowedAnain);
+            lock (_sync)
+            {
+                _sharedDigin = 0;
+                Array.Clear(_sharedAnain);
             }
         }
 
