@@ -109,7 +109,7 @@ public sealed class DiagnosisTests
     }
 
     /// <summary>Diagnosis as Program registers and maps it (AddDiagnosis / MapDiagnosis), without a LicenseService, with
-    /// one PDF in the docs folder and its copy in the Claude CLI corpus, the chat stand-in as CHAT_BASE_URL and the
+    /// one PDF in the docs folder and its copy (beside an unreadable one) in the Claude CLI corpus, the chat stand-in as CHAT_BASE_URL and the
     /// claude stand-in as CLAUDE_CLI_PATH.</summary>
     private sealed class Cell : IAsyncDisposable
     {
@@ -127,6 +127,7 @@ public sealed class DiagnosisTests
             var pdf = MakePdf();
             foreach (var folder in new[] { Path.Combine(root, "diag", "docs", "pumps"), Path.Combine(root, "corpus", "pumps") })
                 File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(folder).FullName, "pump-manual.pdf"), pdf);
+            File.WriteAllText(Path.Combine(root, "corpus", "pumps", "notes.pdf"), "not a pdf"); // skipped by the page mirror
             var chat = await OpenAiCompatibleStandIn.StartAsync(apiKey: Key);
             chat.Responders.Add(DiagnosisResponder.Reply);
             var claude = StubFiles.Find("Servers", "ClaudeCli", "claude");

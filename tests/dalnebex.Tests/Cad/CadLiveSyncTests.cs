@@ -203,6 +203,16 @@ public sealed class SolidCraftIdentityRuleTests
         Assert.Equal(new[] { "B" }, result.UuidOfName.Keys);
         Assert.Equal(SolidCraftBodyIdentity.ProblemDuplicateName, Assert.Single(result.Problems).Code);
     }
+
+    [Fact]
+    public void Each_occurrence_of_a_component_is_placed_by_its_own_matrix()
+    {
+        static System.Text.Json.JsonElement Json(string text) => System.Text.Json.JsonDocument.Parse(text).RootElement;
+        var design = SolidCraftDesignState.Parse(Json("""{"bodies":[{"name":"Pin","feature":7}]}"""),
+            Json("""{"component":[{"Id":1,"bodies":["Pin"],"occurrences":[{"Id":1},{"Id":2,"matrix":[1,0,0,100,0,1,0,0,0,0,1,0,0,0,0,1]}]}]}"""),
+            Json("{}"), new Dictionary<string, byte[]> { ["Pin"] = [1] });
+        Assert.Equal([0d, 100d], design.Geometry.OrderBy(g => g.Key.Occurrence).Select(g => g.MatrixAtExport[3]));
+    }
 }
 
 /// <summary>Starting SolidCraft.exe is Windows-only: the decision and the command line beneath the process start.</summary>

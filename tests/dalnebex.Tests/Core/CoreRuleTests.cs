@@ -111,4 +111,14 @@ public class CoreRuleTests
         Assert.Equal([(5, "viewer:1"), (6, (string)null!)], withOrigin);
         Assert.Equal(6, store.Get("speed"));
     }
+
+    [Fact]
+    public void ProjectSecrets_TwoPasswordsOfOneInterfaceKeepTheirOwnSidecarKeys()
+    {
+        var iface = new InterfaceConfig { Id = "plc1", CtrlX = new() { Password = "alpha" }, CtrlXDataLayer = new() { Password = "beta" } };
+        var sidecar = new Dictionary<string, string>();
+        Assert.True(ProjectSecrets.Blank([iface], SecretResolution.Empty, sidecar));
+        ProjectSecrets.Resolve([iface], sidecar);
+        Assert.Equal(("alpha", "beta"), (iface.CtrlX.Password, iface.CtrlXDataLayer.Password));
+    }
 }

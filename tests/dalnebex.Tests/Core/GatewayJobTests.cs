@@ -90,6 +90,11 @@ public class GatewayJobTests
 
         Assert.Equal(HttpStatusCode.OK, (await host.Client.DeleteAsync("/api/profiles/line-1")).StatusCode);
         Assert.Empty((await ReadAsync(await host.Client.GetAsync("/api/profiles"))).GetProperty("profiles").EnumerateArray());
+
+        // A rename onto another profile's name is refused: names stay unique.
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.PostAsync("/api/profiles", Json("""{"name":"line-a","model":"cell.dalnebex"}"""))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.PostAsync("/api/profiles", Json("""{"name":"line-b","model":"press.dalnebex"}"""))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await host.Client.PutAsync("/api/profiles/line-b", Json("""{"name":"LINE-A"}"""))).StatusCode);
     }
 
     [Fact]

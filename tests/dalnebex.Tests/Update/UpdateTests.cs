@@ -161,6 +161,16 @@ public sealed class UpdateServiceTests : IAsyncLifetime
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(exe)!));
         Assert.Empty(Directory.GetFiles(Path.Combine(root, "data", "updates"), "*.exe*"));
     }
+
+    [Fact]
+    public async Task A_manifest_republished_unsigned_after_the_offer_is_not_applied()
+    {
+        feed.PublishManifest("stable", Manifest("9.0.0", Package));
+        var (service, _, _) = Create(new TrustingVerifier());
+        var offer = (await service.GetStatusAsync(CancellationToken.None)).Channels["stable"];
+        feed.PublishManifest("stable", Manifest("9.0.0", Package, unsigned: true));
+        Assert.False((await service.ApplyAsync(offer.Candidate, CancellationToken.None)).Accepted);
+    }
 }
 
 public sealed class UpdateHelperTests : IDisposable

@@ -224,4 +224,11 @@ public class DiagnosticsTests
         clock.Now = clock.Now.AddSeconds(1);
         Assert.True(limiter.TryAcquire());
     }
+
+    [Fact]
+    public void Redactor_masks_a_credential_that_begins_like_the_mask_and_keeps_a_mask_as_it_is()
+    {
+        Assert.Equal("password=[REDACTED]", SecretRedactor.Redact("password=a-b1c2"));
+        Assert.Equal("password [REDACTED]", SecretRedactor.Redact("password [REDACTED]"));
+    }
 }

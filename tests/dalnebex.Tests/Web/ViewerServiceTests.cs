@@ -203,6 +203,10 @@ public sealed class ViewerServiceTests
         kiosk.Config.BrowserPath = Path.Combine(kiosk.Root, "no-chrome");
         Assert.False(await supervisor.TryStartOnRequestAsync(new("P")));
         Assert.Equal(ViewerBrowserConstants.NoBrowserFailure, supervisor.Status.Reason);
+
+        // With the sandbox off, the browser's arguments carry the whole fence and the one service address.
+        Assert.True(ViewerBrowserArguments.FenceComplete(
+            ViewerBrowserArguments.Build(true, kiosk.Root, $"http://127.0.0.1:{kiosk.Port}/", true, kiosk.Port), kiosk.Port));
     }
 
     // ---- endpoints and CLI through the composed host ----

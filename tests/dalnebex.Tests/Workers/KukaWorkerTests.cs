@@ -200,7 +200,8 @@ public class KukaWorkerTests
         // Request frame: the inputs pack LSB first, bit n-1 of the 1024-byte block.
         using var robot = KoniController.Start();
         var store = new SignalStore(NullLogger<SignalStore>.Instance, () => 1000);
-        var worker = new KukaWorker(Config(robot, true, ("A", "in1", ""), ("B", "in10", ""), ("C", "in16", "")), store, NullLogger<KukaWorker>.Instance) { WriteSeatGate = () => true };
+        var seat = true;
+        var worker = new KukaWorker(Config(robot, true, ("A", "in1", ""), ("B", "in10", ""), ("C", "in16", "")), store, NullLogger<KukaWorker>.Instance) { WriteSeatGate = () => seat };
         worker.CompileSignalsForTest();
         store.Set("A", true);
         store.Set("B", true);
@@ -211,6 +212,8 @@ public class KukaWorkerTests
         Assert.All(frame[2..], b => Assert.Equal(0, b));
         store.Set("B", false);
         Assert.Equal(new byte[] { 0x01, 0x80 }, worker.BuildRequestForTest()[..2]);
+        seat = false; // the write seat is lost: the inputs set earlier no longer reach the controller
+        Assert.Equal(new byte[] { 0, 0 }, worker.BuildRequestForTest()[..2]);
 
         // Address validation under the display name (any case).
         foreach (var type in new[] { "KUKA KRC", "Kuka Krc" })

@@ -472,5 +472,10 @@ public class ModbusWorkerTests
         Assert.Equal([1, 1, 1, 2, 2, 2, 2, 2], new[] { "INT", "UInt16", "BOOL", "DINT", "UDINT", "DWORD", "REAL", "float32" }.Select(ModbusValueCodec.RegisterSpan));
         Assert.False(ModbusValueCodec.TryWriteValue(new ushort[4], "LREAL", ModbusWordOrder.ABCD, null, 1.0, out var error));
         Assert.Contains("LREAL", error);
+
+        // Text that is no number is an error, not a zero written to the device.
+        Assert.False(ModbusValueCodec.TryWriteValue(word, "INT", ModbusWordOrder.ABCD, null, "abc", out _));
+        Assert.False(ModbusValueCodec.TryWriteValue(new ushort[2], "REAL", ModbusWordOrder.ABCD, null, "abc", out _));
+        Assert.Equal(0x7F87, word[0]);
     }
 }

@@ -317,6 +317,11 @@ public class S7WorkerTests
         Assert.Equal(0x0201, S7.GetWordAt(buf, 0));
         Assert.False(S7ValueCodec.TryWriteValue(new byte[3], 0, SignalDataType.ByteArray, 3, false, 0, 1, out var error));
         Assert.Contains("Unsupported data type", error);
+
+        // Text that is no number is an error, not a zero written to the PLC.
+        Assert.False(S7ValueCodec.TryWriteValue(buf, 0, "INT", 2, false, 0, "abc", out error));
+        Assert.Contains("abc", error);
+        Assert.False(S7ValueCodec.TryWriteValue(buf, 0, "REAL", 4, false, 0, "abc", out _));
     }
 
     [Fact]

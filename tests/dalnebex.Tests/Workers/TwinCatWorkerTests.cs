@@ -163,6 +163,12 @@ public class TwinCatWorkerTests
             Assert.Equal(Int16(42), plc.Value("GVL.nSetpoint"));
             Assert.Equal(Single(2.5f), plc.Value("GVL.fSpeedSet"));
             Assert.Equal("Hallo We", Text(plc.Value("GVL.sMessage")!)); // first line, cut to STRING(8)
+
+            // A value the INT can't hold is left out of the batch: the variable keeps its value.
+            store.Set("setpoint", 70000);
+            store.Set("start", false);
+            await Until(() => worker.PendingWriteCount == 0 && plc.Value("GVL.bStart")![0] == 0, "the next sum write");
+            Assert.Equal(Int16(42), plc.Value("GVL.nSetpoint"));
         }
         finally
         {
