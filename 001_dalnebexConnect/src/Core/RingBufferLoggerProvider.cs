@@ -84,7 +84,7 @@ public sealed class RingBufferLoggerProvider : ILoggerProvider
         }
 
         /// <summary>
-        /// Pulls the per-interface tag (SC-005) out of a log entry. Prefers the structured
+        /// Pulls the per-interface tag out of a log entry. Prefers the structured
         /// <c>iface</c> state property when present; falls back to a leading
         /// <c>[InterfaceName]</c> message prefix for drivers that embed the tag in the message.
         /// Returns null when the entry carries no interface tag.

@@ -17,16 +17,14 @@ namespace dalnebex.Connect.Core
         private readonly Func<int> _maxSignals;
         // Hook invoked once per name under the init lock when a newly registered, not-yet-initialised
         // PLC input (%IX/%IW/%ID/%IL) is marked uninitialised — so a live mirror exporter can refuse
-        // to export a value that is really just the zero-initialised start state (SPEC-039 FR-5.8).
+        // to export a value that is really just the zero-initialised start state.
         internal Action<string> RegisterMarkedHook;
         // Hook invoked once per name inside the init write lock when the write lands on a store that
         // does NOT skip notifications, just before the notification is dispatched — so a live
-        // mirror's first PLC refresh lands atomically with the no-op dedup
-        // (SPEC-040 FR-2.1/FR-2.3/FR-2.5).
+        // mirror's first PLC refresh lands atomically with the no-op dedup.
         internal Action<string> BeforeInitNotifyHook;
         // Hook invoked once per handle AFTER its callback is registered and the subscriber lock is
-        // released, so it may safely re-enter the store (second-subscriber guard re-validation,
-        // SPEC-040 FR-4.1/FR-4.3).
+        // released, so it may safely re-enter the store (second-subscriber guard re-validation).
         internal Action<string> AfterSubscribeHook;
         private readonly ILogger<SignalStore> _logger;
         private long _nextSubscriptionId;
@@ -936,8 +934,7 @@ namespace dalnebex.Connect.Core
 
             lock (_admissionLock)
             {
-                // The admitted-count registry must not keep a removed-but-admitted entry
-                // (SPEC-024 FR-5.3/FR-5.5).
+                // The admitted-count registry must not keep a removed-but-admitted entry.
                 _admitted.TryRemove(name, out _);
                 _unownedAdmissions.Remove(name);
                 if (_signalOwners.Remove(name, out var owners))
@@ -1088,14 +1085,14 @@ namespace dalnebex.Connect.Core
         }
 
         /// <summary>
-        /// True when <paramref name="name"/> is tombstoned (SPEC-027). A tombstoned name is
+        /// True when <paramref name="name"/> is tombstoned. A tombstoned name is
         /// never (re)admitted until an explicit <see cref="Rename"/> to it or
         /// <see cref="ClearTombstones"/> clears the tombstone.
         /// </summary>
         public bool IsTombstoned(string name) => !_tombstones.IsEmpty && _tombstones.ContainsKey(name);
 
         /// <summary>
-        /// Clears every tombstone, e.g. at the start of an update upload (FR-2.12), so a
+        /// Clears every tombstone, e.g. at the start of an update upload, so a
         /// replacement publishing a tombstoned name still runs live.
         /// </summary>
         public void ClearTombstones() => _tombstones.Clear();
@@ -1154,7 +1151,7 @@ namespace dalnebex.Connect.Core
             SignalChanged();
         }
 
-        // --- name admission core (SPEC-037) -------------------------------------
+        // --- name admission core -------------------------------------------
 
         /// <summary>
         /// Admission decision for the Set/Force paths. Already-admitted names are always

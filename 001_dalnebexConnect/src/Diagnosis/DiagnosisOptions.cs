@@ -26,7 +26,7 @@ public sealed partial class DiagnosisOptions
 
     /// <summary>
     /// The effective timeout the MCP `diagnose` tool advertises, driven by the configured chat
-    /// provider so it is one consistent value (BL-004, BL-004-fix). ClaudeCli timeout OR Cloud
+    /// provider so it is one consistent value. ClaudeCli timeout OR Cloud
     /// per-request timeout × (tool rounds + 1) + margin, whichever applies.
     /// </summary>
     /// <remarks>
@@ -63,7 +63,7 @@ public sealed partial class DiagnosisOptions
     public string EmbeddingModel { get; }
     public int TopK { get; }
 
-    /// <summary>Rerank provider: <c>embedding</c> (default) or <c>off</c> (BL-001 config kill-switch — byte-identical pre-BL-001 behavior).</summary>
+    /// <summary>Rerank provider: <c>embedding</c> (default) or <c>off</c> (config kill-switch — byte-identical behaviour without rerank).</summary>
     public string RerankProvider { get; }
 
     /// <summary>Oversampled candidate count from dense and lexical retrieval each, before fusion/rerank (<c>CHAT_RETRIEVAL_TOP_K</c>).</summary>
@@ -84,10 +84,10 @@ public sealed partial class DiagnosisOptions
     public int ToolResultMaxChars { get; }
     public IReadOnlyList<string> ToolCapableModels { get; }
 
-    /// <summary>Validated <c>tool_choice</c> for the FIRST tool-round call only (ADR-003 Option C). Always one of <c>"auto"</c>, <c>"required"</c>, or a valid provider function name — every later round, and the final answer round, stay "auto" so terminal rounds can still emit the strict-JSON envelope.</summary>
+    /// <summary>Validated <c>tool_choice</c> for the FIRST tool-round call only. Always one of <c>"auto"</c>, <c>"required"</c>, or a valid provider function name — every later round, and the final answer round, stay "auto" so terminal rounds can still emit the strict-JSON envelope.</summary>
     public string ToolChoiceFirstCall { get; }
 
-    /// <summary>Raw, unusable <c>CHAT_TOOL_CHOICE_FIRST_CALL</c> value when configuration validation fell back to <see cref="ToolChoiceFirstCall"/>'s default; <c>null</c> when unset or valid (BL-021). A write/log diagnostic — never a request input.</summary>
+    /// <summary>Raw, unusable <c>CHAT_TOOL_CHOICE_FIRST_CALL</c> value when configuration validation fell back to <see cref="ToolChoiceFirstCall"/>'s default; <c>null</c> when unset or valid. A write/log diagnostic — never a request input.</summary>
     internal string? RejectedToolChoiceFirstCall { get; }
     public int RequestTimeoutSeconds { get; }
     public string ChatProvider { get; }
@@ -115,7 +115,7 @@ public sealed partial class DiagnosisOptions
         // bundle generation, so it can only switch diagnose off globally — never per-corpus.
         Enabled = string.Equals(configuration["DIAGNOSE_ENABLED"], "Y", StringComparison.OrdinalIgnoreCase)
             && !(startupState?.IsFaulted == true && startupState.ActiveGenerationRoot is null);
-        // Gated-only-at-the-write-site (BL-020): anything other than the literal "db" — unset,
+        // Gated-only-at-the-write-site: anything other than the literal "db" — unset,
         // empty, typos, "JSONL", "sqlite" — selects the JSON-files default, preserving the
         // historical lenient posture (DIAGNOSE_ENABLED parsing is lenient too). The literal
         // "db" means the per-project (or unprojected) comments.db path.
@@ -151,7 +151,7 @@ public sealed partial class DiagnosisOptions
         }
 
         // A validated startup generation supersedes the legacy layout for doc origin and index:
-        // the active immutable bundle is the index's source of truth (BL-015). Comment storage
+        // the active immutable bundle is the index's source of truth. Comment storage
         // (`CommentsDir` above, `RuntimeDir` here) is untouched — it is mutable by design and
         // lives at the DataDir origin, not in any bundle generation.
         string? startupGenerationRoot = startupState?.ActiveGenerationRoot;
@@ -214,13 +214,13 @@ public sealed partial class DiagnosisOptions
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
 
-        // ADR-003 Option C: validate CHAT_TOOL_CHOICE_FIRST_CALL once at load, never per request.
+        // Validate CHAT_TOOL_CHOICE_FIRST_CALL once at load, never per request.
         // Trimmed; an unset or empty value falls back to "auto" silently (the documented default).
         // "auto" and "required" are the two non-specific OpenAI-wire tool-choice modes, both
         // accepted (case-insensitive). "none", which is a real OpenAI-wire mode, is rejected:
         // it would disable tool-calling entirely on the first call AND every later round,
         // silently removing retrieval rather than forcing it, which contradicts this knob's whole
-        // purpose (BL-021). A value that cannot be a provider function name at all is likewise
+        // purpose. A value that cannot be a provider function name at all is likewise
         // rejected; any other valid function name is accepted verbatim. Everything rejected falls
         // back to "auto" for safety — retrieval stays possible, merely not forced.
         string? rawToolChoice = configuration["CHAT_TOOL_CHOICE_FIRST_CALL"]?.Trim();
@@ -251,7 +251,7 @@ public sealed partial class DiagnosisOptions
             : 30;
 
         // Provider switch — validated once, here: anything that is not a known provider is the
-        // default Cloud, never a carried-through arbitrary string (BL-002).
+        // default Cloud, never a carried-through arbitrary string.
         string rawProvider = (configuration["CHAT_PROVIDER"] ?? ChatProviders.Cloud).Trim().ToLowerInvariant();
         bool providerKnown = rawProvider is ChatProviders.Cloud
                                             or ChatProviders.ClaudeCli

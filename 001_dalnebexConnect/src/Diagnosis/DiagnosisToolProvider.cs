@@ -11,14 +11,14 @@ using dalnebex.Connect.Workers;
 namespace dalnebex.Connect.Diagnosis;
 
 /// <summary>
-///     Server implementation of the Viewer tool registry consumed by diagnosis chat turns (FR-011/012).
+///     Server implementation of the Viewer tool registry consumed by diagnosis chat turns.
 /// </summary>
 /// <remarks>
 ///     <para>
 ///         Read-only gateway tools delegate to <see cref="GatewayTools" />; the browser <c>search_signal_docs</c> tool
 ///         delegates to the shared signal-documentation search core, as does the MCP tool. Read-only web/browser tools are
-///         forwarded through the target-aware <see cref="WebViewerBridge" />; mutations are rejected because FR-027
-///         forbids plant writes.
+///         forwarded through the target-aware <see cref="WebViewerBridge" />; mutations are rejected: diagnosis
+///         makes no plant writes.
 ///     </para>
 /// </remarks>
 public sealed partial class DiagnosisToolProvider : IDiagnosisToolProvider, IAgentToolInvoker

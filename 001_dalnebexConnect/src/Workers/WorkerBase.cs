@@ -483,10 +483,10 @@ public abstract class WorkerBase : BackgroundService
 
     /// <summary>The single clock of the worker lifecycle: connect timeouts and error backoff,
     /// cancellable. The host injects a manual clock in tests so a simulated OPC UA outage can
-    /// drive reconnect backoff without a multi-second sleep (issue #165).</summary>
+    /// drive reconnect backoff without a multi-second sleep.</summary>
     internal TimeProvider LifecycleClock { get; set; } = TimeProvider.System;
 
-    /// <summary>The adapter write-deadline clock (issue #219) — injected by the host in
+    /// <summary>The adapter write-deadline clock — injected by the host in
     /// lifecycle tests: retained-value refresh deadlines read this clock.</summary>
     internal TimeProvider WriteTimeProvider { get; set; } = TimeProvider.System;
 

@@ -18,7 +18,7 @@ using static dalnebex.Tests.Core.Wait;
 
 namespace dalnebex.Tests.Runtime;
 
-/// <summary>Job 5 of issue 10: the historian. InfluxWriterService records the signals marked Record into the InfluxDB
+/// <summary>The historian. InfluxWriterService records the signals marked Record into the InfluxDB
 /// stand-in; /api/historian/status|signals|query read them back. Through the composed host the licence feature gate
 /// refuses; behind it the historian runs as Program composes it (AddHistorian, MapHistorianEndpoints) without a
 /// LicenseService, with a clock the test moves.</summary>

@@ -12,7 +12,7 @@ using Xunit;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 7 of issue 11, request admission: the API key middleware (keys, session cookies), the request gate (origin,
+/// Request admission: the API key middleware (keys, session cookies), the request gate (origin,
 /// fetch site, host), the CORS policy provider and the <c>/__open</c> local page. First through the composed host from
 /// loopback, then the rules for remote peers and each origin case.
 /// </summary>

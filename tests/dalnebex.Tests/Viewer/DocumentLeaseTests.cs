@@ -10,7 +10,7 @@ using Xunit;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 6 of issue 11: the active-document switch (<c>/project/active-document</c>) and document leases on
+/// The active-document switch (<c>/project/active-document</c>) and document leases on
 /// configuration writes (DocumentLeaseMiddleware) through the composed host; the lease between viewer sessions on
 /// <c>/ws</c> behind the licence check.
 /// </summary>

@@ -20,7 +20,7 @@ using static dalnebex.Tests.Core.Wait;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 5 of issue 11, the loop-latency probe <c>/diagnostics/loop-probe</c>. Through the composed host: the idle status
+/// The loop-latency probe <c>/diagnostics/loop-probe</c>. Through the composed host: the idle status
 /// and the refusals (no signals can be admitted without a licence). Behind the licence check (a SignalStore with a
 /// signal limit, the /ws bridge, and the LoopProbe built by its public constructor as Program builds it): a /ws viewer
 /// that echoes Out onto In is measured, then the start and abort rules.

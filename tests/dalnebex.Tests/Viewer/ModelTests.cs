@@ -8,7 +8,7 @@ using Xunit;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 4 of issue 11, models (ModelEndpoints, ModelStore): upload, list, download of a model file through the composed
+/// Models (ModelEndpoints, ModelStore): upload, list, download of a model file through the composed
 /// host, activation of the profile bound to the model and the viewers on <c>/ws</c> told; then the rules: revisions
 /// count per file, names are sanitised into the models folder, an upload without a bound profile activates nothing.
 /// </summary>

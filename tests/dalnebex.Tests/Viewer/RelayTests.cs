@@ -6,7 +6,7 @@ using Xunit;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 3 of issue 11, the multi-user relay (<c>/relay</c>, MultiuserRelayBridge) and the host's scene checkpoint
+/// The multi-user relay (<c>/relay</c>, MultiuserRelayBridge) and the host's scene checkpoint
 /// (<c>/{roomId}/scene/blob</c>, MultiuserBlobStore) through the composed host with real WebSocket clients; then the
 /// rules: host and member keys, wrong keys, blob size and total limits.
 /// </summary>

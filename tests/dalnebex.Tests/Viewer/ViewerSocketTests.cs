@@ -93,7 +93,7 @@ internal sealed class Viewer : IAsyncDisposable
 }
 
 /// <summary>
-/// Job 1 of issue 11, the viewer socket <c>/ws</c> (WebSocketBridge). Through the composed host: init, clock,
+/// The viewer socket <c>/ws</c> (WebSocketBridge). Through the composed host: init, clock,
 /// config get, discover, the lease and viewer writes refused without a licence, config changes broadcast. Behind the
 /// licence check (the bridge over a SignalStore with a signal limit, as the test seam gives it, mapped the way
 /// Program maps it): data both ways, the writer not echoed, resync, the document lease between sessions.

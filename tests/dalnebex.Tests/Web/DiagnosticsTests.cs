@@ -11,7 +11,7 @@ using Xunit;
 namespace dalnebex.Tests.Core;
 
 /// <summary>
-/// Job 4 of issue 12, diagnostics. Through the composed host: every log line reaches the diagnostics log file
+/// Diagnostics. Through the composed host: every log line reaches the diagnostics log file
 /// (DiagnosticsLoggerProvider → sink → DiagnosticsLogWriter under the data folder); the merged bundle the tray saves,
 /// the support ZIP and the upload snapshot are built from it and opened (logs, licence/config summary, /api/status
 /// snapshot, secrets redacted); upload options are read from the configuration. Then the rules they rest on.

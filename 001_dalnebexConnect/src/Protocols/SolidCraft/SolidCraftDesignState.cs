@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 namespace dalnebex.Connect.Protocols.SolidCraft;
 
 /// <summary>
-/// SolidCraft design snapshot (shot 197). Counterpart to
+/// SolidCraft design snapshot. Counterpart to
 /// <see cref="CadLive.CadDesignState"/>: the live bodies plus the assembly graph and the
 /// kinematic-joint record read from the joint list.
 /// Built from well-defined tool results only; the analysis lives in <see cref="Parse"/>.
@@ -75,7 +75,7 @@ internal sealed class SolidCraftDesignState : CadLive.CadDesignState
         return inspect.TryGetProperty("redo", out var el) && el.TryGetInt64(out var r) ? r : 0;
     }
 
-    /// <summary>The live design's revision (shot 197). -1 when absent.</summary>
+    /// <summary>The live design's revision. -1 when absent.</summary>
     public static long ReadRevision(JsonElement inspect)
     {
         return inspect.TryGetProperty("revision", out var el) && el.TryGetInt64(out var r) ? r : -1;
@@ -94,7 +94,7 @@ internal sealed class SolidCraftDesignState : CadLive.CadDesignState
     }
 
     /// <summary>Parse a design from the SolidCraft results.
-    /// <paramref name="identity"/> carries structural body identity (shot 198); null falls back to
+    /// <paramref name="identity"/> carries structural body identity; null falls back to
     /// names and feature keys from the inspect result.</summary>
     public static SolidCraftDesignState Parse(JsonElement inspect, JsonElement componentList,
         JsonElement jointList, IReadOnlyDictionary<string, byte[]> exports,
@@ -164,7 +164,7 @@ internal sealed class SolidCraftDesignState : CadLive.CadDesignState
             }
         }
 
-        // ambiguous keys — 2 shapes with one uuid under one occurrence (shot 125:67 / shot 198)
+        // ambiguous keys — 2 shapes with one uuid under one occurrence
         var ambiguousKeys = resolved.GroupBy(c => c.Body.Key)
             .Where(g => g.Count() > 1)
             .Select(g => g.Key)

@@ -108,10 +108,10 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
     private readonly List<WriteSignal> _writes = [];
 
     // Wires used by a write signal. Each wire carries one write signal at most, and a wire that
-    // is written is never registered as a read – writes are write-only (ADR-0005).
+    // is written is never registered as a read – writes are write-only.
     private readonly HashSet<string> _writeWires = new(StringComparer.Ordinal);
 
-    // Work arrives on the network thread and is applied on the worker thread (ADR-0003).
+    // Work arrives on the network thread and is applied on the worker thread.
     private readonly ConcurrentQueue<Incoming> _incoming = new();
     private readonly ConcurrentDictionary<string, Session> _sessions = new(StringComparer.Ordinal);
 
@@ -385,7 +385,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
     {
         ThrowIfFaulted();
         // A peer closing on us is NOT of our own making, so it must fail and reconnect like any
-        // dropped connection (ADR-0002). Checking only _faulted would let the worker idle forever.
+        // dropped connection. Checking only _faulted would let the worker idle forever.
         // Server mode is different: with no peer connected it is simply waiting.
         var s = _config.WebSocketRealtime;
         if (!s.IsServer && (_client == null || _client.State != WebSocketState.Open))
@@ -472,7 +472,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
         var issues = new List<SignalIssue>();
         foreach (var sig in _config.Signals)
         {
-            // The type is the authoritative direction (ADR-0005).
+            // The type is the authoritative direction.
             var resolvedType = SignalDirection.ResolveOpaqueAddress(sig.Type, sig.DataType);
             _store.Register(sig.Name, resolvedType,
                 SignalValues.Default(resolvedType), ofWorker: false);
@@ -482,7 +482,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
             {
                 if (!_writeWires.Add(wire))
                 {
-                    // ADR-0005 requires each remote signal name to be unique. The later signal
+                    // Each remote signal name must be unique. The later signal
                     // is reported and skipped.
                     issues.Add(new SignalIssue(sig.Name, "Error",
                         $"signal '{wire}': more than one write signal uses the same WebSocket signal name", null));
@@ -917,7 +917,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
                 }
             }
             catch (OperationCanceledException) { }   // deliberate shutdown
-            catch (Exception ex) { Fault(ex); }      // reported like any dropped connection (ADR-0002)
+            catch (Exception ex) { Fault(ex); }      // reported like any dropped connection
         }, CancellationToken.None);   // cancellation is via `cts`; Task.Run must not double-cancel
 
         // Announce ourselves and declare what this side reads; afterwards we send a cyclic
@@ -1031,7 +1031,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
     /// <summary>
     /// True when the request presents the configured key – none configured never matches here:
     /// a socket without an APIKey is the profile the operator chose, not a socket with a secret
-    /// nobody set (ADR-0010).
+    /// nobody set.
     /// </summary>
     internal static bool HasValidKey(HttpRequest request, string configuredKey)
     {
@@ -1132,7 +1132,7 @@ public sealed class WebSocketRealtimeWorker : WorkerBase, IDiscoveryCapable
     /// </summary>
     /// <remarks>
     /// <para>Contract: returns the collected remote signals <b>without applying</b> them.</para>
-    /// <para><c>CurrentValue</c> is filled from the same answer the types come from (ADR-0011).</para>
+    /// <para><c>CurrentValue</c> is filled from the same answer the types come from.</para>
     /// </remarks>
     public async Task<List<DiscoveredSignal>> DiscoverAsync(CancellationToken ct)
     {

@@ -7,7 +7,7 @@ using dalnebex.Connect.Core;
 
 namespace dalnebex.Connect.Protocols.Udp.Nvl;
 
-// Plan 94 / NVL-01 — the NVL codec: the per-type width table and the TryRead / TryCoerce /
+// The NVL codec: the per-type width table and the TryRead / TryCoerce /
 // Write primitives on the packed byte image. Data in / data out, no socket.
 internal static partial class NvlTypes
 {
