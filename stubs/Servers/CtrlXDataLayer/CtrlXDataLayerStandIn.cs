@@ -375,6 +375,7 @@ public sealed class CtrlXDataLayerStandIn : IAsyncDisposable
         var streamId = Interlocked.Increment(ref streamIds);
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, subscription.Closed.Token);
         streams[streamId] = (subscription.Token, cts);
+        if (offline || !tokens.ContainsKey(subscription.Token)) cts.Cancel();   // cut off or revoked while the request was on its way
         try
         {
             context.Response.ContentType = "text/event-stream";
