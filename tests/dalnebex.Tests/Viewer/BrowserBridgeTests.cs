@@ -166,10 +166,18 @@ public sealed class BrowserBridgeTests
         var pairing = host.Service<BridgePairingService>();
         var prompter = new TestPrompter();
         pairing.AttachPrompter(prompter);
+        // The gateway lets go of a pairing socket just after the tab has seen it closed; the next socket of the
+        // same origin waits for that, as a second socket at once is refused as busy.
+        async Task<int> Closed(string origin)
+        {
+            var code = await BridgeTab.ClosedWithAsync(http, origin);
+            await Until(() => pairing.ActivePairingSockets == 0, "the pairing socket released");
+            return code;
+        }
 
         // Unknown origin: one prompt, further sockets wait (4401) while it is open.
-        Assert.Equal(BridgePairingCloseCodes.Pending, await BridgeTab.ClosedWithAsync(http, "https://a.example"));
-        Assert.Equal(BridgePairingCloseCodes.Pending, await BridgeTab.ClosedWithAsync(http, "https://b.example"));
+        Assert.Equal(BridgePairingCloseCodes.Pending, await Closed("https://a.example"));
+        Assert.Equal(BridgePairingCloseCodes.Pending, await Closed("https://b.example"));
         Assert.Equal("https://a.example", Assert.Single(prompter.Prompts).Origin);
 
         // Allow is written to the config file and the origin is served as a remote tab.
@@ -185,25 +193,25 @@ public sealed class BrowserBridgeTests
         }
 
         // Deny is persisted (4403 from then on) and puts the origin in cooldown.
-        Assert.Equal(BridgePairingCloseCodes.Pending, await BridgeTab.ClosedWithAsync(http, "https://b.example"));
+        Assert.Equal(BridgePairingCloseCodes.Pending, await Closed("https://b.example"));
         prompter.Prompts[1].Decide(BridgePairingDecision.Deny);
         await pairing.LastDecision;
         Assert.Contains("https://b.example", pairing.DeniedOrigins);
-        Assert.Equal(BridgePairingCloseCodes.Denied, await BridgeTab.ClosedWithAsync(http, "https://b.example"));
+        Assert.Equal(BridgePairingCloseCodes.Denied, await Closed("https://b.example"));
 
         // An unanswered prompt (timeout) leaves the origin silent for the cooldown.
-        Assert.Equal(BridgePairingCloseCodes.Pending, await BridgeTab.ClosedWithAsync(http, "https://c.example"));
+        Assert.Equal(BridgePairingCloseCodes.Pending, await Closed("https://c.example"));
         prompter.Prompts[2].Decide(BridgePairingDecision.Timeout);
-        Assert.Equal(BridgePairingCloseCodes.Cooldown, await BridgeTab.ClosedWithAsync(http, "https://c.example"));
+        Assert.Equal(BridgePairingCloseCodes.Cooldown, await Closed("https://c.example"));
         Assert.Equal(3, prompter.Prompts.Count);
 
         // Five prompts per hour: after two more, a sixth origin is told to back off (4430).
         foreach (var origin in new[] { "https://d.example", "https://e.example" })
         {
-            Assert.Equal(BridgePairingCloseCodes.Pending, await BridgeTab.ClosedWithAsync(http, origin));
+            Assert.Equal(BridgePairingCloseCodes.Pending, await Closed(origin));
             prompter.Prompts[^1].Decide(BridgePairingDecision.Timeout);
         }
-        Assert.Equal(BridgePairingCloseCodes.Busy, await BridgeTab.ClosedWithAsync(http, "https://f.example"));
+        Assert.Equal(BridgePairingCloseCodes.Busy, await Closed("https://f.example"));
         Assert.Equal(5, prompter.Prompts.Count);
     }
 }
