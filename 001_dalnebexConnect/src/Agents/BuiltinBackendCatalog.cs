@@ -35,7 +35,8 @@ public static class BuiltinBackendCatalog
     private static AgentBackendDefinition Definition(string id, string modelProvider, string model, string region, bool toolCalling) =>
         new(id, "http", modelProvider, "user-openai-compatible", ChatCompletionClientOptions.DefaultEndpoint, model,
             "dalnebex_INSTANCE_API_KEY", region, toolCalling,
-            new Dictionary<string, JsonElement>(StringComparer.Ordinal), new AgentBackendLimits(90, 4096, 1), "EU France");
+            new Dictionary<string, JsonElement>(StringComparer.Ordinal), new AgentBackendLimits(90, 4096, 1),
+            region switch { "eu-west-ams" => "EU Netherlands", "us-east-1" => "North America", _ => "EU France" });
 
     private static bool IsToolCapable(string model) =>
         !model.Contains("non-reasoning", StringComparison.OrdinalIgnoreCase);

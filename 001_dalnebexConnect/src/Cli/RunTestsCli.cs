@@ -33,15 +33,23 @@ public sealed partial class RunTestsCli
     }
 
     private static string? Text(System.Text.Json.JsonElement element, string key)
-        => element.TryGetProperty(key, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+        => element.ValueKind == System.Text.Json.JsonValueKind.Object && element.TryGetProperty(key, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
 
     private async Task<System.Text.Json.JsonElement> SendCore(object body, CancellationToken ct)
     {
         using var response = await http.PostAsJsonAsync(ViewerToolRoutes.RunTest, body, ct);
-        var payload = await response.Content.ReadFromJsonAsync<JsonElement>(ct);
+        JsonElement payload = default;
+        try
+        {
+            payload = await response.Content.ReadFromJsonAsync<JsonElement>(ct);
+        }
+        catch (JsonException) when (!response.IsSuccessStatusCode)
+        {
+            // A proxy or a failing server may answer with an empty or non-JSON body: the status still decides.
+        }
         if (!response.IsSuccessStatusCode)
         {
-            var error = Text(payload, Keys.Error);
+            var error = Text(payload, Keys.Error) ?? "HTTP " + (int)response.StatusCode;
             if ((int)response.StatusCode == 409 && error == ErrorCodes.ProbeBusy)
                 throw new ProtocolException(RunTestLockPhases.ProbeBusy);
             var message = error + (Text(payload, Keys.Detail) is { } detail ? " " + detail : null);

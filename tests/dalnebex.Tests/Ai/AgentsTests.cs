@@ -139,6 +139,9 @@ public class AgentsTests
         var backends = await ReadAsync(await client.GetAsync("/api/agents/backends"));
         var loopback = backends.GetProperty("backends").EnumerateArray().Single(b => b.GetProperty("id").GetString() == "loopback");
         Assert.Equal("ready", loopback.GetProperty("readiness").GetString());
+        Assert.Equal(["EU France", "EU Netherlands", "North America"], backends.GetProperty("backends").EnumerateArray()
+            .Where(b => b.GetProperty("id").GetString() is "cloud-eu-france" or "cloud-eu-netherlands" or "cloud-na")
+            .Select(b => b.GetProperty("configSource").GetString()));
         Assert.Equal("unverified", loopback.GetProperty("verification").GetProperty("status").GetString());
         var verify = await client.PostAsync("/api/agents/backends/loopback/verify", null);
         Assert.Equal(HttpStatusCode.OK, verify.StatusCode);

@@ -213,6 +213,7 @@ public class Codesys4Tests
         var refused = await ReadAsync(await host.Client.PostAsync("/api/v1/plc/c4/load", Json("""{"interfaceId":"press"}""")));
         Assert.False(refused.GetProperty("ok").GetBoolean());
         Assert.Contains("administrator", refused.GetProperty("error").GetString());
+        Assert.Equal((buildId.ToString(), JsonValueKind.Null), (refused.GetProperty("expectedBuildId").GetString(), refused.GetProperty("loadedBuildId").ValueKind));
 
         // The deployer as the program creates it, with the runtime service stand-in.
         using var runtime = new Codesys4RuntimeStandIn(runtimeDir, new Version(4, 1, 0, 0));

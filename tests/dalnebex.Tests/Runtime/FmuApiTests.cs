@@ -241,6 +241,10 @@ public class FmuApiTests
             Assert.Equal("FMU_INVALID_MODEL_DESCRIPTION", (await Import(Zip(("modelDescription.xml", "<fmi")))).Reason);
             Assert.Equal("FMU_NO_CO_SIMULATION", (await Import(FmiWorkerTests.BuildFmu(FmiWorkerTests.ModelDescription
                 .Replace("<CoSimulation modelIdentifier=\"tank\"/>", "<ModelExchange modelIdentifier=\"tank\"/>")))).Reason);
+            var corrupt = (byte[])Fmu.Clone(); // the binary's deflated data is not deflate
+            var binary = corrupt.AsSpan(4).IndexOf("PK\u0003\u0004"u8) + 4;
+            corrupt.AsSpan(binary + 30 + BitConverter.ToUInt16(corrupt, binary + 26) + BitConverter.ToUInt16(corrupt, binary + 28), 8).Fill(0xFF);
+            Assert.Equal("INVALID_ZIP", (await Import(corrupt)).Reason);
             Assert.Equal(FmuImportStatus.Empty, (await Import([], Sha)).Status);
             Assert.Equal(FmuImportStatus.TooLarge, (await Import(Fmu, limit: 100)).Status);
             Assert.Equal("INVALID_SHA", (await Import(Fmu, "abc")).Reason);

@@ -58,7 +58,7 @@ public sealed class RunTestsCliTests
         var output = new StringWriter();
         string[] args = ["--run-tests", "--viewer-service-start", "--project", "P", "--project-root", project, "--tests", "cases/*.test.json",
             "--seed", "7", "--junit", junit, "--urls", url];
-        using var http = new HttpClient { BaseAddress = new Uri(url) };
+        using var http = new HttpClient(new EmptyFailureOnce()) { BaseAddress = new Uri(url) };
         var exit = await new RunTestsCli(http, new ViewerServiceTests.RefusingLauncher(),
             newRunId: () => "run-1").RunAsync(RunTestsCliOptions.Parse([.. args, "--no-reset"]), output);
         Assert.True(exit == RunTestsExitCodes.Red, output.ToString());
@@ -209,6 +209,18 @@ public sealed class RunTestsCliTests
     }
 
     // ---- helpers ----
+
+    /// <summary>Answers the first result poll as a proxy in trouble does: 503 with an empty body (a transient failure).</summary>
+    private sealed class EmptyFailureOnce() : DelegatingHandler(new HttpClientHandler())
+    {
+        private int left = 1;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => request.Content is { } body && (await body.ReadAsStringAsync(ct)).Contains($"\"name\":\"{ViewerToolRoutes.ResultTool}\"")
+                && Interlocked.Exchange(ref left, 0) == 1
+                ? new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable)
+                : await base.SendAsync(request, ct);
+    }
 
     /// <summary>A case file: one <c>read</c> step giving the signal its value, one <c>expect</c> step checking it.</summary>
     private static void CaseFile(string project, string path, string name, (string Signal, int Value, int Expected) check)

@@ -143,7 +143,7 @@ public class WebSocketRealtimeWorkerTests
         Assert.Equal(3, found.Count);
         Assert.Equal(("dword", "output", 7L), (found["cell.level"].DataType, found["cell.level"].Direction, found["cell.level"].CurrentValue));
         Assert.Equal("level", found["cell.level"].DisplayName);
-        Assert.Equal(("bool", "input"), (found["cell.cmd"].DataType, found["cell.cmd"].Direction));   // output pattern
+        Assert.Equal(("bool", "output"), (found["cell.cmd"].DataType, found["cell.cmd"].Direction));  // output pattern
         Assert.Equal(("dint", "input"), (found["x"].DataType, found["x"].Direction));                 // default direction
         Assert.Equal(0, store.Get("Level"));                                                           // never applied
     }
@@ -271,8 +271,8 @@ public class WebSocketRealtimeWorkerTests
             WebSocketRealtimeCodec.ImportDirection(type, name, patterns, ["in_"], ["out_"], dflt);
         Assert.Equal("input", Dir("plc.in.bool", "out_a"));                // a type prefix wins
         Assert.Equal("output", Dir("plc.out.bool", "in_a"));
-        Assert.Equal("output", Dir("bool", "in_a"));                       // matched an input pattern
-        Assert.Equal("input", Dir("bool", "out_a"));
+        Assert.Equal("input", Dir("bool", "in_a"));                        // matched an input pattern
+        Assert.Equal("output", Dir("bool", "out_a"));
         Assert.Equal("output", Dir("bool", "in_out_a", "output"));         // both match: the default
         Assert.Equal("output", Dir("bool", "in_a", "output", patterns: false));
         Assert.Equal("input", Dir("bool", "zz"));                          // "both"/empty fall back to input

@@ -38,6 +38,8 @@ public static class Codesys4Endpoints
             ConfigStore store,
             Codesys4Deployer deployer,
             Codesys4Jobs jobs,
+            Codesys4BuildState state,
+            Codesys4Settings settings,
             CancellationToken ct) =>
         {
             if (request.SourceHash is not null && string.IsNullOrWhiteSpace(request.SourceHash))
@@ -47,8 +49,9 @@ public static class Codesys4Endpoints
                 ? ProjectError(error!)
                 : await jobs.SubmitAsync(async token =>
                 {
+                    var expected = state.LastSuccessful(Codesys4BuildState.Canonical(path), settings)?.BuildId;
                     var result = await deployer.LoadAsync(path, request.SourceHash, token);
-                    return LoadResponse(result);
+                    return LoadResponse(result, expected);
                 }, ct);
         });
 
@@ -202,12 +205,12 @@ public static class Codesys4Endpoints
 
     private static string NormalizeProjectPath(string path) => path.Replace('\\', '/').TrimEnd('/');
 
-    private static object LoadResponse(C4LoadResult result) => new
+    private static object LoadResponse(C4LoadResult result, ushort? expectedBuildId) => new
     {
         result.Ok,
         result.Error,
         loadedBuildId = result.LoadedBuildId?.ToString(CultureInfo.InvariantCulture),
-        expectedBuildId = result.LoadedBuildId,
+        expectedBuildId = expectedBuildId?.ToString(CultureInfo.InvariantCulture),
         targetError = result.Error,
         result.RolledBack,
         result.BackupDir

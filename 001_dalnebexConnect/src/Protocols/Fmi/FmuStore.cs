@@ -521,7 +521,15 @@ namespace dalnebex.Connect.Protocols.Fmi
             try
             {
                 Directory.CreateDirectory(stagingExtracted);
-                var failure = ExtractWithLimits(tempFile, stagingExtracted);
+                FmuImportResult failure;
+                try
+                {
+                    failure = ExtractWithLimits(tempFile, stagingExtracted);
+                }
+                catch (InvalidDataException ex)
+                {
+                    return new FmuImportResult(FmuImportStatus.Invalid, null, "INVALID_ZIP", "The package could not be extracted: " + ex.Message);
+                }
                 if (failure != null)
                 {
                     return failure;

@@ -310,11 +310,11 @@ internal static partial class WebSocketRealtimeCodec
         }
         if (input)
         {
-            return "output";
+            return "input";
         }
         if (output)
         {
-            return "input";
+            return "output";
         }
         return fallback;
     }
